@@ -1,0 +1,30 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using LorneLin.Api;
+
+namespace LorneLin.Core;
+
+/// <summary>
+/// Review and store markers are written only when set. Null strings and false flags are left out of
+/// the JSON and read back as those same defaults, since the parameters default to them.
+/// </summary>
+public sealed record DownloadedTitle(
+    string Id,
+    string ProfileId,
+    string Title,
+    bool Adult,
+    string FileName,
+    long Bytes,
+    DateTimeOffset CompletedAt,
+    DownloadedEpisode? Series = null,
+    bool Watched = false,
+    string NextDownload = "",
+    DateTimeOffset? LastEpisodeCheck = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ReviewedSource = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? StoreServerId = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool StoreFamilyVerified = false,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool StoreFilteredVerified = false);
+
+public sealed record DownloadedEpisode(long SeriesId, string Name, string Category, Episode Episode);
+
+public sealed record SavedSubscription(string ProfileId, string Label, string ProtectedLogin);

@@ -1,0 +1,11 @@
+namespace LorneLin.Core;
+
+public static class PlaybackOptions {
+    /// <summary>
+    /// Unknown or null names fall back to "Single"; matching is case-sensitive.
+    /// </summary>
+    public static string Layout(string value) => value is "Single" or "Split" or "Wide" or "PictureInPicture" ? value : "Single";
+
+    /// <summary>Supported speeds only; anything else stays at 1×.</summary>
+    public static float Speed(float value) => value is 0.75f or 1f or 1.25f or 1.5f or 2f ? value : 1f;
+}

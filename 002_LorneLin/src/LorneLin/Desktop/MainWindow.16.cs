@@ -1,0 +1,181 @@
+using Avalonia;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using LorneLin.Core;
+using LorneLin.Core.Portal;
+using LorneLin.Core.Security;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Resources;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+    private async void RefreshPairing() => await RefreshPairingAsync(PairedPlaylists.Length == 0, false);
+
+    private async Task RefreshPairingAsync(bool showStatus, bool preferLastPlaylist)
+    {
+        // Skips the refresh while another refresh or a sign-in runs, a picker is open, a query is
+        // pending, or the app is shutting down.
+        if (_refreshingLists || _signingIn || PlaylistPicker != null || IsPickerOpen || PendingQuery != StringTable.GetString105() || ShutdownCancel.IsCancellationRequested) return;
+        if (_device == null) LoadDeviceIdentity();
+        var device = _device; if (device == null) return;
+        _refreshingLists = true; UpdatePairingButtons();
+        if (!showStatus) HintText.Text = StringTable.CachedText1262();
+        PairedPlaylist? fallbackSelection = null;
+        try
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+            linked.CancelAfter(TimeSpan.FromSeconds(12));
+            var playlists = await _portal.SyncDeviceAsync(device.Mac, device.Key, device.Token, linked.Token, ContactCache);
+            // The sync can return after the 12-second cap or a shutdown has fired, so late results
+            // are thrown away here.
+            linked.Token.ThrowIfCancellationRequested();
+            // The current selection is read before the item source is replaced. It falls back to
+            // the remembered playlist id, then to the first playlist.
+            var remembered = _local.Preferences.LastPlaylistId; var selectedId = (SortCombo.SelectedItem as PairedPlaylist)?.Id ?? remembered; PairedPlaylists = playlists;
+            SortCombo.ItemsSource = playlists; SortCombo.SelectedItem = playlists.FirstOrDefault(p => p.Id == selectedId) ?? playlists.FirstOrDefault();
+            FilterPanel.IsVisible = playlists.Length != 0;
+            HintText.Text = playlists.Length == 0 ? StringTable.CachedText1263() : playlists.Length == 1 ? StringTable.CachedText1264() : $"{playlists.Length}{StringTable.CachedText1265()}";
+            // Auto-loads the remembered playlist, or the only playlist when there is exactly one.
+            if (preferLastPlaylist) fallbackSelection = playlists.FirstOrDefault(p => p.Id == remembered) ?? (playlists.Length == 1 ? playlists[0] : null);
+        }
+        catch (OperationCanceledException) when (ShutdownCancel.IsCancellationRequested) { }
+        catch (Exception ex) when (ex is PlayerException || ex is JsonException || ex is IOException || ex is OperationCanceledException) { HintText.Text = ex is PlayerException ? ex.Message : StringTable.CachedText1266(); }
+        finally { _refreshingLists = false; UpdatePairingButtons(); }
+        // Runs after the finally block, so the refreshing flag is already cleared when the load
+        // starts. It never runs after a failed or cancelled sync.
+        if (fallbackSelection != null) await LoadPlaylistAsync(fallbackSelection);
+    }
+
+    /// <summary>
+    /// Throws when there is no device identity. The caller's token, shutdown and the 12-second cap
+    /// all cancel the sync.
+    /// </summary>
+    private async Task<PairedPlaylist[]> LoadPairedPlaylistsAsync(CancellationToken ct)
+    {
+        var device = _device ?? throw new PlayerException(StringTable.CachedText1267());
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, ShutdownCancel.Token);
+        linked.CancelAfter(TimeSpan.FromSeconds(12));
+        var playlists = await _portal.SyncDeviceAsync(device.Mac, device.Key, device.Token, linked.Token, ContactCache);
+        linked.Token.ThrowIfCancellationRequested();
+        PairedPlaylists = playlists;
+        return playlists;
+    }
+
+    private async void DeleteSelectedDownload()
+    {
+        var selected = SourceBox.SelectedItem as DownloadedTitle;
+        if (selected == null || !_local.Allows(selected.Adult)) return;
+        var confirmed = await ShowConfirmationAsync(StringTable.CachedText1268(), selected.Title + StringTable.CachedText1269(), StringTable.CachedText1270(), StringTable.GetString51(), false);
+        if (confirmed != true) return;
+        var path = _offline.LocalPath(selected);
+        if (path == null) { RenderDownloads(); return; }
+        var staging = path + StringTable.GetString361();
+        try
+        {
+            // The file is moved aside before the entry is removed, so a failed save can move it
+            // back along with the entry.
+            File.Move(path, staging);
+            _local.Preferences.Downloads.Remove(selected);
+            try { _local.Save(); }
+            catch
+            {
+                _local.Preferences.Downloads.Add(selected);
+                File.Move(staging, path);
+                // After the rollback, the outer handler re-renders the list and reports the
+                // failure.
+                throw;
+            }
+            // The file is deleted only after the preferences are saved.
+            File.Delete(staging);
+            RenderDownloads();
+            Status(StringTable.CachedText1271());
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            RenderDownloads();
+            Status(StringTable.CachedText1272());
+        }
+    }
+
+    private async Task LoadSuggestionsAsync(bool isFeatured)
+    {
+        ClearCatalogRows(isFeatured);
+        if (!_local.Preferences.SuggestionsEnabled) return;
+        var session = _session;
+        if (session == null || (isFeatured && SelectedItem == null)) return;
+        var slot = isFeatured ? 1 : 0;
+        var anchor = isFeatured ? SelectedItem : null;
+        var catalog = _catalog;
+        var cancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+        TitleCancels[slot] = cancel;
+        var token = cancel.Token;
+        // Holds up to 20 favourites plus up to 20 distinct recently watched keys. The two lists
+        // are not deduplicated against each other.
+        var categories = anchor != null
+            ? new[] { anchor.Key }
+            : _local.Library(session.ProfileId).Favorites.Take(20)
+                .Concat(_local.Preferences.Progress.Values.Where(p => p.ProfileId == session.ProfileId).OrderByDescending(p => p.UpdatedAt).Select(p => p.Key).Distinct().Take(20))
+                .ToArray();
+        // Parental and hidden-category settings are in the key, so changing either misses the
+        // cache.
+        var cacheKey = string.Join(StringTable.GetString267(), categories) + StringTable.GetString43() + _local.ParentalEnabled.ToString() + StringTable.GetString43() + string.Join(StringTable.GetString267(), CurrentLibrary?.HiddenCategories ?? new HashSet<string>());
+        try
+        {
+            var ranked = CatalogSnapshots.FirstOrDefault(s => s.Item1 == catalog && s.Item2 == session.ProfileId && s.Item3 == cacheKey).Item4;
+            if (ranked == null)
+            {
+                var items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
+                // Gives cancellation of this slot a window before the ranking work starts.
+                await Task.Delay(200, token);
+                ranked = await Task.Run(() => RankSuggestions(items, categories), token);
+                CatalogSnapshots.Insert(0, (catalog, session.ProfileId, cacheKey, ranked));
+                // Keeps only the three newest snapshots.
+                if (CatalogSnapshots.Count > 3) CatalogSnapshots.RemoveAt(3);
+            }
+            // Anything may have changed during the awaits, so stale results are dropped. A freshly
+            // ranked snapshot stays cached.
+            if (token.IsCancellationRequested || _session != session || !_local.Preferences.SuggestionsEnabled || (isFeatured && SelectedItem != anchor)) return;
+            CardRows[slot] = FilterByParentalRules(ranked).Select(item => CreateCatalogCard(item)).ToArray();
+            (isFeatured ? (ItemsControl)NavList : ActorList).ItemsSource = CardRows[slot];
+            (isFeatured ? (Control)NavPanel : ActorPanel).IsVisible = true;
+            // Uses the ranked count from before parental filtering.
+            if (!isFeatured) TitleHeader.IsVisible = ranked.Length == 0;
+        }
+        catch (OperationCanceledException) { }
+        catch { (isFeatured ? (Control)NavPanel : ActorPanel).IsVisible = false; }
+    }
+
+    private async void ReloadCatalog()
+    {
+        var session = _session;
+        if (session == null || !session.IsAuthorized) return;
+        var storage = LoadedStorage;
+        if (storage == null || storage.Loading) return;
+        await LoadCatalogAsync(storage, session, true);
+    }
+
+    private async void StopOverlayPlayback()
+    {
+        if (!VideoOverlayBorder.IsVisible) return;
+        var stop = PlaybackStopHandler;
+        if (stop == null) return;
+        // Failures are shown as a status message instead of escaping this async void method.
+        try { await stop(); }
+        catch (Exception ex) { Status(Friendly(ex, StringTable.CachedText1273())); }
+    }
+}

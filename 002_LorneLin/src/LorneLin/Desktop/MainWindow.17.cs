@@ -1,0 +1,311 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Resources;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform;
+using LorneLin.Core;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+    async Task RunDownloadAsync(DownloadJob job, CancellationTokenSource cancellation)
+    {
+        // Returns control to the caller at this point, so the rest of the download runs after the
+        // caller has moved on.
+        await Task.Yield();
+        CancellationToken token = cancellation.Token;
+        string? message = null;
+        bool mediaUnavailable = false;
+        Progress<double>? progress = new(value => job.Progress = value);
+        try
+        {
+            if (job.Automatic)
+            {
+                // Automatic jobs seek the session to position 0 and need a smart connection before
+                // downloading.
+                await SeekSessionAsync(job.Session, 0, token);
+                if (!await _catalogApi.SmartConnectionAvailableAsync(job.Session, token))
+                    throw new PlayerException(StringTable.CachedText1274());
+            }
+
+            await _offline.DownloadAsync(job.Session, job.Item, job.Details, job.Episode, progress, token,
+                job.Automatic ? (long position, CancellationToken _) => SeekSessionAsync(job.Session, position, token) : null);
+            RemoveWatchedDownloadFiles();
+            message = StringTable.CachedText1275();
+            progress = null;
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            // Cancelling an automatic job counts as a failure and keeps it listed. Cancelling a
+            // manual job only removes it.
+            job.Failed = job.Automatic;
+            message = job.Automatic ? StringTable.CachedText1277() : StringTable.CachedText1276();
+        }
+        catch (Exception e)
+        {
+            // An exception raised after cancellation was requested counts as a cancellation, not a
+            // failure.
+            job.Failed = token.IsCancellationRequested is false;
+            mediaUnavailable = e is MediaUnavailableException;
+            message = job.Failed ? Friendly(e, StringTable.CachedText1278()) : StringTable.CachedText1276();
+        }
+        finally
+        {
+            // Runs on every outcome. The job's request is cleared, the token source is disposed,
+            // and anyone waiting on Completion is released. TrySetResult tolerates a completion
+            // that has already been set.
+            job.Request = null;
+            cancellation.Dispose();
+            job.Completion?.TrySetResult();
+        }
+
+        // During shutdown the job list and the UI are left untouched.
+        if (ShutdownCancel.IsCancellationRequested)
+            return;
+        // Failed jobs stay in the list with the reason as their note. Every other job is removed.
+        if (job.Failed) job.Note = StringTable.CachedText1279() + message; else Downloads.Remove(job);
+        if (_local.Allows(job.Adult)) Status(job.Title + StringTable.GetString47() + message);
+        RefreshDownloadsView();
+        // The finished job has freed its slot, so queued downloads can start.
+        StartPendingDownloads();
+        // The failure dialog appears only for a manual job that is still selected, while both
+        // grids are visible and the job's adult setting allows it.
+        if (!job.Automatic && job.Failed && FindSelectedDownload() == job && FilmographyGrid.IsVisible && ChannelGrid.IsVisible
+            && _local.Allows(job.Adult))
+        {
+            // A catalog option is offered only for an unavailable show whose id is still in the
+            // show catalog.
+            bool offerCatalog = mediaUnavailable && job.Item.Kind == MediaKind.Show
+                && GetCatalogItems(MediaKind.Show).Any(item => item.Id == job.Item.Id);
+            if (offerCatalog) message += StringTable.CachedText1280();
+            // A false result switches to search with the title filled in, but only while the same
+            // session is active and the device grid is hidden.
+            if (await ShowConfirmationAsync(StringTable.CachedText1194(), job.Title + StringTable.CachedText1195() + message, StringTable.CachedText1196(),
+                    offerCatalog ? StringTable.CachedText1281() : null, false) is false && _session == job.Session && !DeviceGrid.IsVisible)
+            {
+                ShowView(StringTable.GetString277());
+                SearchBox.Text = job.Item.Title;
+            }
+        }
+    }
+    private async void ShowChromecastGuide()
+    {
+        // Only one guide window exists at a time. A repeat call brings the open one to the front.
+        if (_chromecastGuide is { } openGuide)
+        {
+            openGuide.Activate();
+            return;
+        }
+        StackPanel body = new() { Spacing = 17 };
+        body.Children.Add(new TextBlock { Text = StringTable.CachedString814(), FontSize = 12, FontWeight = FontWeight.Bold,
+            Foreground = Brush.Parse(StringTable.CachedText1282())
+        });
+        body.Children.Add(new TextBlock { Text = StringTable.GetString721(), FontSize = 29, FontWeight = FontWeight.Bold });
+        AddLine(StringTable.CachedText1283());
+        AddLine(StringTable.CachedText1284(), true);
+        AddLine(StringTable.CachedText1285());
+        Button setupButton = new() { Content = StringTable.CachedText1286(), Classes = { StringTable.GetString292() }, MinHeight = 44 };
+        body.Children.Add(setupButton);
+        Button? appButton = null;
+        // Under the store content policy the app download steps and button are left out, so
+        // appButton stays null.
+        if (StoreContentPolicy.Enabled)
+        {
+            AddLine(StringTable.CachedText1287());
+        }
+        else
+        {
+            AddLine(StringTable.CachedText1288());
+            AddLine(StringTable.CachedText1289(), true);
+            AddLine(StringTable.CachedText1290());
+            appButton = new Button { Content = StringTable.CachedText1291(), Classes = { StringTable.GetString659() }, MinHeight = 44 };
+            body.Children.Add(appButton);
+        }
+        if (OperatingSystem.IsLinux())
+            AddLine(StringTable.CachedText1292());
+        AddLine(StringTable.CachedText1293());
+        TextBlock message = new() { TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse(StringTable.CachedText1294()) };
+        body.Children.Add(message);
+        Button closeButton = new()
+        {
+            Content = StringTable.CachedText1196(),
+            Classes = { StringTable.GetString659() },
+            MinHeight = 42,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            IsDefault = true
+        };
+        body.Children.Add(closeButton);
+        Window dialog = new()
+        {
+            Title = StringTable.CachedText1295(),
+            Width = 640,
+            Height = 690,
+            MinWidth = 390,
+            MinHeight = 350,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Classes = { StringTable.GetString638() },
+            FontSize = FontSize,
+            Content = new ScrollViewer
+            {
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                Content = new Border
+                {
+                    Padding = new Thickness(28),
+                    Child = body
+                }
+            }
+        };
+        _chromecastGuide = dialog;
+        closeButton.Click += (_, _) => dialog.Close();
+        dialog.KeyDown += (_, e) =>
+        {
+            if (e.Key is Key.Escape or Key.Enter)
+                dialog.Close();
+        };
+        setupButton.Click += (_, _) => OpenLink(StringTable.CastSetupLink());
+        if (appButton != null)
+            appButton.Click += (_, _) =>
+            {
+                OpenLink(StringTable.CastAppLink());
+                dialog.Close();
+            };
+        try
+        {
+            await dialog.ShowDialog(this);
+        }
+        finally
+        {
+            // Cleared on close, so the next call builds a fresh window.
+            _chromecastGuide = null;
+        }
+
+        void AddLine(string text, bool emphasis = false)
+        {
+            body.Children.Add(new TextBlock
+            {
+                Text = text,
+                TextWrapping = TextWrapping.Wrap,
+                FontWeight = emphasis ? FontWeight.Bold : FontWeight.Normal
+            });
+        }
+        void OpenLink(string link)
+        {
+            try
+            {
+                // Launching is not awaited. Only synchronous errors, such as an unparsable link,
+                // reach the catch and appear in the guide's message line.
+                _ = dialog.Launcher.LaunchUriAsync(new Uri(link));
+            }
+            catch (Exception ex)
+            {
+                message.Text = ex.Message;
+            }
+        }
+    }
+    private async void OnDocumentLinkClick(object? sender, RoutedEventArgs e)
+    {
+        string? page = (sender as Button)?.Tag as string;
+        // Only the three known pages open. Any other tag, including a missing one, is ignored.
+        string? title = page == StringTable.GetString706() ? StringTable.CachedText1296()
+            : page == StringTable.GetString708() ? StringTable.GetString707()
+            : page == StringTable.GetString710() ? StringTable.GetString709()
+            : null;
+        if (title is null)
+            return;
+        // Built before reading the asset, so the fallback text can point to the online copy.
+        Uri link = new(StringTable.CachedText1297() + page);
+        string text;
+        try
+        {
+            using Stream stream = AssetLoader.Open(new Uri(StringTable.CachedText1298() + page + StringTable.CachedText1299()));
+            using StreamReader reader = new(stream);
+            text = await reader.ReadToEndAsync();
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException)
+        {
+            // If the bundled document cannot be read, the dialog shows text pointing to the online
+            // link instead.
+            text = $"{StringTable.CachedText1300()}{link}{StringTable.CachedText1301()}";
+        }
+        Window dialog = new()
+        {
+            Title = title + StringTable.CachedText1302(),
+            Width = 720,
+            Height = 650,
+            MinWidth = 340,
+            MinHeight = 300,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+        Button closeButton = new()
+        {
+            Content = StringTable.CachedText1228(),
+            MinHeight = 44,
+            Margin = new Thickness(8)
+        };
+        Button linkButton = new()
+        {
+            Content = StringTable.CachedText1303(),
+            MinHeight = 44,
+            Margin = new Thickness(8)
+        };
+        closeButton.Click += (_, _) => dialog.Close();
+        linkButton.Click += async (_, _) => await dialog.Launcher.LaunchUriAsync(link);
+        DockPanel root = new() { Margin = new Thickness(20), LastChildFill = true };
+        WrapPanel buttons = new();
+        buttons.Children.Add(linkButton);
+        buttons.Children.Add(closeButton);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        root.Children.Add(buttons);
+        root.Children.Add(new ScrollViewer
+        {
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = new SelectableTextBlock
+            {
+                Text = text,
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 16,
+                Margin = new Thickness(8)
+            }
+        });
+        dialog.Content = root;
+        dialog.KeyDown += (_, args) =>
+        {
+            if (args.Key is Key.Escape or Key.Enter)
+                dialog.Close();
+        };
+        await dialog.ShowDialog(this);
+    }
+    private async void OpenPlaylistPicker()
+    {
+        // Only one picker is open at a time. A repeat call activates the existing one.
+        if (PlaylistPicker is not null)
+        {
+            PlaylistPicker.Activate();
+            return;
+        }
+        // Loads the device identity so the picker receives it.
+        if (_device is null)
+            LoadDeviceIdentity();
+        PlaylistPickerWindow picker = new(PairedPlaylists, GetActiveSessionId, _device, LoadPairedPlaylistsAsync, SwitchPlaylistAsync);
+        PlaylistPicker = picker;
+        try
+        {
+            await picker.ShowDialog(this);
+        }
+        finally
+        {
+            // Cleared on close so the picker can be opened again.
+            PlaylistPicker = null;
+        }
+    }
+}

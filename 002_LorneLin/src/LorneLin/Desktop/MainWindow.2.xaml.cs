@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+}

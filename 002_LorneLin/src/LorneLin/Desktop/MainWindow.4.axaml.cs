@@ -1,0 +1,24 @@
+/*
+ * Mirrors the queue button's content and enabled state onto the channel-down button, and keeps the
+ * scrub slider two-way bound to the buffer slider. It also hooks the window's position,
+ * property-change and opened events to the layout handlers.
+ */
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Input;
+using LorneLin.Core;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow
+{
+    void InitializeBindings()
+    {
+        ChannelDownButton.Bind(ContentControl.ContentProperty, new Binding(nameof(SectionItem.Content)) { Source = QueueButton });
+        ChannelDownButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(SectionItem.IsEnabled)) { Source = QueueButton });
+        ScrubSlider.Bind(Slider.ValueProperty, new Binding(nameof(Volume)) { Source = BufferSlider, Mode = BindingMode.TwoWay });
+        PositionChanged += OnPixelPointChanged;
+        PropertyChanged += OnClientSizeChanged;
+        Opened += OnWindowLayoutRefresh;
+    }
+}

@@ -1,0 +1,354 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using LibVLCSharp.Shared;
+using VLCVideoView = global::LibVLCSharp.Avalonia.VideoView;
+using VLCMediaPlayer = global::LibVLCSharp.Shared.MediaPlayer;
+using LorneLin.Core;
+using App.Resources;
+using System.Threading.Channels;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+ private bool HasActivePlaybackOrDownload()
+ {
+  return _player != null || Downloads.Any(x => x.Running);
+ }
+
+ private void OnStorageTick(object sender, RoutedEventArgs args) => ConnectionCancel?.Cancel();
+
+ private void ShowTitleDetails(SourceSession session, TitleDetails details, CancellationToken cancellation)
+ {
+  if (cancellation.IsCancellationRequested) return;
+  UpdateTitleInfo();
+  RenderSuggestionsAsync(true);
+  NoteText.Text = details.Plot.Length > 0 ? details.Plot : StringTable.GetString195();
+  DismissButton.Content = details.MetadataSource;
+  DismissButton.Tag = details.MetadataLink;
+  DismissButton.IsVisible = details.MetadataLink != null;
+  MessageText.IsVisible = details.Cast.Length == 0;
+  MessageText.Text = StringTable.GetString196();
+  // If the cast is unchanged, the existing cards and their loaded photos are kept rather than
+  // rebuilt.
+  if (ActorCards.Select(x => x.Person).SequenceEqual(details.Cast)) return;
+  ClearCast();
+  ActorCards = details.Cast.Select(x => new ActorCard(x)).ToArray();
+  MessagePanel.IsVisible = ActorCards.Length != 0;
+  MessageList.ItemsSource = ActorCards;
+  // Photos are fetched only for people who have one, and the fetch uses the same cancellation as
+  // the details.
+  foreach (ActorCard card in ActorCards)
+   if (card.Person.Photo != null) OpenActorAsync(card, session, cancellation);
+ }
+
+ private void ClearCast()
+ {
+  // The list is detached before the cards are disposed, so it never holds cards that are already
+  // disposed.
+  MessageList.ItemsSource = null;
+  foreach (ActorCard card in ActorCards) card.Dispose();
+  ActorCards = Array.Empty<ActorCard>();
+ }
+
+ private void UpdateTitleInfo()
+ {
+  CatalogItem? item = SelectedItem;
+  if (item == null) return;
+  bool movie = item.Kind == MediaKind.Movie;
+  Episode? episode = movie ? null : SelectedEpisode();
+  TitleDetails? details = SelectedDetails;
+  // A resolution saved with the bookmark wins over catalogue data. For a series this needs a
+  // selected episode.
+  VideoResolution? saved = _session is { } session && (movie || episode != null)
+   ? _local.ResolutionAt(CreateBookmark(session.ProfileId, item, episode, false)) : null;
+  VideoResolution? resolution = saved ?? (movie ? details?.Resolution ?? item.Resolution : episode?.Resolution);
+  // Episodes show the resolution here. Movies show it in the summary line instead.
+  ProgressText.Text = episode == null ? null : resolution?.Label;
+  ProgressText.IsVisible = ProgressText.Text != null;
+  ToolTip.SetTip(ProgressText, saved != null ? StringTable.GetString198() : StringTable.GetString197());
+  DateOnly? released = details?.ReleaseDate ?? item.ReleaseDate;
+  string? year = released?.ToString(StringTable.GetString199(), _culture)
+   ?? (!string.IsNullOrEmpty(details?.Year) ? details.Year : item.Year);
+  DateTimeOffset? added = details?.AddedAt ?? item.AddedAt;
+  decimal? rating = details?.Rating ?? item.Rating;
+  string?[] parts =
+  [
+   year,
+   details?.Duration,
+   details?.Genre,
+   rating is { } score ? StringTable.GetString200() + score.ToString(StringTable.GetString19(), _culture) : null,
+   movie ? resolution?.Label : null,
+   added is { } addedAt ? StringTable.GetString201() + addedAt.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null,
+  ];
+  // Blank parts are dropped, so no separators are doubled or left hanging.
+  LongText.Text = string.Join(StringTable.GetString202(), parts.Where(x => !string.IsNullOrWhiteSpace(x)));
+  LongText.IsVisible = LongText.Text.Length > 0;
+ }
+
+ private static bool CanLookupPublicly(SourceSession session, CatalogItem item, TitleDetails details)
+ {
+  List<string> keys = [item.Title, item.LookupTitle, item.TmdbId, item.ImdbId, details.OriginalTitle, details.TmdbId, details.ImdbId];
+  keys.AddRange(details.Cast.Select(x => x.Name));
+  return session.AllowsPublicLookup(keys.ToArray());
+ }
+
+ private void ResetScrollAndShowPanel()
+ {
+  ListBorder.IsVisible = true;
+  ListScroller.Offset = default;
+  UpdateNavigationFocus();
+ }
+
+ private void SwitchPanelView(bool showMessage)
+ {
+  if (MessageBorder.IsVisible == showMessage) return;
+  Border from = showMessage ? NoteBorder : ProgressBorder;
+  Border to = showMessage ? ProgressBorder : NoteBorder;
+  // A control can have only one parent, so the panel is taken from the old border before it is
+  // given to the new one.
+  from.Child = null;
+  to.Child = NotePanel;
+  NoteBorder.IsVisible = !showMessage;
+  MessageBorder.IsVisible = showMessage;
+ }
+
+ private void UpdateNavigationFocus()
+ {
+  bool visible = ListBorder.IsVisible && FilmographyGrid.IsVisible && ChannelGrid.IsVisible;
+  // Focus moves only when the grid changes from hidden to visible, not on every call.
+  if (DetailGrid.IsVisible == visible) return;
+  DetailGrid.IsVisible = visible;
+  if (visible) RestartButton.Focus();
+ }
+
+ private void OnWindowSizeChanged(object sender, SizeChangedEventArgs args)
+ {
+  // Below 770 pixels of height, the class switches the detail grid to its compact style.
+  DetailGrid.Classes.Set(StringTable.GetString203(), args.NewSize.Height < 770);
+ }
+
+ private void OnPointerPressed(object sender, PointerPressedEventArgs args)
+ {
+  if (args.GetCurrentPoint(DetailGrid).Properties.IsLeftButtonPressed) OnDetailCloseClick(sender, args);
+ }
+
+ private void RestoreCardFocus((Button Button, CatalogCard Card)? origin)
+ {
+  // Containers may be recycled. Focus goes back only if the button is still in this window and
+  // still bound to the same card; otherwise it falls back to the search box.
+  if (origin is { } target && ReferenceEquals(target.Button.GetVisualRoot(), this)
+   && ReferenceEquals(target.Button.DataContext, target.Card) && target.Button.Focus())
+   return;
+  SearchBox.Focus();
+ }
+
+ private void StartBackgroundServices()
+ {
+  StorageRefreshTask = Task.Run(() => _offline.CleanInterruptedDownloads());
+  _storageTimer.Tick += OnStorageRefreshRequested;
+  Closed += OnStorageTimerTick;
+ }
+
+ private void OnRefreshStorageClicked(object sender, RoutedEventArgs args) => _ = RefreshDownloadStorageAsync();
+
+ private static string FormatByteSize(long bytes)
+ {
+  string[] units = ["B", "KB", "MB", "GB", "TB"];
+  // Negative sizes show as 0. Units step by 1000, so 1,500,000 gives "1.5 MB". Plain bytes have no
+  // decimals, and values past TB stay in TB.
+  double value = Math.Max(0, bytes);
+  int unit = 0;
+  while (value >= 1000 && unit < units.Length - 1) { value /= 1000.0; unit++; }
+  return value.ToString(unit == 0 ? "0" : "F1", _culture) + " " + units[unit];
+ }
+
+ private DownloadJob? FindSelectedDownload()
+ {
+  string? episodeId = SelectedEpisode()?.Id;
+  // For movies the episode id is null, so only jobs with a null EpisodeId match.
+  return Downloads.FirstOrDefault(job => job.ItemId == SelectedItem?.Id && job.EpisodeId == episodeId);
+ }
+
+ private void UpdateDownloadButton()
+ {
+  Episode? episode = SelectedEpisode();
+  CatalogItem? item = SelectedItem;
+  // Downloads are offered only for non-live titles with loaded details, and for series only once
+  // an episode is chosen.
+  bool eligible = item != null && item.Kind != MediaKind.Live && SelectedDetails != null
+   && (item.Kind == MediaKind.Movie || episode != null);
+  DownloadJob? job = eligible ? FindSelectedDownload() : null;
+  string? downloadId = eligible && _session is { } session ? OfflineLibrary.DownloadId(session, SelectedItem, episode) : null;
+  bool downloaded = downloadId != null && _local.Preferences.Downloads.Any(x => x.Id == downloadId && _offline.HasLocalFile(x));
+  string? restriction = eligible ? OfflineLibrary.Restriction(SelectedItem, SelectedDetails, episode) : null;
+  TagDeleteButton.IsVisible = eligible;
+  TagDeleteButton.Content = downloaded ? StringTable.GetString212()
+   : job == null || job.Failed ? StringTable.GetString210() : StringTable.GetString211();
+  // The download button is enabled only when nothing is saved and there is no job, or the job has
+  // failed.
+  TagDeleteButton.IsEnabled = !downloaded && (job == null || job.Failed);
+  NavButton.IsVisible = job != null && !job.Failed;
+  // A job's note takes precedence over the title's download restriction.
+  ChipText.Text = job?.Note ?? restriction;
+  ChipText.IsVisible = eligible && !string.IsNullOrEmpty(ChipText.Text);
+ }
+
+ private void RequeueDownload(DownloadJob job)
+ {
+  // Only a job from the current session object is requeued, and only when the local rules allow
+  // its adult flag.
+  if (!ReferenceEquals(_session, job.Session) || !_local.Allows(job.Adult)) return;
+  // Removing and re-adding moves the job to the end of the queue, behind jobs already waiting.
+  Downloads.Remove(job);
+  job.Failed = false;
+  job.Note = StringTable.GetString46();
+  Downloads.Add(job);
+  Status(job.Title + StringTable.GetString213());
+  RefreshDownloadsView();
+  StartPendingDownloads();
+ }
+
+ /// <summary>
+ /// At most one download runs at a time: with one running the capacity is 0 and Take yields
+ /// nothing, and a negative capacity also yields nothing.
+ /// </summary>
+ private void StartPendingDownloads()
+ {
+  if (ShutdownCancel.IsCancellationRequested) return;
+  int capacity = 1 - Downloads.Count(x => x.Running);
+  DownloadJob[] starting = Downloads.Where(x => x.Queued).Take(capacity).ToArray();
+  foreach (DownloadJob job in starting)
+  {
+   // Linking to ShutdownCancel means closing the app also cancels every started download.
+   var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+   job.Request = cancellation;
+   // Continuations run asynchronously, so code awaiting Completion does not run inline on the
+   // thread that completes it.
+   job.Completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+   ConnectionCancel?.Cancel();
+   job.Note = StringTable.GetString214();
+   _ = RunDownloadAsync(job, cancellation);
+  }
+  UpdateDownloadButton();
+ }
+
+ private void RefreshDownloadsView()
+ {
+  // The full list is rebuilt only while the downloads view is showing; the button is always
+  // updated.
+  if (PendingQuery == StringTable.GetString110()) RenderDownloads();
+  UpdateDownloadButton();
+ }
+
+ private void RetryDownload(object sender, RoutedEventArgs args)
+ {
+  DownloadJob? job = (sender as Button)?.DataContext as DownloadJob;
+  if (job?.Failed == true) RequeueDownload(job);
+ }
+ //<summary>Cancels the active run or forgets an entry that has not started yet.</summary>
+ private void CancelDownload(object sender, RoutedEventArgs args)
+ {
+  DownloadJob? job = (sender as Button)?.DataContext as DownloadJob ?? FindSelectedDownload();
+  if (job == null) return;
+  if (job.Request is { } cancellation)
+  {
+   cancellation.Cancel();
+   job.Note = StringTable.GetString215();
+  }
+  else Downloads.Remove(job);
+  RefreshDownloadsView();
+ }
+ private void RenderDownloads()
+ {
+  _ = RefreshDownloadStorageAsync();
+  // Without a session, the last used profile decides which entries are listed.
+  string profileId = _session?.ProfileId ?? _local.Preferences.LastProfileId;
+  DownloadJob[] jobs = Downloads.Where(x => x.UserId == profileId).ToArray();
+  EpisodeBox.ItemsSource = jobs;
+  DetailsBorder.IsVisible = jobs.Length > 0;
+  string? selectedId = (SourceBox.SelectedItem as DownloadedTitle)?.Id;
+  DownloadedTitle[] videos = _local.Preferences.Downloads.Where(x => x.UserId == profileId)
+   .OrderByDescending(x => x.CompletedAt).ToArray();
+  SourceBox.ItemsSource = videos;
+  // The selection is restored by Id, because replacing ItemsSource drops it.
+  SourceBox.SelectedItem = videos.FirstOrDefault(x => x.Id == selectedId);
+  SourcePanel.IsVisible = videos.Length == 0;
+  GenreText.Text = videos.Length == 0 ? StringTable.GetString218() :
+   videos.Length == 1 ? StringTable.GetString217() : FormatNumber(videos.Length) + StringTable.GetString216();
+ }
+ private bool IsFilmography => PendingQuery == StringTable.GetString112();
+
+ private void ShowCatalogHome()
+ {
+  ProgrammeText.Text = StringTable.GetString219();
+  DownloadStatusText.Text = LoadedStorage?.Name;
+  StorageText.IsVisible = CacheText.IsVisible = CastButton.IsVisible = false;
+  CastPanel.IsVisible = HistoryList.IsVisible = false;
+  DownloadList.IsVisible = true;
+  SavedProgress.Clear();
+  IsSectionLoading = true;
+  SearchBox.Text = StringTable.GetString17();
+  IsSectionLoading = false;
+  UpdateResponsiveLayout();
+  RenderCatalog(true);
+  UpdateButton.Focus();
+ }
+
+ private void OnFilmographyClicked(object? sender, RoutedEventArgs args)
+ {
+  if (!IsFilmography) return;
+  ShowView(CurrentKind.ToString());
+  SearchBox.Focus();
+ }
+
+ private void ClearSelectedTitle()
+ {
+  LoadedStorage = null;
+  DetailsCancel?.Cancel();
+  DetailsCancel = null;
+ }
+
+ private void OnFilterClicked(object sender, RoutedEventArgs args)
+ {
+  if (LoadedStorage is not { } view || sender is not Button { Tag: string tag }) return;
+  view.Filter = Enum.TryParse(tag, out MediaKind kind) ? kind : null;
+  RenderCatalog(true);
+ }
+
+ private CatalogItem[] FilterCatalogItems(ArtistState panel, string query)
+ {
+  CatalogItem[] works = FilterByParentalRules(panel.Works).ToArray();
+  int movies = works.Count(x => x.Kind == MediaKind.Movie);
+  SetFilterButton(UpdateButton, StringTable.GetString220(), works.Length, !panel.Filter.HasValue);
+  SetFilterButton(DownloadButton, StringTable.GetString152(), movies, panel.Filter == MediaKind.Movie);
+  SetFilterButton(CancelDownloadButton, StringTable.GetString153(), works.Length - movies, panel.Filter == MediaKind.Series);
+
+  string folded = CatalogRules.Search(query);
+  // An empty folded query matches every work. The counts above come from the works left after the
+  // parental filter, before the kind or query filter.
+  return works.Where(x => (!panel.Filter.HasValue || x.Kind == panel.Filter)
+   && (folded.Length == 0 || x.HaystackFolded.Contains(folded, StringComparison.Ordinal)))
+   .ToArray();
+ }
+ private static void SetFilterButton(Button button, string text, int count, bool selected)
+ {
+  button.Content = text + "  " + FormatNumber(count) + StringTable.GetString38();
+  button.Classes.Set("selected", selected);
+ }
+
+ private void SetStatusText(string text, bool showButton = false)
+ {
+  StorageText.Text = text;
+  StorageText.IsVisible = text.Length > 0;
+  CastButton.IsVisible = showButton;
+ }
+
+ private bool IsVideoFullscreen => _player != null && !IsPictureInPicture && WindowState == WindowState.FullScreen;
+}

@@ -1,0 +1,501 @@
+/*
+ * Builds the floating-player menu and keeps the settings panel in step with the saved preferences
+ * in _local. Each checkbox or combo handler writes its value back and persists it with
+ * SaveLocalState, but only while IsSearchOpen is true. The parental PIN dialog runs in one of
+ * three modes (create, change or toggle), chosen from _local's PIN state and the button that
+ * opened it. Launch at sign-in uses a per-user registry value on Windows and LinuxConfigFile on
+ * Linux. The rest of the file prunes watched downloads with a rollback if saving fails, shows the
+ * session's account and expiry, and tears down a catalog row.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Threading;
+using App.Core;
+using App.Resources;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Microsoft.Win32;
+using LorneLin.Core;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Both the width items and the position items go into the same submenu, with a separator
+    /// between them.
+    /// </summary>
+    private void BuildDisplayMenu(MenuFlyout flyout)
+    {
+        MenuItem scales = new() { Header = StringTable.GetString321() };
+        (double Size, string Label)[] scaleItems =
+        [
+            (360, StringTable.GetString322()), (480, StringTable.GetString323()), (640, StringTable.GetString324())
+        ];
+        foreach ((double size, string label) in scaleItems)
+        {
+            MenuItem item = new() { Header = label };
+            // Each item gets its own handler object that carries its width, so the click needs no
+            // lookup of which item fired.
+            item.Click += new FloatingWidthHandler { Owner = this, Width = size }.OnFloatingWidthClick;
+            scales.Items.Add(item);
+        }
+        scales.Items.Add(new Separator());
+        (double X, double Y, string Label)[] positions =
+        [
+            (0, 0, StringTable.GetString325()), (1, 0, StringTable.GetString326()), (0, 1, StringTable.GetString327()), (1, 1, StringTable.GetString328())
+        ];
+        foreach ((double x, double y, string label) in positions)
+        {
+            MenuItem item = new() { Header = label };
+            item.Click += new FloatingPositionHandler { Owner = this, X2 = x, Y2 = y }.OnFloatingPositionClick;
+            scales.Items.Add(item);
+        }
+        flyout.Items.Add(scales);
+    }
+
+    private void UpdateMediaSections()
+    {
+        // Only Profile is set here, and the same context is passed by ref to all three calls, so
+        // changes one call makes to it are seen by the calls after it.
+        LibraryContext context;
+        context.Profile = CurrentLibrary;
+        LoginBorder.IsVisible = context.Profile is not null;
+        // With no current library the login border is hidden and the three buttons are left
+        // untouched.
+        if (context.Profile is null)
+        {
+            return;
+        }
+        UpdateRecentButton(LogoutButton, (MediaKind)0, ref context);
+        UpdateRecentButton(ReloadButton, (MediaKind)1, ref context);
+        UpdateRecentButton(ResetButton, (MediaKind)2, ref context);
+    }
+
+    private void LoadPreferenceControls()
+    {
+        // Each combo's ItemsSource is filled before its SelectedIndex is set, so the index points
+        // into a list that already exists.
+        SourceCombo.ItemsSource = Enum.GetValues<PerformanceMode>().Select(PerformancePolicy.Label).ToArray();
+        SourceCombo.SelectedIndex = (int)_local.Preferences.Performance;
+        UpdateBudgetStatus();
+        SubtitleCombo.ItemsSource = new[] { StringTable.GetString329(), StringTable.GetString330(), StringTable.GetString324() };
+        AudioCombo.ItemsSource = new[] { StringTable.GetString331(), StringTable.GetString332() };
+        BitrateCombo.ItemsSource = new[] { StringTable.GetString333(), StringTable.GetString334() };
+        RegionCombo.ItemsSource = new[] { StringTable.GetString322(), StringTable.GetString323(), StringTable.GetString324() };
+        // Stored enum values are clamped to the list range, so a saved value of 5 selects index 2
+        // rather than nothing.
+        RegionCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.SubtitleScale, 0, 2);
+        MuteCheck.IsChecked = _local.Preferences.SubtitleContrast;
+        ShuffleCheck.IsChecked = _local.Preferences.TvGuideEnabled;
+        RepeatCheck.IsChecked = _local.Preferences.AutoPlayNextEpisode;
+        AudioCheck.IsChecked = _local.Preferences.CaptionSearch;
+        FullscreenCheck.IsChecked = _local.Preferences.CaptionAuto;
+        ThemeCombo.ItemsSource = _languageOptions.Select(item => item.Item2).ToArray();
+        // FindIndex returns -1 when no language matches, and Math.Max turns that into the first
+        // option.
+        ThemeCombo.SelectedIndex = Math.Max(0, Array.FindIndex(_languageOptions, IsCaptionLanguageMatch));
+        NotifyCheck.IsChecked = _local.Preferences.SuggestionsEnabled;
+        AutoPlayCheck.IsChecked = _local.Preferences.SmartDownloads;
+        SubtitleCheck.IsChecked = _local.Preferences.RemoveWatchedDownloads;
+        SubtitleCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.TextScale, 0, 2);
+        AudioCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.LiveFormat, 0, 1);
+        // Index 1 of this combo stands for software decoding, and any other index means hardware
+        // decoding.
+        BitrateCombo.SelectedIndex = _local.Preferences.SoftwareDecoding ? 1 : 0;
+        ApplyFontSize();
+        HookLifecycleEvents();
+        UpdateParentalControls();
+        // The startup toggle works only on Windows or Linux and only when a startup command can be
+        // built; otherwise it stays disabled.
+        RememberCheck.IsEnabled = (OperatingSystem.IsWindows() || OperatingSystem.IsLinux()) && GetStartupCommand() is not null;
+        if (OperatingSystem.IsWindows() && RememberCheck.IsEnabled) SyncWindowsStartupToggle();
+        if (OperatingSystem.IsLinux())
+        {
+            RememberCheck.Content = StringTable.GetString335();
+            if (RememberCheck.IsEnabled) SyncLinuxAutostartToggle();
+        }
+    }
+
+    private void UpdateBudgetStatus()
+    {
+        // The budget sets both refresh timers and the size limits of the two caches.
+        PerformanceBudget budget = _local.Budget;
+        SourceText.Text = budget.Status + StringTable.GetString337();
+        EpgRefreshTimer.Interval = TimeSpan.FromSeconds(budget.GuideRefreshSeconds);
+        // A reduced budget slows the section refresh from 180 ms to 300 ms.
+        SectionRefreshTimer.Interval = TimeSpan.FromMilliseconds(budget.Reduced ? 300 : 180);
+        while (_knownDetails.Count > budget.DesktopDetails) _knownDetails.Remove(_knownDetails.Keys.First());
+        while (EpgCache.Count > budget.GuideChannels) EpgCache.Remove(EpgCache.MinBy(item => item.Value.Item1).Key);
+    }
+
+    private void OnSubtitleSettingChanged(object? sender, RoutedEventArgs e)
+    {
+        // Changes made while IsSearchOpen is false are ignored and not saved.
+        if (!IsSearchOpen) return;
+        _local.Preferences.SubtitleScale = (LorneLin.Core.TextScale)Math.Clamp(RegionCombo.SelectedIndex, 0, 2);
+        _local.Preferences.SubtitleContrast = MuteCheck.IsChecked == true;
+        SaveLocalState();
+    }
+
+    private void OnTvGuideToggled(object? sender, RoutedEventArgs e)
+    {
+        if (!IsSearchOpen) return;
+        _local.Preferences.TvGuideEnabled = ShuffleCheck.IsChecked == true;
+        SaveLocalState();
+        SyncLiveGuide();
+    }
+
+    private void OnAutoPlayToggled(object? sender, RoutedEventArgs e)
+    {
+        if (!IsSearchOpen) return;
+        _local.Preferences.AutoPlayNextEpisode = RepeatCheck.IsChecked == true;
+        // Turning auto-play off while a next-episode countdown is running also cancels that
+        // countdown.
+        if (!_local.Preferences.AutoPlayNextEpisode && _nextEpisodeCountdownAt is not null)
+        {
+            OnNextEpisodeCancel(null, e);
+        }
+        SaveLocalState();
+    }
+
+    /// <summary>
+    /// One handler serves all three combos, so it rereads every one of them rather than only the
+    /// sender.
+    /// </summary>
+    private void OnTextSettingsChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (!IsSearchOpen) return;
+        _local.Preferences.TextScale = (LorneLin.Core.TextScale)Math.Clamp(SubtitleCombo.SelectedIndex, 0, 2);
+        _local.Preferences.LiveFormat = (LorneLin.Core.LiveFormat)Math.Clamp(AudioCombo.SelectedIndex, 0, 1);
+        _local.Preferences.SoftwareDecoding = BitrateCombo.SelectedIndex == 1;
+        ApplyFontSize();
+        SaveLocalState();
+    }
+
+    private void ApplyFontSize()
+    {
+        // Compact maps to 14, Large to 19, and any other scale to 16.
+        FontSize = _local.Preferences.TextScale switch
+        {
+            LorneLin.Core.TextScale.Compact => 14,
+            LorneLin.Core.TextScale.Large => 19,
+            _ => 16
+        };
+    }
+
+    private void OnParentalPinRequested(object? sender, RoutedEventArgs e)
+    {
+        // While the store content policy is on, the PIN dialog never opens.
+        if (LorneLin.Core.StoreContentPolicy.Enabled) return;
+        ResetParentalPinFields();
+        // UrlBox holds the current PIN, so it is hidden when the default PIN is still in use and
+        // there is no PIN to confirm.
+        UrlBox.IsVisible = !_local.UsesDefaultParentalPin;
+        // The new-PIN panel shows when there is no current PIN (create mode) or when the sender
+        // button's Tag matches the change marker (change mode); otherwise the dialog only toggles
+        // parental control.
+        UrlPanel.IsVisible = !UrlBox.IsVisible || (sender as Button)?.Tag as string == StringTable.GetString338();
+        ScheduleText.Text = !UrlBox.IsVisible ? StringTable.GetString342() : UrlPanel.IsVisible ? StringTable.GetString341() : _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
+        ChannelWrapPanel.IsVisible = false;
+        ScheduleHostPanel.IsVisible = true;
+        (UrlBox.IsVisible ? UrlBox : UsernameBox).Focus();
+    }
+
+    private void OnParentalPinCancelled(object? sender, RoutedEventArgs e)
+    {
+        // Focus goes back to the button that matches the dialog's mode: ChannelButton for create
+        // or change, ScheduleButton for toggle.
+        bool change = UrlPanel.IsVisible;
+        ResetParentalPinFields();
+        (change ? (InputElement)ChannelButton : ScheduleButton).Focus();
+    }
+
+    private void ResetParentalPinFields()
+    {
+        // All three PIN boxes are cleared, so a cancelled or finished dialog leaves no PIN text
+        // behind.
+        PasswordBox.Text = UrlBox.Text = UsernameBox.Text = StringTable.GetString17();
+        LoginStatusText.IsVisible = ScheduleHostPanel.IsVisible = false;
+        ChannelWrapPanel.IsVisible = true;
+    }
+
+    private void OnParentalPinSubmitted(object? sender, RoutedEventArgs e)
+    {
+        if (LorneLin.Core.StoreContentPolicy.Enabled || !ScheduleHostPanel.IsVisible) return;
+        // The current PIN is read and then wiped from its box before any check, so it is gone even
+        // if the submit fails.
+        string currentPin = UrlBox.Text ?? StringTable.GetString17();
+        bool change = UrlPanel.IsVisible;
+        UrlBox.Text = StringTable.GetString17();
+        try
+        {
+            // In create and change mode a new PIN that differs from its confirmation fails here,
+            // before anything is saved.
+            if (change && UsernameBox.Text != PasswordBox.Text) throw new LorneLin.Core.PlayerException(StringTable.GetString343());
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            // Create mode passes both the new PIN and its confirmation, change mode needs the
+            // current PIN, and toggle mode flips ParentalEnabled after checking the current PIN.
+            bool saved = _local.UsesDefaultParentalPin
+                ? _local.CreateParentalPin(UsernameBox.Text ?? StringTable.GetString17(), PasswordBox.Text ?? StringTable.GetString17())
+                : change
+                    ? _local.ChangeParentalPin(currentPin, UsernameBox.Text ?? StringTable.GetString17(), now)
+                    : _local.SetParentalEnabled(!_local.ParentalEnabled, currentPin, now);
+            // A false result from _local shows up in the error label through the catch below, like
+            // any thrown PlayerException.
+            if (!saved) throw new LorneLin.Core.PlayerException(StringTable.GetString344());
+            RestoreCardFocus(default);
+            ResetRefreshTimer();
+            UpdateParentalControls();
+            // The status message is picked after UpdateParentalControls, so it reflects the new
+            // ParentalEnabled value.
+            Status(change ? StringTable.GetString347() : _local.ParentalEnabled ? StringTable.GetString346() : StringTable.GetString345());
+            OnParentalPinCancelled(sender, e);
+        }
+        catch (Exception ex) when (ex is PlayerException or IOException or UnauthorizedAccessException) { LoginStatusText.Text = Friendly(ex, StringTable.GetString348()); LoginStatusText.IsVisible = true; (UrlBox.IsVisible ? UrlBox : UsernameBox).Focus(); }
+    }
+
+    private void UpdateParentalControls()
+    {
+        // Under the store content policy all PIN controls are hidden and only a fixed notice is
+        // shown.
+        if (LorneLin.Core.StoreContentPolicy.Enabled)
+        {
+            LiveChannelText.Text = StringTable.GetString349();
+            LiveProgrammeText.IsVisible = ChannelWrapPanel.IsVisible = ScheduleHostPanel.IsVisible = false;
+            return;
+        }
+        LiveChannelText.Text = _local.ParentalEnabled ? StringTable.GetString351() : StringTable.GetString350();
+        LiveProgrammeText.IsVisible = _local.UsesDefaultParentalPin;
+        ScheduleButton.IsVisible = !_local.UsesDefaultParentalPin;
+        ChannelButton.Content = _local.UsesDefaultParentalPin ? StringTable.GetString352() : StringTable.GetString341();
+        ScheduleButton.Content = _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
+    }
+
+    private static string? GetStartupCommand()
+    {
+        // Outside Linux, a command is built only when the running executable's file name matches
+        // the expected name, and it is wrapped in the same string on both sides.
+        if (OperatingSystem.IsLinux()) return LinuxConfigFile.GetExecutablePath();
+        // A null result here makes LoadPreferenceControls disable the startup toggle.
+        string? process = Environment.ProcessPath;
+        return process is not null && Path.GetFileName(process).Equals(StringTable.GetString353(), StringComparison.OrdinalIgnoreCase)
+            ? StringTable.GetString60() + process + StringTable.GetString60()
+            : null;
+    }
+
+    [SupportedOSPlatform("windows")]
+    private void SyncWindowsStartupToggle()
+    {
+        try
+        {
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(StringTable.GetString354());
+            // The box is checked only when the stored value equals the current command exactly, so
+            // a missing key or value, or a different path, leaves it unchecked.
+            RememberCheck.IsChecked = (string?)key?.GetValue(StringTable.GetString355()) == GetStartupCommand();
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            // If the registry can't be read, the toggle is disabled instead of showing a state
+            // that may be wrong.
+            RememberCheck.IsEnabled = false;
+        }
+    }
+
+    private void OnStartupToggled(object? sender, RoutedEventArgs e)
+    {
+        if (OperatingSystem.IsLinux()) { ApplyLinuxAutostart(); return; }
+        // Without a startup command on Windows the click does nothing.
+        if (!OperatingSystem.IsWindows() || GetStartupCommand() is not { } executable) return;
+        try
+        {
+            using RegistryKey key = Registry.CurrentUser.CreateSubKey(StringTable.GetString354(), true);
+            if (RememberCheck.IsChecked == true) key.SetValue(StringTable.GetString355(), executable);
+            else key.DeleteValue(StringTable.GetString355(), throwOnMissingValue: false);
+            Status(StringTable.GetString356());
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            // After a failed write the checkbox is read back from the registry, so it shows the
+            // real state again.
+            SyncWindowsStartupToggle();
+            Status(StringTable.GetString357());
+        }
+    }
+
+    [SupportedOSPlatform("linux")]
+    private void SyncLinuxAutostartToggle()
+    {
+        // The checkbox state comes from the result of LinuxConfigFile.UpdateValue for the current
+        // executable path.
+        try { RememberCheck.IsChecked = GetStartupCommand() is { } path && LinuxConfigFile.UpdateValue(path); }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            RememberCheck.IsEnabled = false;
+        }
+    }
+
+    [SupportedOSPlatform("linux")]
+    private void ApplyLinuxAutostart()
+    {
+        if (GetStartupCommand() is not { } applications) return;
+        try { LinuxConfigFile.SetEnabled(applications, RememberCheck.IsChecked == true); Status(StringTable.GetString356()); }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            // After a failed change the checkbox is read back from the autostart file, so it shows
+            // the real state again.
+            SyncLinuxAutostartToggle();
+            Status(StringTable.GetString358());
+        }
+    }
+
+    private void SetStatusText(string status)
+    {
+        CountdownText.Text = status;
+    }
+
+    private void OnDownloadSettingsChanged(object? sender, RoutedEventArgs e)
+    {
+        if (!IsSearchOpen) return;
+        // Both flags are saved before any jobs are stopped.
+        _local.Preferences.SmartDownloads = AutoPlayCheck.IsChecked == true;
+        _local.Preferences.RemoveWatchedDownloads = SubtitleCheck.IsChecked == true;
+        SaveLocalState();
+        // Turning smart downloads off cancels the running update and every active job, and marks
+        // each one failed with the same note that goes to the status line.
+        if (!_local.Preferences.SmartDownloads)
+        {
+            UpdateCancel?.Cancel();
+            foreach (DownloadJob job in Downloads.Where(item => item.Active))
+            {
+                job.Failed = true;
+                job.Note = StringTable.GetString359();
+                job.Request?.Cancel();
+            }
+            SetStatusText(StringTable.GetString359());
+            return;
+        }
+        // The catalog reload runs in the background and is not awaited.
+        _ = ReloadCatalogAsync(false);
+    }
+
+    private void OnDownloadHintClicked(object? sender, RoutedEventArgs e)
+    {
+        _ = ReloadCatalogAsync(true);
+    }
+
+    private void ReplaceDownloadedTitle(LorneLin.Core.DownloadedTitle original, LorneLin.Core.DownloadedTitle replacement)
+    {
+        List<LorneLin.Core.DownloadedTitle> collection = _local.Preferences.Downloads;
+        // Titles are matched by Id, and a title that is no longer in the list is skipped without
+        // saving.
+        int index = collection.FindIndex(item => item.Id == original.Id);
+        if (index < 0) return;
+        LorneLin.Core.DownloadedTitle previous = collection[index];
+        collection[index] = replacement;
+        try { _local.Save(); }
+        catch { collection[index] = previous; throw; }
+    }
+
+    private void MarkDownloadWatched(LorneLin.Core.DownloadedTitle content)
+    {
+        // Only series episodes are marked watched, and only while smart downloads are on.
+        if (!_local.Preferences.SmartDownloads || content.Series is null) return;
+        try
+        {
+            ReplaceDownloadedTitle(content, content with { Watched = true });
+        }
+        catch
+        {
+            // A failed save has already been rolled back by ReplaceDownloadedTitle, so only a
+            // status message is needed here.
+            SetStatusText(StringTable.GetString360());
+        }
+    }
+
+    private void RemoveWatchedDownloadFiles()
+    {
+        // Runs only when both download flags are on and a session exists.
+        if (!(_local.Preferences.SmartDownloads && _local.Preferences.RemoveWatchedDownloads) || _session is null) return;
+        List<LorneLin.Core.DownloadedTitle> collection = _local.Preferences.Downloads;
+        // Loops over a copy because entries are removed from the list inside the loop.
+        foreach (LorneLin.Core.DownloadedTitle content in collection.ToArray())
+        {
+            // Skips the title now playing and any title with no watched entry in the list that
+            // Same reports as matching it.
+            if (CurrentDownload?.Id == content.Id || !collection.Any(item => item.Watched && item.Same(content))) continue;
+            string? file = _offline.LocalPath(content);
+            if (file is null) continue;
+            // The file is first renamed to a staged name, so it can be restored if saving the list
+            // fails.
+            string staged = file + StringTable.GetString361();
+            try
+            {
+                File.Move(file, staged);
+                collection.Remove(content);
+                try { _local.Save(); }
+                catch
+                {
+                    collection.Add(content);
+                    File.Move(staged, file);
+                    throw;
+                }
+                // The staged file is deleted only after the updated list has been saved.
+                File.Delete(staged);
+            }
+            catch
+            {
+                // A failure on one title shows a status message, and the loop goes on to the next
+                // title.
+                SetStatusText(StringTable.GetString362());
+            }
+        }
+    }
+
+    private void UpdateSessionInfo(LorneLin.Core.SourceSession? security, DateTimeOffset? expiration, bool forceSync = false)
+    {
+        // With no session, the name is null and every account label below is hidden or cleared.
+        string? loginName = security is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PairingCode);
+        TitleText.Text = loginName is null ? StringTable.GetString17() : StringTable.GetString363() + loginName;
+        TitleText.IsVisible = security is not null;
+        MinimizeButton.IsVisible = security is not null;
+        // The prefix depends on whether the expiry is already past; the date is shown in local
+        // time using _culture.
+        string? expires = expiration is { } value ? (value <= DateTimeOffset.UtcNow ? StringTable.GetString365() : StringTable.GetString364()) + value.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null;
+        StatusText.Text = expires;
+        StatusText.IsVisible = expires is not null;
+        ProviderBorder.IsVisible = security is not null;
+        EpgText.Text = loginName;
+        // Without an expiry, the guide label shows one of two messages, chosen by forceSync.
+        EpgTimeText.Text = expires ?? (forceSync ? StringTable.GetString367() : StringTable.GetString366());
+    }
+
+    private void ClearCatalogRows(bool primary)
+    {
+        // The primary row uses slot 1 and the other row uses slot 0 in TitleCancels and CardRows.
+        int index = primary ? 1 : 0;
+        TitleCancels[index]?.Cancel();
+        TitleCancels[index]?.Dispose();
+        // The token source is cancelled, disposed and cleared, so it is never cancelled again
+        // after disposal.
+        TitleCancels[index] = null;
+        HashSet<CatalogCard> cards = CardRows[index].ToHashSet();
+        // The matching load requests are copied out first with ToArray, so releasing them cannot
+        // disturb the loop over CardLoadRequests.
+        foreach (KeyValuePair<Control, (CatalogCard[], CancellationTokenSource)> request in CardLoadRequests.Where(item => item.Value.Item1.Any(cards.Contains)).ToArray())
+        {
+            ReleaseContainer2(request.Key);
+        }
+        (primary ? (ItemsControl)NavList : ActorList).ItemsSource = null;
+        foreach (CatalogCard card in cards)
+        {
+            card.Dispose();
+        }
+        CardRows[index] = [];
+        (primary ? (Control)NavPanel : ActorPanel).IsVisible = false;
+    }
+}

@@ -1,0 +1,233 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using LibVLCSharp.Avalonia;
+using LibVLCSharp.Shared;
+using System.Threading.Channels;
+using Vosk;
+using App.Core;
+using LorneLin.Core;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow : Window
+{
+    // --- capa e cartões de episódio ---
+    private Bitmap? CoverBitmap;
+    /// <summary>
+    /// Starts as an empty array rather than null, so it can be enumerated before any episodes are
+    /// loaded.
+    /// </summary>
+    private EpisodeCard[] EpisodeCards = [];
+    private CancellationTokenSource? EpisodeLoadCancel;
+    /// <summary>
+    /// Keyed by control reference, so each control has at most one pending episode-card request.
+    /// The token source stored with it allows that request to be cancelled.
+    /// </summary>
+    private readonly Dictionary<Control, (EpisodeCard Card, CancellationTokenSource Defer)> EpisodeCardRequests = [];
+
+    private readonly DispatcherTimer _authorizationTimer;
+    private DateTimeOffset _nextAuthorizationCheck;
+    private bool AuthorizationPending;
+
+    // --- rede e portal ---
+    private readonly CancellationTokenSource ShutdownCancel = new();
+    private HttpClient? _portalHttp;
+    private readonly HttpClient CatalogHttp;
+    private readonly HttpClient _mediaHttp;
+    private readonly HttpClient _artHttp;
+    private readonly HttpClient SubtitleHttp;
+    /// <summary>
+    /// With one slot out of one, only one holder can enter at a time. Callers can wait on it
+    /// asynchronously instead of blocking a thread.
+    /// </summary>
+    private readonly SemaphoreSlim CatalogLock = new(1, 1);
+    /// <summary>
+    /// Same single-holder rule as CatalogLock. Because it is a separate lock, metadata work never
+    /// waits behind catalogue work.
+    /// </summary>
+    private readonly SemaphoreSlim MetadataLock = new(1, 1);
+    private readonly LocalState _local;
+    private X3Portal? _portal;
+    private readonly XtreamCatalog _catalogApi;
+    private readonly PublicMetadata PublicMetadataClient;
+    private readonly OfflineLibrary _offline;
+    private readonly DispatcherTimer SectionRefreshTimer;
+    private readonly Dictionary<string, TitleDetails> _knownDetails = [];
+    private CancellationTokenSource? SectionCancel;
+    private CancellationTokenSource? DetailsCancel;
+    private CancellationTokenSource? SearchCancel;
+    private CancellationTokenSource? _catalogRequest;
+    private readonly Dictionary<MediaKind, CatalogLoad> _catalogStates = [];
+    private readonly HashSet<MediaKind> LoadingKinds = [];
+
+    // --- sessão e catálogo servidos pelo portal ---
+    private SourceSession? _session;
+    private Catalog? _catalog;
+    private CatalogCard[] CatalogCards = [];
+    private ActorCard[] ActorCards = [];
+    private SportsEvent[] _sports = [];
+    private DateTimeOffset _sportsFetchedAt;
+
+    // --- seleção atual (título/episódio e detalhes) ---
+    private CatalogItem? SelectedItem;
+    private TitleDetails? SelectedDetails;
+    private MediaKind CurrentKind;
+    private string? PendingQuery;
+    private string? CurrentStreamUrl;
+    private bool IsNavigating;
+    private bool IsSearchOpen;
+    private CaptionSession? CaptionState;
+
+    // --- legendas ---
+    private const string CaptionHintText = "Para gerar legendas pelo áudio, aumente o volume do IXRONIX. As legendas prontas funcionam no mudo.";
+    private CancellationTokenSource? _speechCts;
+    private Window? _captionDialog;
+    private int SpeechRetries;
+    private long LastSpeechTicks, SpeechStartedTicks;
+    private string? _speechInfo;
+    private readonly List<string> SearchHistory = [];
+
+    private readonly Dictionary<MediaKind, Task> _sectionTasks = [];
+    private readonly Dictionary<MediaKind, DateTimeOffset> _catalogUpdatedAt = [];
+    /// <summary>
+    /// Same one-entry-per-control rule as EpisodeCardRequests, applied to batches of catalogue
+    /// cards.
+    /// </summary>
+    private readonly Dictionary<Control, (CatalogCard[] Cards, CancellationTokenSource Cts)> CardLoadRequests = [];
+    private readonly DispatcherTimer _resizeTimer;
+    private int ResizeGeneration = -1;
+    private Window? _chromecastGuide;
+    private readonly ConnectionTest _connectionTest;
+    private CancellationTokenSource? ConnectionCancel;
+    private readonly DispatcherTimer ConnectionTimer;
+    private (Button Button, CatalogCard Card)? FocusedCard;
+    private readonly List<DownloadJob> Downloads = [];
+    private readonly DispatcherTimer _storageTimer;
+    private Task? StorageRefreshTask;
+    private bool _readingStorage;
+    private ArtistState? LoadedStorage;
+    private readonly DispatcherTimer _fullscreenIdle;
+    private bool IsCursorHidden;
+    private Point? LastPointerPosition;
+    /// <summary>
+    /// A cursor of type None shows no pointer. It is created once with the window.
+    /// </summary>
+    private readonly Cursor HiddenCursor = new(StandardCursorType.None);
+    private CatalogCard[] FeaturedCards = [];
+    private readonly DispatcherTimer ProgressSaveTimer;
+    private readonly Dictionary<string, ProgressPoint> SavedProgress = [];
+    private LibraryFilter ActiveLibraryFilter;
+    private bool IsFilterChanging;
+    private bool? ConfirmResult;
+    private bool IsPlayerOpen;
+    private bool IsLinuxFullscreen;
+    private WindowPlacement? _linuxFullscreenPlacement;
+    private WindowPlacement? _linuxNormalPlacementRestore;
+    private int ScrollRestoreIndex;
+    private int ScrollOffsetSaved;
+    private bool IsScrolling;
+    private bool IsRefreshingGuide;
+
+    // --- guia de programação e canais ao vivo ---
+    private readonly Dictionary<string, (DateTimeOffset FetchedAt, IReadOnlyList<Programme> Programmes)> EpgCache = [];
+    private readonly DispatcherTimer EpgRefreshTimer;
+    private CatalogItem? NowPlayingItem;
+    private bool _livePlaying;
+    private string? LiveChannelId;
+    private CancellationTokenSource? EpgCancel;
+    private MenuFlyout? _tracksMenu;
+    private MatchReminder? PendingReminder;
+    private string? CurrentChannelName;
+    private Panel? ChannelListPanel;
+    private readonly Dictionary<MediaKind, BrowseState> SectionViews = [];
+    private BrowseState? CurrentSectionView;
+    private bool IsSectionLoading;
+    private string? _renderedQuery;
+    private readonly DispatcherTimer SearchDebounceTimer;
+    private SourceSession? PlaybackSession;
+    private CatalogItem? PlayingItem;
+    private Episode[]? SeriesEpisodes;
+    private long? _nextEpisodeCountdownAt;
+    private bool IsCountdownActive;
+
+    // --- pareamento de listas com outros aparelhos ---
+    private readonly DispatcherTimer _pairingTimer;
+    private DeviceIdentity? _device;
+    private DeviceContactCache? ContactCache;
+    private PairedPlaylist[]? PairedPlaylists;
+    private string? PairingCode;
+    private Guid? PairedDeviceId;
+    private bool _refreshingLists;
+    private bool _signingIn;
+    private CancellationTokenSource? SignInCancel;
+
+    // --- posição da janela e reprodução ---
+    private WindowPlacement? _floatingPlacement;
+    private WindowPlacement? NormalPlacement;
+    private PixelPoint _normalPosition;
+    private Size _normalSize;
+    private bool IsUpdatingLayout;
+    private bool IsVlcReady;
+    private bool IsPlayerInitialized;
+    private LibVLC? LibVlc;
+    private (TextScale Scale, bool Enabled) TextScaleSetting;
+    private MediaPlayer? _player;
+    private HttpMediaInput? ActiveEngine;
+    private string? CurrentMediaPath;
+    private PlaybackBookmark? _playbackBookmark;
+    private bool IsResumePending;
+    private VideoResolution CurrentResolution;
+    private long _pendingSeek;
+    private long LastPositionTicks;
+    private long MediaDurationTicks;
+    private bool IsSeeking;
+    private bool IsBuffering;
+    private PlaybackQuality SelectedQuality;
+    private DateTimeOffset LastProgressSaveAt;
+    private WindowState _beforeFullscreen;
+    private readonly DispatcherTimer ControlsHideTimer;
+    private CancellationTokenSource? PlaybackCancel;
+    private Func<Task>? PlaybackStopHandler;
+    private long? _fileStartingAt;
+    private Func<Task>? NextStepHandler;
+    private Task? _playerStop;
+    private long PlayerStartTicks;
+    private PlaylistPickerWindow? PlaylistPicker;
+    private bool IsPickerOpen;
+    private Func<(HttpClient Http, X3Portal Portal)>? PortalFactory;
+
+    // --- início com o sistema, downloads e atualizações ---
+    private const string RunKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+    private const string StartupValueName = "LorneLinDesktop";
+    private CancellationTokenSource? UpdateCancel;
+    private bool IsUpdateDownloading;
+    private DownloadedTitle? CurrentDownload;
+    /// <summary>
+    /// Readonly fixes only the array reference, and its elements can still be replaced. Having no
+    /// initializer, it must be assigned in the constructor.
+    /// </summary>
+    private readonly CancellationTokenSource[] TitleCancels;
+    private readonly CatalogCard[][] CardRows;
+    private readonly List<(Catalog Catalog, string Category, string Query, CatalogItem[] Items)> CatalogSnapshots;
+    private readonly DispatcherTimer _updateTimer;
+    private Version? LatestVersion;
+    private bool _checkingUpdate;
+    private bool IsUpdateAvailable;
+
+    /// <summary>
+    /// Static, so a single value is shared by every MainWindow instance rather than held per
+    /// window.
+    /// </summary>
+    private static Action<object>? UiThreadAction;
+}

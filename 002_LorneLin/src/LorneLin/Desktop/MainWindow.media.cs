@@ -1,0 +1,516 @@
+using System.Net;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using App.Core;
+using LibVLCSharp.Shared;
+using LorneLin.Core;
+
+namespace LorneLin.Desktop;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// `_playerStop` chains teardowns so a new stop waits for the previous one. `_fileStartingAt`
+    /// is a stopwatch timestamp for the 30-second start watchdog. `_pendingSeek` is a millisecond
+    /// target applied once the media is seekable.
+    /// </summary>
+    Task? _playerStop;
+    long? _fileStartingAt, _playerFallbackPosition;
+    long _pendingSeek;
+    /// <summary>
+    /// Starts an HTTP media stream and returns the request and response together. The `retry` path
+    /// uses the redeemed endpoint with an anonymous request. Otherwise the session prepares the
+    /// source.
+    /// </summary>
+    async Task<HttpMediaConnection> ConnectHttpMediaAsync(SourceSession session, Uri source, CancellationToken cancellationToken, bool retry)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            Uri uri = retry ? session.RedeemedEndpoint(source) : session.Prepare(source);
+            HttpRequestMessage request = retry ? HttpRelayClient.CreateAnonymousStreamRequest(session, uri)
+                : HttpRelayClient.CreateStreamRequest(session, uri, null);
+            HttpCompletionOption completion = retry
+                ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseHeadersRead;
+            HttpResponseMessage? response = null;
+            try
+            {
+                response = await HttpRelayClient.HttpClient.SendAsync(request, completion, cancellationToken);
+                // A successful retry response with no Content-Length is replaced by a one-byte
+                // range request `bytes=0-0` that reads the full content, so `AssertMedia` gets a
+                // response it can check.
+                if (retry && response.IsSuccessStatusCode &&
+                    response.Content.Headers.ContentLength is null)
+                {
+                    request.Dispose();
+                    request = HttpRelayClient.CreateAnonymousStreamRequest(session,
+                        session.RedeemedEndpoint(source), 0, "bytes=0-0");
+                    response.Dispose();
+                    response = await HttpRelayClient.HttpClient.SendAsync(
+                        request, HttpCompletionOption.ResponseContentRead, cancellationToken);
+                }
+                VideoTransport.AssertMedia(source, retry, response);
+                return new(request, response);
+            }
+            catch (Exception ex)
+            {
+                // Both messages are disposed on every failure, because ownership passes to the
+                // returned connection only on success.
+                request.Dispose();
+                response?.Dispose();
+                // An expired session gets exactly one refresh and one more attempt; cancellation
+                // never triggers it. If the refresh itself fails, the original error is rethrown,
+                // and a failure on the second attempt propagates.
+                if (ex is not OperationCanceledException && attempt == 0 && session.Expired(ex))
+                {
+                    try
+                    {
+                        await session.Refresh(cancellationToken);
+                        continue;
+                    }
+                    catch
+                    {
+                        throw ex;
+                    }
+                }
+                throw;
+            }
+        }
+    }
+    /// <summary>
+    /// Treats as transient: cancellation, timeouts, 416 range errors, gateway and unavailable
+    /// statuses, and dropped or ended connections.
+    /// </summary>
+    static bool IsTransientHttpError(Exception error) =>
+        error is OperationCanceledException || error is HttpRequestException
+        {
+            StatusCode:
+                HttpStatusCode.RequestTimeout or HttpStatusCode.RequestedRangeNotSatisfiable
+                or HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable
+                or HttpStatusCode.GatewayTimeout
+        } or HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError
+            or HttpRequestError.ResponseEnded };
+    /// <summary>
+    /// Prefers the custom HTTP input's own read flag. Without one, it falls back to LibVLC's
+    /// read-byte count for the current media.
+    /// </summary>
+    static bool IsMediaReading(MediaPlayer player, HttpMediaInput? input)
+    {
+        if (input is not null)
+            return input.HasRead;
+        using Media? media = player.Media;
+        return media?.Statistics.ReadBytes > 0;
+    }
+    /// <summary>
+    /// Counts the media as started once any video or audio frame has decoded, which also covers
+    /// audio-only streams.
+    /// </summary>
+    static bool HasDecodedMedia(MediaPlayer player)
+    {
+        using Media? media = player.Media;
+        if (media == null)
+            return false;
+        MediaStats statistics = media.Statistics;
+        return statistics.DecodedVideo > 0 || statistics.DecodedAudio > 0;
+    }
+    /// <summary>
+    /// Returns the view to its overlay state: loading, stopping or a given message. The restart
+    /// button shows only when `allowRestart` is set and a stop handler exists. Live guide state is
+    /// reset only when a live item was playing.
+    /// </summary>
+    void ResetPlaybackView(string? message = null, bool allowRestart = true)
+    {
+        SelectedQuality.End(true);
+        StopNextEpisodeCountdown();
+        _fileStartingAt = null;
+        NextStepHandler = null;
+        VideoBorder.IsVisible = false;
+        string text = message ?? (NowPlayingItem is not null ? AppCatalog.StoppingLiveState :
+            AppCatalog.LoadingState);
+        VolumeText.Text = text;
+        VideoOverlayBorder.IsVisible = true;
+        MuteButton.IsVisible = NowPlayingItem is not null;
+        ShuffleButton.IsVisible = allowRestart && PlaybackStopHandler is not null;
+        if (NowPlayingItem is not null)
+        {
+            _livePlaying = false;
+            StopGuideRefresh();
+            UpdateSelectedCard();
+            UpdateProgrammeGuide();
+        }
+        QueueButton.Content = AppCatalog.PlayVector;
+        QueueButton.IsEnabled = VolumeSlider.IsEnabled = false;
+        Status(text);
+        RevealFullscreenControls();
+    }
+    async void OnActivatedAsync(object? sender, RoutedEventArgs e)
+    {
+        await StopAutoSkip();
+        StopCaptionSpeech();
+        ChoosePiP(_playerLibrary);
+        StopPlayer();
+    }
+    /// <summary>
+    /// Runs on each control timer tick. Caption timing always follows the player, but the remaining
+    /// work only runs while video is shown and no next-episode countdown is active.
+    /// </summary>
+    void UpdatePlayback()
+    {
+        MediaPlayer? player = _player;
+        if (player != null)
+            UpdateCaptionPosition(player.Time);
+        if (player is not null && !VideoOverlayBorder.IsVisible && _nextEpisodeCountdownAt is null)
+        {
+            long length = player.Length;
+            long position = player.Time;
+            if (position >= 0)
+                LastPositionTicks = position;
+            // Buffering is cleared only after 10 seconds of playback, which matches the 10-second
+            // threshold set in `OnSeekChanged`.
+            if (position >= 10000)
+                IsBuffering = false;
+            SelectedQuality.Buffering(player.State == VLCState.Buffering);
+            if (player.IsPlaying)
+            {
+                uint width = 0, height = 0;
+                using Media? playing = player.Media;
+                if (playing?.Statistics.DisplayedPictures > 0 &&
+                    player.Size(0, ref width, ref height))
+                    SelectedQuality.Picture((int)width, (int)height);
+            }
+            if (length > 0)
+                MediaDurationTicks = length;
+            // Playback counts as opening while the loading border is shown, a non-live item is
+            // playing, or a bookmark has not been resumed. The first tick that is playing with a
+            // position or decoded frames hides the border and enables the controls.
+            bool opening = VideoBorder.IsVisible || (NowPlayingItem is not null && !_livePlaying) ||
+                (_playbackBookmark is not null && !IsResumePending);
+            if (opening && player.IsPlaying && (position > 0 || HasDecodedMedia(player)))
+            {
+                _fileStartingAt = null;
+                NextStepHandler = null;
+                VideoBorder.IsVisible = false;
+                QueueButton.IsEnabled = true;
+                Status(player.EnableHardwareDecoding ? AppCatalog.HardwareState :
+                    AppCatalog.SoftwareState);
+                OnLivePlaybackStarted(player);
+                // `IsResumePending` makes this run once per opening. A recent play is recorded
+                // only when the bookmark belongs to the current profile, as a channel or a title
+                // depending on its key prefix.
+                if (!IsResumePending && _playbackBookmark is { } opened &&
+                    opened.ProfileId == _session?.ProfileId)
+                {
+                    IsResumePending = true;
+                    RememberRecentPlay(opened.ItemKey.StartsWith(AppCatalog.ChannelItemPrefix,
+                        StringComparison.Ordinal) ? MediaKind.Channel : MediaKind.Title, opened.ItemKey);
+                }
+            }
+            // Start watchdog: if the media has not opened 30 seconds after `_fileStartingAt`, the
+            // fallback runs once and the rest of this tick is skipped.
+            if (_fileStartingAt is { } start && System.Diagnostics.Stopwatch.GetElapsedTime(start) >=
+                TimeSpan.FromSeconds(30) && NextStepHandler is { } fallback)
+            {
+                _fileStartingAt = null;
+                NextStepHandler = null;
+                fallback();
+                return;
+            }
+            if (_livePlaying && player.IsPlaying)
+                UpdateVideoSize(player);
+            if (NowPlayingItem is null && player.IsPlaying)
+                UpdateResolution(player);
+            if (_pendingSeek > 0 && length > 0 && player.IsSeekable && player.IsPlaying)
+            {
+                // The seek target is clamped to one second before the end. For example, a pending
+                // 7,200,000 ms on a 7,000,000 ms file seeks to 6,999,000.
+                player.Time = Math.Min(_pendingSeek, Math.Max(0, length - 1000));
+                _pendingSeek = 0;
+                position = player.Time;
+            }
+            QueueButton.Content = player.IsPlaying ? AppCatalog.PauseVector : AppCatalog.PlayVector;
+            if (CurrentMediaPath is not null && length > 0)
+            {
+                VolumeSlider.IsEnabled = player.IsSeekable;
+                // `IsSeeking` stops `OnSeekChanged` from treating this programmatic update as a
+                // user seek. The slider runs 0–1000, so 1,800,000 ms of 7,200,000 ms sets 250.
+                IsSeeking = true;
+                VolumeSlider.Value = Math.Clamp((double)position / length * 1000, 0, 1000);
+                IsSeeking = false;
+                ViewerText.Text = FormatTime(position) + AppCatalog.TimeSeparator + FormatTime(length);
+                // Progress is saved at most every 15 seconds.
+                if (DateTimeOffset.UtcNow - LastProgressSaveAt >= TimeSpan.FromSeconds(15))
+                {
+                    SaveProgressAsync(CurrentMediaPath, position, length, bookmark: _playbackBookmark);
+                    LastProgressSaveAt = DateTimeOffset.UtcNow;
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Acts only when the reported size maps to a new resolution. The label is shown in two places
+    /// and stored for the bookmark. A file-system failure becomes a status message instead of an
+    /// exception.
+    /// </summary>
+    void UpdateResolution(MediaPlayer player)
+    {
+        uint width = 0, height = 0;
+        if (!player.Size(0, ref width, ref height))
+            return;
+        VideoResolution? resolution = VideoResolution.FromDimensions(width, height);
+        if (resolution is null || resolution == CurrentResolution)
+            return;
+        CurrentResolution = resolution;
+        PairingHintText.Text = AppCatalog.ResolutionPrefix + resolution.Label;
+        PairingHintText.IsVisible = true;
+        SpeedText.Text = PairingHintText.Text;
+        SpeedText.IsVisible = true;
+        PlaybackBookmark? bookmark = _playbackBookmark;
+        if (bookmark is null)
+            return;
+        try
+        {
+            _local.RememberResolution(bookmark, resolution);
+        }
+        catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+        {
+            Status(AppCatalog.ResolutionSaveFailedStatus);
+        }
+        // Episode cards are updated only if the bookmark is for the current profile and the
+        // selected item.
+        if (bookmark.ProfileId != _session?.ProfileId || bookmark.ItemKey != SelectedItem?.Key)
+            return;
+        foreach (EpisodeCard card in EpisodeCards.Where(card => card.Episode.Id == bookmark.EpisodeId))
+            card.SetResolution(resolution);
+        UpdateTitleInfo();
+    }
+    /// <summary>
+    /// Each stop bumps `PlayerStartTicks` and queues teardown behind any earlier stop, so two
+    /// disposals never overlap.
+    /// </summary>
+    void StopPlayer(bool keepPresentation = false)
+    {
+        Task previous = _playerStop;
+        long generation = ++PlayerStartTicks;
+        _captionDialog?.Close();
+        StopCaptionSpeech();
+        CaptionState = null;
+        _playerStop = StopPlaybackAsync(previous, generation, keepPresentation);
+    }
+    async Task StopPlaybackAsync(Task previous, long generation, bool keepPresentation)
+    {
+        if (previous is not null)
+            await previous;
+        await _browser.CloseAsync();
+        HttpMediaInput? input = _playerInput;
+        VideoTransport? transport = _playerTransport;
+        // The fields are cleared before any awaited disposal, so a new start or a timer tick never
+        // reaches the objects being torn down.
+        _playerInput = null;
+        _playerTransport = null;
+        LibVLCSharp.Shared.LibVLC? library = _playerLibrary;
+        LibVLCSharp.Shared.MediaPlayer? player = _player;
+        _playerLibrary = null;
+        _player = null;
+        _listen = 0;
+        // The view is detached from the player before the player is stopped and disposed. Failures
+        // here, and an input already in an invalid state, are ignored so the teardown still
+        // finishes.
+        try { SelectedQuality.Dispose(); PlayerView.MediaPlayer = null; }
+        catch { }
+        try { input?.Dispose(); }
+        catch (InvalidOperationException) { }
+        if (player is not null)
+            await player.StopAsync();
+        player?.Dispose();
+        library?.Dispose();
+        transport?.Dispose();
+    }
+    async void ClosePlayer(object? sender, RoutedEventArgs args)
+    {
+        try
+        {
+            await StopAutoSkip();
+            StopCaptionSpeech();
+            // The position is read before detaching, while it still reflects the local player.
+            long position = LastPositionTicks;
+            bool localAttachment = AttributedHost.Attached;
+            ChoosePiP(_playerLibrary);
+            LitterMediaTransfer? expelled =
+                await AttributedHost.DetachFrom(this, stopPlayback: false);
+            await ConcludeLocalRelease();
+            // There is no resume point without a media path, with a negative position, or within
+            // the last 30 seconds. For example, 3,580,000 ms in a 3,600,000 ms file is past
+            // 3,570,000, so it gives null.
+            _playerFallbackPosition = CurrentMediaPath is null || position < 0 ||
+                position > MediaDurationTicks - 30000 ? null : position;
+            // A local attachment with a resume point restarts playback at that point, using the
+            // selected live item or the channel for `_playerKey`. A non-local attachment instead
+            // restores the transfer returned by the detach.
+            if (localAttachment && _playerFallbackPosition is { } resumed)
+            {
+                CatalogItem liveChannel = _livePlaying ? SelectedItem! :
+                    AppCatalog.Channel(_playerKey!.Value);
+                await A(_playerTitle!, liveChannel,
+                    new CachedHomeMedia(SelectedItem!, SelectedEpisode()), resumed);
+            }
+            else if (!localAttachment)
+                await Restore(expelled, _playerFallbackPosition);
+        }
+        finally
+        {
+            // The stop always runs, even when restarting fails, and it keeps the presentation only
+            // when there is a resume point.
+            StopPlayer(keepPresentation: _playerFallbackPosition.HasValue);
+        }
+    }
+    private void OnPauseClick(object? sender, RoutedEventArgs e)
+    {
+        // The queue button is enabled only once the media has opened, so a pause before that is
+        // ignored.
+        if (QueueButton.IsEnabled) _player?.Pause();
+    }
+    private void OnSeekChanged(object? sender,
+        RangeBaseValueChangedEventArgs e)
+    {
+        if (!IsSeeking && _player is { IsSeekable: true } player &&
+            CurrentMediaPath is not null)
+        {
+            // The slider is scaled 0–1000, so the value divided by 1000 is the fraction of the
+            // length. On a 3,600,000 ms file, value 2 targets 7,200 ms, which is under 10 seconds
+            // and marks buffering.
+            IsBuffering = player.Length > 0 && e.NewValue * player.Length / 1000 <
+                10000;
+            player.Position = (float)(e.NewValue / 1000);
+        }
+    }
+    private void OnVolumeChanged(object? sender,
+        RangeBaseValueChangedEventArgs e)
+    {
+        if (_player is { } player) player.Volume = (int)e.NewValue;
+        // Muting to zero also ends caption read-aloud, if it is running.
+        if ((int)e.NewValue == 0 && _speechCts is not null)
+        {
+            StopCaptionSpeech();
+            Status(AppCatalog.CaptionReadAloudOffState);
+        }
+    }
+    void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (IsSearchOpen && !IsFilterChanging) UpdateEpisodeDetails();
+    }
+    Task<bool?> ShowConfirmationAsync(string title, string message,
+        string confirmText, string secondary, bool emphasize = false) => ShowDialog(title, message, confirmText, secondary, emphasize, false);
+    static string FormatTime(long milliseconds)
+    {
+        // Negative times display as zero. The hour-length format is used from one hour upward.
+        TimeSpan time = TimeSpan.FromMilliseconds(Math.Max(0, milliseconds));
+        return time.TotalHours >= 1 ? time.ToString(AppCatalog.LongTimeFormat) :
+            time.ToString(AppCatalog.ShortTimeFormat);
+    }
+
+    void BuildPlaybackMenu(MenuFlyout menu)
+    {
+        MenuItem layout = new()
+        {
+            Header = AppCatalog.VideoLayoutTitle
+        };
+        // The current layout and speed get a checkmark prefix, and every other entry gets a spacer
+        // of the same width so the labels line up.
+        foreach ((string value, string title) in new[]
+        {
+            (AppCatalog.FitLayout, AppCatalog.FitLayoutTitle),
+            (KnownVideoLayouts.Fill, AppCatalog.FillLayoutTitle),
+            (KnownVideoLayouts.Four3, KnownVideoLayouts.Four3),
+            (KnownVideoLayouts.Wide, KnownVideoLayouts.Wide)
+        })
+        {
+            MenuItem item = new()
+            {
+                Header = (value == _local.Preferences.VideoLayout ? AppCatalog.Checkmark :
+                    AppCatalog.CheckmarkSpacer) + title
+            };
+            item.Click += (_, _) => SetVideoLayout(value);
+            layout.Items.Add(item);
+        }
+
+        menu.Items.Add(layout);
+        // The speed menu appears only when `IsPlayerInitialized` is false, matching the guard in
+        // `SetVideoSpeed`.
+        if (!IsPlayerInitialized)
+        {
+            MenuItem speed = new()
+            {
+                Header = AppCatalog.PlaybackSpeedTitle
+            };
+            foreach (float value in new[] { 0.75f, 1, 1.25f, 1.5f, 2 })
+            {
+                MenuItem item = new()
+                {
+                    Header = (value == _local.Preferences.PlaybackSpeed ?
+                        AppCatalog.Checkmark : AppCatalog.CheckmarkSpacer) +
+                        value.ToString(AppCatalog.PlaybackSpeedFormat,
+                            System.Globalization.CultureInfo.GetCultureInfo(
+                                AppCatalog.EnglishLanguage)) + AppCatalog.SpeedSuffix
+                };
+                item.Click += (_, _) => SetVideoSpeed(value);
+                speed.Items.Add(item);
+            }
+            menu.Items.Add(speed);
+        }
+        // Display entries are added only in picture-in-picture.
+        if (IsPictureInPicture)
+            BuildDisplayMenu(menu);
+        MenuItem chromecast = new()
+        {
+            Header = AppCatalog.ChromecastCommand
+        };
+        chromecast.Click += ShowChromecast;
+        menu.Items.Add(chromecast);
+    }
+    void SetVideoLayout(string layout)
+    {
+        // The layout is normalised through `PlaybackOptions.Layout`, applied to the player, and
+        // saved at once.
+        _local.Preferences.VideoLayout = PlaybackOptions.Layout(layout);
+        ApplyVideoCrop();
+        SaveLocalState();
+    }
+    void ApplyVideoCrop()
+    {
+        MediaPlayer? player = _player;
+        if (player is null)
+            return;
+        string layout = _local.Preferences.VideoLayout;
+        // Scale 0 lets LibVLC fit the video to the view. A forced aspect ratio is set only for the
+        // 4:3 and wide layouts.
+        player.Scale = 0;
+        player.AspectRatio = layout == KnownVideoLayouts.Four3 || layout == KnownVideoLayouts.Wide ? layout : null;
+        Size size = VideoView.Bounds.Size;
+        // Fill crops to the view's own rounded width and height. Other layouts, or a view under
+        // one pixel, get the spacer value instead of a geometry.
+        player.CropGeometry = layout == KnownVideoLayouts.Fill &&
+            size.Width >= 1 && size.Height >= 1 ?
+            $"{(int)Math.Round(size.Width)}{AppCatalog.GeometrySeparator}" +
+            $"{(int)Math.Round(size.Height)}" : AppCatalog.CheckmarkSpacer;
+    }
+    void SetVideoSpeed(float speed)
+    {
+        MediaPlayer? player = _player;
+        if (player is null || IsPlayerInitialized)
+            return;
+        speed = PlaybackOptions.Speed(speed);
+        // LibVLC returns 0 on success. The speed preference is saved only then, so a rejected rate
+        // leaves the stored value unchanged.
+        if (player.SetRate(speed) != 0)
+        {
+            Status(AppCatalog.PlaybackSpeedFailedStatus);
+            return;
+        }
+        _local.Preferences.PlaybackSpeed = speed;
+        SaveLocalState();
+    }
+}
