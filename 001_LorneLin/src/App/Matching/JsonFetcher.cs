@@ -110,7 +110,7 @@ internal static class JsonFetcher
     /// Returns an Undefined element for a non-object or a missing property, so calls can be chained
     /// without checks.
     /// </summary>
-    public static JsonElement GetPropertyOrDefault(this JsonElement element, string propertyName)
+    public static JsonElement GetPropertyOrDefault(JsonElement element, string propertyName)
     {
         JsonElement value;
         if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(propertyName, out value))
@@ -123,11 +123,11 @@ internal static class JsonFetcher
     /// <summary>
     /// A missing or non-array value gives an empty sequence instead of throwing.
     /// </summary>
-    public static IEnumerable<JsonElement> GetArrayItems(this JsonElement element, string? name = null)
+    public static IEnumerable<JsonElement> GetArrayItems(JsonElement element, string? name = null)
     {
         if (name != null)
         {
-            element = element.GetPropertyOrDefault(name);
+            element = GetPropertyOrDefault(element, name);
         }
         if (element.ValueKind != JsonValueKind.Array)
         {
@@ -141,9 +141,9 @@ internal static class JsonFetcher
     /// Numbers keep their raw text, so an id sent as 42 or "42" reads the same. The text is cut
     /// before trimming, so "  abc" with maxLength 3 becomes "a".
     /// </summary>
-    public static string GetTrimmedString(this JsonElement element, string propertyName, int maxLength = 240)
+    public static string GetTrimmedString(JsonElement element, string propertyName, int maxLength = 240)
     {
-        JsonElement value = element.GetPropertyOrDefault(propertyName);
+        JsonElement value = GetPropertyOrDefault(element, propertyName);
         string text = value.ValueKind switch
         {
             JsonValueKind.String => value.GetString() ?? FieldLabels.aI(),
@@ -153,19 +153,19 @@ internal static class JsonFetcher
         return text.Substring(0, Math.Min(maxLength, text.Length)).Trim();
     }
 
-    public static long GetPositiveLong(this JsonElement element, string propertyName)
+    public static long GetPositiveLong(JsonElement element, string propertyName)
     {
         long value;
         // Twenty characters fit any long with its sign. Text that is not a number, or is a
         // decimal, zero, negative or too large, gives 0.
-        if (!long.TryParse(element.GetTrimmedString(propertyName, 20), out value) || value <= 0)
+        if (!long.TryParse(GetTrimmedString(element, propertyName, 20), out value) || value <= 0)
         {
             return 0L;
         }
         return value;
     }
 
-    public static string GetStringValue(this JsonElement element)
+    public static string GetStringValue(JsonElement element)
     {
         if (element.ValueKind != JsonValueKind.String)
         {
@@ -177,12 +177,12 @@ internal static class JsonFetcher
     /// <summary>
     /// True for JSON true or for any of several string spellings, compared in lower case.
     /// </summary>
-    public static bool GetFlag(this JsonElement element, string propertyName)
+    public static bool GetFlag(JsonElement element, string propertyName)
     {
-        bool flag = element.GetPropertyOrDefault(propertyName).ValueKind == JsonValueKind.True;
+        bool flag = GetPropertyOrDefault(element, propertyName).ValueKind == JsonValueKind.True;
         if (!flag)
         {
-            string text = element.GetTrimmedString(propertyName, 12).ToLowerInvariant();
+            string text = GetTrimmedString(element, propertyName, 12).ToLowerInvariant();
             flag = text == FieldLabels.bD() || text == FieldLabels.bd() || text == FieldLabels.bE() || text == FieldLabels.be() || text == FieldLabels.v() || text == FieldLabels.bF();
         }
         return flag;

@@ -18,9 +18,9 @@ namespace App.Matching
             // is done by the runner below.
             pattern = Constants.FieldLabels.b();
             roptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-            // Rejects an out-of-range timeout from MatchHelpers.ou before it is stored.
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            // Rejects an out-of-range timeout from MatchHelpers.MatchTimeout before it is stored.
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             // One capture slot: group 0, the whole match.
             capsize = 1;
@@ -106,7 +106,7 @@ namespace App.Matching
     }
 
     /// <summary>
-    /// Matches a whole input made only of characters from MatchHelpers.q, including the empty
+    /// Matches a whole input made only of characters from MatchHelpers.PortalPathChars, including the empty
     /// input.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.RegularExpressions.Generator", "10.0.15.2326")]
@@ -116,8 +116,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.C();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }
@@ -164,10 +164,10 @@ namespace App.Matching
                     if (pos != 0)
                         return false;
 
-                    // Counts the leading run of characters from MatchHelpers.q. When every
+                    // Counts the leading run of characters from MatchHelpers.PortalPathChars. When every
                     // character is in the set, IndexOfAnyExcept returns -1 and the run is the
                     // whole input.
-                    int i = inputSpan.IndexOfAnyExcept(MatchHelpers.q);
+                    int i = inputSpan.IndexOfAnyExcept(MatchHelpers.PortalPathChars);
                     if (i < 0)
                         i = inputSpan.Length;
                     pos += i;
@@ -185,7 +185,7 @@ namespace App.Matching
 
     /// <summary>
     /// Finds a bracketed tag, a parenthesised year, or one of the FieldLabels labels, with each
-    /// label bounded by MatchHelpers.B and MatchHelpers.A.
+    /// label bounded by MatchHelpers.IsBoundaryBeforeWord and MatchHelpers.IsWordBoundary.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.RegularExpressions.Generator", "10.0.15.2326")]
     internal sealed class DateTagMatcher : Regex
@@ -194,8 +194,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.c();
             roptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }
@@ -212,11 +212,11 @@ namespace App.Matching
                 protected override void Scan(ReadOnlySpan<char> inputSpan)
                 {
                     // Tries each candidate start in turn, moving one character on after a failure.
-                    // The timeout is checked at each step only when MatchHelpers.M is set.
+                    // The timeout is checked at each step only when MatchHelpers.HasTimeout is set.
                     while (TryFindNextPossibleStartingPosition(inputSpan) && (!TryMatchAtCurrentPosition(inputSpan) && runtextpos != inputSpan.Length))
                     {
                         runtextpos++;
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                     }
                 }
 
@@ -224,11 +224,11 @@ namespace App.Matching
                 {
                     var pos = runtextpos;
                     // Nothing shorter than two characters can match, so the search stops once
-                    // fewer than two remain. IndexOfAny(MatchHelpers.o) skips ahead to the next
+                    // fewer than two remain. IndexOfAny(MatchHelpers.ReleaseTagStartChars) skips ahead to the next
                     // possible first character.
                     if (pos <= input.Length - 2)
                     {
-                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.o);
+                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.ReleaseTagStartChars);
                         if (i >= 0)
                         {
                             runtextpos = pos + i;
@@ -270,8 +270,8 @@ namespace App.Matching
                     }
 
                     // The two alternatives above need no check at pos. Every label below requires
-                    // MatchHelpers.B at pos, so failing it ends the attempt at this start.
-                    if (!MatchHelpers.B(input, pos))
+                    // MatchHelpers.IsBoundaryBeforeWord at pos, so failing it ends the attempt at this start.
+                    if (!MatchHelpers.IsBoundaryBeforeWord(input, pos))
                     {
                         return false;
                     }
@@ -358,18 +358,18 @@ namespace App.Matching
                     (uint)span.Length >= (uint)minLength && span.StartsWith(value.AsSpan(), StringComparison.OrdinalIgnoreCase);
 
                 /// <summary>
-                /// Commits to a match ending at end only if MatchHelpers.A holds there. Otherwise
+                /// Commits to a match ending at end only if MatchHelpers.IsWordBoundary holds there. Otherwise
                 /// the caller moves on to the next alternative, checking the timeout first when
-                /// MatchHelpers.M is set.
+                /// MatchHelpers.HasTimeout is set.
                 /// </summary>
                 private bool TryAccept(ReadOnlySpan<char> input, int startingPos, int end)
                 {
-                    if (MatchHelpers.A(input, end))
+                    if (MatchHelpers.IsWordBoundary(input, end))
                     {
                         return Accept(startingPos, end);
                     }
 
-                    if (MatchHelpers.M) CheckTimeout();
+                    if (MatchHelpers.HasTimeout) CheckTimeout();
                     return false;
                 }
 
@@ -396,8 +396,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.D();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }
@@ -416,7 +416,7 @@ namespace App.Matching
                     while (TryFindNextPossibleStartingPosition(inputSpan) && (!TryMatchAtCurrentPosition(inputSpan) && runtextpos != inputSpan.Length))
                     {
                         runtextpos++;
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                     }
                 }
 
@@ -425,10 +425,10 @@ namespace App.Matching
                     var pos = runtextpos;
                     if ((uint)pos < (uint)input.Length)
                     {
-                        // IndexOfAny(MatchHelpers.t) jumps to the next candidate start. The loop
+                        // IndexOfAny(MatchHelpers.WhitespaceChars) jumps to the next candidate start. The loop
                         // below still requires char.IsWhiteSpace, so a candidate that fails it is
                         // skipped by moving one position on.
-                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.t);
+                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.WhitespaceChars);
                         if (i >= 0)
                         {
                             runtextpos = pos + i;
@@ -473,8 +473,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.d();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             // Two capture slots: group 0 holds the whole "(yyyy)" and group 1 holds the four year
             // characters alone.
@@ -495,7 +495,7 @@ namespace App.Matching
                     while (TryFindNextPossibleStartingPosition(inputSpan) && (!TryMatchAtCurrentPosition(inputSpan) && runtextpos != inputSpan.Length))
                     {
                         runtextpos++;
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                     }
                 }
 
@@ -506,7 +506,7 @@ namespace App.Matching
                     // tried.
                     if (pos <= input.Length - 6)
                     {
-                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.S);
+                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.ParenthesizedYearStartChars);
                         if (i >= 0)
                         {
                             runtextpos = pos + i;
@@ -613,8 +613,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.E();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 2;
         }
@@ -633,7 +633,7 @@ namespace App.Matching
                     while (TryFindNextPossibleStartingPosition(inputSpan) && (!TryMatchAtCurrentPosition(inputSpan) && runtextpos != inputSpan.Length))
                     {
                         runtextpos++;
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                     }
                 }
 
@@ -757,7 +757,7 @@ namespace App.Matching
                         }
 
                         UncaptureUntil(capturePosition);
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                         if (trailingStart >= pos)
                         {
                             UncaptureUntil(0);
@@ -780,7 +780,7 @@ namespace App.Matching
     }
 
     /// <summary>
-    /// Finds a four-digit year 19xx or 20xx with MatchHelpers.B before it and MatchHelpers.a after
+    /// Finds a four-digit year 19xx or 20xx with MatchHelpers.IsBoundaryBeforeWord before it and MatchHelpers.IsBoundaryAfterWord after
     /// it.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.RegularExpressions.Generator", "10.0.15.2326")]
@@ -790,8 +790,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.e();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }
@@ -810,7 +810,7 @@ namespace App.Matching
                     while (TryFindNextPossibleStartingPosition(inputSpan) && (!TryMatchAtCurrentPosition(inputSpan) && runtextpos != inputSpan.Length))
                     {
                         runtextpos++;
-                        if (MatchHelpers.M) CheckTimeout();
+                        if (MatchHelpers.HasTimeout) CheckTimeout();
                     }
                 }
 
@@ -820,7 +820,7 @@ namespace App.Matching
                     // Four characters are the least a match needs.
                     if (pos <= input.Length - 4)
                     {
-                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.r);
+                        var i = input.Slice(pos).IndexOfAny(MatchHelpers.YearStartDigits);
                         if (i >= 0)
                         {
                             runtextpos = pos + i;
@@ -838,9 +838,9 @@ namespace App.Matching
                     pos = runtextpos;
                     startingPos = pos;
                     ReadOnlySpan<char> inputSpan = input.Slice(pos);
-                    // MatchHelpers.B must hold at the start, and MatchHelpers.a just after the
+                    // MatchHelpers.IsBoundaryBeforeWord must hold at the start, and MatchHelpers.IsBoundaryAfterWord just after the
                     // four year characters; neither call moves pos.
-                    if (!MatchHelpers.B(input, pos))
+                    if (!MatchHelpers.IsBoundaryBeforeWord(input, pos))
                     {
                         return false;
                     }
@@ -867,7 +867,7 @@ namespace App.Matching
                         return false;
                     // Tested at pos + 2 because pos has not yet been advanced past the last two
                     // digits.
-                    if (!MatchHelpers.a(input, pos + 2))
+                    if (!MatchHelpers.IsBoundaryAfterWord(input, pos + 2))
                     {
                         return false;
                     }
@@ -890,8 +890,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.F();
             roptions = RegexOptions.None;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }
@@ -975,8 +975,8 @@ namespace App.Matching
         {
             pattern = Constants.FieldLabels.f();
             roptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-            ValidateMatchTimeout(MatchHelpers.ou);
-            internalMatchTimeout = MatchHelpers.ou;
+            ValidateMatchTimeout(MatchHelpers.MatchTimeout);
+            internalMatchTimeout = MatchHelpers.MatchTimeout;
             factory = new Factory();
             capsize = 1;
         }

@@ -6,7 +6,7 @@ using LorneLin.Core;
 namespace App.Matching;
 
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, MaxDepth = 32, DefaultBufferSize = 32 * 1024)]
-[JsonSerializable(typeof(ConnectionCredentials))]
+[JsonSerializable(typeof(ConnectionCredentials), TypeInfoPropertyName = "PortalLoginRequest")]
 [JsonSerializable(typeof(AuthChallenge))]
 [JsonSerializable(typeof(DeviceSyncRequest))]
 [JsonSerializable(typeof(DevicePlaylistRequest))]

@@ -34,6 +34,18 @@ public static partial class CatalogRules
         };
     }
 
+    /// <summary>Lower-cases a text and folds its accents and full-width forms, so "Ｃafé" gives "cafe".</summary>
+    public static string Fold(string value) {
+        string decomposed = value.Normalize(NormalizationForm.FormKD);
+        var folded = new StringBuilder(decomposed.Length);
+        foreach (char c in decomposed) {
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                folded.Append(char.ToLowerInvariant(c));
+        }
+
+        return folded.ToString().Normalize(NormalizationForm.FormC);
+    }
+
     /// <summary>Whether a title or its category carries an adult marker.</summary>
     public static bool IsAdult(string title, string category)
         => AdultMarker().IsMatch(Fold(title + ' ' + category));

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LorneLin.Api;
 
 namespace LorneLin.Core;
 
@@ -23,7 +22,18 @@ public sealed record DownloadedTitle(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ReviewedSource = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? StoreServerId = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool StoreFamilyVerified = false,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool StoreFilteredVerified = false);
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool StoreFilteredVerified = false)
+{
+    /// <summary>The profile the title was downloaded under; not written separately.</summary>
+    [JsonIgnore] public string UserId => ProfileId;
+
+    /// <summary>
+    /// The same download: the same id, or the same episode of the same series under the same profile.
+    /// </summary>
+    public bool Same(DownloadedTitle other) =>
+        Id == other.Id || ProfileId == other.ProfileId && Series is { } series && other.Series is { } theirs
+            && series.SeriesId == theirs.SeriesId && series.Episode.Id == theirs.Episode.Id;
+}
 
 public sealed record DownloadedEpisode(long SeriesId, string Name, string Category, Episode Episode);
 

@@ -17,6 +17,11 @@ namespace LorneLin.Core
         /// </summary>
         public string Key => $"{Kind}:{Id}";
         /// <summary>
+        /// The title folded the way search queries are (CatalogRules.Fold), for ordinal substring
+        /// matching.
+        /// </summary>
+        public string HaystackFolded => CatalogRules.Fold(Title);
+        /// <summary>
         /// Any kind besides Series and Movie shows as "Other".
         /// </summary>
         public string KindLabel => Kind switch

@@ -152,6 +152,12 @@ public sealed partial class HttpMediaConnection : IDisposable {
         }
     }
 
+    /// <summary>Reopens the resolved address at a byte position, keeping the length learned first.</summary>
+    private Task OpenPositionAsync(long position) {
+        CloseBody();
+        return OpenPositionAsync(_responseUri, position, _abortCts.Token, false);
+    }
+
     private async Task OpenPositionAsync(
         Uri uri,
         long rangeStart,

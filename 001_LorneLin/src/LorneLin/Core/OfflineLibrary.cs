@@ -46,6 +46,8 @@ public sealed class OfflineLibrary
         try { return File.Exists(path) && new FileInfo(path).Length == entry.Bytes ? path : null; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return null; }
     }
+    /// <summary>Whether the entry's file is present and complete on disk.</summary>
+    public bool HasLocalFile(DownloadedTitle entry) => LocalPath(entry) is not null;
     public void CleanInterruptedDownloads()
     {
         // The whole sweep holds the lock, so no download can reserve or publish while files are
@@ -256,7 +258,8 @@ public sealed class OfflineLibrary
     private async Task<HttpMediaConnection> OpenMediaAsync(SourceSession session, Uri url, CancellationToken token)
     {
         if (StoreContentPolicy.Enabled) session.EnsureAuthorized();
-        return await HttpMediaConnection.Connect(session, http, url, true, token, false);
+        // Ranged (noRange false): only a ranged open learns the total length the size checks need.
+        return await HttpMediaConnection.Connect(session, http, url, false, token, false);
     }
     /// <summary>
     /// Returns null when the title may be downloaded. A series needs a specific episode, and live

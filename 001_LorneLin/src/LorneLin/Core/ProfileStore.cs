@@ -14,4 +14,13 @@ public sealed record PlaybackBookmark(string ProfileId, string ItemKey, long? Ep
     }
 }
 
-public sealed record ProgressPoint(long Milliseconds, DateTimeOffset UpdatedAt, long Duration = 0L, PlaybackBookmark? Bookmark = null);
+public sealed record ProgressPoint(long Milliseconds, DateTimeOffset UpdatedAt, long Duration = 0L, PlaybackBookmark? Bookmark = null)
+{
+    /// <summary>The profile of the bookmark this point was saved under; null for a point without one.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? ProfileId => Bookmark?.ProfileId;
+
+    /// <summary>The catalogue key (e.g. "Movie:42") of the bookmarked title; null without a bookmark.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? Key => Bookmark?.ItemKey;
+}

@@ -23,11 +23,16 @@ public sealed class StoreFamilyProfileException : PlayerException
 {
     private readonly bool confirmedAllPlayback;
 
+    public StoreFamilyProfileException(bool confirmedAllPlayback = false)
+        : base("O perfil familiar desta fonte não permite a reprodução nesta edição.")
+        => this.confirmedAllPlayback = confirmedAllPlayback;
+
     internal bool ConfirmedIncompatible => confirmedAllPlayback;
 }
 
 public static partial class StoreContentPolicy
 {
+    internal const string DownloadsDirectory = "downloads";
     public const string BlockedMessage = "Conteúdo indisponível na edição da Microsoft Store.";
     /// <summary>
     /// While this is false, IsRestricted always returns false.

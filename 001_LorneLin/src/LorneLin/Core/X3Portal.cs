@@ -298,6 +298,19 @@ public sealed partial class X3Portal
             throw new StoreAdultSectionException();
         }
     }
+    /// <summary>
+    /// Asks the portal for the session's account and renews the session for as long as the licence
+    /// check allows; the check throws when it refuses.
+    /// </summary>
+    public async Task RenewAccessAsync(SourceSession session, CancellationToken token)
+    {
+        using var content = JsonContent.Create(new AuthChallenge(Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), session.ServerId),
+            DeviceJsonContext.Default.AuthChallenge);
+        using var document = await SendRequestAsync("access", content, token).ConfigureAwait(false);
+        var root = document.RootElement;
+        session.RenewAuthorization(AccessGuard.Authorize(JsonFetcher.GetPropertyOrDefault(root, "user_info"), session, edition,
+            JsonFetcher.GetTrimmedString(root, "profile", 240)));
+    }
     async Task<JsonDocument> SendRequestAsync(string endpoint, HttpContent content, CancellationToken token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, Constants.FieldLabels.fC() + endpoint) { Content = content };

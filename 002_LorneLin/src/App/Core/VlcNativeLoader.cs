@@ -15,7 +15,7 @@ internal static class VlcNativeLoader
         // The Lazy registers the resolver only once, and it must be registered before
         // Core.Initialize so libvlc imports go through the chosen library.
         if (OperatingSystem.IsLinux()) _ = ResolverRegistration.Value;
-        Core.Initialize();
+        LibVLCSharp.Shared.Core.Initialize();
     }
 
     private static readonly Lazy<nint> LibVlcHandle =

@@ -50,4 +50,32 @@ public sealed class DownloadJob : INotifyPropertyChanged
         set { if (failed == value) return; failed = value; PropertyChanged?.Invoke(this, new(nameof(Failed))); PropertyChanged?.Invoke(this, new(nameof(CancelLabel))); }
     }
     public string CancelLabel => Failed ? "Remove" : "Cancel";
+    /// <summary>
+    /// The library id this job saves under (OfflineLibrary.DownloadId), so a job and its finished
+    /// DownloadedTitle share one id.
+    /// </summary>
+    public string Id => OfflineLibrary.DownloadId(Session, Item, Episode);
+    public long ItemId => Item.Id;
+    /// <summary>Null for a movie, so movie jobs match only a null selected episode.</summary>
+    public long? EpisodeId => Episode?.Id;
+    /// <summary>The profile the job was queued under.</summary>
+    public string UserId => Session.ProfileId;
+    public bool IsFailed => Failed;
+    /// <summary>A started job holds its Request until RunDownloadAsync ends it.</summary>
+    public bool Running => Request is not null;
+    /// <summary>Waiting for a slot: neither started nor failed.</summary>
+    public bool Queued => Request is null && !Failed;
+    /// <summary>Queued or running, that is not failed.</summary>
+    public bool Active => !Failed;
+    /// <summary>
+    /// Ended: failed with no run in flight. Successful and cancelled runs leave the list instead.
+    /// </summary>
+    public bool Finished => Failed && Request is null;
+    /// <summary>Fraction written, 0 to 1, as the offline library reports it.</summary>
+    public double Progress
+    {
+        get => progress;
+        set { if (progress == value) return; progress = value; PropertyChanged?.Invoke(this, new(nameof(Progress))); }
+    }
+    double progress;
 }

@@ -19,7 +19,7 @@ namespace LorneLin.Desktop
 {
     public partial class MainWindow : Window
     {
-        private static class ViewBuilder
+        private static partial class ViewBuilder
         {
             // Catalogue card: cover area on top, title and status lines below.
             public static Control Build3(MainWindow root)

@@ -498,7 +498,7 @@ public partial class MainWindow : Window
         public bool IsClosing;
         public Uri? FallbackUri;
         public bool IsRetrying;
-        public App.Core.HttpMediaInput? Outcome;
+        public global::App.Core.HttpMediaInput? Outcome;
         public bool IsCancelled;
         public int HasOpened;
         public int HasStopped;

@@ -15,248 +15,134 @@ public partial class MainWindow : Window
 {
     private sealed partial class PlaybackContext
     {
-        [StructLayout(LayoutKind.Auto)]
-        private partial struct OpenPlaybackStateMachine : IAsyncStateMachine
+        /// <summary>
+        /// Decides what follows a failed, stalled or timed-out start: the fallback URI, one retry,
+        /// a software-decoding restart, or the overlay with a message. <paramref name="restart"/>
+        /// is set by the delayed retry and the start watchdog.
+        /// </summary>
+        internal async Task RunStartPlaybackAsync(bool restart)
         {
-            void IAsyncStateMachine.MoveNext()
+            PlaybackContext playback = this;
+            var context = playback.Context;
+            MainWindow window = context.Owner;
+            int step = -1;
+            long position = 0;
+            bool reading = false;
+            // Nothing is started if another player has replaced this one, this context is already
+            // closing, or the overlay is showing; step stays -1 and the task completes normally.
+            if (window._player == playback.Player && !playback.IsClosing && !window.VideoOverlayBorder.IsVisible)
             {
-                int current = State59;
-                PlaybackContext playback = Owner;
-                try
+                // A fallback URI takes precedence over any retry, but only while the video border
+                // is visible; step 0 plays it from position 0.
+                if (playback.FallbackUri != null && window.VideoBorder.IsVisible)
                 {
-                    var context = playback.Context;
-                    MainWindow window = context.Owner;
-                    int step = current;
-                    long position = 0;
-                    bool reading = false;
-                    // A state outside 0..2 means a fresh run, so the decision runs only then; a
-                    // resumed run has current equal to step and skips straight to collecting the
-                    // started task.
-                    if (current < 0 || current > 2)
-                    {
-                        step = -1;
-                        // Nothing is started if another player has replaced this one, this context
-                        // is already closing, or the overlay is showing; step stays -1 and the
-                        // task completes normally.
-                        if (window._player == playback.Player && !playback.IsClosing && !window.VideoOverlayBorder.IsVisible)
-                        {
-                            // A fallback URI takes precedence over any retry, but only while the
-                            // video border is visible; step 0 plays it from position 0.
-                            if (playback.FallbackUri != null && window.VideoBorder.IsVisible)
-                            {
-                                // Setting IsClosing makes the guard above fail for any later run
-                                // on this same context.
-                                playback.IsClosing = true;
-                                step = 0;
-                            }
-                            else
-                            {
-                                bool canRetry = playback.IsRetrying && playback.Outcome != null && window.VideoBorder.IsVisible;
-                                reading = playback.IsCancelled && playback.Outcome?.Failure == null &&
-                                    MainWindow.IsMediaReading(playback.Player, playback.Outcome);
-                                // A retry happens at most once, because context.IsRetry blocks a
-                                // second. It fires on Restart, on media still reading, or on an
-                                // IO, HTTP or cancellation failure.
-                                bool retry = canRetry && !context.IsRetry &&
-                                    (Restart || reading || playback.Outcome?.Failure is IOException or HttpRequestException
-                                        or OperationCanceledException);
-                                if (retry)
-                                {
-                                    playback.IsClosing = true;
-                                    // A positive pending seek wins over the stored position:
-                                    // pending seek 0 with Position3 120000 resumes at 120000.
-                                    position = window._pendingSeek > 0 ? window._pendingSeek : playback.Position3;
-                                    step = 1;
-                                }
-                                else if (Restart)
-                                {
-                                    // A restart that cannot retry calls A on the outcome and
-                                    // resets the view with text chosen by HasError.
-                                    playback.Outcome?.A();
-                                    window.ResetPlaybackView(context.HasError ? StringTable.CachedText1471() :
-                                        StringTable.CachedText1470(), true);
-                                }
-                                else if (reading && !canRetry)
-                                {
-                                    playback.IsClosing = true;
-                                    // After an error playback restarts at 0. Otherwise it resumes
-                                    // at the later of pending seek and player time, so pending
-                                    // seek 0 with Time 45000 gives 45000.
-                                    position = context.HasError ? 0L :
-                                        Math.Max(window._pendingSeek, playback.Player.Time);
-                                    step = 2;
-                                }
-                                else
-                                {
-                                    // The view gets a friendly message only when the outcome
-                                    // carries a failure, otherwise null.
-                                    window.ResetPlaybackView(playback.Outcome?.Failure is { } failure ?
-                                        MainWindow.Friendly(failure, StringTable.Oi()) : null, true);
-                                }
-                            }
-                        }
-                    }
-
-                    if (step >= 0)
-                    {
-                        try
-                        {
-                            TaskAwaiter pending;
-                            if (current != step)
-                            {
-                                // Step 0 passes no title key or bookmark; step 1 passes the
-                                // bookmark but no item; step 2 passes both.
-                                Task start = step switch
-                                {
-                                    0 => window.StartPlaybackImplAsync(context.Title3, playback.FallbackUri!, null,
-                                        true, context.AutoPlay, 0L, null, context.Item,
-                                        true, false, false, false),
-                                    1 => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, false,
-                                        context.AutoPlay || reading, position, context.Bookmark, null, true, true, !reading, true),
-                                    _ => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, context.HasError,
-                                        true, position, context.Bookmark, context.Item, true, false, false, context.IsResumed),
-                                };
-                                pending = start.GetAwaiter();
-                                if (!pending.IsCompleted)
-                                {
-                                    // The state is stored as the step, so the next MoveNext sees
-                                    // current == step and takes the resume branch.
-                                    State59 = step;
-                                    awaiter = pending;
-                                    Builder.AwaitUnsafeOnCompleted(ref pending, ref this);
-                                    return;
-                                }
-                            }
-                            else
-                            {
-                                pending = awaiter;
-                                awaiter = default;
-                                State59 = -1;
-                            }
-                            // A failed start is rethrown here and caught below, so it reaches the
-                            // status bar instead of faulting this task.
-                            pending.GetResult();
-                        }
-                        catch (Exception error)
-                        {
-                            // The fallback text is chosen by which start failed.
-                            window.Status(MainWindow.Friendly(error, step switch
-                            {
-                                0 => StringTable.CachedText1468(),
-                                1 => StringTable.CachedText1469(),
-                                _ => StringTable.OI(),
-                            }));
-                        }
-                    }
+                    // Setting IsClosing makes the guard above fail for any later run on this same
+                    // context.
+                    playback.IsClosing = true;
+                    step = 0;
                 }
-                catch (Exception exception)
+                else
                 {
-                    // Only failures outside the inner catch fault the task; -2 marks it finished
-                    // either way.
-                    State59 = -2;
-                    Builder.SetException(exception);
-                    return;
-                }
-                State59 = -2;
-                Builder.SetResult();
-            }
-
-            [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-            {
-                Builder.SetStateMachine(stateMachine);
-            }
-        }
-
-        [StructLayout(LayoutKind.Auto)]
-        private struct DelayedRetryStateMachine : IAsyncStateMachine
-        {
-            public int state;
-            public AsyncTaskMethodBuilder builder;
-            public PlaybackContext owner;
-            private TaskAwaiter awaiter;
-            void IAsyncStateMachine.MoveNext()
-            {
-                int current = state;
-                PlaybackContext playback = owner;
-                try
-                {
-                    TaskAwaiter pending;
-                    // State 1 means resuming after the restart call; state 0 means resuming after
-                    // the delay.
-                    if (current == 1)
+                    bool canRetry = playback.IsRetrying && playback.Outcome != null && window.VideoBorder.IsVisible;
+                    reading = playback.IsCancelled && playback.Outcome?.Failure == null &&
+                        MainWindow.IsMediaReading(playback.Player, playback.Outcome);
+                    // A retry happens at most once, because context.IsRetry blocks a second. It
+                    // fires on restart, on media still reading, or on an IO, HTTP or cancellation
+                    // failure.
+                    bool retry = canRetry && !context.IsRetry &&
+                        (restart || reading || playback.Outcome?.Failure is IOException or HttpRequestException
+                            or OperationCanceledException);
+                    if (retry)
                     {
-                        pending = awaiter;
-                        awaiter = default;
-                        state = -1;
-                        pending.GetResult();
+                        playback.IsClosing = true;
+                        // A positive pending seek wins over the stored position: pending seek 0
+                        // with Position3 120000 resumes at 120000.
+                        position = window._pendingSeek > 0 ? window._pendingSeek : playback.Position3;
+                        step = 1;
+                    }
+                    else if (restart)
+                    {
+                        // A restart that cannot retry stops the input's reads and resets the view
+                        // with text chosen by HasError.
+                        playback.Outcome?.CancelRead();
+                        window.ResetPlaybackView(context.HasError ? StringTable.CachedText1471() :
+                            StringTable.CachedText1470(), true);
+                    }
+                    else if (reading && !canRetry)
+                    {
+                        playback.IsClosing = true;
+                        // After an error playback restarts at 0. Otherwise it resumes at the later
+                        // of pending seek and player time, so pending seek 0 with Time 45000 gives
+                        // 45000.
+                        position = context.HasError ? 0L :
+                            Math.Max(window._pendingSeek, playback.Player.Time);
+                        step = 2;
                     }
                     else
                     {
-                        try
-                        {
-                            if (current != 0)
-                            {
-                                // The 15 second wait uses the shutdown token, so closing the
-                                // window ends it early.
-                                pending = Task.Delay(TimeSpan.FromSeconds(15), playback.Context.Owner.ShutdownCancel.Token).GetAwaiter();
-                                if (!pending.IsCompleted)
-                                {
-                                    state = 0;
-                                    awaiter = pending;
-                                    builder.AwaitUnsafeOnCompleted(ref pending, ref this);
-                                    return;
-                                }
-                            }
-                            else
-                            {
-                                pending = awaiter;
-                                awaiter = default;
-                                state = -1;
-                            }
-                            pending.GetResult();
-                        }
-                        catch (OperationCanceledException)
-                        {
-                            // Cancellation during the wait completes the task successfully rather
-                            // than faulting it.
-                            state = -2;
-                            builder.SetResult();
-                            return;
-                        }
-
-                        MainWindow window = playback.Context.Owner;
-                        // After the wait the restart happens only if the same player is still
-                        // active and the video border is visible.
-                        if (window._player == playback.Player && window.VideoBorder.IsVisible)
-                        {
-                            pending = playback.RunStartPlaybackAsync(true).GetAwaiter();
-                            if (!pending.IsCompleted)
-                            {
-                                state = 1;
-                                awaiter = pending;
-                                builder.AwaitUnsafeOnCompleted(ref pending, ref this);
-                                return;
-                            }
-                            pending.GetResult();
-                        }
+                        // The view gets a friendly message only when the outcome carries a
+                        // failure, otherwise null.
+                        window.ResetPlaybackView(playback.Outcome?.Failure is { } failure ?
+                            MainWindow.Friendly(failure, StringTable.Oi()) : null, true);
                     }
                 }
-                catch (Exception exception)
-                {
-                    state = -2;
-                    builder.SetException(exception);
-                    return;
-                }
-
-                state = -2;
-                builder.SetResult();
             }
 
-            [DebuggerHidden]
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            if (step >= 0)
             {
-                builder.SetStateMachine(stateMachine);
+                try
+                {
+                    // Step 0 passes no title key or bookmark; step 1 passes the bookmark but no
+                    // item; step 2 passes both.
+                    await (step switch
+                    {
+                        0 => window.StartPlaybackImplAsync(context.Title3, playback.FallbackUri!, null,
+                            true, context.AutoPlay, 0L, null, context.Item,
+                            true, false, false, false),
+                        1 => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, false,
+                            context.AutoPlay || reading, position, context.Bookmark, null, true, true, !reading, true),
+                        _ => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, context.HasError,
+                            true, position, context.Bookmark, context.Item, true, false, false, context.IsResumed),
+                    });
+                }
+                catch (Exception error)
+                {
+                    // A failed start reaches the status bar instead of faulting this task. The
+                    // fallback text is chosen by which start failed.
+                    window.Status(MainWindow.Friendly(error, step switch
+                    {
+                        0 => StringTable.CachedText1468(),
+                        1 => StringTable.CachedText1469(),
+                        _ => StringTable.OI(),
+                    }));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gives the fallback source its chance when the first one has shown no picture after 15
+        /// seconds.
+        /// </summary>
+        internal async Task RetryAfterDelayAsync()
+        {
+            try
+            {
+                // The 15 second wait uses the shutdown token, so closing the window ends it early.
+                await Task.Delay(TimeSpan.FromSeconds(15), Context.Owner.ShutdownCancel.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancellation during the wait completes the task successfully rather than
+                // faulting it.
+                return;
+            }
+
+            MainWindow window = Context.Owner;
+            // After the wait the restart happens only if the same player is still active and the
+            // video border is visible.
+            if (window._player == Player && window.VideoBorder.IsVisible)
+            {
+                await RunStartPlaybackAsync(true);
             }
         }
     }
@@ -697,19 +583,5 @@ public partial class MainWindow : Window
         {
             return reminder.Key == MatchReminder.KeyFor(Event);
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct BoolResultStateMachine : IAsyncStateMachine
-    {
-        public int State60;
-        public AsyncTaskMethodBuilder<bool?> Builder;
-        public string ConfirmLabel;
-        public bool Flag;
-        public string Key;
-        public string Label2;
-        public string Body;
-        public MainWindow Owner;
-        private TaskAwaiter<bool?> DialogAwaiter;
     }
 }

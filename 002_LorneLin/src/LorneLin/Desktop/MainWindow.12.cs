@@ -59,6 +59,27 @@ public partial class MainWindow : Window {
         }
     }
 
+    /// <summary>
+    /// The shutdown the closing handler waits for: cancels everything linked to ShutdownCancel,
+    /// lets running downloads end (they clean their partial files), stops playback, which saves
+    /// its progress, and saves the local state.
+    /// </summary>
+    private async Task InitializeAsync() {
+        _authorizationTimer.Stop();
+        _updateTimer.Stop();
+        _storageTimer.Stop();
+        _pairingTimer.Stop();
+        ConnectionCancel?.Cancel();
+        ShutdownCancel.Cancel();
+        Task[] downloads = Downloads.Select(job => job.Completion?.Task).OfType<Task>().ToArray();
+        await Task.WhenAll(downloads);
+        StopPlayer(false);
+        if (_playerStop is { } stopping) {
+            await stopping;
+        }
+        SaveLocalState();
+    }
+
     private async void RefreshCatalogMetadataAsync() {
         StopPlayer(false);
         // The tick value is captured before waiting. If playback restarts while the stop finishes,
@@ -69,8 +90,8 @@ public partial class MainWindow : Window {
             return;
         }
 
-        ReloadCatalogAsync(false);
-        if (ChannelGrid.IsVisible && !IsFilmography && ActiveLibraryFilter is LibraryFilter.CloudLibrary or LibraryFilter.Downloads) {
+        QueueNextSmartDownloadAsync(false);
+        if (ChannelGrid.IsVisible && !IsFilmography && ActiveLibraryFilter is LibraryFilter.Continue or LibraryFilter.Recent) {
             RenderCatalog(false);
         }
         if (ListBorder.IsVisible) {

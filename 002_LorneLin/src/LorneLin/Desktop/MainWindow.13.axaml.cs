@@ -8,6 +8,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace LorneLin.Desktop;
 

@@ -141,7 +141,7 @@ namespace LorneLin.Desktop
                     {
                         foreach (var item in GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)))
                         {
-                            if (_knownDetails.TryGetValue(item.Key, out var known) && emptyIndex.Match(item, known) == CreditMatch.Exact)
+                            if (_knownDetails.TryGetValue(item.Key, out var known) && emptyIndex.Match(item, known) == CreditMatch.Confirmed)
                                 refresher.ItemsByKey[item.Key] = item;
                         }
                         refresher.Rebuild();
@@ -193,7 +193,7 @@ namespace LorneLin.Desktop
                                     continue;
                                 var item = page[position];
                                 CacheDetails(item, result);
-                                if (_local.Allows(result.Adult) && builder.Index.Match(item, result) == CreditMatch.Exact)
+                                if (_local.Allows(result.Adult) && builder.Index.Match(item, result) == CreditMatch.Confirmed)
                                     refresher.ItemsByKey[item.Key] = item;
                             }
                             refresher.Rebuild();

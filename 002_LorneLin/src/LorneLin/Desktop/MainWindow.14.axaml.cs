@@ -14,7 +14,7 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow : Window
 {
-    private class ViewBuilder
+    private partial class ViewBuilder
     {
         public static object BuildEmptyPanel2(IServiceProvider serviceProvider)
         {
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             button.Bind(Control.TagProperty, new Binding("Item"));
             if (owner is not null)
             {
-                button.AddHandler(Button.ClickEvent, owner.OnAppearingAsync, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+                button.AddHandler(Button.ClickEvent, owner.ChooseCard, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             }
             button.Bind(AutomationProperties.NameProperty, new Binding("Item.Title"));
             button.Bind(ToolTip.TipProperty, new Binding("Item.Title"));
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             var coverHost = new Grid { Height = 22 };
             layout.Children.Add(coverHost);
 
-            var placeholder = new Path();
+            var placeholder = new Avalonia.Controls.Shapes.Path();
             coverHost.Children.Add(placeholder);
             placeholder.Classes.Add(StringTable.GetString671());
             placeholder.Data = owner?.FindResource(StringTable.GetString673()) as Geometry;

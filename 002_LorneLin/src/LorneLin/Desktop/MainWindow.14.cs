@@ -145,7 +145,7 @@ public partial class MainWindow : Window
     {
         if (_session is not { } session || CurrentLibrary is not { } library) return;
         var kind = CurrentKind;
-        var names = _catalog.In(kind).Where(x => HarborCatalog.IsAdult(x.Category)).Select(x => HarborCatalog.CategoryDisplayName(kind, x.Category)).Distinct().OrderBy(x => x, _languageComparer).ToArray();
+        var names = _catalog.In(kind).Where(x => _local.Allows(x.Adult)).Select(x => x.Category).Distinct().OrderBy(x => x, _languageComparer).ToArray();
         // No dialog opens when this kind has no matching categories.
         if (names.Length == 0) return;
 
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
             if (box.IsChecked == true) library.HiddenCategories.Remove(key);
             else library.HiddenCategories.Add(key);
         }
-        RestoreCardFocus(null);
+        UpdateSectionHeaders(null);
         PopulateGroups((QualityCombo.SelectedItem as CategoryItem)?.Name);
         RenderCatalog(true);
         Status(StringTable.CachedText1222());

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using LibVLCSharp.Shared;
+using App.Resources;
 using LorneLin.Core;
 namespace LorneLin.Desktop;
 
@@ -65,7 +66,7 @@ public partial class MainWindow : Window
         // Built from the lookup title, or the plain title when that is empty. The year is appended
         // only when it is four characters long and not already part of that text.
         preview ??= new Uri("https://www.youtube.com/results?search_query=" + Uri.EscapeDataString(year
-            + (detail.Year.Length == 4 && !year.Contains(detail.Year, StringComparison.Ordinal) ? Genuine.Space + detail.Year : Received.Empty)
+            + (detail.Year.Length == 4 && !year.Contains(detail.Year, StringComparison.Ordinal) ? Received.Space + detail.Year : Received.Empty)
             + " " + Received.Trailer + Received.Space + Received.Official));
         // The link is opened only if the session permits this address.
         if (!session.AllowsArtwork(preview)) return;
@@ -120,7 +121,7 @@ public partial class MainWindow : Window
                 var stream = session.Play(item, _local.Preferences.LiveFormat, episode);
                 if (ViewCombo.ItemsSource is SeasonGroup[] seasons)
                 {
-                    var season = seasons.FirstOrDefault(group => group.Season == episode.Season);
+                    var season = seasons.FirstOrDefault(group => group.Number == episode.Season);
                     if (season is not null)
                     {
                         // The flag is raised around the programmatic selection so code that checks
@@ -128,7 +129,7 @@ public partial class MainWindow : Window
                         IsFilterChanging = true;
                         ViewCombo.SelectedItem = season;
                         IsFilterChanging = false;
-                        ShowSeasonEpisodes(season, episode.Id);
+                        ShowSeason(season, episode.Id);
                     }
                 }
                 var bookmark = CreateBookmark(session.ProfileId, item, episode, _playbackBookmark?.Adult ?? false);
@@ -149,7 +150,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task PlayCatalogItemAsync(CatalogItem item, Episode? episode, long? startOffset)
+    private async Task PlayCatalogItemAsync(CatalogItem item, Episode? episode, long? startOffset = null)
     {
         var session = _session;
         if (session is null || !_local.Allows(item.Adult || (SelectedDetails?.Adult ?? false))) return;
@@ -204,4 +205,38 @@ public partial class MainWindow : Window
             CountdownButton.IsEnabled = true;
         }
     }
+}
+
+/// <summary>
+/// Plain texts of the trailer, restart, downloaded-title, next-episode and storage actions. The
+/// storage section is the downloads view, so it is the same value ShowView receives for it.
+/// </summary>
+static class Received
+{
+    public const string Empty = "";
+    public const string Space = " ";
+    public const string TitleSeparator = " · ";
+    public const string Loading = "Loading…";
+    public const string WatchPreview = "Watch trailer";
+    public const string PreviewTilde = "Trailer ~";
+    public const string PreviewNoLongerAvailable = "The trailer is no longer available.";
+    public const string PreviewNotFound = "No trailer was found.";
+    public const string PreviewNotStarted = "The trailer could not be opened.";
+    public const string Trailer = "trailer";
+    public const string Official = "official";
+    public const string CancellingBeforeRestart = "Cancelled for the restart.";
+    public const string DownloadUnavailable = "The downloaded file is no longer available.";
+    public const string CouldNotPlay = "The download could not be played.";
+    public const string TitleCouldNotPlay = "The title could not be played.";
+    public const string NextEpisodeFailed = "The next episode could not be played.";
+    public static string StorageSection => StringTable.GetString110();
+    public const string StorageUnreadable = "The storage could not be read.";
+    public const string AtLeast = "at least ";
+    public const string AvailablePrefix = "";
+    public const string PercentFormat = "0";
+    public const string AvailableSuffix = "% free";
+    public const string UsableOpen = " (";
+    public const string UsableClose = " usable)";
+    public const string SizeStillCounting = " · downloads still being counted";
+    public const string BelowReserve = "Free space is below the recommended reserve.";
 }

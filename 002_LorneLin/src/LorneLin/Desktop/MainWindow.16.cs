@@ -6,8 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LorneLin.Core;
-using LorneLin.Core.Portal;
-using LorneLin.Core.Security;
 using System;
 using System.Collections.Generic;
 using System.IO;

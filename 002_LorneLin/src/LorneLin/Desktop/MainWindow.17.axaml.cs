@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Path = Avalonia.Controls.Shapes.Path;
 using LorneLin.Core;
 
 namespace LorneLin.Desktop;

@@ -26,7 +26,9 @@ public partial class MainWindow : Window
         CancellationToken token = cancellation.Token;
         string? message = null;
         bool mediaUnavailable = false;
-        Progress<double>? progress = new(value => job.Progress = value);
+        DownloadJobHandler handler = new() { Job = job, Cancellation = cancellation, Token = token, Owner = this };
+        // The handler writes the percentage into the job's note, which the download list shows.
+        Progress<double>? progress = new(value => { job.Progress = value; handler.OnProgress(value); });
         try
         {
             if (job.Automatic)
@@ -85,8 +87,8 @@ public partial class MainWindow : Window
         {
             // A catalog option is offered only for an unavailable show whose id is still in the
             // show catalog.
-            bool offerCatalog = mediaUnavailable && job.Item.Kind == MediaKind.Show
-                && GetCatalogItems(MediaKind.Show).Any(item => item.Id == job.Item.Id);
+            bool offerCatalog = mediaUnavailable && job.Item.Kind == MediaKind.Series
+                && GetCatalogItems(MediaKind.Series).Any(item => item.Id == job.Item.Id);
             if (offerCatalog) message += StringTable.CachedText1280();
             // A false result switches to search with the title filled in, but only while the same
             // session is active and the device grid is hidden.
@@ -285,6 +287,98 @@ public partial class MainWindow : Window
         };
         await dialog.ShowDialog(this);
     }
+    private void ShowChromecast(object? sender, RoutedEventArgs e) => ShowChromecastGuide();
+
+    /// <summary>
+    /// Opens one paired playlist from the pairing screen. While it opens, SignInCancel lets the
+    /// pairing cancel button stop it; a refusal or failure is shown in the hint line.
+    /// </summary>
+    private async Task LoadPlaylistAsync(PairedPlaylist playlist)
+    {
+        if (SignInCancel is not null)
+            return;
+        using CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+        SignInCancel = cancellation;
+        UpdatePairingButtons();
+        try
+        {
+            if (await OpenPlaylistAsync(playlist, cancellation.Token) is { } message)
+                HintText.Text = message;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            SignInCancel = null;
+            UpdatePairingButtons();
+        }
+    }
+
+    /// <summary>The pairing screen's open button: opens the playlist chosen in the list, or cancels the opening one.</summary>
+    private async void OnOpenSelectedPlaylistClick(object? sender, RoutedEventArgs e)
+    {
+        if (SignInCancel is { } opening)
+        {
+            opening.Cancel();
+            return;
+        }
+        if (SortCombo.SelectedItem is PairedPlaylist playlist)
+            await LoadPlaylistAsync(playlist);
+    }
+
+    /// <summary>
+    /// Shows the provider contact for this device (brand and WhatsApp), refreshed from the portal
+    /// while the dialog is open. Closing the dialog cancels the refresh.
+    /// </summary>
+    private async void ShowPairingDialog()
+    {
+        if (_device is null)
+            LoadDeviceIdentity();
+        if (_device is not { } device || ContactCache is not { } cache || _portal is not { } portal)
+            return;
+        using CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+        PairingDialogContext context = new() { Owner = this, Contact = cache.Current, Cancellation = cancellation };
+        context.ContactText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        context.WhatsAppButton = new Button { Content = "WhatsApp", Classes = { StringTable.GetString292() }, MinHeight = 42 };
+        Button closeButton = new() { Content = StringTable.CachedText1196(), Classes = { StringTable.GetString659() }, MinHeight = 42 };
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        buttons.Children.Add(context.WhatsAppButton);
+        buttons.Children.Add(closeButton);
+        StackPanel body = new() { Spacing = 14 };
+        body.Children.Add(new SelectableTextBlock { Text = device.Mac + Environment.NewLine + device.Key, FontFamily = FontFamily.Parse("monospace") });
+        body.Children.Add(context.ContactText);
+        body.Children.Add(buttons);
+        context.Dialog = new Window
+        {
+            Title = context.ContactText.Text,
+            Width = 460,
+            SizeToContent = SizeToContent.Height,
+            CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Classes = { StringTable.GetString638() },
+            FontSize = FontSize,
+            Content = new Border { Padding = new Thickness(24), Child = body }
+        };
+        context.WhatsAppButton.Click += context.OnWhatsAppClicked;
+        closeButton.Click += context.OnCloseClicked;
+        context.Dialog.Closed += context.OnCancelRequested;
+        context.Dialog.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape)
+                context.Dialog.Close();
+        };
+        context.RefreshContactText();
+        Task shown = context.Dialog.ShowDialog(this);
+        SubscriptionContact? refreshed = await portal.RefreshContactAsync(device.Mac, device.Key, device.Token, cache, cancellation.Token);
+        if (!cancellation.IsCancellationRequested)
+        {
+            context.Contact = refreshed;
+            context.RefreshContactText();
+        }
+        await shown;
+    }
+
     private async void OpenPlaylistPicker()
     {
         // Only one picker is open at a time. A repeat call activates the existing one.
@@ -296,7 +390,7 @@ public partial class MainWindow : Window
         // Loads the device identity so the picker receives it.
         if (_device is null)
             LoadDeviceIdentity();
-        PlaylistPickerWindow picker = new(PairedPlaylists, GetActiveSessionId, _device, LoadPairedPlaylistsAsync, SwitchPlaylistAsync);
+        PlaylistPickerWindow picker = new(PairedPlaylists, GetActiveSessionId, _device, LoadPairedPlaylistsAsync, OpenPlaylistAsync);
         PlaylistPicker = picker;
         try
         {

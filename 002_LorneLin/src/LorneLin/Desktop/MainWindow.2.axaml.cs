@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         // order.
         return LanguageCombo.SelectedIndex switch
         {
-            1 => items.OrderBy(v => v.Name, _languageComparer),
+            1 => items.OrderBy(v => v.Title, _languageComparer),
             2 => items.OrderByDescending(v => v.AddedAt),
             _ => items
         };
@@ -56,7 +56,9 @@ public partial class MainWindow : Window
 
     private void MarkResumePoints(string profileId, CatalogItem[] items)
     {
-        var progressPoints = new Dictionary<string, ProgressPoint>(StringComparer.Ordinal);
+        ProgressIndex progressPoints;
+        progressPoints.ProgressPoints = new Dictionary<string, ProgressPoint>(StringComparer.Ordinal);
+        progressPoints.Key = profileId;
         foreach (var (key, point) in _local.Preferences.Progress)
         {
             // Progress under 10000 ms, that is 10 seconds, does not count; UpdateEpisodeDetails
@@ -66,19 +68,19 @@ public partial class MainWindow : Window
             {
                 // Bookmarked progress counts only for this profile and only where its adult flag
                 // is allowed.
-                if (bookmark.ProfileId == profileId && _local.Allows(bookmark.Adult)) RestoreBookmarkIfNewer(bookmark, point, progressPoints);
+                if (bookmark.ProfileId == profileId && _local.Allows(bookmark.Adult)) RestoreBookmarkIfNewer(bookmark, point, ref progressPoints);
             }
-            else progressPoints[key] = point;
+            else progressPoints.ProgressPoints[key] = point;
         }
-        if (progressPoints.Count == 0) return;
+        if (progressPoints.ProgressPoints.Count == 0) return;
 
         foreach (var item in items)
         {
             if (item.Kind == MediaKind.Movie)
-                RestoreBookmark(new PlaybackBookmark(profileId, item.Key, null, null, null, false), progressPoints);
+                RestoreBookmark(new PlaybackBookmark(profileId, item.Key, null, null, null, false), ref progressPoints);
             else if (_knownDetails.TryGetValue(item.Key, out var details) && _local.Allows(details.Adult))
                 foreach (var episode in details.Episodes)
-                    RestoreBookmark(CreateBookmark(profileId, item, episode), progressPoints);
+                    RestoreBookmark(CreateBookmark(profileId, item, episode), ref progressPoints);
         }
     }
     private static PlaybackBookmark CreateBookmark(string profileId, CatalogItem item, Episode? episode, bool expectedAdult = false) =>
@@ -110,7 +112,7 @@ public partial class MainWindow : Window
         foreach (var card in CatalogCards.Where(c => c.Item.Key == item.Key)) card.IsFavorite = added;
         ResetRefreshTimer();
         // Only the Favorites view needs a full render, so a removed title leaves the grid.
-        if (!IsFilmography && ActiveLibraryFilter == LibraryFilter.Favorites) RenderCatalog(focusGrid: false);
+        if (!IsFilmography && ActiveLibraryFilter == LibraryFilter.Favorites) RenderCatalog(resetScroll: false);
         Status(added ? StringTable.GetString248() : StringTable.GetString247());
         SaveLocalState();
     }
@@ -121,8 +123,8 @@ public partial class MainWindow : Window
         {
             // Renders only when a channel play changed the stored list and the Recent view is
             // showing.
-            if (_local.RememberRecent(session.ProfileId, kind, targetKey) && kind == MediaKind.Channel && ActiveLibraryFilter == LibraryFilter.Recent)
-                RenderCatalog(focusGrid: false);
+            if (_local.RememberRecent(session.ProfileId, kind, targetKey) && kind == MediaKind.Live && ActiveLibraryFilter == LibraryFilter.Recent)
+                RenderCatalog(resetScroll: false);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { Status(StringTable.GetString249()); }
     }
@@ -210,7 +212,7 @@ public partial class MainWindow : Window
     private void OnNextEpisodeRequested(object? sender, RoutedEventArgs e)
     {
         if (GetNextEpisode() is not { } next || ViewCombo.ItemsSource is not SeasonGroup[] seasons) return;
-        var season = seasons.First(s => s.Season == next.Season);
+        var season = seasons.First(s => s.Number == next.Season);
         // Suppresses the selection handler so ShowSeason runs once, with the next episode
         // selected.
         IsFilterChanging = true;
@@ -383,7 +385,7 @@ public partial class MainWindow : Window
 
     private TimeSpan GuideCacheLifetime => TimeSpan.FromMinutes(_local.Budget.GuideLifetimeMinutes);
 
-    private bool IsLiveWorkspace => CurrentKind == StringTable.GetString252() && _session is not null;
+    private bool IsLiveWorkspace => PendingQuery == StringTable.GetString252() && _session is not null;
 
     private void SubscribeGuideTimer()
     {
@@ -393,7 +395,7 @@ public partial class MainWindow : Window
     private CatalogItem? FindNextRecentChannel()
     {
         if (CurrentLibrary is not { } library) return null;
-        var channels = GetCatalogItems(MediaKind.Channel);
+        var channels = GetCatalogItems(MediaKind.Live);
         foreach (var key in library.RecentChannels)
             if (key != NowPlayingItem?.Key && channels.FirstOrDefault(item => item.Key == key) is { } recent) return recent;
         return null;
@@ -424,7 +426,7 @@ public partial class MainWindow : Window
     {
         if (NowPlayingItem is not { } channel) return;
         _livePlaying = true;
-        RememberRecentPlay(MediaKind.Channel, channel.Key);
+        RememberRecentPlay(MediaKind.Live, channel.Key);
         UpdateSelectedCard();
         RefreshLiveControls();
         UpdateVideoSize(player);

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             MediaKind.Movie => _catalog with { Movies = items },
             _ => _catalog with { Series = items }
         };
-        RestoreCardFocus(kind);
+        UpdateSectionHeaders(kind);
         ResetRefreshTimer();
         if (kind == MediaKind.Live && PendingQuery == StringTable.GetString113() && _sports.Length > 0)
         {

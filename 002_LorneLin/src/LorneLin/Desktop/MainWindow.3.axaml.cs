@@ -292,6 +292,21 @@ public partial class MainWindow : Window
         _pairingTimer.Tick += OnNextEpisodeAsync;
         Opened += OnPlaybackTickAsync;
     }
+    /// <summary>
+    /// The pairing timer re-syncs the paired playlists; RefreshPairingAsync skips the sync unless
+    /// the pairing view shows and nothing else is running.
+    /// </summary>
+    private async void OnNextEpisodeAsync(object? sender, EventArgs e) => await RefreshPairingAsync(false, false);
+    /// <summary>
+    /// Once the window is open the paired playlists are synced with their status shown, the
+    /// remembered playlist is loaded, and the periodic sync starts.
+    /// </summary>
+    private async void OnPlaybackTickAsync(object? sender, EventArgs e)
+    {
+        Opened -= OnPlaybackTickAsync;
+        _pairingTimer.Start();
+        await RefreshPairingAsync(true, true);
+    }
     void LoadDeviceIdentity()
     {
         try
@@ -302,7 +317,7 @@ public partial class MainWindow : Window
             InfoText.Text = _device.Key;
             SidebarPanel.IsVisible = true;
         }
-        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or Win32Exception or JsonException or PlatformNotSupportedException or CryptographicException)
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or Win32Exception or JsonException or PlatformNotSupportedException or CryptographicException or FormatException)
         {
             HintText.Text = StringTable.GetString291();
         }

@@ -256,7 +256,7 @@ public partial class MainWindow : Window
         var filter = new CatalogFilter { HideAdult = _local.ParentalEnabled };
         filter.ExcludedCategories = CurrentLibrary?.HiddenCategories.ToHashSet(StringComparer.Ordinal);
         filter.HiddenKeys = filter.HideAdult
-            ? _knownDetails.Where(pair => pair.Value.IsAdult).Select(pair => pair.Key).ToHashSet(StringComparer.Ordinal)
+            ? _knownDetails.Where(pair => pair.Value.Adult).Select(pair => pair.Key).ToHashSet(StringComparer.Ordinal)
             : null;
         return filter.IsVisible;
     }

@@ -14,9 +14,9 @@ public partial class MainWindow
 {
     void InitializeBindings()
     {
-        ChannelDownButton.Bind(ContentControl.ContentProperty, new Binding(nameof(SectionItem.Content)) { Source = QueueButton });
-        ChannelDownButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(SectionItem.IsEnabled)) { Source = QueueButton });
-        ScrubSlider.Bind(Slider.ValueProperty, new Binding(nameof(Volume)) { Source = BufferSlider, Mode = BindingMode.TwoWay });
+        ChannelDownButton.Bind(ContentControl.ContentProperty, new Binding(nameof(ContentControl.Content)) { Source = QueueButton });
+        ChannelDownButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(InputElement.IsEnabled)) { Source = QueueButton });
+        ScrubSlider.Bind(Slider.ValueProperty, new Binding(nameof(Slider.Value)) { Source = BufferSlider, Mode = BindingMode.TwoWay });
         PositionChanged += OnPixelPointChanged;
         PropertyChanged += OnClientSizeChanged;
         Opened += OnWindowLayoutRefresh;

@@ -158,6 +158,9 @@ public partial class MainWindow : Window
 
  private void OnRefreshStorageClicked(object sender, RoutedEventArgs args) => _ = RefreshDownloadStorageAsync();
 
+ /// <summary>The storage panel of the downloads view: its figures are read again off the UI thread.</summary>
+ private Task RefreshDownloadStorageAsync() => RefreshStorageAsync();
+
  private static string FormatByteSize(long bytes)
  {
   string[] units = ["B", "KB", "MB", "GB", "TB"];
@@ -171,7 +174,7 @@ public partial class MainWindow : Window
 
  private DownloadJob? FindSelectedDownload()
  {
-  string? episodeId = SelectedEpisode()?.Id;
+  long? episodeId = SelectedEpisode()?.Id;
   // For movies the episode id is null, so only jobs with a null EpisodeId match.
   return Downloads.FirstOrDefault(job => job.ItemId == SelectedItem?.Id && job.EpisodeId == episodeId);
  }
@@ -330,7 +333,7 @@ public partial class MainWindow : Window
   SetFilterButton(DownloadButton, StringTable.GetString152(), movies, panel.Filter == MediaKind.Movie);
   SetFilterButton(CancelDownloadButton, StringTable.GetString153(), works.Length - movies, panel.Filter == MediaKind.Series);
 
-  string folded = CatalogRules.Search(query);
+  string folded = CatalogRules.Fold(query.Trim());
   // An empty folded query matches every work. The counts above come from the works left after the
   // parental filter, before the kind or query filter.
   return works.Where(x => (!panel.Filter.HasValue || x.Kind == panel.Filter)

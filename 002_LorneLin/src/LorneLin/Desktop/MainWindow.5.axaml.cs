@@ -27,21 +27,11 @@ public partial class MainWindow : Window
         CatalogSnapshots.Clear();
     }
 
-    private async Task RenderSuggestionsAsync(bool detail)
-    {
-        var panel = detail ? DetailRuleBubbles : SearchPanel.FindControl<WrapPanel>("RuleBubbles")!;
-        if (!_local.Preferences.SuggestionsEnabled || _current.Count == 0) { panel.Children.Clear(); return; }
-        var suggestions = await BackgroundRules.GenerateAsync(_current);
-        if (_local.Preferences.ApproveSuggestions) BackgroundRules.Remember(_local, suggestions, StoreContentPolicy.StoreOwnerOn);
-        // Cleared after the await, so old bubbles stay until new ones arrive.
-        panel.Children.Clear();
-        foreach (var r in suggestions.Take(60))
-        {
-            var label = (detail ? detail_sugestions : MainWindow.sugestions)(r);
-            var b = Bubble(label, async (_, _) => { HideKeyboardTyping(); IncrementCounter(r); await LoadPage(1); }, detail ? SugestCards.detail : r.Cards);
-            panel.Children.Add(b);
-        }
-    }
+    /// <summary>
+    /// The suggestion row of the details (true) or of the home view (false); LoadSuggestionsAsync
+    /// ranks and shows it.
+    /// </summary>
+    private Task RenderSuggestionsAsync(bool detail) => LoadSuggestionsAsync(detail);
 
     private void OnCardButtonClick(object? sender, RoutedEventArgs e)
     {
@@ -57,14 +47,9 @@ public partial class MainWindow : Window
         var session = _session;
         if (session is null || sender is not Button b || b.DataContext is not CatalogCard card) return;
         var menu = new MenuItem { Header = StringTable.GetString368() };
-        menu.Click += (_, _) =>
-        {
-            // The id goes into exactly one of the two SavedItem slots: the second when fujtmp.Id
-            // gives a value, else the first; games and music sessions always use the first.
-            var tmdb = web.Games(session) || web.Music(session) ? null : fujtmp.Id(card.Item.Id);
-            store.Store(session).AddVault(new SavedItem(tmdb is not null ? null : card.Item.Id, tmdb is not null ? card.Item.Id : null, null, null, null), screen.List);
-            Dispatcher.UIThread.Post(() => HostRuntime.Add(card.Item, tmdb is not null ? null : card.Item.Id, tmdb is not null ? card.Item.Id : null));
-        };
+        // The context holds the session captured above, so a later session change makes the
+        // action a no-op.
+        menu.Click += new CardMenuContext { Owner = this, Session = session, Card = card }.OnDismissClick;
         new MenuFlyout { Items = { menu } }.ShowAt(b);
     }
 
@@ -85,30 +70,57 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (await UpdateService.CheckAsync() is { } update) await CheckVersionAsync(update.Version);
-            else UpdateStatusText.Text = UpdateText.Ton();
+            if (await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, ShutdownCancel.Token) is { } update) await CheckVersionAsync(update);
+            else DeviceText.Text = UpdateText.Ton();
         }
-        catch { UpdateStatusText.Text = UpdateText.dmump(); }
+        catch { DeviceText.Text = UpdateText.dmump(); }
     }
 
     private async void OnRefreshClicked(object? sender, RoutedEventArgs e)
     {
-        InstallUpdateButton.IsEnabled = false;
-        UpdateStatusText.Text = UpdateText.otar(); IncrementCounter(null);
-        // On success the button stays disabled; only a failure re-enables it.
-        try { await UpdateService.InstallAsync(); }
+        DeviceRemoveButton.IsEnabled = false;
+        DeviceText.Text = UpdateText.otar();
+        // Updates are installed from the release page; on success the button stays disabled, only
+        // a failure re-enables it.
+        try { if (!await Launcher.LaunchUriAsync(PlayerUpdates.DownloadPage)) throw new InvalidOperationException(); }
         catch
         {
-            UpdateStatusText.Text = UpdateText.dtas();
-            InstallUpdateButton.IsEnabled = true;
+            DeviceText.Text = UpdateText.dtas();
+            DeviceRemoveButton.IsEnabled = true;
         }
     }
 
     private async Task CheckVersionAsync(Version version)
     {
-        UpdateStatusText.Text = UpdateText.tfob(version);
+        DeviceText.Text = UpdateText.tfob(version);
         await new UpdatePrompt(version).ShowDialog(this);
-        UpdateStatusText.Text = UpdateText.tfob(version);
-        InstallUpdateButton.IsEnabled = true;
+        DeviceText.Text = UpdateText.tfob(version);
+        DeviceRemoveButton.IsEnabled = true;
     }
+
+    /// <summary>The running release, as DesktopEdition reports it; 0.0.0 when it has none.</summary>
+    private static Version CurrentVersion => Version.TryParse(DesktopEdition.Version, out var version) ? version : new Version(0, 0, 0);
+
+    /// <summary>
+    /// Background check: remembers a newer release in LatestVersion. One check runs at a time;
+    /// failures only leave the last answer in place.
+    /// </summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        if (_checkingUpdate || StoreContentPolicy.Enabled || ShutdownCancel.IsCancellationRequested) return;
+        _checkingUpdate = true;
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(20));
+            LatestVersion = await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, timeout.Token);
+            if (LatestVersion is { } latest) DeviceText.Text = UpdateText.tfob(latest);
+            DeviceRemoveButton.IsEnabled = LatestVersion is not null;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException or IOException or InvalidOperationException) { }
+        finally { _checkingUpdate = false; }
+    }
+
+    /// <summary>The update timer's tick: checks again in the background.</summary>
+    private void OnSessionRestoreAsync(object? sender, EventArgs e) => CheckForUpdatesInBackground();
 }

@@ -168,19 +168,6 @@ public partial class MainWindow
         _local.Preferences.FloatingY =
             Math.Clamp((Position.Y - workArea.Y - margin) / usableHeight, 0, 1);
     }
-    async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
-    {
-        // Picture-in-picture is undone first with `stopping`, so the saved placement is the real
-        // window state and not the floating one.
-        RestorePictureInPicture(stopping: true);
-        await StopAutoSkip();
-        StopPlayer();
-        ControlsHideTimer.Stop();
-        Ms.Stop();
-        SelectedQuality.End(true);
-        await AttributedHost.DetachWindow(this, stopPlayback: false);
-        await ConcludeLocalRelease();
-    }
     void WireUpEvents()
     {
         ControlsHideTimer.Tick += OnPlaybackUpdateTick;
@@ -197,12 +184,6 @@ public partial class MainWindow
         if (SelectedItem is { } item)
             _ = PlayCatalogItemAsync(item, SelectedEpisode());
     }
-    /// <summary>
-    /// Wraps the item and episode for the host and the home-media cache, and passes any resume
-    /// offset through unchanged.
-    /// </summary>
-    Task PlayCatalogItemAsync(CatalogItem item, Episode? episode, long? startOffset = null) =>
-        A(AttributedHost.Item(item, episode), new CachedHomeMedia(item, episode), startOffset);
     Task StartPlaybackAsync(string title, Uri source,
         string progressKey, bool live) =>
         StartPlaybackCoreAsync(title, source, progressKey, live, false);

@@ -380,12 +380,12 @@ public partial class MainWindow : Window
             return;
         }
         // The catalog reload runs in the background and is not awaited.
-        _ = ReloadCatalogAsync(false);
+        _ = QueueNextSmartDownloadAsync(false);
     }
 
     private void OnDownloadHintClicked(object? sender, RoutedEventArgs e)
     {
-        _ = ReloadCatalogAsync(true);
+        _ = QueueNextSmartDownloadAsync(true);
     }
 
     private void ReplaceDownloadedTitle(LorneLin.Core.DownloadedTitle original, LorneLin.Core.DownloadedTitle replacement)

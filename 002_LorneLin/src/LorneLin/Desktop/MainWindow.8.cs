@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     {
         _resizeTimer.Stop();
         // The channel view is never reflowed on resize.
-        if (ChannelGrid.IsVisible && CurrentKind != MediaKind.Channel)
+        if (ChannelGrid.IsVisible && CurrentKind != MediaKind.Live)
         {
             ReflowCatalog();
         }

@@ -1,8 +1,10 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -22,9 +24,19 @@ public partial class MainWindow : Window
             var template = new DataTemplate
             {
                 DataType = typeof(CatalogCard),
-                Content = new Func<IServiceProvider, object>(Build3)
+                Content = new Func<IServiceProvider, object>(provider => Build3(provider ?? serviceProvider))
             };
             return template;
+        }
+
+        /// <summary>
+        /// Template content: Avalonia calls it without a provider, so the factory above passes its
+        /// own, whose root object is the window the card's handlers belong to.
+        /// </summary>
+        public static object Build3(IServiceProvider serviceProvider)
+        {
+            var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as MainWindow;
+            return new TemplateResult<Control>(Build3(root!), new NameScope());
         }
     }
 }

@@ -687,7 +687,7 @@ public partial class MainWindow : Window
                     result[item.Key] = item;
                 }
                 // Possible matches are queued for a details lookup. Every other result is dropped.
-                if (match == CreditMatch.Possible)
+                if (match == CreditMatch.Candidate)
                 {
                     NeedsDetails.Add(item);
                 }

@@ -272,8 +272,13 @@ public partial class MainWindow : Window
 			return new DataTemplate
 			{
 				DataType = typeof(CatalogCard),
-				Content = new Func<IServiceProvider, object>(BuildContent)
+				Content = new Func<IServiceProvider, object>(provider => BuildContent(provider ?? services))
 			};
 		}
+
+		/// <summary>
+		/// The featured rows show the same catalogue card as the grid.
+		/// </summary>
+		public static object BuildContent(IServiceProvider services) => Build3(services);
 	}
 }

@@ -82,6 +82,12 @@ public partial class MainWindow
         return await dialog.ShowDialog<bool?>(this);
     }
 
+    /// <summary>The authorization timer's tick.</summary>
+    private async void OnWindowOpenedAsync(object? sender, EventArgs e)
+    {
+        await CheckAuthorizationAsync();
+    }
+
     private async Task CheckAuthorizationAsync()
     {
         // Captured once so every later check and call uses the same session even if _session
@@ -239,11 +245,19 @@ public partial class MainWindow
         await CheckVersionAsync(latest);
     }
 
-    private async void OnPlayButtonClick(object? sender, RoutedEventArgs e)
+    private async void OnChannelPlayButtonClick(object? sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not CatalogItem item)
             return;
         await PlayCatalogItemAsync(item, false);
+    }
+
+    /// <summary>The sports board's watch button: plays the channel that carries the row's event.</summary>
+    private async void OnPlayClicked(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: SportsRow { CanOpen: true, Channel: { } channel } })
+            return;
+        await PlayCatalogItemAsync(channel, false);
     }
 
     private async void OnClearRecentClick(object? sender, RoutedEventArgs e)

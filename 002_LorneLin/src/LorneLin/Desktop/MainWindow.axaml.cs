@@ -106,7 +106,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly Dictionary<Control, (CatalogCard[] Cards, CancellationTokenSource Cts)> CardLoadRequests = [];
     private readonly DispatcherTimer _resizeTimer;
-    private int ResizeGeneration = -1;
+    private int ResizeGeneration = 1;
     private Window? _chromecastGuide;
     private readonly ConnectionTest _connectionTest;
     private CancellationTokenSource? ConnectionCancel;

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         // Neither load is awaited here. Both run while the view switches and the three sections
         // are requested below.
         LoadSessionAsync(session, _catalogRequest.Token);
-        ReloadCatalogAsync(false);
+        QueueNextSmartDownloadAsync(false);
         // CurrentKind is set before ShowView, which uses it to pick the highlighted button in
         // filmography mode.
         CurrentKind = MediaKind.Live;

@@ -15,73 +15,6 @@ namespace LorneLin.Desktop;
 public partial class MainWindow
 {
     /// <summary>
-    /// `_playerStop` chains teardowns so a new stop waits for the previous one. `_fileStartingAt`
-    /// is a stopwatch timestamp for the 30-second start watchdog. `_pendingSeek` is a millisecond
-    /// target applied once the media is seekable.
-    /// </summary>
-    Task? _playerStop;
-    long? _fileStartingAt, _playerFallbackPosition;
-    long _pendingSeek;
-    /// <summary>
-    /// Starts an HTTP media stream and returns the request and response together. The `retry` path
-    /// uses the redeemed endpoint with an anonymous request. Otherwise the session prepares the
-    /// source.
-    /// </summary>
-    async Task<HttpMediaConnection> ConnectHttpMediaAsync(SourceSession session, Uri source, CancellationToken cancellationToken, bool retry)
-    {
-        for (int attempt = 0; ; attempt++)
-        {
-            Uri uri = retry ? session.RedeemedEndpoint(source) : session.Prepare(source);
-            HttpRequestMessage request = retry ? HttpRelayClient.CreateAnonymousStreamRequest(session, uri)
-                : HttpRelayClient.CreateStreamRequest(session, uri, null);
-            HttpCompletionOption completion = retry
-                ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseHeadersRead;
-            HttpResponseMessage? response = null;
-            try
-            {
-                response = await HttpRelayClient.HttpClient.SendAsync(request, completion, cancellationToken);
-                // A successful retry response with no Content-Length is replaced by a one-byte
-                // range request `bytes=0-0` that reads the full content, so `AssertMedia` gets a
-                // response it can check.
-                if (retry && response.IsSuccessStatusCode &&
-                    response.Content.Headers.ContentLength is null)
-                {
-                    request.Dispose();
-                    request = HttpRelayClient.CreateAnonymousStreamRequest(session,
-                        session.RedeemedEndpoint(source), 0, "bytes=0-0");
-                    response.Dispose();
-                    response = await HttpRelayClient.HttpClient.SendAsync(
-                        request, HttpCompletionOption.ResponseContentRead, cancellationToken);
-                }
-                VideoTransport.AssertMedia(source, retry, response);
-                return new(request, response);
-            }
-            catch (Exception ex)
-            {
-                // Both messages are disposed on every failure, because ownership passes to the
-                // returned connection only on success.
-                request.Dispose();
-                response?.Dispose();
-                // An expired session gets exactly one refresh and one more attempt; cancellation
-                // never triggers it. If the refresh itself fails, the original error is rethrown,
-                // and a failure on the second attempt propagates.
-                if (ex is not OperationCanceledException && attempt == 0 && session.Expired(ex))
-                {
-                    try
-                    {
-                        await session.Refresh(cancellationToken);
-                        continue;
-                    }
-                    catch
-                    {
-                        throw ex;
-                    }
-                }
-                throw;
-            }
-        }
-    }
-    /// <summary>
     /// Treats as transient: cancellation, timeouts, 416 range errors, gateway and unavailable
     /// statuses, and dropped or ended connections.
     /// </summary>
@@ -147,13 +80,6 @@ public partial class MainWindow
         Status(text);
         RevealFullscreenControls();
     }
-    async void OnActivatedAsync(object? sender, RoutedEventArgs e)
-    {
-        await StopAutoSkip();
-        StopCaptionSpeech();
-        ChoosePiP(_playerLibrary);
-        StopPlayer();
-    }
     /// <summary>
     /// Runs on each control timer tick. Caption timing always follows the player, but the remaining
     /// work only runs while video is shown and no next-episode countdown is active.
@@ -206,7 +132,8 @@ public partial class MainWindow
                 {
                     IsResumePending = true;
                     RememberRecentPlay(opened.ItemKey.StartsWith(AppCatalog.ChannelItemPrefix,
-                        StringComparison.Ordinal) ? MediaKind.Channel : MediaKind.Title, opened.ItemKey);
+                        StringComparison.Ordinal) ? MediaKind.Live : opened.ItemKey.StartsWith(
+                        AppCatalog.SeriesItemPrefix, StringComparison.Ordinal) ? MediaKind.Series : MediaKind.Movie, opened.ItemKey);
                 }
             }
             // Start watchdog: if the media has not opened 30 seconds after `_fileStartingAt`, the
@@ -244,7 +171,7 @@ public partial class MainWindow
                 // Progress is saved at most every 15 seconds.
                 if (DateTimeOffset.UtcNow - LastProgressSaveAt >= TimeSpan.FromSeconds(15))
                 {
-                    SaveProgressAsync(CurrentMediaPath, position, length, bookmark: _playbackBookmark);
+                    SaveProgressAsync(CurrentMediaPath, position, length, false, _playbackBookmark);
                     LastProgressSaveAt = DateTimeOffset.UtcNow;
                 }
             }
@@ -293,78 +220,29 @@ public partial class MainWindow
     /// </summary>
     void StopPlayer(bool keepPresentation = false)
     {
-        Task previous = _playerStop;
+        // The first stop has no earlier teardown to wait for.
+        Task previous = _playerStop ?? Task.CompletedTask;
         long generation = ++PlayerStartTicks;
         _captionDialog?.Close();
         StopCaptionSpeech();
         CaptionState = null;
         _playerStop = StopPlaybackAsync(previous, generation, keepPresentation);
     }
-    async Task StopPlaybackAsync(Task previous, long generation, bool keepPresentation)
-    {
-        if (previous is not null)
-            await previous;
-        await _browser.CloseAsync();
-        HttpMediaInput? input = _playerInput;
-        VideoTransport? transport = _playerTransport;
-        // The fields are cleared before any awaited disposal, so a new start or a timer tick never
-        // reaches the objects being torn down.
-        _playerInput = null;
-        _playerTransport = null;
-        LibVLCSharp.Shared.LibVLC? library = _playerLibrary;
-        LibVLCSharp.Shared.MediaPlayer? player = _player;
-        _playerLibrary = null;
-        _player = null;
-        _listen = 0;
-        // The view is detached from the player before the player is stopped and disposed. Failures
-        // here, and an input already in an invalid state, are ignored so the teardown still
-        // finishes.
-        try { SelectedQuality.Dispose(); PlayerView.MediaPlayer = null; }
-        catch { }
-        try { input?.Dispose(); }
-        catch (InvalidOperationException) { }
-        if (player is not null)
-            await player.StopAsync();
-        player?.Dispose();
-        library?.Dispose();
-        transport?.Dispose();
-    }
     async void ClosePlayer(object? sender, RoutedEventArgs args)
     {
+        // StopPlayer saves the progress, closes the caption dialog and read-aloud, and restores
+        // the window from picture-in-picture and fullscreen.
+        StopPlayer(keepPresentation: false);
+        Task? stopping = _playerStop;
         try
         {
-            await StopAutoSkip();
-            StopCaptionSpeech();
-            // The position is read before detaching, while it still reflects the local player.
-            long position = LastPositionTicks;
-            bool localAttachment = AttributedHost.Attached;
-            ChoosePiP(_playerLibrary);
-            LitterMediaTransfer? expelled =
-                await AttributedHost.DetachFrom(this, stopPlayback: false);
-            await ConcludeLocalRelease();
-            // There is no resume point without a media path, with a negative position, or within
-            // the last 30 seconds. For example, 3,580,000 ms in a 3,600,000 ms file is past
-            // 3,570,000, so it gives null.
-            _playerFallbackPosition = CurrentMediaPath is null || position < 0 ||
-                position > MediaDurationTicks - 30000 ? null : position;
-            // A local attachment with a resume point restarts playback at that point, using the
-            // selected live item or the channel for `_playerKey`. A non-local attachment instead
-            // restores the transfer returned by the detach.
-            if (localAttachment && _playerFallbackPosition is { } resumed)
-            {
-                CatalogItem liveChannel = _livePlaying ? SelectedItem! :
-                    AppCatalog.Channel(_playerKey!.Value);
-                await A(_playerTitle!, liveChannel,
-                    new CachedHomeMedia(SelectedItem!, SelectedEpisode()), resumed);
-            }
-            else if (!localAttachment)
-                await Restore(expelled, _playerFallbackPosition);
+            if (stopping is not null)
+                await stopping;
         }
-        finally
+        catch (Exception error)
         {
-            // The stop always runs, even when restarting fails, and it keeps the presentation only
-            // when there is a resume point.
-            StopPlayer(keepPresentation: _playerFallbackPosition.HasValue);
+            // A failed teardown is shown instead of escaping this event handler.
+            Status(Friendly(error, AppCatalog.PlayerCloseFailedStatus));
         }
     }
     private void OnPauseClick(object? sender, RoutedEventArgs e)
@@ -402,8 +280,6 @@ public partial class MainWindow
     {
         if (IsSearchOpen && !IsFilterChanging) UpdateEpisodeDetails();
     }
-    Task<bool?> ShowConfirmationAsync(string title, string message,
-        string confirmText, string secondary, bool emphasize = false) => ShowDialog(title, message, confirmText, secondary, emphasize, false);
     static string FormatTime(long milliseconds)
     {
         // Negative times display as zero. The hour-length format is used from one hour upward.
@@ -414,6 +290,8 @@ public partial class MainWindow
 
     void BuildPlaybackMenu(MenuFlyout menu)
     {
+        // The entries act only while the player that built this menu is still the active one.
+        MenuContext holder = new() { Player = _player!, Owner = this };
         MenuItem layout = new()
         {
             Header = AppCatalog.VideoLayoutTitle
@@ -433,7 +311,7 @@ public partial class MainWindow
                 Header = (value == _local.Preferences.VideoLayout ? AppCatalog.Checkmark :
                     AppCatalog.CheckmarkSpacer) + title
             };
-            item.Click += (_, _) => SetVideoLayout(value);
+            item.Click += new AudioTrackMenuItem { LayoutName = value, Holder = holder }.OnLayoutClick;
             layout.Items.Add(item);
         }
 
@@ -456,7 +334,7 @@ public partial class MainWindow
                             System.Globalization.CultureInfo.GetCultureInfo(
                                 AppCatalog.EnglishLanguage)) + AppCatalog.SpeedSuffix
                 };
-                item.Click += (_, _) => SetVideoSpeed(value);
+                item.Click += new SpeedMenuItem { Speed = value, Holder = holder }.OnSpeedClick;
                 speed.Items.Add(item);
             }
             menu.Items.Add(speed);
@@ -491,11 +369,11 @@ public partial class MainWindow
         player.AspectRatio = layout == KnownVideoLayouts.Four3 || layout == KnownVideoLayouts.Wide ? layout : null;
         Size size = VideoView.Bounds.Size;
         // Fill crops to the view's own rounded width and height. Other layouts, or a view under
-        // one pixel, get the spacer value instead of a geometry.
+        // one pixel, clear the geometry so no crop stays from an earlier layout.
         player.CropGeometry = layout == KnownVideoLayouts.Fill &&
             size.Width >= 1 && size.Height >= 1 ?
             $"{(int)Math.Round(size.Width)}{AppCatalog.GeometrySeparator}" +
-            $"{(int)Math.Round(size.Height)}" : AppCatalog.CheckmarkSpacer;
+            $"{(int)Math.Round(size.Height)}" : null;
     }
     void SetVideoSpeed(float speed)
     {
@@ -513,4 +391,65 @@ public partial class MainWindow
         _local.Preferences.PlaybackSpeed = speed;
         SaveLocalState();
     }
+}
+
+/// <summary>
+/// Plain texts and values of the playback view: overlay states, control glyphs, menu titles and
+/// the formats of the time and speed labels.
+/// </summary>
+static class AppCatalog
+{
+    public const string LoadingState = "Loading…";
+    public const string StoppingLiveState = "The channel stopped.";
+    public const string HardwareState = "Playing (hardware decoding)";
+    public const string SoftwareState = "Playing (software decoding)";
+    public const string PlayVector = "▶";
+    public const string PauseVector = "❚❚";
+    /// <summary>Item keys are "Kind:Id" (<see cref="CatalogItem.Key"/>).</summary>
+    public static readonly string ChannelItemPrefix = MediaKind.Live + ":";
+    public static readonly string SeriesItemPrefix = MediaKind.Series + ":";
+    public const string ResolutionPrefix = "Resolution ";
+    public const string ResolutionSaveFailedStatus = "The resolution could not be saved.";
+    public const string CaptionReadAloudOffState = "Captions from the audio are off while muted.";
+    public const string PlayerCloseFailedStatus = "The player could not be closed cleanly.";
+    public const string TimeSeparator = " / ";
+    public const string LongTimeFormat = @"h\:mm\:ss";
+    public const string ShortTimeFormat = @"m\:ss";
+    public const string VideoLayoutTitle = "Picture";
+    /// <summary>The layout <see cref="PlaybackOptions.Layout"/> falls back to.</summary>
+    public const string FitLayout = "Single";
+    public const string FitLayoutTitle = "Fit";
+    public const string FillLayoutTitle = "Fill";
+    public const string Checkmark = "✓ ";
+    public const string CheckmarkSpacer = "   ";
+    public const string PlaybackSpeedTitle = "Speed";
+    public const string PlaybackSpeedFormat = "0.##";
+    public const string EnglishLanguage = "en-US";
+    public const string SpeedSuffix = "×";
+    public const string PlaybackSpeedFailedStatus = "This speed is not available for this video.";
+    public const string ChromecastCommand = "Chromecast…";
+    /// <summary>LibVLC crop geometries are written "width:height".</summary>
+    public const string GeometrySeparator = ":";
+    /// <summary>The library name LibVLCSharp imports libvlc by.</summary>
+    public const string LibVlcName = "libvlc";
+    public const string CaptionDialogTitle = "Captions";
+    public const string CaptionSearchCommand = "Search subtitles";
+    public const string CaptionStopCommand = "Stop captions from the audio";
+    public const string CloseCommand = "Close";
+    public const string CaptionLanguageUnavailable = "Captions from the audio are not available in this language.";
+    public const string CaptionModelLoading = "Preparing captions from the audio…";
+    public const string CaptionSpeechOn = "Captions from the audio are on.";
+    public const string CaptionSpeechFailed = "Captions from the audio could not be started.";
+    public const string SpeechModelsFolder = "speech-models";
+}
+
+/// <summary>
+/// The picture layouts besides fit: the two forced aspect ratios double as LibVLC aspect-ratio
+/// strings and as their menu titles.
+/// </summary>
+static class KnownVideoLayouts
+{
+    public const string Fill = "Fill";
+    public const string Four3 = "4:3";
+    public const string Wide = "16:9";
 }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using LorneLin.Core;
 
 namespace LorneLin.Desktop;
@@ -16,14 +17,53 @@ public partial class PlaylistPickerWindow : Window
     private readonly CancellationTokenSource _closeCancellation = new();
     private readonly Func<Guid?> _selectedId;
     private readonly Func<CancellationToken, Task<PairedPlaylist[]>> _loadPlaylists;
-    private readonly Func<PairedPlaylist, CancellationToken, Task<string>> _open;
+    private readonly Func<PairedPlaylist, CancellationToken, Task<string?>> _open;
     private readonly DeviceIdentity? _device;
 
     private bool _working;
 
     public PlaylistPickerWindow() : this([], () => null, null,
-        _ => Task.FromResult(Array.Empty<PairedPlaylist>()), (_, _) => Task.FromResult(AppResources.Server))
+        _ => Task.FromResult(Array.Empty<PairedPlaylist>()), (_, _) => Task.FromResult<string?>(AppResources.Server))
     {
+    }
+
+    internal PlaylistPickerWindow(PairedPlaylist[]? playlists, Func<Guid?> selectedId, DeviceIdentity? device,
+        Func<CancellationToken, Task<PairedPlaylist[]>> loadPlaylists, Func<PairedPlaylist, CancellationToken, Task<string?>> open)
+    {
+        _selectedId = selectedId;
+        _device = device;
+        _loadPlaylists = loadPlaylists;
+        _open = open;
+        InitializeComponent();
+        // The list known so far shows at once; opening the window then reloads it.
+        ShowPlaylists(playlists ?? []);
+        Opened += OnWindowOpened;
+        Closed += OnWindowClosed;
+        KeyDown += OnKeyDown;
+    }
+
+    private ProgressBar LoadingBar = null!;
+    private TextBlock StatusText = null!;
+    private ItemsControl PlaylistsList = null!;
+    private Border EmptyPanel = null!;
+    private Border DeviceInfoPanel = null!;
+    private SelectableTextBlock DeviceInfoText = null!;
+    private WrapPanel ActionsPanel = null!;
+    private Button ReloadButton = null!;
+    private Button CloseButton = null!;
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+        LoadingBar = this.FindControl<ProgressBar>(nameof(LoadingBar))!;
+        StatusText = this.FindControl<TextBlock>(nameof(StatusText))!;
+        PlaylistsList = this.FindControl<ItemsControl>(nameof(PlaylistsList))!;
+        EmptyPanel = this.FindControl<Border>(nameof(EmptyPanel))!;
+        DeviceInfoPanel = this.FindControl<Border>(nameof(DeviceInfoPanel))!;
+        DeviceInfoText = this.FindControl<SelectableTextBlock>(nameof(DeviceInfoText))!;
+        ActionsPanel = this.FindControl<WrapPanel>(nameof(ActionsPanel))!;
+        ReloadButton = this.FindControl<Button>(nameof(ReloadButton))!;
+        CloseButton = this.FindControl<Button>(nameof(CloseButton))!;
     }
 
     private async Task LoadAsync()

@@ -1,0 +1,7 @@
+namespace App.Matching;
+
+/// <summary>Hidden string: returns its own name.</summary>
+internal static class L
+{
+    internal static string Value => nameof(Value);
+}

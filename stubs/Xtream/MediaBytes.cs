@@ -1,0 +1,94 @@
+// Stands in for the media an IPTV (Xtream-Codes-style) server streams: generates, per extension,
+// bytes that begin as that container does (MPEG-TS packets, MP4 boxes, Matroska EBML, AVI RIFF,
+// an HLS playlist), so signature checks, downloads and seeking see real-looking files.
+using System.Buffers.Binary;
+using System.Text;
+
+namespace Stubs.Xtream;
+
+static class MediaBytes
+{
+    const int Size = 1 << 20;
+
+    public static string ContentType(string extension) => extension switch
+    {
+        "ts" => "video/mp2t",
+        "m3u8" => "application/vnd.apple.mpegurl",
+        "mkv" => "video/x-matroska",
+        "avi" => "video/x-msvideo",
+        "mov" => "video/quicktime",
+        _ => "video/mp4"
+    };
+
+    /// <summary>Null for an extension this stand-in does not make.</summary>
+    public static byte[]? Create(string extension, string id) => extension switch
+    {
+        "ts" => TransportStream(),
+        "m3u8" => Encoding.ASCII.GetBytes("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:10\n#EXT-X-MEDIA-SEQUENCE:0\n"
+            + string.Concat(Enumerable.Range(0, 3).Select(n => $"#EXTINF:10.0,\n{id}.ts?segment={n}\n")) + "#EXT-X-ENDLIST\n"),
+        "mp4" or "m4v" or "mov" => Mp4(),
+        "mkv" => Matroska(),
+        "avi" => Avi(),
+        _ => null
+    };
+
+    /// <summary>188-byte null packets (PID 0x1FFF), each opening with the 0x47 sync byte.</summary>
+    static byte[] TransportStream()
+    {
+        var bytes = new byte[Size / 188 * 188];
+        for (int at = 0, counter = 0; at < bytes.Length; at += 188, counter++)
+        {
+            bytes[at] = 0x47; bytes[at + 1] = 0x1F; bytes[at + 2] = 0xFF; bytes[at + 3] = (byte)(0x10 | counter & 0x0F);
+            bytes.AsSpan(at + 4, 184).Fill(0xFF);
+        }
+        return bytes;
+    }
+
+    /// <summary>An 'ftyp' box followed by one 'mdat' box filling the rest.</summary>
+    static byte[] Mp4()
+    {
+        var bytes = new byte[Size];
+        BinaryPrimitives.WriteInt32BigEndian(bytes, 24);
+        "ftypisom\0\0\u0002\0isommp41"u8.CopyTo(bytes.AsSpan(4));
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(24), Size - 24);
+        "mdat"u8.CopyTo(bytes.AsSpan(28));
+        Pattern(bytes.AsSpan(32));
+        return bytes;
+    }
+
+    /// <summary>An EBML header with DocType "matroska", then a Segment holding one Void element.</summary>
+    static byte[] Matroska()
+    {
+        var bytes = new byte[Size];
+        byte[] head =
+        [
+            0x1A, 0x45, 0xDF, 0xA3, 0xA3,
+            0x42, 0x86, 0x81, 0x01, 0x42, 0xF7, 0x81, 0x01, 0x42, 0xF2, 0x81, 0x04, 0x42, 0xF3, 0x81, 0x08,
+            0x42, 0x82, 0x88, .. "matroska"u8, 0x42, 0x87, 0x81, 0x04, 0x42, 0x85, 0x81, 0x02,
+            0x18, 0x53, 0x80, 0x67, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xEC, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+        ];
+        head.CopyTo(bytes, 0);
+        // Segment and Void sizes are 8-byte EBML numbers (marker 0x01, then 7 bytes).
+        long segment = Size - 52, empty = segment - 9;
+        for (int i = 0; i < 7; i++) { bytes[51 - i] = (byte)(segment >> 8 * i); bytes[60 - i] = (byte)(empty >> 8 * i); }
+        return bytes;
+    }
+
+    /// <summary>A RIFF 'AVI ' file whose body is one JUNK chunk.</summary>
+    static byte[] Avi()
+    {
+        var bytes = new byte[Size];
+        "RIFF"u8.CopyTo(bytes);
+        BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(4), Size - 8);
+        "AVI JUNK"u8.CopyTo(bytes.AsSpan(8));
+        BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(16), Size - 20);
+        Pattern(bytes.AsSpan(20));
+        return bytes;
+    }
+
+    /// <summary>Position-dependent filler, so a byte read at a wrong offset shows.</summary>
+    static void Pattern(Span<byte> span)
+    {
+        for (int i = 0; i < span.Length; i++) span[i] = (byte)(i * 31 >> 3);
+    }
+}

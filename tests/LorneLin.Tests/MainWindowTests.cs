@@ -1,0 +1,35 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using LorneLin.Desktop;
+
+[assembly: AvaloniaTestApplication(typeof(LorneLin.Tests.HeadlessApp))]
+
+namespace LorneLin.Tests;
+
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The window keeps its state under the user's data folder and reaches the portal through the setting.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("x3-data-").FullName);
+        Environment.SetEnvironmentVariable("X3_PORTAL_URL", "http://127.0.0.1:9/");
+        return AppBuilder.Configure<LorneLin.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+public sealed class MainWindowTests
+{
+    [AvaloniaFact]
+    public void MainWindowOpensOnThePairingViewWithItsControls()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Assert.NotNull(window.TitleText);
+        Assert.NotNull(window.CatalogList);
+        Assert.NotNull(window.VideoView);
+        Assert.True(window.MainScroller.IsVisible);
+        Assert.False(window.ChannelGrid.IsVisible);
+        window.Close();
+    }
+}
