@@ -14,6 +14,8 @@ public static class HeadlessApp
         // The window keeps its state under the user's data folder and reaches the portal through the setting.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("x3-data-").FullName);
         Environment.SetEnvironmentVariable("X3_PORTAL_URL", "http://127.0.0.1:9/");
+        // The update check (PlayerUpdates) asks this machine, where nothing answers, instead of the release server.
+        Environment.SetEnvironmentVariable("X3_UPDATE_URL", "http://127.0.0.1:9/");
         return AppBuilder.Configure<LorneLin.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

@@ -19,9 +19,10 @@ public static class DesktopEdition {
 
 public static class PlayerUpdates {
     /// <summary>
-    /// Chooses only between the two non-store ids, unlike Manager.
+    /// Chooses only between the two non-store ids, unlike Manager. X3_UPDATE_URL, when set, stands
+    /// for the release server's address (runs here point it at this machine).
     /// </summary>
-    public static Uri DownloadPage { get; } = new($"https://lornelin.example/releases/install/{(OperatingSystem.IsLinux() ? "org.example.lornelin.Vree" : "org.example.lornelin.Kamal")}");
+    public static Uri DownloadPage { get; } = new($"{Environment.GetEnvironmentVariable("X3_UPDATE_URL")?.TrimEnd('/') ?? "https://lornelin.example"}/releases/install/{(OperatingSystem.IsLinux() ? "org.example.lornelin.Vree" : "org.example.lornelin.Kamal")}");
 
     /// <summary>Checks the published release version and returns a newer one, or null.</summary>
     public static async Task<Version?> CheckAsync(HttpClient http, Version current, CancellationToken token) {

@@ -60,7 +60,8 @@ public sealed class OfflineLibrary
             {
                 var name = Path.GetFileNameWithoutExtension(partial.Name);
                 var extension = Path.GetExtension(name).TrimStart('.');
-                var id = Path.GetFileNameWithoutExtension(name);
+                // "<id>.download.<extension>": the id is what is left without both endings.
+                var id = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(name));
                 if (id.Length != 64 || id.Any(ch => !Uri.IsHexDigit(ch)) || !Known(extension) ||
                     partial.Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
                 try
@@ -282,7 +283,9 @@ public sealed class OfflineLibrary
     /// Reads up to index 12, so data must hold at least 12 bytes.
     /// </summary>
     static bool Signature(ReadOnlySpan<byte> data, string extension) =>
-        extension is "mkv" or "avi" ? data[..4].SequenceEqual(new byte[] { 26, 69, 223, 163 }) :
-        extension is "m2ts" ? data[..4].SequenceEqual("RIFF"u8) && data[8..12].SequenceEqual("AVI "u8) :
+        extension is "mkv" ? data[..4].SequenceEqual(new byte[] { 26, 69, 223, 163 }) :
+        extension is "avi" ? data[..4].SequenceEqual("RIFF"u8) && data[8..12].SequenceEqual("AVI "u8) :
+        // An M2TS packet is a 4-byte timestamp, then the transport stream's 0x47 sync byte.
+        extension is "m2ts" ? data[4] == 0x47 :
             data[4..8].SequenceEqual("ftyp"u8);
 }

@@ -7,12 +7,14 @@ public partial class MainWindow : Window
 {
     private sealed partial record WindowPlacement
     {
-        public PixelPoint Position { get; init; }
-        public Size Size { get; init; }
-        public double MinWidth { get; init; }
-        public double MinHeight { get; init; }
-        public bool CanMaximize { get; init; }
-        public bool Topmost { get; init; }
+        // The values the constructor stores (MainWindow.6.axaml.cs); the last two are the window's
+        // minimum height and its Topmost flag.
+        public PixelPoint Position { get => position; init => position = value; }
+        public Size Size { get => size; init => size = value; }
+        public double MinWidth { get => minWidthValue; init => minWidthValue = value; }
+        public double MinHeight { get => height; init => height = value; }
+        public bool CanMaximize { get => canMaximizeValue; init => canMaximizeValue = value; }
+        public bool Topmost { get => flagTwo; init => flagTwo = value; }
 
         /// <summary>
         /// Callers deconstruct by position, so keep this order; swapping the two WindowState or two

@@ -133,6 +133,19 @@ public partial class MainWindow : Window
         while (EpgCache.Count > budget.GuideChannels) EpgCache.Remove(EpgCache.MinBy(item => item.Value.Item1).Key);
     }
 
+    /// <summary>
+    /// SourceCombo lists the modes in enum order; SetPerformance saves the choice, and the budget
+    /// status and timers follow it.
+    /// </summary>
+    private void OnPerformanceChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (!IsSearchOpen || SourceCombo.SelectedIndex < 0) return;
+        try { _local.SetPerformance((PerformanceMode)SourceCombo.SelectedIndex); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { Status(StringTable.GetString157()); }
+        UpdateBudgetStatus();
+        if (_local.Preferences.Performance == PerformanceMode.Standard) Status(PerformancePolicy.Warning);
+    }
+
     private void OnSubtitleSettingChanged(object? sender, RoutedEventArgs e)
     {
         // Changes made while IsSearchOpen is false are ignored and not saved.

@@ -117,6 +117,7 @@ public partial class MainWindow : Window
         CountdownButton.Click += OnRefreshStorageClicked;
 
         // Settings.
+        SourceCombo.SelectionChanged += OnPerformanceChanged;
         RegionCombo.SelectionChanged += OnSubtitleSettingChanged;
         MuteCheck.Click += OnSubtitleSettingChanged;
         ShuffleCheck.Click += OnTvGuideToggled;

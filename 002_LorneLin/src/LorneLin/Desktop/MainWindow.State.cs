@@ -173,7 +173,7 @@ public partial class MainWindow
                 // forceRecheck.
                 var title = _local.Preferences.Downloads
                     .OrderBy(downloaded => downloaded.LastEpisodeCheck ?? DateTimeOffset.MinValue)
-                    .FirstOrDefault(downloaded => downloaded.ProfileId == session.ProfileId && downloaded.Series is not null && (forceRecheck || downloaded.NextDownload is null));
+                    .FirstOrDefault(downloaded => downloaded.ProfileId == session.ProfileId && downloaded.Series is not null && (forceRecheck || string.IsNullOrEmpty(downloaded.NextDownload)));
                 var series = title?.Series;
                 if (series is null)
                 {
@@ -245,19 +245,13 @@ public partial class MainWindow
         await CheckVersionAsync(latest);
     }
 
-    private async void OnChannelPlayButtonClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button button || button.Tag is not CatalogItem item)
-            return;
-        await PlayCatalogItemAsync(item, false);
-    }
-
-    /// <summary>The sports board's watch button: plays the channel that carries the row's event.</summary>
+    /// <summary>The sports row's watch button (ViewBuilder.BuildContent2): its Tag is the whole SportsRow, whose
+    /// Channel is the live item that carries the event.</summary>
     private async void OnPlayClicked(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: SportsRow { CanOpen: true, Channel: { } channel } })
+        if (sender is not Button button || button.Tag is not SportsRow { Channel: { } item })
             return;
-        await PlayCatalogItemAsync(channel, false);
+        await PlayCatalogItemAsync(item, false);
     }
 
     private async void OnClearRecentClick(object? sender, RoutedEventArgs e)
