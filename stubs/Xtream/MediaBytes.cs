@@ -1,6 +1,7 @@
 // Stands in for the media an IPTV (Xtream-Codes-style) server streams: generates, per extension,
 // bytes that begin as that container does (MPEG-TS packets, MP4 boxes, Matroska EBML, AVI RIFF,
-// an HLS playlist), so signature checks, downloads and seeking see real-looking files.
+// an HLS playlist), so signature checks, downloads and seeking see real-looking files; the
+// Matroska file is a whole one a player can play (silent audio).
 using System.Buffers.Binary;
 using System.Text;
 
@@ -56,7 +57,11 @@ static class MediaBytes
         return bytes;
     }
 
-    /// <summary>An EBML header with DocType "matroska", then a Segment holding one Void element.</summary>
+    /// <summary>
+    /// An EBML header with DocType "matroska", then a Segment of Info (with the duration), one
+    /// audio track (8 kHz 8-bit mono PCM, silence) and one-second clusters, closed by a Void
+    /// element; so players can open, time and seek it.
+    /// </summary>
     static byte[] Matroska()
     {
         var bytes = new byte[Size];
@@ -65,12 +70,42 @@ static class MediaBytes
             0x1A, 0x45, 0xDF, 0xA3, 0xA3,
             0x42, 0x86, 0x81, 0x01, 0x42, 0xF7, 0x81, 0x01, 0x42, 0xF2, 0x81, 0x04, 0x42, 0xF3, 0x81, 0x08,
             0x42, 0x82, 0x88, .. "matroska"u8, 0x42, 0x87, 0x81, 0x04, 0x42, 0x85, 0x81, 0x02,
-            0x18, 0x53, 0x80, 0x67, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xEC, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+            0x18, 0x53, 0x80, 0x67, .. Length(Size - 52)
         ];
-        head.CopyTo(bytes, 0);
-        // Segment and Void sizes are 8-byte EBML numbers (marker 0x01, then 7 bytes).
-        long segment = Size - 52, empty = segment - 9;
-        for (int i = 0; i < 7; i++) { bytes[51 - i] = (byte)(segment >> 8 * i); bytes[60 - i] = (byte)(empty >> 8 * i); }
+        const int rate = 8000;
+        byte[] second = new byte[rate];
+        second.AsSpan().Fill(0x80);
+        byte[] Cluster(int index) => Element(0x1F43B675, Element(0xE7, Number(index * 1000)),
+            Element(0xA3, [0x81, 0, 0, 0x80, .. second]));
+        int clusters = (Size - 52 - 9 - 200) / Cluster(0).Length;
+        byte[] info = Element(0x1549A966, Element(0x2AD7B1, Number(1_000_000)), Element(0x4489, Number(BitConverter.DoubleToInt64Bits(clusters * 1000d))));
+        byte[] tracks = Element(0x1654AE6B, Element(0xAE, Element(0xD7, Number(1)), Element(0x73C5, Number(1)), Element(0x83, Number(2)),
+            Element(0x86, "A_PCM/INT/LIT"u8.ToArray()), Element(0xE1, Element(0xB5, Number(BitConverter.DoubleToInt64Bits(rate))),
+                Element(0x9F, Number(1)), Element(0x6264, Number(8)))));
+        int at = 0;
+        foreach (byte[] part in new[] { head, info, tracks }.Concat(Enumerable.Range(0, clusters).Select(Cluster)))
+        {
+            part.CopyTo(bytes, at);
+            at += part.Length;
+        }
+        Element(0xEC, new byte[Size - at - 9]).CopyTo(bytes, at);
+        return bytes;
+    }
+
+    /// <summary>An element: its id, its size as an 8-byte EBML number (marker 0x01, then 7 bytes), its body.</summary>
+    static byte[] Element(uint id, params byte[][] body)
+    {
+        byte[] name = BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(id)).SkipWhile(b => b == 0).ToArray();
+        return [.. name, .. Length(body.Sum(part => part.Length)), .. body.SelectMany(part => part)];
+    }
+
+    static byte[] Length(long value) => [0x01, .. Number(value).AsSpan(1)];
+
+    /// <summary>Eight big-endian bytes: an unsigned integer, or the bits of a double.</summary>
+    static byte[] Number(long value)
+    {
+        var bytes = new byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(bytes, value);
         return bytes;
     }
 

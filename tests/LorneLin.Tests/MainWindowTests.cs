@@ -4,6 +4,8 @@ using Avalonia.Headless.XUnit;
 using LorneLin.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(LorneLin.Tests.HeadlessApp))]
+// Window tests share the process's data folder and portal setting, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LorneLin.Tests;
 

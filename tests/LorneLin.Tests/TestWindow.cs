@@ -10,11 +10,14 @@ namespace LorneLin.Tests;
 internal sealed class TestWindow : IDisposable
 {
     public XtreamStandIn Server { get; } = new XtreamStandIn().Start();
-    public MainWindow Window { get; } = new();
+    public MainWindow Window { get; }
     public SourceSession Session { get; }
 
     public TestWindow()
     {
+        // Each window keeps its state in a data folder of its own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("x3-data-").FullName);
+        Window = new MainWindow { Width = 1280, Height = 800 };
         Window.Show();
         Session = new SourceSession(Server.BaseUri, "srv", Server.Username, Server.Password);
         Session.RenewAuthorization(600);

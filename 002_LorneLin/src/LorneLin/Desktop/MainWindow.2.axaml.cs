@@ -27,9 +27,10 @@ public partial class MainWindow : Window
         if (ActiveLibraryFilter == LibraryFilter.Recent)
         {
             // DistinctBy keeps the first item for each key, since ToDictionary throws on a
-            // duplicate key.
-            var current = items.DistinctBy(item => BuildRecentKey(item.Kind, item.Key))
-                .ToDictionary(item => BuildRecentKey(item.Kind, item.Key), StringComparer.Ordinal);
+            // duplicate key. The recent lists hold plain item keys (RememberRecentPlay,
+            // FindNextRecentChannel), so the items are keyed the same way.
+            var current = items.DistinctBy(item => item.Key)
+                .ToDictionary(item => item.Key, StringComparer.Ordinal);
             // Order follows the stored recent list; stored keys absent from the current catalogue
             // are dropped.
             return library.Recent(CurrentKind).Where(current.ContainsKey).Select(key => current[key]);
@@ -130,8 +131,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The key format must match the keys that library.Recent returns, or the Recent filter shows
-    /// nothing.
+    /// The key of a category of one kind in the profile's hidden categories.
     /// </summary>
     private static string BuildRecentKey(MediaKind kind, string targetKey) => $"{kind}{StringTable.GetString43()}{targetKey}";
 

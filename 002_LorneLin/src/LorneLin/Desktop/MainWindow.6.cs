@@ -191,6 +191,7 @@ public partial class MainWindow
         string progressKey, bool live, bool forceSoftware,
         long? resumePosition = null, PlaybackBookmark? bookmark = null,
         CatalogItem? liveChannel = null, bool keepPresentation = false) =>
-        StartPlaybackImplAsync(title, source, progressKey, live, forceSoftware, resumePosition,
+        // The settings' decoding choice (BitrateCombo, SoftwareDecoding) turns hardware decoding off.
+        StartPlaybackImplAsync(title, source, progressKey, live, forceSoftware || _local.Preferences.SoftwareDecoding, resumePosition,
             bookmark, liveChannel, keepPresentation, false, false, true);
 }

@@ -168,6 +168,8 @@ public partial class MainWindow : Window
         // channel with a fallback gets it after 15.
         NextStepHandler = playback.RestartPlaybackAsync;
         _fileStartingAt = Stopwatch.GetTimestamp();
+        // The playback tick (UpdatePlayback) follows this player until StopPlaybackAsync stops it.
+        ControlsHideTimer.Start();
         if (playback.FallbackUri is not null)
             _ = playback.RetryAfterDelayAsync();
     }

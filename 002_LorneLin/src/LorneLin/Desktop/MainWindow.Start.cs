@@ -105,7 +105,8 @@ public partial class MainWindow : Window
         ToggleButton.Click += OnRetryClicked;
         SearchButton.Click += OnRetryClicked;
         ExitButton.Click += (_, _) => ConfigureCategoriesAsync();
-        CategoryButton.Click += OnGroupButtonClick;
+        foreach (var brand in StoragePanel.Children.OfType<Button>())
+            brand.Click += OnGroupButtonClick;
         PlaylistScroller.SizeChanged += OnLayoutSizeChanged;
 
         // Home.
