@@ -3,7 +3,6 @@
 // (Common.Constants.FieldLabels, App.Resources.StringTable), so both sides agree without their text.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -13,11 +12,10 @@ using static Common.Constants;
 
 namespace Stubs.Portal;
 
-public sealed class PortalStandIn : IDisposable
+public sealed class PortalStandIn : HttpStandIn
 {
     const string SessionCookie = "portal_session";
     readonly JsonObject data;
-    readonly HttpListener listener = new();
     readonly Dictionary<(string Method, string Path), Action<HttpListenerContext>> routes;
     // Signed-in browser sessions: cookie value -> (account, the address the sign-in named).
     readonly ConcurrentDictionary<string, (JsonObject Account, string Dns)> sessions = new();
@@ -43,40 +41,14 @@ public sealed class PortalStandIn : IDisposable
         };
     }
 
-    public Uri BaseUri { get; private set; } = null!;
-
     /// <summary>Listens on the host and port given; port 0 takes a free one.</summary>
     public PortalStandIn Start(string host = "127.0.0.1", int port = 0)
     {
-        if (port == 0)
-        {
-            // HttpListener cannot pick a port itself, so a free one is borrowed from the system.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseUri = new Uri($"http://{host}:{port}/");
-        listener.Prefixes.Add(BaseUri.AbsoluteUri);
-        listener.Start();
-        _ = Task.Run(AcceptAsync);
+        Listen(host, port);
         return this;
     }
 
-    public void Dispose() => listener.Close();
-
-    async Task AcceptAsync()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Serve(context));
-        }
-    }
-
-    void Serve(HttpListenerContext context)
+    protected override void Serve(HttpListenerContext context)
     {
         var response = context.Response;
         try

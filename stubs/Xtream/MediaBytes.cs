@@ -1,7 +1,7 @@
 // Stands in for the media an IPTV (Xtream-Codes-style) server streams: generates, per extension,
 // bytes that begin as that container does (MPEG-TS packets, MP4 boxes, Matroska EBML, AVI RIFF,
 // an HLS playlist), so signature checks, downloads and seeking see real-looking files; the
-// Matroska file is a whole one a player can play (silent audio).
+// transport stream and the Matroska file are whole ones a player can play (silent audio).
 using System.Buffers.Binary;
 using System.Text;
 
@@ -33,16 +33,60 @@ static class MediaBytes
         _ => null
     };
 
-    /// <summary>188-byte null packets (PID 0x1FFF), each opening with the 0x47 sync byte.</summary>
+    /// <summary>
+    /// 188-byte packets, each opening with the 0x47 sync byte: the PAT and PMT of program 1 every
+    /// 40 packets, between them one PES per packet on PID 0x101 holding a silent MPEG-1 Layer II
+    /// frame (48 kHz, 32 kbit/s mono, 24 ms) with its PTS, the packet's adaptation field carrying the PCR.
+    /// </summary>
     static byte[] TransportStream()
     {
         var bytes = new byte[Size / 188 * 188];
-        for (int at = 0, counter = 0; at < bytes.Length; at += 188, counter++)
+        byte[] pat = Section([0x00, 0xB0, 0x0D, 0x00, 0x01, 0xC1, 0x00, 0x00, 0x00, 0x01, 0xE1, 0x00]);
+        byte[] pmt = Section([0x02, 0xB0, 0x12, 0x00, 0x01, 0xC1, 0x00, 0x00, 0xE1, 0x01, 0xF0, 0x00, 0x03, 0xE1, 0x01, 0xF0, 0x00]);
+        for (int at = 0, packet = 0, frame = 0; at < bytes.Length; at += 188, packet++)
         {
-            bytes[at] = 0x47; bytes[at + 1] = 0x1F; bytes[at + 2] = 0xFF; bytes[at + 3] = (byte)(0x10 | counter & 0x0F);
-            bytes.AsSpan(at + 4, 184).Fill(0xFF);
+            var span = bytes.AsSpan(at, 188);
+            span.Fill(0xFF);
+            int tables = packet / 40;
+            if (packet % 40 < 2)
+            {
+                // Payload only, starting a section after a zero pointer field.
+                byte[] header = packet % 40 == 0 ? [0x47, 0x40, 0x00, (byte)(0x10 | tables & 0x0F), 0x00] : [0x47, 0x41, 0x00, (byte)(0x10 | tables & 0x0F), 0x00];
+                header.CopyTo(span);
+                (packet % 40 == 0 ? pat : pmt).CopyTo(span[5..]);
+                continue;
+            }
+            // The PCR runs 100 ms behind the PTS, in 90 kHz ticks; 2160 ticks are one frame.
+            long pcr = frame * 2160L, pts = pcr + 9000;
+            byte[] head =
+            [
+                0x47, 0x41, 0x01, (byte)(0x30 | frame & 0x0F), 73, 0x50,
+                (byte)(pcr >> 25), (byte)(pcr >> 17), (byte)(pcr >> 9), (byte)(pcr >> 1), (byte)(pcr << 7 | 0x7E), 0x00
+            ];
+            head.CopyTo(span);
+            byte[] pes =
+            [
+                0x00, 0x00, 0x01, 0xC0, 0x00, 104, 0x80, 0x80, 0x05,
+                (byte)(0x21 | pts >> 29 & 0x0E), (byte)(pts >> 22), (byte)(0x01 | pts >> 14 & 0xFE), (byte)(pts >> 7), (byte)(0x01 | pts << 1 & 0xFE),
+                0xFF, 0xFD, 0x14, 0xC0
+            ];
+            // Header and stuffing take 78 bytes; the PES header and the 96-byte frame (all
+            // subbands unallocated past its 4-byte header, so silent) the other 110.
+            span[78..].Clear();
+            pes.CopyTo(span[78..]);
+            frame++;
         }
         return bytes;
+    }
+
+    /// <summary>A PSI section followed by its CRC-32/MPEG-2.</summary>
+    static byte[] Section(byte[] body)
+    {
+        uint crc = 0xFFFFFFFF;
+        foreach (byte b in body)
+            for (int bit = 7; bit >= 0; bit--)
+                crc = ((crc >> 31) ^ (uint)(b >> bit & 1)) != 0 ? crc << 1 ^ 0x04C11DB7 : crc << 1;
+        return [.. body, (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc];
     }
 
     /// <summary>An 'ftyp' box followed by one 'mdat' box filling the rest.</summary>

@@ -2,16 +2,14 @@
 // catalog.json and the live/movie/series stream paths with generated media bytes, with Range support.
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Stubs.Xtream;
 
-public sealed class XtreamStandIn : IDisposable
+public sealed class XtreamStandIn : HttpStandIn
 {
     readonly JsonObject data;
-    readonly HttpListener listener = new();
     readonly Dictionary<string, byte[]> media = new(StringComparer.Ordinal);
 
     public XtreamStandIn()
@@ -24,40 +22,15 @@ public sealed class XtreamStandIn : IDisposable
 
     public string Username { get; }
     public string Password { get; }
-    public Uri BaseUri { get; private set; } = null!;
 
     /// <summary>Listens on the host and port given; port 0 takes a free one.</summary>
     public XtreamStandIn Start(string host = "127.0.0.1", int port = 0)
     {
-        if (port == 0)
-        {
-            // HttpListener cannot pick a port itself, so a free one is borrowed from the system.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseUri = new Uri($"http://{host}:{port}/");
-        listener.Prefixes.Add(BaseUri.AbsoluteUri);
-        listener.Start();
-        _ = Task.Run(AcceptAsync);
+        Listen(host, port);
         return this;
     }
 
-    public void Dispose() => listener.Close();
-
-    async Task AcceptAsync()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Serve(context));
-        }
-    }
-
-    void Serve(HttpListenerContext context)
+    protected override void Serve(HttpListenerContext context)
     {
         var response = context.Response;
         try
