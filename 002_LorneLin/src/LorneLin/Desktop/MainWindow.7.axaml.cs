@@ -13,7 +13,7 @@ public partial class MainWindow : Window
         public Size Size { get => size; init => size = value; }
         public double MinWidth { get => minWidthValue; init => minWidthValue = value; }
         public double MinHeight { get => height; init => height = value; }
-        public bool CanMaximize { get; init; }
+        public bool CanMaximize { get => canMaximizeValue; init => canMaximizeValue = value; }
         public bool Topmost { get => flagTwo; init => flagTwo = value; }
 
         /// <summary>
