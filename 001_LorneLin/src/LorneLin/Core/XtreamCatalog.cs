@@ -11,7 +11,7 @@ namespace LorneLin.Core;
 /// Reads the catalogue of an Xtream-Codes-style server through its player_api.php actions:
 /// sections with their categories, title details with episodes, the short guide and the account.
 /// </summary>
-public sealed partial class XtreamCatalog(HttpClient http)
+public sealed class XtreamCatalog(HttpClient http)
 {
     const int ListBytes = 64 << 20, PartBytes = 16 << 20, DetailBytes = 4 << 20, SmallBytes = 1 << 20;
 
@@ -235,5 +235,4 @@ public sealed partial class XtreamCatalog(HttpClient http)
         try { return Convert.TryFromBase64String(value, bytes, out int length) ? new UTF8Encoding(false, true).GetString(bytes, 0, length) : value; }
         catch (DecoderFallbackException) { return value; }
     }
-
 }
