@@ -56,6 +56,8 @@ public sealed class CatalogueTests
         // load, which the panel reports after showing the seasons.
         var series = t.Field<CatalogCard[]>("CatalogCards")[0].Item with { ReleaseDate = null };
         await (Task)t.Call("OpenDetailsAsync", series, null, false)!;
+        Assert.True(t.Window.ShortText.IsEffectivelyVisible);
+        Assert.Equal(series.Title, t.Window.ShortText.Text);
         Assert.Equal(2, t.Window.ViewCombo.ItemCount);
         Assert.Equal(["Low Tide", "Undertow"], t.Window.ViewList.Items.Cast<EpisodeCard>().Select(card => card.Episode.Title));
         Assert.True(t.Window.MessageText.IsVisible);

@@ -2,6 +2,7 @@ using System.Reflection;
 using App.Resources;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using LibVLCSharp.Shared;
 using LorneLin.Core;
@@ -181,21 +182,35 @@ public sealed class DownloadTests : IDisposable
         var (window, local, catalog) = (t.Window, t.Field<LocalState>("_local"), t.Field<XtreamCatalog>("_catalogApi"));
         var show = (await catalog.LoadSectionAsync(t.Session, MediaKind.Series, default)).Items.Single();
         var details = await catalog.DetailsAsync(t.Session, show, default);
-        var first = await t.Field<OfflineLibrary>("_offline").DownloadAsync(t.Session, show, details, details.Episodes.Single(e => e.Id == 3011), null, default);
-        string next = OfflineLibrary.DownloadId(t.Session, show, details.Episodes.Single(e => e.Id == 3012));
+        var first = await t.Field<OfflineLibrary>("_offline").DownloadAsync(t.Session, show, details, details.Episodes.Single(e => e.Id == 3021), null, default);
+        string next = OfflineLibrary.DownloadId(t.Session, show, details.Episodes.Single(e => e.Id == 3022));
         // Turning the setting on runs the smart downloads; a disk with less than their 30% reserve free stops them with that note.
         window.AutoPlayCheck.IsChecked = true;
         t.Call("OnDownloadSettingsChanged", null, null);
         bool fetched() => local.Preferences.Downloads.Any(entry => entry.Id == next);
         await TestWindow.Until(() => fetched() || window.CountdownText.Text == StringTable.CachedText1200());
         if (fetched())
-        {
             Assert.Equal(next, local.Preferences.Downloads.Single(entry => entry.Id == first.Id).NextDownload);
-            // Once watched, and with watched downloads removed, the first episode goes at the next run.
-            t.Call("MarkDownloadWatched", local.Preferences.Downloads.Single(entry => entry.Id == first.Id));
-            window.SubtitleCheck.IsChecked = true;
-            t.Call("OnDownloadSettingsChanged", null, null);
-            await TestWindow.Until(() => local.Preferences.Downloads.All(entry => entry.Id != first.Id));
+
+        // With watched downloads removed, the first episode played to its end goes once the player closes.
+        window.SubtitleCheck.IsChecked = true;
+        t.Call("OnDownloadSettingsChanged", null, null);
+        t.Call("ShowView", StringTable.GetString110());
+        var listed = Assert.Single(((DownloadedTitle[])window.SourceBox.ItemsSource!).Where(entry => entry.Id == first.Id));
+        string path = t.Field<OfflineLibrary>("_offline").LocalPath(listed)!;
+        window.SourceBox.SelectedItem = listed;
+        t.Call("PlayDownloadedTitleAsync");
+        await TestWindow.Until(() => window.VolumeSlider.IsEnabled);
+        window.VolumeSlider.Value = 995;
+        await TestWindow.Until(() => t.Field<MediaPlayer?>("_player") is null && local.Preferences.Downloads.All(entry => entry.Id != first.Id));
+        Assert.False(File.Exists(path));
+        if (fetched())
+        {
+            // A press on the hint checks again the series whose last check found no next episode.
+            await TestWindow.Until(() => t.Field<CancellationTokenSource?>("UpdateCancel") is null);
+            var checkedAt = local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck;
+            window.SourceHintText.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!));
+            await TestWindow.Until(() => local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck > checkedAt);
         }
         window.AutoPlayCheck.IsChecked = window.SubtitleCheck.IsChecked = false;
         t.Call("OnDownloadSettingsChanged", null, null);

@@ -9,7 +9,7 @@ using Stubs.Xtream;
 
 namespace LorneLin.Tests;
 
-/// <summary>The tests point XDG_DATA_HOME (window state, launcher entry) at their own folder, so they run alone.</summary>
+/// <summary>The tests point XDG_DATA_HOME (window state) and XDG_CONFIG_HOME (autostart entry) at their own folder, so they run alone.</summary>
 [CollectionDefinition(nameof(SettingsTests), DisableParallelization = true)]
 public sealed class SettingsCollection;
 
@@ -18,10 +18,12 @@ public sealed class SettingsTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("x3-settings-").FullName;
     private readonly string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
     public SettingsTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         // As HeadlessApp does: whichever test first touches PlayerUpdates, its feed stays on this machine.
         Environment.SetEnvironmentVariable("X3_UPDATE_URL", "http://127.0.0.1:9/");
     }
@@ -29,6 +31,7 @@ public sealed class SettingsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
         Directory.Delete(dir, true);
     }
 
@@ -51,7 +54,7 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void LauncherEntryIsWrittenRecognisedAndRemoved()
+    public void StartAtLoginEntryIsWrittenToAutostartRecognisedAndRemoved()
     {
         // Exec quoting: '"' escaped, '$' doubled, then backslashes doubled once more.
         string command = LinuxConfigFile.QuoteExecutablePath("/opt/a\"b$/X3")!;
@@ -61,6 +64,7 @@ public sealed class SettingsTests : IDisposable
         Assert.False(LinuxConfigFile.UpdateValue(command));
 
         LinuxConfigFile.SetEnabled(command, true);
+        Assert.True(File.Exists(Path.Combine(dir, "autostart", "screen-x3.desktop")));
         Assert.True(LinuxConfigFile.IsCurrentValue(command));
         Assert.True(LinuxConfigFile.UpdateValue("\"/usr/bin/X3\""));
         Assert.True(LinuxConfigFile.IsCurrentValue("\"/usr/bin/X3\""));

@@ -8,7 +8,7 @@ using App.Resources;
 namespace App.Core;
 
 /// <summary>
-/// Maintains the user's launcher .desktop entry.
+/// Maintains the user's autostart .desktop entry.
 /// </summary>
 [SupportedOSPlatform("linux")]
 static class LinuxConfigFile
@@ -34,16 +34,16 @@ static class LinuxConfigFile
 
     internal static string GetConfigPath()
     {
-        string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        // Falls back to ~/.local/share when XDG_DATA_HOME is unset, blank or relative.
-        if (string.IsNullOrWhiteSpace(dataHome) || !Path.IsPathFullyQualified(dataHome))
+        string? configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        // Falls back to ~/.config when XDG_CONFIG_HOME is unset, blank or relative.
+        if (string.IsNullOrWhiteSpace(configHome) || !Path.IsPathFullyQualified(configHome))
         {
             string? home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             if (string.IsNullOrWhiteSpace(home) || !Path.IsPathFullyQualified(home))
-                throw new IOException("HOME does not identify an absolute Screen X3 data folder.");
-            dataHome = Path.Combine(home, ".local/share");
+                throw new IOException("HOME does not identify an absolute autostart folder.");
+            configHome = Path.Combine(home, ".config");
         }
-        return Path.Combine(dataHome, "applications", "screen-x3.desktop");
+        return Path.Combine(configHome, "autostart", "screen-x3.desktop");
     }
 
     internal static bool IsCurrentValue(string command)

@@ -757,6 +757,8 @@ public static class StringTable
     public static string GetString708() => nameof(GetString708);
     public static string GetString709() => nameof(GetString709);
     public static string GetString710() => nameof(GetString710);
+    public static string GetString711() => nameof(GetString711);
+    public static string GetString712() => nameof(GetString712);
     public static string GetString714() => nameof(GetString714);
     public static string GetString721() => nameof(GetString721);
     public static string GetString724() => nameof(GetString724);

@@ -80,7 +80,7 @@ public partial class MainWindow : Window {
         SaveLocalState();
     }
 
-    private async void RefreshCatalogMetadataAsync() {
+    private async Task RefreshCatalogMetadataAsync() {
         StopPlayer(false);
         // The tick value is captured before waiting. If playback restarts while the stop finishes,
         // the value changes and the stale refresh is skipped.

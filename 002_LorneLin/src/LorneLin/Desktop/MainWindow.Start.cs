@@ -116,6 +116,7 @@ public partial class MainWindow : Window
         // Downloads.
         RemoveDownloadButton.Click += (_, _) => DeleteSelectedDownload();
         CountdownButton.Click += OnRefreshStorageClicked;
+        SourceHintText.Tapped += OnDownloadHintClicked;
 
         // Settings.
         SourceCombo.SelectionChanged += OnPerformanceChanged;

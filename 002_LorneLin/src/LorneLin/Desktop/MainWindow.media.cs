@@ -231,13 +231,11 @@ public partial class MainWindow
     async void ClosePlayer(object? sender, RoutedEventArgs args)
     {
         // StopPlayer saves the progress, closes the caption dialog and read-aloud, and restores
-        // the window from picture-in-picture and fullscreen.
-        StopPlayer(keepPresentation: false);
-        Task? stopping = _playerStop;
+        // the window from picture-in-picture and fullscreen; once it has finished, the refresh
+        // brings the smart downloads, the lists and the status line up to date.
         try
         {
-            if (stopping is not null)
-                await stopping;
+            await RefreshCatalogMetadataAsync();
         }
         catch (Exception error)
         {
