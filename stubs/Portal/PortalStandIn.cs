@@ -61,8 +61,6 @@ public sealed class PortalStandIn : HttpStandIn
             else response.StatusCode = routes.Keys.Any(route => route.Path == path) ? 405 : 404;
         }
         catch (BadRequest) { response.StatusCode = 400; }
-        catch (HttpListenerException) { }
-        finally { try { response.Close(); } catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { } }
     }
 
     // ---- sign-in (cookie session), sign-out, the signed-in session ----
@@ -263,13 +261,4 @@ public sealed class PortalStandIn : HttpStandIn
     /// <summary>A required, non-empty string member.</summary>
     static string Text(JsonObject body, string name) =>
         body[name] is JsonValue value && value.TryGetValue(out string? text) && text.Trim().Length > 0 ? text : throw new BadRequest();
-
-    static void Json(HttpListenerResponse response, JsonNode body, int status = 200)
-    {
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-        response.StatusCode = status;
-        response.ContentType = "application/json; charset=utf-8";
-        response.ContentLength64 = bytes.Length;
-        response.OutputStream.Write(bytes);
-    }
 }

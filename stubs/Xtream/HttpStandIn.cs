@@ -1,7 +1,10 @@
 // Shared by the stand-in servers under stubs/ (compiled into each): listens on a host and port of
-// this machine and hands each request to Serve.
+// this machine, hands each request to Serve and closes its response, and runs as a console program.
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
 
 namespace Stubs;
 
@@ -37,9 +40,47 @@ public abstract class HttpStandIn : IDisposable
             HttpListenerContext context;
             try { context = await listener.GetContextAsync(); }
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Serve(context));
+            _ = Task.Run(() => Answer(context));
         }
     }
 
+    void Answer(HttpListenerContext context)
+    {
+        // A client that went away ends its request quietly.
+        try { Serve(context); }
+        catch (HttpListenerException) { }
+        finally { try { context.Response.Close(); } catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { } }
+    }
+
     protected abstract void Serve(HttpListenerContext context);
+
+    protected static void Json(HttpListenerResponse response, JsonNode body, int status = 200)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
+        response.StatusCode = status;
+        response.ContentType = "application/json; charset=utf-8";
+        response.ContentLength64 = bytes.Length;
+        response.OutputStream.Write(bytes);
+    }
+
+    /// <summary>
+    /// Runs a stand-in as a console program on HOST:PORT from the first argument (default
+    /// 127.0.0.1:0, a free port) until Ctrl+C; <paramref name="describe"/> says where it listens.
+    /// </summary>
+    public static async Task<int> RunAsync<T>(string[] args, string name, Func<string, int, T> start, Func<T, string> describe) where T : HttpStandIn
+    {
+        string address = args.FirstOrDefault() ?? "127.0.0.1:0";
+        int colon = address.LastIndexOf(':');
+        if (colon < 1 || !int.TryParse(address[(colon + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int port) || port > 65535)
+        {
+            Console.Error.WriteLine($"usage: {name} [HOST:PORT]   (default 127.0.0.1:0, a free port)");
+            return 2;
+        }
+        using var server = start(address[..colon], port);
+        Console.WriteLine(describe(server) + "Ctrl+C stops it.");
+        var stopped = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.TrySetResult(); };
+        await stopped.Task;
+        return 0;
+    }
 }

@@ -32,16 +32,10 @@ public sealed class XtreamStandIn : HttpStandIn
 
     protected override void Serve(HttpListenerContext context)
     {
-        var response = context.Response;
-        try
-        {
-            var path = context.Request.Url!.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
-            if (path is ["player_api.php"]) Api(context);
-            else if (path is ["live" or "movie" or "series", var user, var pass, var file] && user == Username && pass == Password) Stream(context, path[0], file);
-            else response.StatusCode = 404;
-        }
-        catch (HttpListenerException) { }
-        finally { try { response.Close(); } catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { } }
+        var path = context.Request.Url!.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+        if (path is ["player_api.php"]) Api(context);
+        else if (path is ["live" or "movie" or "series", var user, var pass, var file] && user == Username && pass == Password) Stream(context, path[0], file);
+        else context.Response.StatusCode = 404;
     }
 
     void Api(HttpListenerContext context)
@@ -96,15 +90,6 @@ public sealed class XtreamStandIn : HttpStandIn
     }
 
     static JsonNode? Copy(JsonNode? node) => node?.DeepClone();
-
-    static void Json(HttpListenerResponse response, JsonNode body, int status)
-    {
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-        response.StatusCode = status;
-        response.ContentType = "application/json; charset=utf-8";
-        response.ContentLength64 = bytes.Length;
-        response.OutputStream.Write(bytes);
-    }
 
     /// <summary>Serves a known stream id in the extension asked, honouring one byte range.</summary>
     void Stream(HttpListenerContext context, string kind, string file)
