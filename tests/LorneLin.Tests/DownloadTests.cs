@@ -21,8 +21,7 @@ public sealed class DownloadTests : IDisposable
 
     public DownloadTests()
     {
-        session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
-        session.RenewAuthorization(600);
+        session = TestWindow.Authorized(server);
         state = new LocalState(dir);
     }
 

@@ -18,8 +18,7 @@ public sealed class PlaybackTests
     {
         using var server = new XtreamStandIn().Start();
         using var http = new HttpClient();
-        var session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
-        session.RenewAuthorization(600);
+        var session = TestWindow.Authorized(server);
         var movie = new CatalogItem(201, MediaKind.Movie, "The Quiet Lighthouse", "Drama", null!, false, "mp4");
         var connection = await session.OpenMediaAsync(http, session.Play(movie, LiveFormat.Ts), false, default, true);
         using var input = new HttpMediaInput(connection);
@@ -39,8 +38,7 @@ public sealed class PlaybackTests
     public async Task RevokedSessionOpensNoMedia()
     {
         using var server = new XtreamStandIn().Start();
-        var session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
-        session.RenewAuthorization(600);
+        var session = TestWindow.Authorized(server);
         var source = session.Play(new CatalogItem(202, MediaKind.Movie, "Paper Boats", "Drama", null!, false, "mkv"), LiveFormat.Ts);
         session.Revoke();
         await Assert.ThrowsAsync<AccessRevokedException>(() => session.OpenMediaAsync(new HttpClient(), source, false, default));
@@ -142,8 +140,7 @@ public sealed class PlaybackTests
     public async Task MediaConnectionReadsRangesAndRefusesBadAnswers()
     {
         using var server = new XtreamStandIn().Start();
-        var session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
-        session.RenewAuthorization(600);
+        var session = TestWindow.Authorized(server);
         var film = session.Play(new CatalogItem(202, MediaKind.Movie, "Paper Boats", "Drama", null!, false, "mkv"), LiveFormat.Ts);
         Task<HttpMediaConnection> Open(HttpMessageHandler handler, Uri? source = null) =>
             session.OpenMediaAsync(new HttpClient(handler), source ?? film, false, default);

@@ -19,9 +19,16 @@ internal sealed class TestWindow : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("x3-data-").FullName);
         Window = new MainWindow { Width = 1280, Height = 800 };
         Window.Show();
-        Session = new SourceSession(Server.BaseUri, "srv", Server.Username, Server.Password);
-        Session.RenewAuthorization(600);
+        Session = Authorized(Server);
         Call("StartSession", Session);
+    }
+
+    /// <summary>A session on the stand-in's account, begun behind the licence check.</summary>
+    public static SourceSession Authorized(XtreamStandIn server)
+    {
+        var session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
+        session.RenewAuthorization(600);
+        return session;
     }
 
     /// <summary>Calls one of the window's own private members, as its controls would.</summary>

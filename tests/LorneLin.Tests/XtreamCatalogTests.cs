@@ -14,8 +14,7 @@ public sealed class XtreamCatalogTests : IDisposable
     public XtreamCatalogTests()
     {
         catalog = new XtreamCatalog(http);
-        session = new SourceSession(server.BaseUri, "srv", server.Username, server.Password);
-        session.RenewAuthorization(600);
+        session = TestWindow.Authorized(server);
     }
 
     public void Dispose() { http.Dispose(); server.Dispose(); }
