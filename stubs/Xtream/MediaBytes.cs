@@ -1,6 +1,6 @@
 // Stands in for the media an IPTV (Xtream-Codes-style) server streams: generates, per extension,
-// bytes that begin as that container does (MPEG-TS packets, MP4 boxes, Matroska EBML, AVI RIFF,
-// an HLS playlist), so signature checks, downloads and seeking see real-looking files; the
+// bytes that begin as that container does (MPEG-TS packets, bare or as M2TS, MP4 boxes, Matroska
+// EBML, AVI RIFF, an HLS playlist), so signature checks, downloads and seeking see real-looking files; the
 // transport stream and the Matroska file are whole ones a player can play (silent audio).
 using System.Buffers.Binary;
 using System.Text;
@@ -13,7 +13,7 @@ static class MediaBytes
 
     public static string ContentType(string extension) => extension switch
     {
-        "ts" => "video/mp2t",
+        "ts" or "m2ts" => "video/mp2t",
         "m3u8" => "application/vnd.apple.mpegurl",
         "mkv" => "video/x-matroska",
         "avi" => "video/x-msvideo",
@@ -25,6 +25,7 @@ static class MediaBytes
     public static byte[]? Create(string extension, string id) => extension switch
     {
         "ts" => TransportStream(),
+        "m2ts" => TransportStream().Chunk(188).SelectMany(packet => new byte[4].Concat(packet)).ToArray(),
         "m3u8" => Encoding.ASCII.GetBytes("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:10\n#EXT-X-MEDIA-SEQUENCE:0\n"
             + string.Concat(Enumerable.Range(0, 3).Select(n => $"#EXTINF:10.0,\n{id}.ts?segment={n}\n")) + "#EXT-X-ENDLIST\n"),
         "mp4" or "m4v" or "mov" => Mp4(),

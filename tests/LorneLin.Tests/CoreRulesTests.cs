@@ -84,6 +84,8 @@ public sealed class CoreRulesTests : IDisposable
         Assert.True(CatalogRules.Matches(Item(1, MediaKind.Movie, "O Auto da Compadecida"), "  compadecida AUTO "));
         Assert.False(CatalogRules.Matches(Item(1, MediaKind.Movie, "O Auto da Compadecida"), "auto lisboa"));
         Assert.True(CatalogRules.IsAdult("Canal", "XXX Adultos"));
+        // A hyphenated provider tag matches the same tag written in the category.
+        Assert.True(CatalogRules.MatchesBrand(Item(5, MediaKind.Live, "Canale 5", "IT-MED Cinema"), "Mediaset"));
     }
 
     [Fact]

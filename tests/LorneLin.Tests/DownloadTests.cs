@@ -63,6 +63,7 @@ public sealed class DownloadTests : IDisposable
 
     [Theory]
     [InlineData("avi", "avi", true)]
+    [InlineData("m2ts", "m2ts", true)]
     [InlineData("avi", "mkv", false)]
     [InlineData("mkv", "avi", false)]
     [InlineData("mp4", "mkv", false)]

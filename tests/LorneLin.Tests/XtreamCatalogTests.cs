@@ -59,7 +59,9 @@ public sealed class XtreamCatalogTests : IDisposable
     {
         var wrong = new SourceSession(server.BaseUri, "srv", server.Username, "nope");
         wrong.RenewAuthorization(600);
-        await Assert.ThrowsAnyAsync<PlayerException>(() => catalog.LoadSectionAsync(wrong, MediaKind.Movie, default));
+        var refused = await Assert.ThrowsAnyAsync<PlayerException>(() => catalog.LoadSectionAsync(wrong, MediaKind.Movie, default));
+        // The server's 401 is told as a refusal (19), not as an unknown failure (12).
+        Assert.Equal(Common.Constants.FieldLabels.Ge() + 19 + Common.Constants.FieldLabels.Gf(), refused.Message);
         session.Revoke();
         await Assert.ThrowsAsync<AccessRevokedException>(() => catalog.DetailsAsync(session, new CatalogItem(201, MediaKind.Movie, "x", "", null!, false, "mp4"), default));
     }

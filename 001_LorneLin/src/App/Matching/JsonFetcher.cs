@@ -67,10 +67,11 @@ internal static class JsonFetcher
         catch (HttpRequestException ex)
         {
             // Code 14 is the fallback. Error kinds are tested before status codes, and the first
-            // match wins.
+            // match wins; an error status also carries the Unknown kind, so Unknown counts only
+            // without a status code.
             long code = 14L;
             HttpRequestError error = ex.HttpRequestError;
-            if (error == HttpRequestError.Unknown)
+            if (error == HttpRequestError.Unknown && ex.StatusCode is null)
             {
                 code = 12L;
             }

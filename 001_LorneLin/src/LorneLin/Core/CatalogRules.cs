@@ -76,10 +76,11 @@ public static partial class CatalogRules
     }
 
     private static bool Tagged(string s, params string[] tags) {
-        // Each run of characters outside a-z and 0-9 becomes one space. Padding with spaces then
-        // makes a tag match only as a whole word: "sky" matches "sky sport" but not "skyline".
+        // Each run of characters outside a-z and 0-9 becomes one space, in the tags too, so "it-med"
+        // matches "IT-MED". Padding with spaces then makes a tag match only as a whole word: "sky"
+        // matches "sky sport" but not "skyline".
         string normal = Sep().Replace(Fold(s), " ").Trim();
-        return tags.Any(tag => (" " + normal + " ").Contains(" " + tag + " ", StringComparison.Ordinal));
+        return tags.Any(tag => (" " + normal + " ").Contains(" " + Sep().Replace(tag, " ") + " ", StringComparison.Ordinal));
     }
 
     /// <summary>The lowercase hex SHA-256 digest of a value.</summary>

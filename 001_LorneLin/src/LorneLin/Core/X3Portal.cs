@@ -87,7 +87,7 @@ public sealed partial class X3Portal
             type != Constants.FieldLabels.ak() && type != Constants.FieldLabels.aL()) throw new PlayerException(error);
         var baseBuilder = new UriBuilder(address)
         {
-            Path = address.AbsolutePath[..^Constants.FieldLabels.al().Length],
+            Path = address.AbsolutePath[..^Constants.FieldLabels.aj().Length],
             Query = Constants.FieldLabels.aI()
         };
         return SignInAsync(baseBuilder.Uri.AbsoluteUri, username, password, token);
