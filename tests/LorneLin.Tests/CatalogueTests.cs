@@ -199,4 +199,24 @@ public sealed class CatalogueTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [AvaloniaFact]
+    public void CardsAnnounceALaterResolutionAndDisposeAPhotoOnlyOnceReplaced()
+    {
+        var episode = new EpisodeCard(new Episode(1, 1, 1, "Low Tide", "mkv", true));
+        var changed = new List<string?>();
+        episode.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        episode.SetResolution(new VideoResolution(1920, 1080));
+        Assert.Contains(nameof(EpisodeCard.HasResolution), changed);
+
+        // The same photo again keeps it; a new one leaves the old usable while listeners switch over.
+        var actor = new ActorCard(new CastMember("Ana Ribeiro"));
+        var first = new WriteableBitmap(new Avalonia.PixelSize(2, 2), new Avalonia.Vector(96, 96));
+        actor.SetPhoto(first);
+        actor.SetPhoto(first);
+        Assert.Equal(2, first.PixelSize.Width);
+        actor.PropertyChanged += (_, _) => Assert.Equal(2, first.PixelSize.Width);
+        actor.SetPhoto(new WriteableBitmap(new Avalonia.PixelSize(1, 1), new Avalonia.Vector(96, 96)));
+        Assert.ThrowsAny<Exception>(() => first.PixelSize);
+    }
 }

@@ -59,11 +59,11 @@ public sealed class PlaybackTests
         window.VolumeSlider.Value = 500;
         var player = t.Field<MediaPlayer>("_player");
         await TestWindow.Until(() => player.Time > 30_000);
-        // The picture menu's layouts are kept as chosen and given to the player.
+        // The picture menu's layouts are kept as chosen and given to the player, with no crop left.
         var menu = new MenuFlyout();
         t.Call("BuildPlaybackMenu", menu);
         ((MenuItem)((MenuItem)menu.Items[0]!).Items[2]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Assert.Equal(("4:3", "4:3"), (t.Field<LocalState>("_local").Preferences.VideoLayout, player.AspectRatio));
+        Assert.Equal(("4:3", "4:3", (string?)null), (t.Field<LocalState>("_local").Preferences.VideoLayout, player.AspectRatio, player.CropGeometry));
         // Picture-in-picture floats the window on top; leaving it gives back the window's limits.
         var (minWidth, canMaximize) = (window.MinWidth, window.CanMaximize);
         window.FavoriteButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

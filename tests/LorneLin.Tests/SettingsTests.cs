@@ -56,9 +56,9 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public void StartAtLoginEntryIsWrittenToAutostartRecognisedAndRemoved()
     {
-        // Exec quoting: '"' escaped, '$' doubled, then backslashes doubled once more.
+        // Exec quoting: '"' and '$' escaped, then backslashes doubled once more.
         string command = LinuxConfigFile.QuoteExecutablePath("/opt/a\"b$/X3")!;
-        Assert.Equal("\"/opt/a\\\\\"b$$/X3\"", command);
+        Assert.Equal("\"/opt/a\\\\\"b\\\\$/X3\"", command);
         Assert.Null(LinuxConfigFile.QuoteExecutablePath("bin/X3"));
         Assert.Null(LinuxConfigFile.QuoteExecutablePath("/opt/%f/X3"));
         Assert.False(LinuxConfigFile.UpdateValue(command));

@@ -26,7 +26,7 @@ static class LinuxConfigFile
         if (!Path.IsPathFullyQualified(value) || value.Any(character => char.IsControl(character) || character is '%' or '='))
             return null;
         string escaped = value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal)
-            .Replace("$", "$$", StringComparison.Ordinal).Replace("`", "\\`", StringComparison.Ordinal);
+            .Replace("$", "\\$", StringComparison.Ordinal).Replace("`", "\\`", StringComparison.Ordinal);
         // Backslashes are doubled again because the desktop file unescapes string values before
         // Exec quoting is parsed. For example, /a"b becomes /a\"b and is then written as "/a\\"b".
         return "\"" + escaped.Replace("\\", "\\\\", StringComparison.Ordinal) + "\"";

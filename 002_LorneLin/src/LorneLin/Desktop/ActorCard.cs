@@ -37,13 +37,18 @@ public sealed class ActorCard : INotifyPropertyChanged, IDisposable
 
     public void SetPhoto(Bitmap? photo)
     {
-        Photo?.Dispose();
+        if (Photo == photo)
+            return;
+        Bitmap? old = Photo;
         Photo = photo;
         // Raised after the new photo is stored, so listeners read the new state.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.GetString7()));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.GetString8()));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.GetString9()));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.GetString10()));
+        // The old photo is disposed only once listeners have the new one, so no binding shows a
+        // disposed bitmap.
+        old?.Dispose();
     }
 
     public void Dispose() => Photo?.Dispose();

@@ -32,6 +32,7 @@ public sealed class EpisodeCard : INotifyPropertyChanged, IDisposable
         Resolution = value;
         PropertyChanged?.Invoke(this, new(nameof(Resolution)));
         PropertyChanged?.Invoke(this, new(nameof(ResolutionLabel)));
+        PropertyChanged?.Invoke(this, new(nameof(HasResolution)));
     }
 
     internal void SetThumbnail(Bitmap? bitmap)
