@@ -156,18 +156,18 @@ public sealed class PlaybackTests
             Assert.Equal(whole.AsSpan(600_000, read), buffer.AsSpan(0, read));
             await connection.SeekAsync(whole.Length);
             Assert.Equal(0, await connection.ReadAsync(buffer));
-            Assert.Equal(XText.PlayerHttpError2, (await Assert.ThrowsAsync<PlayerException>(() => connection.SeekAsync(whole.Length + 1))).Message);
+            Assert.Equal(XText.CannotSeek, (await Assert.ThrowsAsync<PlayerException>(() => connection.SeekAsync(whole.Length + 1))).Message);
         }
         await Assert.ThrowsAsync<MediaUnavailableException>(() => Open(new HttpClientHandler(),
             session.Play(new CatalogItem(999, MediaKind.Movie, "Gone", "Drama", null!, false, "mkv"), LiveFormat.Ts)));
         // A range that starts elsewhere than asked.
         var error = await Assert.ThrowsAsync<PlayerException>(() => Open(new Tamper(0, response =>
             response.Content.Headers.ContentRange = new ContentRangeHeaderValue(1, whole.Length - 1, whole.Length))));
-        Assert.Equal(XText.PlayerHttpError3, error.Message);
+        Assert.Equal(XText.InvalidRange, error.Message);
         // The reopened media has another length.
         using (var connection = await Open(new Tamper(1, response =>
             response.Content.Headers.ContentRange = new ContentRangeHeaderValue(1000, whole.Length - 1, whole.Length + 1))))
-            Assert.Equal(XText.PlayerHttpError4, (await Assert.ThrowsAsync<PlayerException>(() => connection.SeekAsync(1000))).Message);
+            Assert.Equal(XText.MediaChanged, (await Assert.ThrowsAsync<PlayerException>(() => connection.SeekAsync(1000))).Message);
         // The body ends before the range does.
         using (var connection = await Open(new Tamper(0, response =>
         {
@@ -179,7 +179,7 @@ public sealed class PlaybackTests
         {
             var buffer = new byte[4096];
             var cut = await Assert.ThrowsAsync<IOException>(async () => { while (await connection.ReadAsync(buffer) > 0) { } });
-            Assert.Equal(XText.PlayerHttpError1, cut.Message);
+            Assert.Equal(XText.StreamEndedEarly, cut.Message);
         }
     }
 }

@@ -9,7 +9,7 @@ internal static class JsonFetcher
     public static async Task<JsonDocument?> GetJsonAsync(HttpClient client, Uri uri, int maxBytes, CancellationToken cancellationToken)
     {
         using HttpRequestMessage request = new(HttpMethod.Get, uri);
-        return await JsonFetcher.SendJsonAsync(client, request, maxBytes, cancellationToken).ConfigureAwait(false);
+        return await SendJsonAsync(client, request, maxBytes, cancellationToken).ConfigureAwait(false);
     }
 
     public static async Task<JsonDocument?> SendJsonAsync(HttpClient client, HttpRequestMessage request, int maxBytes, CancellationToken cancellationToken)
@@ -23,10 +23,9 @@ internal static class JsonFetcher
             using HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             long? contentLength = response.Content.Headers.ContentLength;
-            long limit = maxBytes;
             // An early reject when the declared length is too big; a missing or wrong header is
             // still caught by the per-chunk check below.
-            if (contentLength > limit && contentLength.HasValue)
+            if (contentLength > maxBytes)
             {
                 throw new PlayerException(FieldLabels.Gc());
             }
@@ -134,8 +133,7 @@ internal static class JsonFetcher
         {
             return Enumerable.Empty<JsonElement>();
         }
-        IEnumerable<JsonElement> items = element.EnumerateArray();
-        return items;
+        return element.EnumerateArray();
     }
 
     /// <summary>

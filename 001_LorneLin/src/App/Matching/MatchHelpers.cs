@@ -7,7 +7,7 @@ namespace App.Matching
 
     /// <summary>
     /// Shared members of the generated Regex classes in ZalrizoHosting_Regex.cs and
-    /// LorneLin.Core.cs: the default timeout, the word-boundary tests and the character sets
+    /// Matchers.cs: the default timeout, the word-boundary tests and the character sets
     /// their runners search with. Each set holds exactly the characters a match can start with
     /// (or, for HexEscapeMarkerChars, hold at offset 3), as the runner that uses it requires.
     /// </summary>

@@ -45,7 +45,7 @@ public static class PlayerUpdates {
         string[] parts = text.Split('.');
         // Requires exactly three all-digit parts, e.g. "2.10.0"; "2.10", "v2.1.0" and "2.1.0-beta"
         // return null.
-        if (parts.Length != 3 || parts.Any(static b => b.Length == 0 || b.Any(static c => c is < '0' or > '9')) ||
+        if (parts.Length != 3 || parts.Any(static part => part.Length == 0 || part.Any(static c => c is < '0' or > '9')) ||
             !Version.TryParse(text, out Version? remote)) return null;
 
         // Revision is dropped and a missing build (-1) becomes 0, so 2.1 compares as 2.1.0 and a

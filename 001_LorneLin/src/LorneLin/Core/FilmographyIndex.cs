@@ -185,13 +185,13 @@ public sealed class FilmographyIndex
     // The strip list is deliberately about release NOISE (quality, codec,
     // audio, years), not a universal grammar of broadcast titles: stripping
     // "tv"/"movie"/"vod" naively would merge legitimate distinct titles.
-    private static readonly Regex Bundled =
+    private static readonly Regex ReleaseNoise =
         new(@"\[[^\]]*\]|\((?:19|20)\d{2}\)|\b(?:2160p|1080p|720p|4k|uhd|fhd|hd|sd|hdr\d*|h26[45]|hevc|dublado|legendado|dual\s*audio)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex Spaces = new(@"\s+");
     /// <summary>
     /// One to eleven digits without a leading zero; "0" and "007" fail.
     /// </summary>
-    private static readonly Regex YearOnly = new(@"^[1-9]\d{0,10}$");
+    private static readonly Regex NumericId = new(@"^[1-9]\d{0,10}$");
     /// <summary>
     /// Matching is case-insensitive; EnsureImdbId lowercases, so "TT01234" and "tt01234" key alike.
     /// </summary>
@@ -202,7 +202,7 @@ public sealed class FilmographyIndex
     /// 1080p" becomes "Heat".
     /// </summary>
     internal static string CleanTitle(string value) =>
-        Spaces.Replace(TrailingDashYear.Replace(Bundled.Replace(value, " "), " "), " ").Trim(' ', '-', '|');
+        Spaces.Replace(TrailingDashYear.Replace(ReleaseNoise.Replace(value, " "), " "), " ").Trim(' ', '-', '|');
 
     internal static string NormalizeTitle(string value) => ToAlphanumericKey(CleanTitle(value));
 
@@ -217,13 +217,13 @@ public sealed class FilmographyIndex
 
     internal static string ExtractYear(string value)
     {
-        // Read from the raw value because Bundled deletes parenthesized years.
+        // Read from the raw value because ReleaseNoise deletes parenthesized years.
         var intrinsic = Parenthesized.Match(value).Groups[1].Value;
         // With no match the group is empty, so a title without a year yields "".
-        return intrinsic.Length > 0 ? intrinsic : TrailingDashYear.Match(Bundled.Replace(value, " ")).Groups[1].Value;
+        return intrinsic.Length > 0 ? intrinsic : TrailingDashYear.Match(ReleaseNoise.Replace(value, " ")).Groups[1].Value;
     }
 
-    internal static string EnsureNumericId(string value) => YearOnly.IsMatch(value) ? value : "";
+    internal static string EnsureNumericId(string value) => NumericId.IsMatch(value) ? value : "";
 
     // Only well-formed IMDb ids pass; anything else becomes empty.
     internal static string EnsureImdbId(string value) => ImdbOnly.IsMatch(value) ? value.ToLowerInvariant() : "";

@@ -80,8 +80,7 @@ public sealed partial class HttpMediaConnection : IDisposable {
     }
 
     public async ValueTask<int> ReadAsync(Memory<byte> buffer) {
-        var ct = _abortCts.Token;
-        ct.ThrowIfCancellationRequested();
+        _abortCts.Token.ThrowIfCancellationRequested();
 
         if (buffer.IsEmpty || _position == Length) {
             return 0;
@@ -92,7 +91,6 @@ public sealed partial class HttpMediaConnection : IDisposable {
             await OpenPositionAsync(_position).ConfigureAwait(false);
         }
 
-        // Guard
         if (_stream == null) {
             return 0;
         }
@@ -117,7 +115,7 @@ public sealed partial class HttpMediaConnection : IDisposable {
             // on would look like a normal EOF.
             if (received == 0 && _rangeLimit is { } expectedEnd && _position < expectedEnd) {
                 // The body ended before the end of the range
-                throw new IOException(XText.PlayerHttpError1);
+                throw new IOException(XText.StreamEndedEarly);
             }
 
             _position += received;
@@ -130,11 +128,10 @@ public sealed partial class HttpMediaConnection : IDisposable {
     }
 
     public async Task SeekAsync(long offset) {
-        var ct = _abortCts.Token;
-        ct.ThrowIfCancellationRequested();
+        _abortCts.Token.ThrowIfCancellationRequested();
 
         if (!CanSeek || offset < 0 || offset > Length) {
-            throw new PlayerException(XText.PlayerHttpError2);
+            throw new PlayerException(XText.CannotSeek);
         }
 
         // Nothing is reopened when the stream is already open at the requested offset.
@@ -165,7 +162,7 @@ public sealed partial class HttpMediaConnection : IDisposable {
         bool resetLength,
         long? rangeEnd = null) {
 
-        var (uriOpen, responseMessage, headOnlySupported) = await _session
+        var (uriOpen, responseMessage, seekable) = await _session
             .FetchMediaResponseAsync(
                 _httpClient,
                 uri,
@@ -187,23 +184,23 @@ public sealed partial class HttpMediaConnection : IDisposable {
                     // A 206 reply is accepted only if it uses byte units, starts at the requested
                     // offset, and has a known end and total with the end inside the total. Its
                     // Content-Length must also match the span, e.g. "bytes 0-2097151/10000000"
-                    // with 2097152. Without head-only support, the range must reach the last byte.
+                    // with 2097152. When not seekable, the range must reach the last byte.
                     if (contentRange?.Unit != "bytes" ||
                         contentRange.From != rangeStart ||
                         contentRange.To is not { } to ||
                         contentRange.Length is not { } len ||
                         to < rangeStart || to >= len ||
                         headers.ContentLength is { } clen && clen != to - rangeStart + 1 ||
-                        !headOnlySupported && to != len - 1) {
+                        !seekable && to != len - 1) {
 
-                        throw new PlayerException(XText.PlayerHttpError3);
+                        throw new PlayerException(XText.InvalidRange);
                     }
                 }
 
                 // A 200 reply to a nonzero start carries the body from byte 0, so those bytes
                 // would be delivered at the wrong position.
                 if (rangeStart > 0 && !isPartial) {
-                    throw new PlayerException(XText.PlayerHttpError3);
+                    throw new PlayerException(XText.InvalidRange);
                 }
             }
 
@@ -216,7 +213,7 @@ public sealed partial class HttpMediaConnection : IDisposable {
             // means the resource is no longer the same.
             if (!_noRange && !resetLength) {
                 if (contentLength != Length) {
-                    throw new PlayerException(XText.PlayerHttpError4);
+                    throw new PlayerException(XText.MediaChanged);
                 }
             }
 
@@ -229,7 +226,7 @@ public sealed partial class HttpMediaConnection : IDisposable {
                 Length = contentLength;
 
                 CanSeek = (contentLength > 0) &&
-                          headOnlySupported &&
+                          seekable &&
                           (isPartial || responseMessage.Headers.AcceptRanges.Contains("bytes", StringComparer.OrdinalIgnoreCase));
             }
 

@@ -22,10 +22,10 @@ public sealed class AccessRevokedException : PlayerException
 /// <summary>Messages of the HTTP media connection.</summary>
 internal static class XText
 {
-    internal const string PlayerHttpError1 = "The server closed the media stream before the end of the requested range.";
-    internal const string PlayerHttpError2 = "This media stream can't be moved to that position.";
-    internal const string PlayerHttpError3 = "The server answered the media request with an invalid range.";
-    internal const string PlayerHttpError4 = "The media changed on the server while it was playing.";
+    internal const string StreamEndedEarly = "The server closed the media stream before the end of the requested range.";
+    internal const string CannotSeek = "This media stream can't be moved to that position.";
+    internal const string InvalidRange = "The server answered the media request with an invalid range.";
+    internal const string MediaChanged = "The media changed on the server while it was playing.";
 }
 
 /// <summary>Names of the files the player keeps, and the parental PIN that counts as none.</summary>

@@ -27,21 +27,16 @@ public sealed class LocalLibraryProfile
     /// </summary>
     public List<string> Recent(MediaKind kind)
     {
-        List<string> a;
         switch (kind)
         {
             case MediaKind.Live:
-                a = RecentChannels;
-                break;
+                return RecentChannels;
             case MediaKind.Movie:
-                a = RecentMovies;
-                break;
+                return RecentMovies;
             case MediaKind.Series:
-                a = RecentSeries;
-                break;
+                return RecentSeries;
             default:
                 throw new ArgumentOutOfRangeException(FieldLabels.bN());
         }
-        return a;
     }
 }

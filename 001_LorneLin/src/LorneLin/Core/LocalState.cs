@@ -294,8 +294,7 @@ public sealed class LocalState
             Save();
         } catch {
             (Preferences.ParentalProtectionEnabled, Preferences.PinSalt, Preferences.PinHash,
-                Preferences.FailedPinAttempts, Preferences.PinLockedUntil) =
-                ((bool, string?, string?, int, DateTimeOffset))previous;
+                Preferences.FailedPinAttempts, Preferences.PinLockedUntil) = previous;
             throw;
         }
     }

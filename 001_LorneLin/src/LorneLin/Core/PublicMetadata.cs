@@ -114,36 +114,36 @@ public sealed partial class PublicMetadata(HttpClient http) {
         long showId = GetPositiveLong(show, Labels.Ee());
         if (showId <= 0) return null;
         // The invariant culture keeps the id free of culture-specific digit formatting.
-        string personId = showId.ToString(CultureInfo.InvariantCulture);
+        string id = showId.ToString(CultureInfo.InvariantCulture);
         // The link is kept only when its host equals Labels.at(). Otherwise it is built from the
         // id.
-        Uri personLink = ToUri(GetTrimmedString(show, Labels.ar(), 500), Labels.at())
-            ?? new Uri(Labels.gm() + personId);
+        Uri showLink = ToUri(GetTrimmedString(show, Labels.ar(), 500), Labels.at())
+            ?? new Uri(Labels.gm() + id);
         CastMember[]? cast = await RunWithCancellationAsync(
-            () => FetchPersonCastAsync(personId, personLink, token), token).ConfigureAwait(false);
+            () => FetchShowCastAsync(id, showLink, token), token).ConfigureAwait(false);
         // The plot is shortened to 1300 characters. The year is the first one found in the
         // Labels.gA() field.
         return new MetadataRecord(Shorten(GetTrimmedString(show, Labels.gN(), 5000), 1300), cast ?? [],
             Labels.aI(), FilmographyIndex.EnsureImdbId(GetTrimmedString(GetPropertyOrDefault(show, Labels.gn()), Labels.gM(), 240)),
             FilmographyIndex.FindYear(GetTrimmedString(show, Labels.gA(), 240)),
-            GetTrimmedString(show, Labels.aq(), 240), personLink, Labels.aU());
+            GetTrimmedString(show, Labels.aq(), 240), showLink, Labels.aU());
     }
 
-    private async Task<CastMember[]?> FetchPersonCastAsync(string personId, Uri personLink, CancellationToken token) {
-        using JsonDocument? document = await ApiAsync(Labels.Ip() + personId + Labels.IQ(), token).ConfigureAwait(false);
+    private async Task<CastMember[]?> FetchShowCastAsync(string showId, Uri showLink, CancellationToken token) {
+        using JsonDocument? document = await ApiAsync(Labels.Ip() + showId + Labels.IQ(), token).ConfigureAwait(false);
         // MaxCast entries are taken before invalid names are filtered out, so fewer than MaxCast
         // members may remain.
         return [.. GetArrayItems(document!.RootElement, null).Take(MaxCast)
-            .Select(entry => ParseCastMember(entry, personLink))
+            .Select(entry => ParseCastMember(entry, showLink))
             .Where(member => IsValidTitle(member.Name))];
     }
 
-    private static CastMember ParseCastMember(JsonElement entry, Uri personLink) {
+    private static CastMember ParseCastMember(JsonElement entry, Uri showLink) {
         JsonElement person = GetPropertyOrDefault(entry, Labels.GY());
         return new CastMember(GetTrimmedString(person, Labels.aq(), 120),
             ParseArtworkUri(GetTrimmedString(GetPropertyOrDefault(person, Labels.en()), Labels.Gy(), 1000), null),
             GetTrimmedString(GetPropertyOrDefault(entry, Labels.Bd()), Labels.aq(), 120),
-            ToUri(GetTrimmedString(person, Labels.ar(), 500), Labels.at()) ?? personLink, Labels.aU());
+            ToUri(GetTrimmedString(person, Labels.ar(), 500), Labels.at()) ?? showLink, Labels.aU());
     }
 
     private static JsonElement FindShow(JsonElement results, LookupRequest request, string extraTitle) {
@@ -161,7 +161,7 @@ public sealed partial class PublicMetadata(HttpClient http) {
     }
 
     private async Task<MetadataRecord?> FetchTitleWithImageAsync(
-        LookupRequest request, bool includeImage, CancellationToken token) {
+        LookupRequest request, bool includePlot, CancellationToken token) {
         string titleKey = request.Kind == MediaKind.Movie ? Labels.go() : Labels.gO();
         string statement = request.ImdbId.Length > 0 ? Labels.gP() + request.ImdbId
             : request.TmdbId.Length > 0 ? titleKey + Labels.Fn() + request.TmdbId : Labels.aI();
@@ -206,9 +206,9 @@ public sealed partial class PublicMetadata(HttpClient http) {
         Uri pageLink = pageTitle.Length > 0
             ? new Uri(string.Concat(Labels.aO(), pageKey, Labels.HD(), Uri.EscapeDataString(pageTitle.Replace(' ', '_'))))
             : new Uri(Labels.Hc() + entityId);
-        // The plot section is fetched only when includeImage is set and a page title exists. The
-        // caller sets includeImage when the details have no plot. Plot and cast run concurrently.
-        Task<string?> plot = includeImage && pageTitle.Length > 0
+        // The plot section is fetched only when includePlot is set and a page title exists. The
+        // caller sets includePlot when the details have no plot. Plot and cast run concurrently.
+        Task<string?> plot = includePlot && pageTitle.Length > 0
             ? RunWithCancellationAsync(() => PlotSectionAsync(pageKey, pageTitle, token), token)
             : Task.FromResult<string?>(null);
         Task<CastMember[]?> cast = RunWithCancellationAsync(() => CastAsync(entity, token), token);

@@ -30,7 +30,7 @@ public static class SmartDownloads
     {
         // Duplicate ids keep the first after sorting. An unknown or last episode gives null.
         var all = episodes.OrderBy(c => c.Season).ThenBy(c => c.Number).ThenBy(c => c.Id).DistinctBy(c => c.Id).ToArray();
-        var index = Array.FindIndex(all, b => b.Id == current);
+        var index = Array.FindIndex(all, episode => episode.Id == current);
         return index < 0 || index + 1 >= all.Length ? null : all[index + 1];
     }
 

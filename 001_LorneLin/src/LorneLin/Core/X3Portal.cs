@@ -121,7 +121,7 @@ public sealed partial class X3Portal
                     .Select(team => team.GetString().Trim())
                     .Where(name => name.Length > 0)
                     .Take(12).ToArray(),
-                DateTimeOffset(JsonFetcher.GetTrimmedString(item, Constants.FieldLabels.FW(), 240), localDate,
+                ParseEventTime(JsonFetcher.GetTrimmedString(item, Constants.FieldLabels.FW(), 240), localDate,
                     JsonFetcher.GetTrimmedString(item, Constants.FieldLabels.FV(), 240), timeZone),
                 JsonFetcher.GetFlag(item, Constants.FieldLabels.Fw()),
                 JsonFetcher.GetTrimmedString(item, Constants.FieldLabels.Ee(), 240)))
@@ -130,23 +130,22 @@ public sealed partial class X3Portal
             .ToArray();
     }
     /// <summary>
-    /// Named like the System type, so inside this class the type itself must be written as
-    /// System.DateTimeOffset. An offset in the text wins. Otherwise date and time are read as
-    /// wall-clock time in localZone, and null comes back if they don't parse.
+    /// An offset in the text wins. Otherwise date and time are read as wall-clock time in
+    /// localZone, and null comes back if they don't parse.
     /// </summary>
-    static DateTimeOffset? DateTimeOffset(string source, string date, string time, TimeZoneInfo localZone)
+    static DateTimeOffset? ParseEventTime(string source, string date, string time, TimeZoneInfo localZone)
     {
         // Requiring the sign at index 16 or later keeps the hyphens of the date part from counting
         // as an offset sign. Text shorter than 17 characters never takes this path.
         if (source.Length >= 17 && (source.EndsWith(Constants.FieldLabels.aM(), StringComparison.OrdinalIgnoreCase) ||
                 source.LastIndexOf('+') >= 16 || source.LastIndexOf('-') >= 16) &&
-            System.DateTimeOffset.TryParse(source, System.Globalization.CultureInfo.InvariantCulture,
+            DateTimeOffset.TryParse(source, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var exact)) return exact;
         if (!System.DateTime.TryParseExact(date + Constants.FieldLabels.am() + time, Constants.FieldLabels.aN(),
             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var local)) return null;
         // The offset is looked up for this particular wall-clock time, so it follows the zone's
         // daylight-saving rule for that day.
-        return new System.DateTimeOffset(local, localZone.GetUtcOffset(local));
+        return new DateTimeOffset(local, localZone.GetUtcOffset(local));
     }
     public async Task<Filmography> FilmographyAsync(string name, CancellationToken token)
     {
@@ -199,7 +198,7 @@ public sealed partial class X3Portal
         }, 160 * 1024, token).ConfigureAwait(false);
         // A URI comes back only when aS() equals au(). Any other status gives null.
         return JsonFetcher.GetTrimmedString(document.RootElement, Constants.FieldLabels.aS(), 240) == Constants.FieldLabels.au()
-            ? XtreamCatalog.b(JsonFetcher.GetTrimmedString(document.RootElement, Constants.FieldLabels.FH(), 240)) : null;
+            ? JsonFetcher.ParseArtworkUri(JsonFetcher.GetTrimmedString(document.RootElement, Constants.FieldLabels.FH(), 240)) : null;
     }
     /// <summary>
     /// Anonymous bodies can't be named in a source-generated context, so this path uses the default

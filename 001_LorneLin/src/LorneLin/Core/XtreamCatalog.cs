@@ -81,7 +81,7 @@ public sealed class XtreamCatalog(HttpClient http)
         return new TitleDetails(
             Text(info, 5000, "plot", "description") is { Length: > 0 } plot ? plot : item.Plot,
             [.. Names(Text(info, 2000, "cast", "actors")).Select(name => new CastMember(name))],
-            b(Text(info, 240, "youtube_trailer")) ?? item.Trailer,
+            JsonFetcher.ParseArtworkUri(Text(info, 240, "youtube_trailer")) ?? item.Trailer,
             series ? Episodes(session, item, root) : [],
             adult,
             item.Downloadable,
@@ -160,9 +160,6 @@ public sealed class XtreamCatalog(HttpClient http)
         return SmartDownloads.HasConnection(Text(user, 12, "max_connections"), Text(user, 12, "active_cons"));
     }
 
-    /// <summary>A trailer or artwork address from the server, as the artwork rules accept it.</summary>
-    internal static Uri? b(string value) => JsonFetcher.ParseArtworkUri(value);
-
     /// <summary>
     /// Servers answer refused credentials with a user_info whose auth is 0 instead of an HTTP
     /// error, so that answer is turned into one.
@@ -193,7 +190,7 @@ public sealed class XtreamCatalog(HttpClient http)
             TmdbId: FilmographyIndex.EnsureNumericId(Text(entry, 20, "tmdb", "tmdb_id")),
             Year: FilmographyIndex.FindYear(Text(entry, 40, "year") + " " + release),
             CastNames: Names(Text(entry, 2000, "cast")),
-            Trailer: b(Text(entry, 240, "youtube_trailer")),
+            Trailer: JsonFetcher.ParseArtworkUri(Text(entry, 240, "youtube_trailer")),
             AddedAt: Unix(GetPositiveLong(entry, kind == MediaKind.Series ? "last_modified" : "added")),
             Rating: Rating(entry),
             ReleaseDate: Date(release));
