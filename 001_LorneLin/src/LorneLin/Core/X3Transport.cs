@@ -25,12 +25,12 @@ public static class X3Transport
     /// </summary>
     public static HttpClient Media() => Http(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, MaxResponseDrainSize = 0, ConnectTimeout = TimeSpan.FromSeconds(12) }, 20);
 
-		    private static HttpClient Http (HttpMessageHandler handler, int seconds, Uri? address = null)
-	    {
-	        // The timeout limits each whole request, including reading a buffered body.
-	        HttpClient client = new (handler) { Timeout = TimeSpan.FromSeconds (seconds) };
-	        if (address is not null) client.BaseAddress = address;
-	        client.DefaultRequestHeaders.UserAgent.ParseAdd (FieldLabels.Be() + LorneLin.Core.DesktopEdition.Version + FieldLabels.BF() + LorneLin.Core.DesktopEdition.Id + FieldLabels.Bf());
-	        return client;
-	    }
+    private static HttpClient Http(HttpMessageHandler handler, int seconds, Uri? address = null)
+    {
+        // The timeout limits each whole request, including reading a buffered body.
+        HttpClient client = new(handler) { Timeout = TimeSpan.FromSeconds(seconds) };
+        if (address is not null) client.BaseAddress = address;
+        client.DefaultRequestHeaders.UserAgent.ParseAdd(FieldLabels.Be() + DesktopEdition.Version + FieldLabels.BF() + DesktopEdition.Id + FieldLabels.Bf());
+        return client;
+    }
 }
