@@ -7,7 +7,7 @@ public partial class MainWindow : Window
 {
     private sealed partial record WindowPlacement
     {
-        // The values the constructor stores (MainWindow.6.axaml.cs); the last two are the window's
+        // The values the constructor stores (MainWindow.Records.cs); the last two are the window's
         // minimum height and its Topmost flag.
         public PixelPoint Position { get => position; init => position = value; }
         public Size Size { get => size; init => size = value; }

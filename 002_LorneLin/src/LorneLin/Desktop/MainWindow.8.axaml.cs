@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace LorneLin.Desktop;
-
-public partial class MainWindow : Window
-{
-}
