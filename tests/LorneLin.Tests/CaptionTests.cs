@@ -37,7 +37,7 @@ public sealed class CaptionTests
     /// <summary>Clicks the player's tracks button, then the menu's caption entry; gives the dialog's hint and buttons.</summary>
     static (TextBlock Label, Button Search, StackPanel Tracks) OpenFromMenu(TestWindow t)
     {
-        Click(t.Window.UpgradeButton);
+        Click(t.Window.TracksButton);
         var captions = t.Field<MenuFlyout>("_tracksMenu").Items.OfType<MenuItem>().Single(item => (string?)item.Header == StringTable.GetString262());
         captions.Items.OfType<MenuItem>().Single(item => (string?)item.Header == StringTable.GetString265()).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         var dialog = t.Field<Window>("_captionDialog");
@@ -61,8 +61,8 @@ public sealed class CaptionTests
         Assert.False(search.IsEnabled);
 
         // Search turned on in the settings stores the selected option's language and searches as the dialog opens.
-        t.Window.AudioCheck.IsChecked = true;
-        Click(t.Window.AudioCheck);
+        t.Window.CaptionSearchCheck.IsChecked = true;
+        Click(t.Window.CaptionSearchCheck);
         var preferences = t.Field<LocalState>("_local").Preferences;
         Assert.True(preferences.CaptionSearch);
         Assert.Equal(StringTable.GetString20(), preferences.CaptionLanguage);
@@ -82,13 +82,13 @@ public sealed class CaptionTests
         var player = t.Field<MediaPlayer>("_player");
         // The default caption language has no speech model.
         await (Task)t.Call("SelectCaptionTrackAsync", player, t.Field<LocalState>("_local").Preferences.CaptionLanguage)!;
-        Assert.Equal(AppCatalog.CaptionLanguageUnavailable, t.Window.ResultText.Text);
+        Assert.Equal(AppCatalog.CaptionLanguageUnavailable, t.Window.StatusLineText.Text);
         // A settings language has one; its download stops at the hidden Guid format (GetString45) of the
         // temp folder's name, an error the run does not catch: the status stays at loading, the run is cleared.
         await Assert.ThrowsAsync<FormatException>(() => (Task)t.Call("SelectCaptionTrackAsync", player, StringTable.GetString20())!);
-        Assert.Equal(AppCatalog.CaptionModelLoading, t.Window.ResultText.Text);
+        Assert.Equal(AppCatalog.CaptionModelLoading, t.Window.StatusLineText.Text);
         Assert.Null(t.Field<CancellationTokenSource?>("_speechCts"));
-        Assert.False(t.Window.VideoStatusText.IsVisible);
+        Assert.False(t.Window.SpeechCaptionText.IsVisible);
     }
 
     [Fact]
@@ -119,9 +119,9 @@ public sealed class CaptionTests
     public void SubtitleSettingsAreSaved()
     {
         using var t = new TestWindow();
-        t.Window.RegionCombo.SelectedIndex = 2;
-        t.Window.MuteCheck.IsChecked = true;
-        Click(t.Window.MuteCheck);
+        t.Window.SubtitleScaleCombo.SelectedIndex = 2;
+        t.Window.SubtitleContrastCheck.IsChecked = true;
+        Click(t.Window.SubtitleContrastCheck);
         var saved = new LocalState(Path.GetDirectoryName(t.Field<LocalState>("_local").DownloadsDirectory)!).Preferences;
         Assert.Equal(TextScale.Large, saved.SubtitleScale);
         Assert.True(saved.SubtitleContrast);

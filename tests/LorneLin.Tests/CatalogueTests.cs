@@ -44,7 +44,7 @@ public sealed class CatalogueTests
     {
         using var t = await Open();
         await Section(t, MediaKind.Live, 3);
-        Assert.Equal(3, t.Window.HistoryList.ItemCount);
+        Assert.Equal(3, t.Window.LiveChannelList.ItemCount);
         await Section(t, MediaKind.Movie, 2);
         t.Window.SearchBox.Text = "PAPER";
         await TestWindow.Until(() => Shown(t).Length == 1);
@@ -56,16 +56,16 @@ public sealed class CatalogueTests
         // load, which the panel reports after showing the seasons.
         var series = t.Field<CatalogCard[]>("CatalogCards")[0].Item with { ReleaseDate = null };
         await (Task)t.Call("OpenDetailsAsync", series, null, false)!;
-        Assert.True(t.Window.ShortText.IsEffectivelyVisible);
-        Assert.Equal(series.Title, t.Window.ShortText.Text);
-        Assert.Equal(2, t.Window.ViewCombo.ItemCount);
-        Assert.Equal(["Low Tide", "Undertow"], t.Window.ViewList.Items.Cast<EpisodeCard>().Select(card => card.Episode.Title));
-        Assert.True(t.Window.MessageText.IsVisible);
+        Assert.True(t.Window.DetailTitleText.IsEffectivelyVisible);
+        Assert.Equal(series.Title, t.Window.DetailTitleText.Text);
+        Assert.Equal(2, t.Window.SeasonCombo.ItemCount);
+        Assert.Equal(["Low Tide", "Undertow"], t.Window.EpisodeListBox.Items.Cast<EpisodeCard>().Select(card => card.Episode.Title));
+        Assert.True(t.Window.CastStatusText.IsVisible);
 
         // A cast member opens the filmography: the portal is not reached, the catalogue's own cast confirms.
         t.Call("Cast_Click", new Button { Tag = new CastMember("Ana Ribeiro") }, new RoutedEventArgs());
         t.Window.SearchBox.Text = "";
-        await TestWindow.Until(() => Shown(t).Length == 1 && t.Window.StorageText.Text == StringTable.CachedText1203());
+        await TestWindow.Until(() => Shown(t).Length == 1 && t.Window.FilmographyStatusText.Text == StringTable.CachedText1203());
         Assert.Equal(["Tidewater"], Shown(t));
     }
 
@@ -80,32 +80,32 @@ public sealed class CatalogueTests
         try
         {
             // The groups: every title, then one per category (labels hold hidden strings).
-            Assert.Equal(3, t.Window.QualityCombo.ItemCount);
-            Assert.StartsWith("Drama", t.Window.QualityCombo.Items[2]!.ToString());
-            t.Window.QualityCombo.SelectedIndex = 2;
+            Assert.Equal(3, t.Window.GroupCombo.ItemCount);
+            Assert.StartsWith("Drama", t.Window.GroupCombo.Items[2]!.ToString());
+            t.Window.GroupCombo.SelectedIndex = 2;
             Assert.Equal([quiet.Title], Shown(t));
-            t.Window.QualityCombo.SelectedIndex = 0;
-            t.Window.LanguageCombo.SelectedIndex = 1;
+            t.Window.GroupCombo.SelectedIndex = 0;
+            t.Window.SortOrderCombo.SelectedIndex = 1;
             Assert.Equal([paper.Title, quiet.Title], Shown(t));
-            Click(t.Window.StoragePanel.Children.OfType<Button>().Single(chip => Equals(chip.Tag, "rai")));
+            Click(t.Window.BrandPanel.Children.OfType<Button>().Single(chip => Equals(chip.Tag, "rai")));
             Assert.Empty(Shown(t));
-            Click(t.Window.CategoryButton);
+            Click(t.Window.AllBrandsButton);
             Assert.Equal(2, Shown(t).Length);
 
-            Click(t.Window.PairButton);
+            Click(t.Window.FavoritesFilterButton);
             Assert.True(t.Window.NoticeBorder.IsVisible);
             await (Task)t.Call("OpenDetailsAsync", paper, null, false)!;
-            Click(t.Window.TagButton);
+            Click(t.Window.DetailFavoriteButton);
             Assert.Equal([paper.Title], Shown(t));
             t.Call("RememberRecentPlay", MediaKind.Movie, quiet.Key);
-            Click(t.Window.UnpairButton);
+            Click(t.Window.RecentFilterButton);
             Assert.Equal(quiet.Title, Shown(t)[0]);
             var bookmark = new PlaybackBookmark(t.Session.ProfileId, quiet.Key);
             local.Remember(bookmark.StorageKey(), 60000, 600000, bookmark: bookmark);
-            Click(t.Window.ConnectButton);
+            Click(t.Window.ContinueFilterButton);
             Assert.Contains(quiet.Title, Shown(t));
 
-            Click(t.Window.SignInButton);
+            Click(t.Window.AllFilterButton);
             library.HiddenCategories.Add(MediaKind.Movie + StringTable.GetString43() + "Drama");
             t.Call("PopulateGroups", (string?)null);
             t.Call("RenderCatalog", true);
@@ -129,24 +129,24 @@ public sealed class CatalogueTests
         var bookmark = new PlaybackBookmark(t.Session.ProfileId, movie.Key);
         try
         {
-            await TestWindow.Until(() => t.Window.StatusText.IsVisible);
-            Assert.StartsWith(StringTable.GetString364(), t.Window.StatusText.Text);
+            await TestWindow.Until(() => t.Window.ExpiryText.IsVisible);
+            Assert.StartsWith(StringTable.GetString364(), t.Window.ExpiryText.Text);
             local.Remember(bookmark.StorageKey(), 60000, 600000, bookmark: bookmark);
             local.Library(t.Session.ProfileId).Favorites.Add(series.Key);
-            t.Window.NotifyCheck.IsChecked = true;
-            Click(t.Window.NotifyCheck);
+            t.Window.SuggestionsCheck.IsChecked = true;
+            Click(t.Window.SuggestionsCheck);
             t.Call("RenderHome");
-            Assert.Contains(movie, t.Window.CatalogList.Items.Cast<CatalogCard>().Select(card => card.Item));
-            Assert.Equal([series], t.Window.EpisodeList.Items.Cast<CatalogCard>().Select(card => card.Item));
-            Assert.Equal(3, t.Window.ChannelList.ItemCount);
-            await TestWindow.Until(() => t.Window.ActorPanel.IsVisible);
+            Assert.Contains(movie, t.Window.ContinueList.Items.Cast<CatalogCard>().Select(card => card.Item));
+            Assert.Equal([series], t.Window.FavoritesList.Items.Cast<CatalogCard>().Select(card => card.Item));
+            Assert.Equal(3, t.Window.RecentList.ItemCount);
+            await TestWindow.Until(() => t.Window.HomeSuggestionsPanel.IsVisible);
 
             // The continue card's menu dismisses the title from the row.
-            await TestWindow.Until(() => t.Window.CatalogList.GetVisualDescendants().OfType<Button>().Any(button => button.Classes.Contains(StringTable.GetString659()) && button.IsVisible));
-            Click(t.Window.CatalogList.GetVisualDescendants().OfType<Button>().First(button => button.Classes.Contains(StringTable.GetString659()) && button.IsVisible));
+            await TestWindow.Until(() => t.Window.ContinueList.GetVisualDescendants().OfType<Button>().Any(button => button.Classes.Contains(StringTable.GetString659()) && button.IsVisible));
+            Click(t.Window.ContinueList.GetVisualDescendants().OfType<Button>().First(button => button.Classes.Contains(StringTable.GetString659()) && button.IsVisible));
             await TestWindow.Until(() => t.Window.GetVisualDescendants().OfType<MenuItem>().Any());
             Click(t.Window.GetVisualDescendants().OfType<MenuItem>().First());
-            Assert.DoesNotContain(movie, t.Window.CatalogList.Items.Cast<CatalogCard>().Select(card => card.Item));
+            Assert.DoesNotContain(movie, t.Window.ContinueList.Items.Cast<CatalogCard>().Select(card => card.Item));
 
             // Artwork is fetched only from publicly routable addresses.
             Assert.Null(await (Task<Bitmap?>)t.Call("LoadImageAsync", t.Session, new Uri(t.Server.BaseUri, "cover.png"), 120, true, CancellationToken.None)!);

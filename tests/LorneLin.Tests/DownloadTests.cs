@@ -139,20 +139,20 @@ public sealed class DownloadTests : IDisposable
         await TestWindow.Until(() => local.Preferences.Downloads.Any(entry => entry.Id == id));
 
         t.Call("ShowView", StringTable.GetString110());
-        await TestWindow.Until(() => window.CountdownGrid.IsVisible);
+        await TestWindow.Until(() => window.StorageGrid.IsVisible);
         var storage = DownloadStorage.Read(local.DownloadsDirectory)!;
         var format = typeof(MainWindow).GetMethod("FormatByteSize", BindingFlags.Static | BindingFlags.NonPublic)!;
-        Assert.Equal(format.Invoke(null, [storage.TotalBytes]), window.MatchText.Text);
-        Assert.Equal(format.Invoke(null, [storage.DownloadBytes]), window.KickoffText.Text);
-        var listed = Assert.Single(((DownloadedTitle[])window.SourceBox.ItemsSource!).Where(entry => entry.Id == id));
+        Assert.Equal(format.Invoke(null, [storage.TotalBytes]), window.StorageTotalText.Text);
+        Assert.Equal(format.Invoke(null, [storage.DownloadBytes]), window.StorageDownloadsText.Text);
+        var listed = Assert.Single(((DownloadedTitle[])window.DownloadedList.ItemsSource!).Where(entry => entry.Id == id));
         string path = t.Field<OfflineLibrary>("_offline").LocalPath(listed)!;
 
         // Played from the list, the file opens in the player as this download.
-        window.SourceBox.SelectedItem = listed;
+        window.DownloadedList.SelectedItem = listed;
         t.Call("PlayDownloadedTitleAsync");
         await TestWindow.Until(() => t.Field<MediaPlayer?>("_player") is { IsPlaying: true });
         Assert.Equal(id, t.Field<DownloadedTitle?>("CurrentDownload")?.Id);
-        window.CloseButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.PipCloseButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<MediaPlayer?>("_player") is null);
 
         t.Call("DeleteSelectedDownload");
@@ -160,7 +160,7 @@ public sealed class DownloadTests : IDisposable
         ((Window)window.OwnedWindows[0]).Close(true);
         await TestWindow.Until(() => local.Preferences.Downloads.All(entry => entry.Id != id));
         Assert.False(File.Exists(path));
-        Assert.DoesNotContain((DownloadedTitle[])window.SourceBox.ItemsSource!, entry => entry.Id == id);
+        Assert.DoesNotContain((DownloadedTitle[])window.DownloadedList.ItemsSource!, entry => entry.Id == id);
 
         // With the server gone the job fails and stays listed; its retry button queues it again.
         t.Server.Dispose();
@@ -172,7 +172,7 @@ public sealed class DownloadTests : IDisposable
         t.Call("RetryDownload", new Button { DataContext = job }, null);
         Assert.True(job is { Failed: false, Running: true });
         await TestWindow.Until(() => job is { Failed: true, Running: false });
-        Assert.Contains(job, (DownloadJob[])window.EpisodeBox.ItemsSource!);
+        Assert.Contains(job, (DownloadJob[])window.DownloadJobList.ItemsSource!);
     }
 
     [AvaloniaFact]
@@ -185,23 +185,23 @@ public sealed class DownloadTests : IDisposable
         var first = await t.Field<OfflineLibrary>("_offline").DownloadAsync(t.Session, show, details, details.Episodes.Single(e => e.Id == 3021), null, default);
         string next = OfflineLibrary.DownloadId(t.Session, show, details.Episodes.Single(e => e.Id == 3022));
         // Turning the setting on runs the smart downloads; a disk with less than their 30% reserve free stops them with that note.
-        window.AutoPlayCheck.IsChecked = true;
+        window.SmartDownloadsCheck.IsChecked = true;
         t.Call("OnDownloadSettingsChanged", null, null);
         bool fetched() => local.Preferences.Downloads.Any(entry => entry.Id == next);
-        await TestWindow.Until(() => fetched() || window.CountdownText.Text == StringTable.CachedText1200());
+        await TestWindow.Until(() => fetched() || window.SmartDownloadStatusText.Text == StringTable.CachedText1200());
         if (fetched())
             Assert.Equal(next, local.Preferences.Downloads.Single(entry => entry.Id == first.Id).NextDownload);
 
         // With watched downloads removed, the first episode played to its end goes once the player closes.
-        window.SubtitleCheck.IsChecked = true;
+        window.RemoveWatchedCheck.IsChecked = true;
         t.Call("OnDownloadSettingsChanged", null, null);
         t.Call("ShowView", StringTable.GetString110());
-        var listed = Assert.Single(((DownloadedTitle[])window.SourceBox.ItemsSource!).Where(entry => entry.Id == first.Id));
+        var listed = Assert.Single(((DownloadedTitle[])window.DownloadedList.ItemsSource!).Where(entry => entry.Id == first.Id));
         string path = t.Field<OfflineLibrary>("_offline").LocalPath(listed)!;
-        window.SourceBox.SelectedItem = listed;
+        window.DownloadedList.SelectedItem = listed;
         t.Call("PlayDownloadedTitleAsync");
-        await TestWindow.Until(() => window.VolumeSlider.IsEnabled);
-        window.VolumeSlider.Value = 995;
+        await TestWindow.Until(() => window.PositionSlider.IsEnabled);
+        window.PositionSlider.Value = 995;
         await TestWindow.Until(() => t.Field<MediaPlayer?>("_player") is null && local.Preferences.Downloads.All(entry => entry.Id != first.Id));
         Assert.False(File.Exists(path));
         if (fetched())
@@ -209,10 +209,10 @@ public sealed class DownloadTests : IDisposable
             // A press on the hint checks again the series whose last check found no next episode.
             await TestWindow.Until(() => t.Field<CancellationTokenSource?>("UpdateCancel") is null);
             var checkedAt = local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck;
-            window.SourceHintText.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!));
+            window.SmartDownloadHintText.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!));
             await TestWindow.Until(() => local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck > checkedAt);
         }
-        window.AutoPlayCheck.IsChecked = window.SubtitleCheck.IsChecked = false;
+        window.SmartDownloadsCheck.IsChecked = window.RemoveWatchedCheck.IsChecked = false;
         t.Call("OnDownloadSettingsChanged", null, null);
     }
 }

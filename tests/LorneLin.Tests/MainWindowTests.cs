@@ -29,11 +29,11 @@ public sealed class MainWindowTests
     {
         var window = new MainWindow();
         window.Show();
-        Assert.NotNull(window.TitleText);
-        Assert.NotNull(window.CatalogList);
+        Assert.NotNull(window.PlaylistNameText);
+        Assert.NotNull(window.ContinueList);
         Assert.NotNull(window.VideoView);
-        Assert.True(window.MainScroller.IsVisible);
-        Assert.False(window.ChannelGrid.IsVisible);
+        Assert.True(window.PairingScroller.IsVisible);
+        Assert.False(window.CatalogGrid.IsVisible);
         window.Close();
     }
 }

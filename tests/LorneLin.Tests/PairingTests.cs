@@ -39,18 +39,18 @@ public sealed class PairingTests : IDisposable
     public async Task DeviceIdentityStopsAtTheHiddenGuidFormatAndBehindItIsCopiedAndShownWithItsContact()
     {
         // Creating the key formats a Guid with a hidden accessor: the window reports it in the hint line.
-        Assert.Equal(StringTable.GetString291(), window.HintText.Text);
-        Assert.False(window.SidebarPanel.IsVisible);
+        Assert.Equal(StringTable.GetString291(), window.PairingStatusText.Text);
+        Assert.False(window.DeviceIdPanel.IsVisible);
 
         // Behind it, with the stand-in's paired device: the copy button and the subscription contact dialog.
         string dir = Directory.CreateTempSubdirectory("pairing-contact").FullName;
         Field(typeof(MainWindow), "_device").SetValue(window, new DeviceIdentity("00:1A:79:12:34:56", "483920", "dev-token-3f9a"));
         Field(typeof(MainWindow), "ContactCache").SetValue(window, new DeviceContactCache(dir, "00:1A:79:12:34:56"));
-        window.LoginButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => window.CountText.Text == StringTable.CachedText1191());
+        window.CopyDeviceIdButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.CopyStatusText.Text == StringTable.CachedText1191());
         Assert.Equal(StringTable.CachedText1190() + "00:1A:79:12:34:56" + StringTable.CachedString953() + "483920", await window.Clipboard!.GetTextAsync());
 
-        window.ManageButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.DeviceConnectionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         string contact = "Lorne Home TV" + StringTable.CachedText1155() + "+1 555 0142";
         await TestWindow.Until(() => window.OwnedWindows.Any(d => d.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == contact)));
         window.OwnedWindows.Single().Close();
@@ -98,8 +98,8 @@ public sealed class PairingTests : IDisposable
 
         Assert.Equal(ended, Field(typeof(MainWindow), "_session").GetValue(window) is null);
         Assert.Equal(!ended, session.IsAuthorized);
-        Assert.Equal(ended, window.MainScroller.IsVisible);
-        if (ended) Assert.Equal(new AccessRevokedException().Message, window.ResultText.Text);
+        Assert.Equal(ended, window.PairingScroller.IsVisible);
+        if (ended) Assert.Equal(new AccessRevokedException().Message, window.StatusLineText.Text);
         else Assert.True((DateTimeOffset)Field(typeof(MainWindow), "_nextAuthorizationCheck").GetValue(window)! < DateTimeOffset.UtcNow.AddMinutes(1));
     }
 
@@ -114,9 +114,9 @@ public sealed class PairingTests : IDisposable
         var playlist = new PairedPlaylist(Guid.Parse("6f1c2a9e-3b4d-4e5f-8a7b-1c2d3e4f5a6b"), "Home", "127.0.0.1:8080");
         await (Task)Call("LoadPlaylistAsync", playlist)!;
 
-        Assert.Equal(paired ? StringTable.CachedText1368() : StringTable.CachedText1364(), window.HintText.Text);
+        Assert.Equal(paired ? StringTable.CachedText1368() : StringTable.CachedText1364(), window.PairingStatusText.Text);
         Assert.Null(Field(typeof(MainWindow), "_session").GetValue(window));
         Assert.Null(Field(typeof(MainWindow), "SignInCancel").GetValue(window));
-        Assert.True(window.PlayButton.IsEnabled);
+        Assert.True(window.OpenPlaylistButton.IsEnabled);
     }
 }

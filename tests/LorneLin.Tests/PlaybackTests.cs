@@ -51,12 +51,12 @@ public sealed class PlaybackTests
         var window = t.Window;
         var film = (await t.Field<XtreamCatalog>("_catalogApi").LoadSectionAsync(t.Session, MediaKind.Movie, default)).Items.Single(item => item.Id == 202);
         _ = t.Call("OpenDetailsAsync", film, null, false);
-        await TestWindow.Until(() => window.BadgeButton.IsVisible);
-        window.BadgeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.DetailPlayButton.IsVisible);
+        window.DetailPlayButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<HttpMediaInput?>("ActiveEngine") is { HasRead: true });
         // Once open, the overlay goes and the seek slider follows the film; moving it seeks.
-        await TestWindow.Until(() => window.VolumeSlider.IsEnabled);
-        window.VolumeSlider.Value = 500;
+        await TestWindow.Until(() => window.PositionSlider.IsEnabled);
+        window.PositionSlider.Value = 500;
         var player = t.Field<MediaPlayer>("_player");
         await TestWindow.Until(() => player.Time > 30_000);
         // The picture menu's layouts are kept as chosen and given to the player, with no crop left.
@@ -66,11 +66,11 @@ public sealed class PlaybackTests
         Assert.Equal(("4:3", "4:3", (string?)null), (t.Field<LocalState>("_local").Preferences.VideoLayout, player.AspectRatio, player.CropGeometry));
         // Picture-in-picture floats the window on top; leaving it gives back the window's limits.
         var (minWidth, canMaximize) = (window.MinWidth, window.CanMaximize);
-        window.FavoriteButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.PipRestoreButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal((360d, true), (window.MinWidth, window.Topmost));
-        window.FavoriteButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.PipRestoreButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal((minWidth, canMaximize, false), (window.MinWidth, window.CanMaximize, window.Topmost));
-        window.CloseButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.PipCloseButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<MediaPlayer?>("_player") is null);
         var local = t.Field<LocalState>("_local");
         await local.FlushProgressAsync();
@@ -90,21 +90,21 @@ public sealed class PlaybackTests
         var series = (await catalog.LoadSectionAsync(t.Session, MediaKind.Series, default)).Items.Single() with { ReleaseDate = null };
         t.Call("CacheDetails", series, await catalog.DetailsAsync(t.Session, series, default) with { ReleaseDate = null });
         _ = t.Call("OpenDetailsAsync", series, null, false);
-        await TestWindow.Until(() => window.BadgeButton.IsVisible);
-        window.ViewList.SelectedIndex = 1;
-        window.BadgeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => window.HistoryButton is { IsVisible: true, IsEnabled: true });
-        window.HistoryButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.DetailPlayButton.IsVisible);
+        window.EpisodeListBox.SelectedIndex = 1;
+        window.DetailPlayButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.NextEpisodeButton is { IsVisible: true, IsEnabled: true });
+        window.NextEpisodeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<PlaybackBookmark?>("_playbackBookmark")?.EpisodeId == 3021);
-        Assert.Equal(3021, ((EpisodeCard)window.ViewList.SelectedItem!).Episode.Id);
+        Assert.Equal(3021, ((EpisodeCard)window.EpisodeListBox.SelectedItem!).Episode.Id);
         // At the end of an episode the countdown offers the next one, which can be started at once.
-        await TestWindow.Until(() => window.VolumeSlider.IsEnabled);
-        window.VolumeSlider.Value = 995;
-        await TestWindow.Until(() => window.ControlsBorder2.IsVisible);
-        Assert.Equal("S02E02 · Slack Water", window.TrackText.Text);
-        window.TrackButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.PositionSlider.IsEnabled);
+        window.PositionSlider.Value = 995;
+        await TestWindow.Until(() => window.NextEpisodeCountdownBorder.IsVisible);
+        Assert.Equal("S02E02 · Slack Water", window.NextEpisodeTitleText.Text);
+        window.PlayNextNowButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<PlaybackBookmark?>("_playbackBookmark")?.EpisodeId == 3022);
-        Assert.False(window.HistoryButton.IsVisible);
+        Assert.False(window.NextEpisodeButton.IsVisible);
     }
 
     [AvaloniaFact]
@@ -116,11 +116,11 @@ public sealed class PlaybackTests
         var (news, sport) = (channels.Single(channel => channel.Id == 101), channels.Single(channel => channel.Id == 103));
         // A channel's card opens no panel: it plays, and once it plays its guide is loaded and shown.
         await (Task)t.Call("OpenDetailsAsync", news, null, false)!;
-        await TestWindow.Until(() => window.SearchStatusText.Text!.Contains("Harbor Report"));
-        Assert.Contains("Midday Bulletin", window.SearchHintText.Text);
+        await TestWindow.Until(() => window.GuideNowText.Text!.Contains("Harbor Report"));
+        Assert.Contains("Midday Bulletin", window.GuideNextText.Text);
         await (Task)t.Call("OpenDetailsAsync", sport, null, false)!;
-        await TestWindow.Until(() => window.SearchStatusText.Text!.Contains("Cup Final") && window.FilterButton.IsEnabled);
-        window.FilterButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => window.GuideNowText.Text!.Contains("Cup Final") && window.NextRecentChannelButton.IsEnabled);
+        window.NextRecentChannelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<CatalogItem?>("NowPlayingItem")?.Id == 101 && t.Field<bool>("_livePlaying"));
     }
 

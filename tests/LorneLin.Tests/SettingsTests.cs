@@ -40,16 +40,16 @@ public sealed class SettingsTests : IDisposable
     {
         var window = new MainWindow();
         window.Show();
-        window.AudioButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(window.SourceScroller.IsVisible);
-        window.SourceCombo.SelectedIndex = (int)PerformanceMode.Economy;
-        window.SubtitleCombo.SelectedIndex = (int)TextScale.Large;
-        Assert.Equal(new PerformanceBudget(true).Status + StringTable.GetString337(), window.SourceText.Text);
+        window.SettingsSectionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(window.SettingsScroller.IsVisible);
+        window.PerformanceCombo.SelectedIndex = (int)PerformanceMode.Economy;
+        window.TextScaleCombo.SelectedIndex = (int)TextScale.Large;
+        Assert.Equal(new PerformanceBudget(true).Status + StringTable.GetString337(), window.PerformanceStatusText.Text);
         window.Close();
 
         var next = new MainWindow();
-        Assert.Equal((int)PerformanceMode.Economy, next.SourceCombo.SelectedIndex);
-        Assert.Equal((int)TextScale.Large, next.SubtitleCombo.SelectedIndex);
+        Assert.Equal((int)PerformanceMode.Economy, next.PerformanceCombo.SelectedIndex);
+        Assert.Equal((int)TextScale.Large, next.TextScaleCombo.SelectedIndex);
         Assert.Equal(19, next.FontSize);
     }
 

@@ -23,7 +23,7 @@ public sealed class SportsTests
         typeof(MainWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, value);
 
     static Button RowButton(MainWindow window, string label) =>
-        window.CategoryList.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, label));
+        window.SportsList.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, label));
 
     [AvaloniaFact]
     public async Task SportsViewEndsAtTimeZoneMessageWhileRowsFilterPlayAndRemind()
@@ -36,34 +36,34 @@ public sealed class SportsTests
 
         // ShowView -> RefreshCatalogAsync -> SportsAsync fetches, then fails at the hidden zone id: a message, no crash.
         t.Call("ShowView", StringTable.GetString113());
-        await TestWindow.Until(() => window.CategoryText.Text == StringTable.CachedText1216());
-        Assert.True(window.CategoryText.IsVisible);
-        Assert.Equal(StringTable.CachedText1217(), window.GenreText.Text);
+        await TestWindow.Until(() => window.SportsMessageText.Text == StringTable.CachedText1216());
+        Assert.True(window.SportsMessageText.IsVisible);
+        Assert.Equal(StringTable.CachedText1217(), window.ViewSubtitleText.Text);
 
         // Past that point: the events SportsAsync would give, against the stand-in's live channels.
         await TestWindow.Until(() => t.Field<Catalog>("_catalog").Live.Count > 0);
         var soon = Game("Harbour FC v Northgate", DateTimeOffset.UtcNow.AddMinutes(5), id: "ev-1", channels: ["Sports 9", "harbor sport-1"]);
         Set(window, "_sports", new[] { soon, Game("Ross v Adeyemi", null, true, "ev-2", "Harbor Sport 1") });
-        window.CategoryCombo.SelectedIndex = 1; // a named sport: its name is hidden text, so no row matches
-        Assert.Equal(StringTable.GetString140(), window.GenreText.Text);
-        window.CategoryCombo.SelectedIndex = 0; // every sport
-        var rows = Assert.IsType<SportsRow[]>(window.CategoryList.ItemsSource);
+        window.SportCombo.SelectedIndex = 1; // a named sport: its name is hidden text, so no row matches
+        Assert.Equal(StringTable.GetString140(), window.ViewSubtitleText.Text);
+        window.SportCombo.SelectedIndex = 0; // every sport
+        var rows = Assert.IsType<SportsRow[]>(window.SportsList.ItemsSource);
         Assert.Equal("Harbor Sport 1", rows[0].Channel!.Title);
         Assert.Equal([true, false], rows.Select(row => row.CanOpen));
         Assert.Equal(StringTable.CachedText1170(), rows[1].Transmission);
-        await TestWindow.Until(() => window.CategoryList.GetVisualDescendants().OfType<Button>().Any());
+        await TestWindow.Until(() => window.SportsList.GetVisualDescendants().OfType<Button>().Any());
 
         // Remind: the game starts within ten minutes, so the reminder is claimed and shown at once.
         RowButton(window, "Remind").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(window.StatusBorder.IsVisible && window.OpenButton.IsVisible);
-        Assert.Equal(soon.Title + StringTable.GetString47() + soon.Time, window.StatusLabelText.Text);
-        await TestWindow.Until(() => window.CategoryList.GetVisualDescendants().OfType<Button>().Any(b => Equals(b.Content, "Unremind")));
+        Assert.True(window.ReminderBorder.IsVisible && window.ReminderWatchButton.IsVisible);
+        Assert.Equal(soon.Title + StringTable.GetString47() + soon.Time, window.ReminderText.Text);
+        await TestWindow.Until(() => window.SportsList.GetVisualDescendants().OfType<Button>().Any(b => Equals(b.Content, "Unremind")));
 
         // Watch plays the row's channel: the live workspace opens.
         RowButton(window, "Watch").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => t.Field<string>("PendingQuery") == StringTable.GetString252());
-        window.OpenButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => !window.StatusBorder.IsVisible);
+        window.ReminderWatchButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestWindow.Until(() => !window.ReminderBorder.IsVisible);
     }
 
     [Fact]

@@ -91,9 +91,9 @@ namespace LorneLin.Desktop
                 return;
             }
             CoverBitmap = bitmap;
-            LogoImage.Source = bitmap;
-            ListFrameBorder.Classes.Set(StringTable.GetString104(), true);
-            LogoBorder.IsVisible = true;
+            BackdropImage.Source = bitmap;
+            ArtworkFrameBorder.Classes.Set(StringTable.GetString104(), true);
+            BackdropBorder.IsVisible = true;
         }
 
         private async Task PlayEpisodeAsync(EpisodeCard card, SourceSession session, Uri uri, CancellationToken cancellationToken)
@@ -211,8 +211,8 @@ namespace LorneLin.Desktop
                             .Select(DelegateCache2.Instance.ThemeName)
                             .Where(DelegateCache2.Instance.HasLength);
                         var sourceSummary = string.Join(StringTable.CachedText1166(), sources);
-                        CacheText.Text = StringTable.CachedText1204() + sourceSummary;
-                        CacheText.IsVisible = sourceSummary.Length > 0;
+                        FilmographySourcesText.Text = StringTable.CachedText1204() + sourceSummary;
+                        FilmographySourcesText.IsVisible = sourceSummary.Length > 0;
                     }
                     finally
                     {

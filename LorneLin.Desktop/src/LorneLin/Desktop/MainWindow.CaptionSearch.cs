@@ -65,9 +65,9 @@ public partial class MainWindow : Window
                 Label3.Text += StringTable.CachedText1140();
                 return;
             }
-            // Speech captions are not offered while the player is muted or BufferSlider is below
+            // Speech captions are not offered while the player is muted or MainVolumeSlider is below
             // 1.
-            if (Owner.BufferSlider.Value < 1d || Player.Mute)
+            if (Owner.MainVolumeSlider.Value < 1d || Player.Mute)
             {
                 Label3.Text += StringTable.CachedText1141();
                 return;
@@ -322,9 +322,9 @@ public partial class MainWindow : Window
         internal void RestoreScroll()
         {
             // Scroll is restored only if the list still shows these rows, not ones loaded since.
-            if (Owner.DownloadList.ItemsSource == Rows)
+            if (Owner.CatalogRowList.ItemsSource == Rows)
             {
-                Owner.PlaylistScroller.Offset = new Vector(0d, SavedOffset);
+                Owner.CatalogScroller.Offset = new Vector(0d, SavedOffset);
             }
         }
     }
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             }
             // Bytes are shown in decimal megabytes, so 2,500,000 bytes is 2.5 before culture
             // formatting.
-            Owner.ProviderDetailText.Text = progress.Download
+            Owner.ConnectionProgressText.Text = progress.Download
                 ? StringTable.CachedText1149() + (progress.Bytes / 1e6).ToString(StringTable.GetString19(), MainWindow._culture) + StringTable.CachedText1150()
                 : StringTable.CachedText1148();
         }
@@ -537,7 +537,7 @@ public partial class MainWindow : Window
             Job.Note = StringTable.CachedText1151() + progress.ToString(StringTable.CachedText1152(), MainWindow._culture);
             if (Owner.FindSelectedDownload() == Job)
             {
-                Owner.ChipText.Text = Job.Note;
+                Owner.DownloadNoteText.Text = Job.Note;
             }
         }
 

@@ -2,7 +2,7 @@
  * The captions dialog of the player: subtitles are searched on the portal for the playing title
  * (CaptionFetcher) and added to the player as a slave track (CaptionDownloader). Captions can
  * also be made from the audio (SelectCaptionTrackAsync): the speech model for the language is
- * fetched, the process audio is recognised, and the words show in VideoStatusText.
+ * fetched, the process audio is recognised, and the words show in SpeechCaptionText.
  */
 using System.ComponentModel;
 using App.Core;
@@ -171,8 +171,8 @@ public partial class MainWindow : Window
     {
         if (_speechCts != speech)
             return;
-        VideoStatusText.Text = text;
-        VideoStatusText.IsVisible = text.Length > 0;
+        SpeechCaptionText.Text = text;
+        SpeechCaptionText.IsVisible = text.Length > 0;
         LastSpeechTicks = text.Length > 0 ? Environment.TickCount64 + 4000 : 0;
     }
 }

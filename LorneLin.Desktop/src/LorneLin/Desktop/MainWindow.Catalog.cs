@@ -111,11 +111,11 @@ public partial class MainWindow : Window
         FocusedCard = origin;
         SelectedItem = item;
         UpdateSelectedCard();
-        ShortText.Text = item.Title;
-        NoteText.Text = item.Plot;
+        DetailTitleText.Text = item.Title;
+        PlotText.Text = item.Plot;
         UpdateTitleInfo();
-        UpdateFavoriteButton(TagButton, item);
-        TagButton.IsVisible = true;
+        UpdateFavoriteButton(DetailFavoriteButton, item);
+        DetailFavoriteButton.IsVisible = true;
         ResetScrollAndShowPanel();
 
         try
@@ -135,12 +135,12 @@ public partial class MainWindow : Window
             CacheDetails(item, details);
             SelectedDetails = details;
             // A series without episodes has nothing to play.
-            BadgeButton.IsVisible = item.Kind == MediaKind.Movie || details.Episodes.Length > 0;
-            ChipButton.IsVisible = !StoreContentPolicy.Enabled || details.Trailer is not null;
+            DetailPlayButton.IsVisible = item.Kind == MediaKind.Movie || details.Episodes.Length > 0;
+            TrailerButton.IsVisible = !StoreContentPolicy.Enabled || details.Trailer is not null;
             // A lookup cancelled with the previous title can leave the chip disabled or showing
             // its not-found label, which would skip the lookup for this title.
-            ChipButton.IsEnabled = true;
-            ChipButton.Content = _trailerChipLabel ??= ChipButton.Content;
+            TrailerButton.IsEnabled = true;
+            TrailerButton.Content = _trailerChipLabel ??= TrailerButton.Content;
             // Opens the bookmarked episode's season, or the first one.
             ShowEpisodes(details.Episodes, bookmark?.EpisodeId);
             if ((details.Backdrop ?? item.Cover) is { } art) _ = PlaySourceAsync(item, session, art, token);
@@ -157,9 +157,9 @@ public partial class MainWindow : Window
         {
             if (token.IsCancellationRequested || _session != session || !ReferenceEquals(SelectedItem, item)) return;
             // The panel keeps what the catalogue already knows about the title.
-            MessageText.Text = Friendly(error, DetailsFailedText);
-            MessageText.IsVisible = true;
-            Status(MessageText.Text);
+            CastStatusText.Text = Friendly(error, DetailsFailedText);
+            CastStatusText.IsVisible = true;
+            Status(CastStatusText.Text);
         }
     }
 

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
 
     private void Status(string message)
     {
-        ResultText.Text = message;
+        StatusLineText.Text = message;
     }
 
     /// <summary>
@@ -139,11 +139,11 @@ public partial class MainWindow : Window
     private void OnCaptionPreferencesChanged(object sender, RoutedEventArgs args)
     {
         // SelectedIndex indexes _languageOptions, so the combo order must match that list.
-        if (!IsSearchOpen || ThemeCombo.SelectedIndex < 0) return;
+        if (!IsSearchOpen || CaptionLanguageCombo.SelectedIndex < 0) return;
 
-        _local.Preferences.CaptionSearch = AudioCheck.IsChecked == true;
-        _local.Preferences.CaptionAuto = FullscreenCheck.IsChecked == true;
-        _local.Preferences.CaptionLanguage = _languageOptions[ThemeCombo.SelectedIndex].Item1;
+        _local.Preferences.CaptionSearch = CaptionSearchCheck.IsChecked == true;
+        _local.Preferences.CaptionAuto = CaptionAutoCheck.IsChecked == true;
+        _local.Preferences.CaptionLanguage = _languageOptions[CaptionLanguageCombo.SelectedIndex].Item1;
         // Running caption speech is stopped so it does not continue under the old settings.
         StopCaptionSpeech();
         SaveLocalState();
@@ -227,8 +227,8 @@ public partial class MainWindow : Window
         speech?.Cancel();
         _speechInfo = StringTable.GetString17();
         LastSpeechTicks = 0;
-        VideoStatusText.IsVisible = false;
-        VideoStatusText.Text = StringTable.GetString17();
+        SpeechCaptionText.IsVisible = false;
+        SpeechCaptionText.Text = StringTable.GetString17();
         Interlocked.Increment(ref SpeechRetries);
     }
 
@@ -240,12 +240,12 @@ public partial class MainWindow : Window
         // check.
         if (SpeechStartedTicks >= 0 && (time < SpeechStartedTicks - 400 || time > SpeechStartedTicks + 2500))
         {
-            VideoStatusText.IsVisible = false;
+            SpeechCaptionText.IsVisible = false;
             Interlocked.Increment(ref SpeechRetries);
         }
 
         // LastSpeechTicks is a TickCount64 deadline, and 0 means no deadline.
-        if (LastSpeechTicks != 0 && Environment.TickCount64 > LastSpeechTicks) VideoStatusText.IsVisible = false;
+        if (LastSpeechTicks != 0 && Environment.TickCount64 > LastSpeechTicks) SpeechCaptionText.IsVisible = false;
         SpeechStartedTicks = time;
     }
 
@@ -279,8 +279,8 @@ public partial class MainWindow : Window
     private bool TryUpdateCards(CatalogItem[] items)
     {
         if (CatalogCards.Length == 0 || items.Length < CatalogCards.Length) return false;
-        var targetCards = HistoryList.ItemsSource as AvaloniaList<CatalogCard>;
-        var targetRows = DownloadList.ItemsSource as AvaloniaList<CatalogRow>;
+        var targetCards = LiveChannelList.ItemsSource as AvaloniaList<CatalogCard>;
+        var targetRows = CatalogRowList.ItemsSource as AvaloniaList<CatalogRow>;
         // The ternary binds looser than ||, so the column-count check applies only to rows, not
         // the live list.
         if (CurrentKind == MediaKind.Live ? targetCards is null : targetRows is null || ResizeGeneration != ComputeColumnCount()) return false;
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
 
     private void SubscribeContainerEvents()
     {
-        foreach (ItemsControl itemsControl in new ItemsControl[] { DownloadList, HistoryList, CatalogList, EpisodeList, ChannelList, ActorList, NavList })
+        foreach (ItemsControl itemsControl in new ItemsControl[] { CatalogRowList, LiveChannelList, ContinueList, FavoritesList, RecentList, HomeSuggestionsList, DetailSuggestionsList })
         {
             itemsControl.ContainerPrepared += OnContainerPrepared;
             itemsControl.ContainerClearing += OnCatalogContainerCleared;
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
 
     private void OnLayoutSizeChanged(object? sender, SizeChangedEventArgs args)
     {
-        if (!IsSearchOpen || !ChannelGrid.IsVisible) return;
+        if (!IsSearchOpen || !CatalogGrid.IsVisible) return;
         // Restarting the timer turns a burst of size changes into one tick after the last change.
         _resizeTimer.Stop();
         _resizeTimer.Start();
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
 
     private int ComputeColumnCount()
     {
-        double width = PlaylistScroller.Bounds.Width;
+        double width = CatalogScroller.Bounds.Width;
         // A zero or NaN width keeps the current column count. Columns are 156 px after 14 px
         // padding, so a width of 800 gives 5.
         return !(width > 0) ? ResizeGeneration : Math.Clamp((int)((width - 14) / 156), 1, 18);
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
     {
         int columns = ComputeColumnCount();
         if (columns == ResizeGeneration) return;
-        double offset = PlaylistScroller.Offset.Y;
+        double offset = CatalogScroller.Offset.Y;
         // 314 is the row height used to keep the first visible card in view. Offset 700 with 5
         // columns gives row 2 and card 10. At 3 columns that card sits on row 3, so the restore
         // offset is 3*314+72=1014.
@@ -369,12 +369,12 @@ public partial class MainWindow : Window
         CancelAllContainerLoads();
 
         var rows = new AvaloniaList<CatalogRow>(BuildRows());
-        DownloadList.ItemsSource = rows;
+        CatalogRowList.ItemsSource = rows;
         double restoreOffset = firstCard / columns * 314d + offset % 314;
         // Applied after layout, and skipped if the rows were replaced again in the meantime.
         Dispatcher.UIThread.Post(() =>
         {
-            if (ReferenceEquals(DownloadList.ItemsSource, rows)) PlaylistScroller.Offset = new Vector(PlaylistScroller.Offset.X, restoreOffset);
+            if (ReferenceEquals(CatalogRowList.ItemsSource, rows)) CatalogScroller.Offset = new Vector(CatalogScroller.Offset.X, restoreOffset);
         }, DispatcherPriority.Loaded);
     }
 
@@ -409,8 +409,8 @@ public partial class MainWindow : Window
 
         foreach (var card in ready.Item1)
         {
-            // The card currently shown in HostContent is left undisposed.
-            if (!ReferenceEquals(card, HostContent.Content)) card.Dispose();
+            // The card currently shown in DetailCardHost is left undisposed.
+            if (!ReferenceEquals(card, DetailCardHost.Content)) card.Dispose();
         }
     }
 

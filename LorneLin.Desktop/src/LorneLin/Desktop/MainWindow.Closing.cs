@@ -91,10 +91,10 @@ public partial class MainWindow : Window {
         }
 
         QueueNextSmartDownloadAsync(false);
-        if (ChannelGrid.IsVisible && !IsFilmography && ActiveLibraryFilter is LibraryFilter.Continue or LibraryFilter.Recent) {
+        if (CatalogGrid.IsVisible && !IsFilmography && ActiveLibraryFilter is LibraryFilter.Continue or LibraryFilter.Recent) {
             RenderCatalog(false);
         }
-        if (ListBorder.IsVisible) {
+        if (DetailPanelBorder.IsVisible) {
             UpdateEpisodeDetails();
         }
         ShowMediaKindStatus();
@@ -135,10 +135,10 @@ public partial class MainWindow : Window {
             return;
         }
 
-        MessageText.Text = StringTable.CachedText1188();
-        MessageText.IsVisible = true;
+        CastStatusText.Text = StringTable.CachedText1188();
+        CastStatusText.IsVisible = true;
         if (details.Plot.Length == 0) {
-            NoteText.Text = StringTable.CachedText1189();
+            PlotText.Text = StringTable.CachedText1189();
         }
 
         using CancellationTokenSource lookup = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -190,12 +190,12 @@ public partial class MainWindow : Window {
         }
         try {
             await clipboard.SetTextAsync($"{StringTable.CachedText1190()}{_device.Mac}{StringTable.CachedString953()}{_device.Key}");
-            CountText.Text = StringTable.CachedText1191();
+            CopyStatusText.Text = StringTable.CachedText1191();
         }
         catch (Exception exception) when (
             exception is InvalidOperationException or System.Runtime.InteropServices.COMException
         ) {
-            CountText.Text = StringTable.CachedText1192();
+            CopyStatusText.Text = StringTable.CachedText1192();
         }
     }
 
@@ -283,7 +283,7 @@ public partial class MainWindow : Window {
 
     private async void Cast_Click(object? sender, RoutedEventArgs e) {
         if (sender is not Button { Tag: CastMember f } || _session is not { IsAuthorized: true } session ||
-            !DetailGrid.IsVisible) {
+            !DetailOverlayGrid.IsVisible) {
             return;
         }
 

@@ -28,22 +28,22 @@ public partial class MainWindow : Window
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
         ConnectionCancel = cancellation;
         var handler = new ConnectionProgressHandler { Owner = this, Cancellation = cancellation };
-        ProviderProgress.IsVisible = true;
-        ProviderStatusText.Text = string.Empty;
+        ConnectionTestBar.IsVisible = true;
+        ConnectionResultText.Text = string.Empty;
         ConnectionTimer.Start();
         try
         {
             ConnectionMeasurement result = await _connectionTest.RunAsync(session, session.Play(item, _local.Preferences.LiveFormat), handler.OnProgress, cancellation.Token);
-            ProviderStatusText.Text = FormatConnection(result);
+            ConnectionResultText.Text = FormatConnection(result);
         }
         catch (Exception ex) when (ex is PlayerException or HttpRequestException or OperationCanceledException or System.IO.IOException)
         {
-            ProviderStatusText.Text = Friendly(ex, ex.Message);
+            ConnectionResultText.Text = Friendly(ex, ex.Message);
         }
         finally
         {
             ConnectionTimer.Stop();
-            ProviderProgress.IsVisible = false;
+            ConnectionTestBar.IsVisible = false;
             if (ConnectionCancel == cancellation) ConnectionCancel = null;
         }
     }

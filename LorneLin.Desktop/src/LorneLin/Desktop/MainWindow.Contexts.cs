@@ -383,7 +383,7 @@ public partial class MainWindow : Window
             // absolute Offset. Otherwise the card's row is scaled by 314 and RowOffset is added,
             // so the first card lands exactly at RowOffset.
             double offset = Kind6 != MediaKind.Live && index >= 0 ? index / Owner.ResizeGeneration * 314d + Request.RowOffset : Request.Offset;
-            Owner.PlaylistScroller.Offset = new Vector(0d, offset);
+            Owner.CatalogScroller.Offset = new Vector(0d, offset);
             // Clearing the section view makes every later posted scroll for this request fail
             // IsStillCurrent, so the restore happens once.
             Owner.CurrentSectionView = null;
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
         internal bool IsStillCurrent() =>
             Owner.CatalogCards == Cards &&
             ReferenceEquals(Owner.CurrentSectionView, Request) &&
-            Owner.ChannelGrid.IsVisible &&
+            Owner.CatalogGrid.IsVisible &&
             Owner.CurrentKind == Kind6;
     }
 
@@ -565,7 +565,7 @@ public partial class MainWindow : Window
             // Restart when playback ended, never opened, reported an input failure, or shows video
             // without decoded media.
             if (Volatile.Read(ref HasStopped) != 0 || Volatile.Read(ref HasOpened) == 0 ||
-                Outcome?.Failure != null || owner.VideoBorder.IsVisible && !HasDecodedMedia(Player))
+                Outcome?.Failure != null || owner.LoadingCardBorder.IsVisible && !HasDecodedMedia(Player))
             {
                 RunStartPlaybackAsync(false);
                 return;

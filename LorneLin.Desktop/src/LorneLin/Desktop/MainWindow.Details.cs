@@ -29,19 +29,19 @@ public partial class MainWindow : Window
   if (cancellation.IsCancellationRequested) return;
   UpdateTitleInfo();
   RenderSuggestionsAsync(true);
-  NoteText.Text = details.Plot.Length > 0 ? details.Plot : StringTable.GetString195();
-  DismissButton.Content = details.MetadataSource;
-  DismissButton.Tag = details.MetadataLink;
-  DismissButton.IsVisible = details.MetadataLink != null;
-  MessageText.IsVisible = details.Cast.Length == 0;
-  MessageText.Text = StringTable.GetString196();
+  PlotText.Text = details.Plot.Length > 0 ? details.Plot : StringTable.GetString195();
+  MetadataSourceButton.Content = details.MetadataSource;
+  MetadataSourceButton.Tag = details.MetadataLink;
+  MetadataSourceButton.IsVisible = details.MetadataLink != null;
+  CastStatusText.IsVisible = details.Cast.Length == 0;
+  CastStatusText.Text = StringTable.GetString196();
   // If the cast is unchanged, the existing cards and their loaded photos are kept rather than
   // rebuilt.
   if (ActorCards.Select(x => x.Person).SequenceEqual(details.Cast)) return;
   ClearCast();
   ActorCards = details.Cast.Select(x => new ActorCard(x)).ToArray();
-  MessagePanel.IsVisible = ActorCards.Length != 0;
-  MessageList.ItemsSource = ActorCards;
+  CastListPanel.IsVisible = ActorCards.Length != 0;
+  CastList.ItemsSource = ActorCards;
   // Photos are fetched only for people who have one, and the fetch uses the same cancellation as
   // the details.
   foreach (ActorCard card in ActorCards)
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
  {
   // The list is detached before the cards are disposed, so it never holds cards that are already
   // disposed.
-  MessageList.ItemsSource = null;
+  CastList.ItemsSource = null;
   foreach (ActorCard card in ActorCards) card.Dispose();
   ActorCards = Array.Empty<ActorCard>();
  }
@@ -70,9 +70,9 @@ public partial class MainWindow : Window
    ? _local.ResolutionAt(CreateBookmark(session.ProfileId, item, episode, false)) : null;
   VideoResolution? resolution = saved ?? (movie ? details?.Resolution ?? item.Resolution : episode?.Resolution);
   // Episodes show the resolution here. Movies show it in the summary line instead.
-  ProgressText.Text = episode == null ? null : resolution?.Label;
-  ProgressText.IsVisible = ProgressText.Text != null;
-  ToolTip.SetTip(ProgressText, saved != null ? StringTable.GetString198() : StringTable.GetString197());
+  EpisodeResolutionText.Text = episode == null ? null : resolution?.Label;
+  EpisodeResolutionText.IsVisible = EpisodeResolutionText.Text != null;
+  ToolTip.SetTip(EpisodeResolutionText, saved != null ? StringTable.GetString198() : StringTable.GetString197());
   DateOnly? released = details?.ReleaseDate ?? item.ReleaseDate;
   string? year = released?.ToString(StringTable.GetString199(), _culture)
    ?? (!string.IsNullOrEmpty(details?.Year) ? details.Year : item.Year);
@@ -88,8 +88,8 @@ public partial class MainWindow : Window
    added is { } addedAt ? StringTable.GetString201() + addedAt.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null,
   ];
   // Blank parts are dropped, so no separators are doubled or left hanging.
-  LongText.Text = string.Join(StringTable.GetString202(), parts.Where(x => !string.IsNullOrWhiteSpace(x)));
-  LongText.IsVisible = LongText.Text.Length > 0;
+  DetailFactsText.Text = string.Join(StringTable.GetString202(), parts.Where(x => !string.IsNullOrWhiteSpace(x)));
+  DetailFactsText.IsVisible = DetailFactsText.Text.Length > 0;
  }
 
  private static bool CanLookupPublicly(SourceSession session, CatalogItem item, TitleDetails details)
@@ -101,42 +101,42 @@ public partial class MainWindow : Window
 
  private void ResetScrollAndShowPanel()
  {
-  ListBorder.IsVisible = true;
-  ListScroller.Offset = default;
+  DetailPanelBorder.IsVisible = true;
+  DetailPanelScroller.Offset = default;
   UpdateNavigationFocus();
  }
 
  private void SwitchPanelView(bool showMessage)
  {
-  if (MessageBorder.IsVisible == showMessage) return;
-  Border from = showMessage ? NoteBorder : ProgressBorder;
-  Border to = showMessage ? ProgressBorder : NoteBorder;
+  if (EpisodesBorder.IsVisible == showMessage) return;
+  Border from = showMessage ? PlotBorder : SidePlotBorder;
+  Border to = showMessage ? SidePlotBorder : PlotBorder;
   // A control can have only one parent, so the panel is taken from the old border before it is
   // given to the new one.
   from.Child = null;
-  to.Child = NotePanel;
-  NoteBorder.IsVisible = !showMessage;
-  MessageBorder.IsVisible = showMessage;
+  to.Child = PlotPanel;
+  PlotBorder.IsVisible = !showMessage;
+  EpisodesBorder.IsVisible = showMessage;
  }
 
  private void UpdateNavigationFocus()
  {
-  bool visible = ListBorder.IsVisible && FilmographyGrid.IsVisible && ChannelGrid.IsVisible;
+  bool visible = DetailPanelBorder.IsVisible && ViewAreaGrid.IsVisible && CatalogGrid.IsVisible;
   // Focus moves only when the grid changes from hidden to visible, not on every call.
-  if (DetailGrid.IsVisible == visible) return;
-  DetailGrid.IsVisible = visible;
-  if (visible) RestartButton.Focus();
+  if (DetailOverlayGrid.IsVisible == visible) return;
+  DetailOverlayGrid.IsVisible = visible;
+  if (visible) DetailCloseButton.Focus();
  }
 
  private void OnWindowSizeChanged(object sender, SizeChangedEventArgs args)
  {
   // Below 770 pixels of height, the class switches the detail grid to its compact style.
-  DetailGrid.Classes.Set(StringTable.GetString203(), args.NewSize.Height < 770);
+  DetailOverlayGrid.Classes.Set(StringTable.GetString203(), args.NewSize.Height < 770);
  }
 
  private void OnPointerPressed(object sender, PointerPressedEventArgs args)
  {
-  if (args.GetCurrentPoint(DetailGrid).Properties.IsLeftButtonPressed) OnDetailCloseClick(sender, args);
+  if (args.GetCurrentPoint(DetailOverlayGrid).Properties.IsLeftButtonPressed) OnDetailCloseClick(sender, args);
  }
 
  private void RestoreCardFocus((Button Button, CatalogCard Card)? origin)
@@ -191,16 +191,16 @@ public partial class MainWindow : Window
   string? downloadId = eligible && _session is { } session ? OfflineLibrary.DownloadId(session, SelectedItem, episode) : null;
   bool downloaded = downloadId != null && _local.Preferences.Downloads.Any(x => x.Id == downloadId && _offline.HasLocalFile(x));
   string? restriction = eligible ? OfflineLibrary.Restriction(SelectedItem, SelectedDetails, episode) : null;
-  TagDeleteButton.IsVisible = eligible;
-  TagDeleteButton.Content = downloaded ? StringTable.GetString212()
+  DetailDownloadButton.IsVisible = eligible;
+  DetailDownloadButton.Content = downloaded ? StringTable.GetString212()
    : job == null || job.Failed ? StringTable.GetString210() : StringTable.GetString211();
   // The download button is enabled only when nothing is saved and there is no job, or the job has
   // failed.
-  TagDeleteButton.IsEnabled = !downloaded && (job == null || job.Failed);
-  NavButton.IsVisible = job != null && !job.Failed;
+  DetailDownloadButton.IsEnabled = !downloaded && (job == null || job.Failed);
+  DetailCancelDownloadButton.IsVisible = job != null && !job.Failed;
   // A job's note takes precedence over the title's download restriction.
-  ChipText.Text = job?.Note ?? restriction;
-  ChipText.IsVisible = eligible && !string.IsNullOrEmpty(ChipText.Text);
+  DownloadNoteText.Text = job?.Note ?? restriction;
+  DownloadNoteText.IsVisible = eligible && !string.IsNullOrEmpty(DownloadNoteText.Text);
  }
 
  private void RequeueDownload(DownloadJob job)
@@ -274,34 +274,34 @@ public partial class MainWindow : Window
   // Without a session, the last used profile decides which entries are listed.
   string profileId = _session?.ProfileId ?? _local.Preferences.LastProfileId;
   DownloadJob[] jobs = Downloads.Where(x => x.UserId == profileId).ToArray();
-  EpisodeBox.ItemsSource = jobs;
-  DetailsBorder.IsVisible = jobs.Length > 0;
-  string? selectedId = (SourceBox.SelectedItem as DownloadedTitle)?.Id;
+  DownloadJobList.ItemsSource = jobs;
+  DownloadJobsBorder.IsVisible = jobs.Length > 0;
+  string? selectedId = (DownloadedList.SelectedItem as DownloadedTitle)?.Id;
   DownloadedTitle[] videos = _local.Preferences.Downloads.Where(x => x.UserId == profileId)
    .OrderByDescending(x => x.CompletedAt).ToArray();
-  SourceBox.ItemsSource = videos;
+  DownloadedList.ItemsSource = videos;
   // The selection is restored by Id, because replacing ItemsSource drops it.
-  SourceBox.SelectedItem = videos.FirstOrDefault(x => x.Id == selectedId);
-  SourcePanel.IsVisible = videos.Length == 0;
-  GenreText.Text = videos.Length == 0 ? StringTable.GetString218() :
+  DownloadedList.SelectedItem = videos.FirstOrDefault(x => x.Id == selectedId);
+  NoDownloadsPanel.IsVisible = videos.Length == 0;
+  ViewSubtitleText.Text = videos.Length == 0 ? StringTable.GetString218() :
    videos.Length == 1 ? StringTable.GetString217() : FormatNumber(videos.Length) + StringTable.GetString216();
  }
  private bool IsFilmography => PendingQuery == StringTable.GetString112();
 
  private void ShowCatalogHome()
  {
-  ProgrammeText.Text = StringTable.GetString219();
-  DownloadStatusText.Text = LoadedStorage?.Name;
-  StorageText.IsVisible = CacheText.IsVisible = CastButton.IsVisible = false;
-  CastPanel.IsVisible = HistoryList.IsVisible = false;
-  DownloadList.IsVisible = true;
+  ViewTitleText.Text = StringTable.GetString219();
+  FilmographyNameText.Text = LoadedStorage?.Name;
+  FilmographyStatusText.IsVisible = FilmographySourcesText.IsVisible = FilmographyRetryButton.IsVisible = false;
+  CastPanel.IsVisible = LiveChannelList.IsVisible = false;
+  CatalogRowList.IsVisible = true;
   SavedProgress.Clear();
   IsSectionLoading = true;
   SearchBox.Text = StringTable.GetString17();
   IsSectionLoading = false;
   UpdateResponsiveLayout();
   RenderCatalog(true);
-  UpdateButton.Focus();
+  FilmographyAllButton.Focus();
  }
 
  private void OnFilmographyClicked(object? sender, RoutedEventArgs args)
@@ -329,9 +329,9 @@ public partial class MainWindow : Window
  {
   CatalogItem[] works = FilterByParentalRules(panel.Works).ToArray();
   int movies = works.Count(x => x.Kind == MediaKind.Movie);
-  SetFilterButton(UpdateButton, StringTable.GetString220(), works.Length, !panel.Filter.HasValue);
-  SetFilterButton(DownloadButton, StringTable.GetString152(), movies, panel.Filter == MediaKind.Movie);
-  SetFilterButton(CancelDownloadButton, StringTable.GetString153(), works.Length - movies, panel.Filter == MediaKind.Series);
+  SetFilterButton(FilmographyAllButton, StringTable.GetString220(), works.Length, !panel.Filter.HasValue);
+  SetFilterButton(FilmographyMoviesButton, StringTable.GetString152(), movies, panel.Filter == MediaKind.Movie);
+  SetFilterButton(FilmographySeriesButton, StringTable.GetString153(), works.Length - movies, panel.Filter == MediaKind.Series);
 
   string folded = CatalogRules.Fold(query.Trim());
   // An empty folded query matches every work. The counts above come from the works left after the
@@ -348,9 +348,9 @@ public partial class MainWindow : Window
 
  private void SetStatusText(string text, bool showButton = false)
  {
-  StorageText.Text = text;
-  StorageText.IsVisible = text.Length > 0;
-  CastButton.IsVisible = showButton;
+  FilmographyStatusText.Text = text;
+  FilmographyStatusText.IsVisible = text.Length > 0;
+  FilmographyRetryButton.IsVisible = showButton;
  }
 
  private bool IsVideoFullscreen => _player != null && !IsPictureInPicture && WindowState == WindowState.FullScreen;

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         StartPendingDownloads();
         // The failure dialog appears only for a manual job that is still selected, while both
         // grids are visible and the job's adult setting allows it.
-        if (!job.Automatic && job.Failed && FindSelectedDownload() == job && FilmographyGrid.IsVisible && ChannelGrid.IsVisible
+        if (!job.Automatic && job.Failed && FindSelectedDownload() == job && ViewAreaGrid.IsVisible && CatalogGrid.IsVisible
             && _local.Allows(job.Adult))
         {
             // A catalog option is offered only for an unavailable show whose id is still in the
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             // A false result switches to search with the title filled in, but only while the same
             // session is active and the device grid is hidden.
             if (await ShowConfirmationAsync(StringTable.CachedText1194(), job.Title + StringTable.CachedText1195() + message, StringTable.CachedText1196(),
-                    offerCatalog ? StringTable.CachedText1281() : null, false) is false && _session == job.Session && !DeviceGrid.IsVisible)
+                    offerCatalog ? StringTable.CachedText1281() : null, false) is false && _session == job.Session && !PlayerAreaGrid.IsVisible)
             {
                 ShowView(StringTable.GetString277());
                 SearchBox.Text = job.Item.Title;
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         try
         {
             if (await OpenPlaylistAsync(playlist, cancellation.Token) is { } message)
-                HintText.Text = message;
+                PairingStatusText.Text = message;
         }
         catch (OperationCanceledException)
         {
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
             opening.Cancel();
             return;
         }
-        if (SortCombo.SelectedItem is PairedPlaylist playlist)
+        if (PairedPlaylistCombo.SelectedItem is PairedPlaylist playlist)
             await LoadPlaylistAsync(playlist);
     }
 

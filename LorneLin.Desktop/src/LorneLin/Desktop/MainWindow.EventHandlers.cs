@@ -77,7 +77,7 @@ public partial class MainWindow : Window
     {
         // Stopped first so each start of the timer gives a single, debounced render.
         SectionRefreshTimer.Stop();
-        if (ChannelGrid.IsVisible)
+        if (CatalogGrid.IsVisible)
         {
             RenderCatalog(true);
         }
@@ -91,11 +91,11 @@ public partial class MainWindow : Window
         }
         // Escape closes the detail view before the filmography; with neither open the key stays
         // unhandled.
-        if (DetailGrid.IsVisible)
+        if (DetailOverlayGrid.IsVisible)
         {
             OnDetailCloseClick(null, e);
         }
-        else if (IsFilmography && FilmographyGrid.IsVisible)
+        else if (IsFilmography && ViewAreaGrid.IsVisible)
         {
             OnFilmographyClicked(null, e);
         }
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     {
         _resizeTimer.Stop();
         // The channel view is never reflowed on resize.
-        if (ChannelGrid.IsVisible && CurrentKind != MediaKind.Live)
+        if (CatalogGrid.IsVisible && CurrentKind != MediaKind.Live)
         {
             ReflowCatalog();
         }
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
 
     private void OnFullscreenHideTick(object? sender, EventArgs e)
     {
-        if (IsCursorHidden || _tracksMenu is not null || ControlsBorder2.IsVisible)
+        if (IsCursorHidden || _tracksMenu is not null || NextEpisodeCountdownBorder.IsVisible)
         {
             return;
         }

@@ -19,16 +19,16 @@ namespace LorneLin.Desktop;
         {
             SubscribeLinuxPlacementEvents();
             SubscribeLinuxWindowEvents();
-            TimeText.Bind(TextBlock.TextProperty, new Binding(StringTable.GetString222()) { Source = PairingText });
-            BitrateText.Bind(TextBlock.TextProperty, new Binding(StringTable.GetString222()) { Source = ViewerText });
-            AspectButton.Bind(ContentControl.ContentProperty, new Binding(StringTable.GetString223()) { Source = QueueButton });
-            AspectButton.Bind(IsEnabledProperty, new Binding(StringTable.GetString224()) { Source = QueueButton });
-            // SpeedSlider and SeekSlider mirror VolumeSlider and BufferSlider. TwoWay means
+            PipTitleText.Bind(TextBlock.TextProperty, new Binding(StringTable.GetString222()) { Source = PlayerTitleText });
+            FullscreenPositionText.Bind(TextBlock.TextProperty, new Binding(StringTable.GetString222()) { Source = PositionText });
+            FullscreenPlayPauseButton.Bind(ContentControl.ContentProperty, new Binding(StringTable.GetString223()) { Source = PlayPauseButton });
+            FullscreenPlayPauseButton.Bind(IsEnabledProperty, new Binding(StringTable.GetString224()) { Source = PlayPauseButton });
+            // FullscreenPositionSlider and FullscreenVolumeSlider mirror PositionSlider and MainVolumeSlider. TwoWay means
             // dragging the visible slider writes the value back to its source.
-            SpeedSlider.Bind(RangeBase.ValueProperty, new Binding(StringTable.GetString225()) { Source = VolumeSlider, Mode = BindingMode.TwoWay });
-            SpeedSlider.Bind(IsEnabledProperty, new Binding(StringTable.GetString224()) { Source = VolumeSlider });
-            SpeedSlider.Bind(IsVisibleProperty, new Binding(StringTable.GetString226()) { Source = VolumeSlider });
-            SeekSlider.Bind(RangeBase.ValueProperty, new Binding(StringTable.GetString225()) { Source = BufferSlider, Mode = BindingMode.TwoWay });
+            FullscreenPositionSlider.Bind(RangeBase.ValueProperty, new Binding(StringTable.GetString225()) { Source = PositionSlider, Mode = BindingMode.TwoWay });
+            FullscreenPositionSlider.Bind(IsEnabledProperty, new Binding(StringTable.GetString224()) { Source = PositionSlider });
+            FullscreenPositionSlider.Bind(IsVisibleProperty, new Binding(StringTable.GetString226()) { Source = PositionSlider });
+            FullscreenVolumeSlider.Bind(RangeBase.ValueProperty, new Binding(StringTable.GetString225()) { Source = MainVolumeSlider, Mode = BindingMode.TwoWay });
             // Tunnel routing lets the window see keys before the focused child does. The
             // PlayerGrid handler then sees the same event, and the Handled check in OnKeyDown
             // stops it from acting twice.
@@ -57,19 +57,19 @@ namespace LorneLin.Desktop;
         {
             if (event_.Handled || _player is null)
                 return;
-            // In split view, keys coming from inside FilmographyGrid are left to the catalog. F11
+            // In split view, keys coming from inside ViewAreaGrid are left to the catalog. F11
             // is the exception and still toggles fullscreen.
             if (IsLiveWorkspace && !IsVideoFullscreen && event_.Key is not Key.F11)
             {
                 var eventSource = event_.Source as Control;
-                if (eventSource?.GetVisualAncestors().Contains(FilmographyGrid) == true)
+                if (eventSource?.GetVisualAncestors().Contains(ViewAreaGrid) == true)
                     return;
             }
             // Escape backs out one layer per press: next-episode prompt, then picture-in-picture,
             // then fullscreen, and only after that it closes the player.
             if (event_.Key is Key.Escape)
             {
-                if (ControlsBorder2.IsVisible)
+                if (NextEpisodeCountdownBorder.IsVisible)
                     OnNextEpisodeCancel(null, event_);
                 else if (IsPictureInPicture)
                     RestorePictureInPicture(false);
@@ -88,10 +88,10 @@ namespace LorneLin.Desktop;
             {
                 RevealFullscreenControls();
                 // Space is left to buttons, toggles, combos, list items and sliders so they keep
-                // their own behaviour. Elsewhere it is consumed even when QueueButton is disabled.
+                // their own behaviour. Elsewhere it is consumed even when PlayPauseButton is disabled.
                 if (event_.Key is Key.Space && !IsInsideOverlay(event_.Source))
                 {
-                    if (QueueButton.IsEnabled)
+                    if (PlayPauseButton.IsEnabled)
                         _player?.Pause();
                     event_.Handled = true;
                 }
@@ -160,27 +160,27 @@ namespace LorneLin.Desktop;
             // becomes 590 and 410.
             RootGrid.ColumnDefinitions[0].Width = new(splitVideo ? .59 : 1, GridUnitType.Star);
             RootGrid.ColumnDefinitions[1].Width = splitVideo ? new(.41, GridUnitType.Star) : new(0);
-            Grid.SetColumnSpan(FilmographyGrid, splitVideo ? 1 : 2);
-            Grid.SetColumn(DeviceGrid, splitVideo ? 1 : 0);
-            Grid.SetColumnSpan(DeviceGrid, splitVideo ? 1 : 2);
-            DeviceGrid.IsVisible = playbackActive || splitVideo;
-            // MainScroller and FilmographyGrid are keyed on the same PendingQuery comparison, so
+            Grid.SetColumnSpan(ViewAreaGrid, splitVideo ? 1 : 2);
+            Grid.SetColumn(PlayerAreaGrid, splitVideo ? 1 : 0);
+            Grid.SetColumnSpan(PlayerAreaGrid, splitVideo ? 1 : 2);
+            PlayerAreaGrid.IsVisible = playbackActive || splitVideo;
+            // PairingScroller and ViewAreaGrid are keyed on the same PendingQuery comparison, so
             // at most one of them is shown.
-            MainScroller.IsVisible = PendingQuery == StringTable.GetString105() && !playbackActive;
-            FilmographyGrid.IsVisible = !pictureInPicture && PendingQuery != StringTable.GetString105() && (splitVideo || !playbackActive);
+            PairingScroller.IsVisible = PendingQuery == StringTable.GetString105() && !playbackActive;
+            ViewAreaGrid.IsVisible = !pictureInPicture && PendingQuery != StringTable.GetString105() && (splitVideo || !playbackActive);
             UpdateNavigationFocus();
-            TitleBarBorder.IsVisible = ResultBorder.IsVisible = !fullscreen && !pictureInPicture;
-            PairingGrid.IsVisible = !fullscreen && !pictureInPicture;
-            TrackGrid.IsVisible = !fullscreen && !pictureInPicture && playbackActive;
-            InfoGrid.IsVisible = pictureInPicture && playbackActive;
-            PairingButton.IsVisible = !splitVideo;
-            ShareButton.IsVisible = UpgradeButton.IsVisible = playbackActive;
+            TitleBarBorder.IsVisible = StatusLineBorder.IsVisible = !fullscreen && !pictureInPicture;
+            PlayerHeaderGrid.IsVisible = !fullscreen && !pictureInPicture;
+            TransportGrid.IsVisible = !fullscreen && !pictureInPicture && playbackActive;
+            PipGrid.IsVisible = pictureInPicture && playbackActive;
+            PlayerCloseButton.IsVisible = !splitVideo;
+            ChromecastButton.IsVisible = TracksButton.IsVisible = playbackActive;
             ChannelInfoText.IsVisible = !splitVideo;
-            ExportPanel.IsVisible = splitVideo && !playbackActive;
-            FavoriteBorder.IsVisible = splitVideo && NowPlayingItem is not null;
+            SplitPlaceholderPanel.IsVisible = splitVideo && !playbackActive;
+            LiveControlsBorder.IsVisible = splitVideo && NowPlayingItem is not null;
 
             if (splitVideo && !playbackActive)
-                PairingText.Text = StringTable.GetString151();
+                PlayerTitleText.Text = StringTable.GetString151();
             IsCursorHidden = false;
             if (fullscreen)
                 RevealFullscreenControls();
@@ -192,7 +192,7 @@ namespace LorneLin.Desktop;
         {
             if (!IsVideoFullscreen)
                 return;
-            ControlsBorder.IsVisible = true;
+            FullscreenControlsBorder.IsVisible = true;
             PlayerGrid.Cursor = Cursor.Default;
             // Stop followed by Start restarts the idle countdown, so any key press or reveal gives
             // the full delay again.
@@ -203,7 +203,7 @@ namespace LorneLin.Desktop;
         void HideFullscreenControls()
         {
             _fullscreenIdle.Stop();
-            ControlsBorder.IsVisible = false;
+            FullscreenControlsBorder.IsVisible = false;
             PlayerGrid.Cursor = IsVideoFullscreen ? HiddenCursor : Cursor.Default;
         }
 
@@ -257,46 +257,46 @@ namespace LorneLin.Desktop;
                     .Take(24)
                     .Select(CreateUnmarkedCatalogCard)
                     .ToArray();
-            OverviewText.Text = hasRecent ? StringTable.GetString228() : StringTable.GetString227();
+            RecentHeadingText.Text = hasRecent ? StringTable.GetString228() : StringTable.GetString227();
             // Rows are rebuilt only when one of them differs. A rebuild disposes every featured
             // card, so unchanged rows keep their existing ones.
-            if (!ItemsMatchCards(CatalogList, continueCards) ||
-                !ItemsMatchCards(EpisodeList, favoriteCards) ||
-                !ItemsMatchCards(ChannelList, recentCards))
+            if (!ItemsMatchCards(ContinueList, continueCards) ||
+                !ItemsMatchCards(FavoritesList, favoriteCards) ||
+                !ItemsMatchCards(RecentList, recentCards))
             {
                 // Details are not reset here because ShowDetails runs just below.
                 ClearCatalogView(false);
                 FeaturedCards = [.. continueCards, .. favoriteCards, .. recentCards];
-                CatalogList.ItemsSource = continueCards;
-                EpisodeList.ItemsSource = favoriteCards;
-                ChannelList.ItemsSource = recentCards;
+                ContinueList.ItemsSource = continueCards;
+                FavoritesList.ItemsSource = favoriteCards;
+                RecentList.ItemsSource = recentCards;
             }
             // Selects the first continue-watching card, otherwise the first recent card.
             // Favourites are never chosen here.
-            var selected = CatalogList.Items.OfType<CatalogCard>().FirstOrDefault() ?? ChannelList.Items.OfType<CatalogCard>().FirstOrDefault();
+            var selected = ContinueList.Items.OfType<CatalogCard>().FirstOrDefault() ?? RecentList.Items.OfType<CatalogCard>().FirstOrDefault();
             ShowDetails(selected);
             RenderSuggestionsAsync(false);
 
             ContinuePanel.IsVisible = continueCards.Length != 0;
             FavoritesPanel.IsVisible = favoriteCards.Length != 0;
-            CastText.IsVisible = recentCards.Length == 0;
-            SyncProgress.IsVisible = LoadingKinds.Count > 0;
+            RecentEmptyText.IsVisible = recentCards.Length == 0;
+            HomeLoadingBar.IsVisible = LoadingKinds.Count > 0;
             // Shown only when nothing is in LoadingKinds but IsCatalogLoading holds for some kind.
-            BackButton.IsVisible = LoadingKinds.Count == 0 && Enum.GetValues<MediaKind>().Any(IsCatalogLoading);
-            SeasonText.IsVisible = SyncProgress.IsVisible || BackButton.IsVisible;
-            SeasonText.Text = SyncProgress.IsVisible ? StringTable.GetString230() : StringTable.GetString229();
+            LoadMissingButton.IsVisible = LoadingKinds.Count == 0 && Enum.GetValues<MediaKind>().Any(IsCatalogLoading);
+            HomeLoadingText.IsVisible = HomeLoadingBar.IsVisible || LoadMissingButton.IsVisible;
+            HomeLoadingText.Text = HomeLoadingBar.IsVisible ? StringTable.GetString230() : StringTable.GetString229();
         }
 
         void ShowDetails(CatalogCard? card)
         {
-            SeasonButton.DataContext = card;
-            PosterImage.DataContext = card;
-            SeasonButton.IsVisible = card is not null;
-            SeasonButton.Content = card?.HasProgress == true
+            HomeOpenButton.DataContext = card;
+            HomePosterImage.DataContext = card;
+            HomeOpenButton.IsVisible = card is not null;
+            HomeOpenButton.Content = card?.HasProgress == true
                 ? StringTable.GetString233()
                 : card?.IsLive == true ? StringTable.GetString232() : StringTable.GetString231();
-            DurationText.Text = card?.Item.Title ?? StringTable.GetString234();
-            RatingText.Text = card?.HasProgress == true
+            HomeTitleText.Text = card?.Item.Title ?? StringTable.GetString234();
+            HomeBadgeText.Text = card?.HasProgress == true
                 ? StringTable.GetString236()
                 : card?.Badge ?? StringTable.GetString235();
             var details = new List<string>();
@@ -308,10 +308,10 @@ namespace LorneLin.Desktop;
                 if (progress.Duration > progress.Milliseconds)
                     details.Add($"{Math.Ceiling((progress.Duration - progress.Milliseconds) / 60000d)}{StringTable.GetString237()}");
             }
-            EpisodeText.Text = string.Join(StringTable.GetString202(), details);
-            EpisodeText.IsVisible = details.Count > 0;
-            DownloadProgress.Value = card?.ProgressPercent ?? 0;
-            DownloadProgress.IsVisible = card?.HasDuration ?? false;
+            HomeFactsText.Text = string.Join(StringTable.GetString202(), details);
+            HomeFactsText.IsVisible = details.Count > 0;
+            HomeProgressBar.Value = card?.ProgressPercent ?? 0;
+            HomeProgressBar.IsVisible = card?.HasDuration ?? false;
         }
 
         void ClearCatalogView(bool resetDetails = true)
@@ -326,7 +326,7 @@ namespace LorneLin.Desktop;
             foreach (var entry in CardLoadRequests.Where(entry => entry.Value.Item1.Any(cards.Contains)).ToArray())
                 ReleaseContainer2(entry.Key);
             // Lists are detached first so they stop showing cards that are about to be disposed.
-            CatalogList.ItemsSource = EpisodeList.ItemsSource = ChannelList.ItemsSource = null;
+            ContinueList.ItemsSource = FavoritesList.ItemsSource = RecentList.ItemsSource = null;
             foreach (var card in FeaturedCards)
                 card.Dispose();
             FeaturedCards = [];
@@ -355,16 +355,16 @@ namespace LorneLin.Desktop;
 
         LocalLibraryProfile? CurrentLibrary => _session is { } session ? _local.Library(session.ProfileId) : null;
 
-        void SubscribeSizeChanged() => ChannelGrid.SizeChanged += OnSizeChangedRefresh;
+        void SubscribeSizeChanged() => CatalogGrid.SizeChanged += OnSizeChangedRefresh;
 
         void ResetLibraryView()
         {
             ActiveLibraryFilter = LibraryFilter.All;
             SavedProgress.Clear();
             var live = CurrentKind == MediaKind.Live;
-            DownloadList.IsVisible = !live;
-            HistoryList.IsVisible = live;
-            UnpairButton.IsVisible = !live;
+            CatalogRowList.IsVisible = !live;
+            LiveChannelList.IsVisible = live;
+            RecentFilterButton.IsVisible = !live;
             SearchBox.Watermark = StringTable.GetString238();
             RefreshFilterItems(true);
             UpdateFilterButtons();
@@ -376,56 +376,56 @@ namespace LorneLin.Desktop;
             var hasRecent = CurrentKind != MediaKind.Live && _catalog.In(CurrentKind).Any(item => item.AddedAt is not null);
             // The combo holds three entries when the kind has dated items and two otherwise. It is
             // only rebuilt when that count changes or a reset is requested.
-            if (!reset && LanguageCombo.Items.Count == (hasRecent ? 3 : 2))
+            if (!reset && SortOrderCombo.Items.Count == (hasRecent ? 3 : 2))
                 return;
-            var selectedIndex = reset ? 0 : LanguageCombo.SelectedIndex;
+            var selectedIndex = reset ? 0 : SortOrderCombo.SelectedIndex;
             // While IsNavigating is set, handlers such as OnFilterSelectionChanged ignore the
             // programmatic selection change.
             IsNavigating = true;
-            LanguageCombo.ItemsSource = hasRecent
+            SortOrderCombo.ItemsSource = hasRecent
                 ? new[] { StringTable.GetString239(), StringTable.GetString240(), StringTable.GetString228() }
                 : new[] { StringTable.GetString239(), StringTable.GetString240() };
             // The index is clamped to the new list. For example, index 2 with only two entries
             // becomes 0, and -1 also becomes 0.
-            LanguageCombo.SelectedIndex = selectedIndex >= LanguageCombo.Items.Count ? 0 : Math.Max(0, selectedIndex);
+            SortOrderCombo.SelectedIndex = selectedIndex >= SortOrderCombo.Items.Count ? 0 : Math.Max(0, selectedIndex);
             IsNavigating = false;
         }
 
         void UpdateResponsiveLayout()
         {
-            if (!ChannelGrid.IsVisible)
+            if (!CatalogGrid.IsVisible)
                 return;
-            var width = ChannelGrid.Bounds.Width;
+            var width = CatalogGrid.Bounds.Width;
             // The wide threshold is 470 px for live and 890 px otherwise. At 600 px only the live
             // view counts as wide.
             var wide = !IsFilmography && width >= (CurrentKind == MediaKind.Live ? 470 : 890);
-            PlaylistBox.IsVisible = wide;
-            QualityCombo.IsVisible = !IsFilmography && !wide;
+            GroupListBox.IsVisible = wide;
+            GroupCombo.IsVisible = !IsFilmography && !wide;
             GuideText.IsVisible = width >= 1000;
             var compact = width < 640;
             // The grid is only rearranged when the compact state flips at the 640 px boundary.
             if (ConfirmResult != compact)
             {
                 ConfirmResult = compact;
-                LibraryGrid.ColumnDefinitions = new ColumnDefinitions(compact ? StringTable.GetString242() : StringTable.GetString241());
+                SearchRowGrid.ColumnDefinitions = new ColumnDefinitions(compact ? StringTable.GetString242() : StringTable.GetString241());
                 Grid.SetColumnSpan(SearchBox, compact ? 2 : 1);
-                Grid.SetColumn(QualityCombo, compact ? 2 : 1);
-                QualityCombo.Width = compact ? 125 : 175;
-                LanguageCombo.Width = compact ? 130 : 150;
-                Grid.SetColumn(LanguageCombo, compact ? 0 : 2);
-                Grid.SetColumn(ToggleButton, compact ? 1 : 3);
-                Grid.SetColumn(ExitButton, compact ? 2 : 4);
-                foreach (var control in new Control[] { LanguageCombo, ToggleButton, ExitButton })
+                Grid.SetColumn(GroupCombo, compact ? 2 : 1);
+                GroupCombo.Width = compact ? 125 : 175;
+                SortOrderCombo.Width = compact ? 130 : 150;
+                Grid.SetColumn(SortOrderCombo, compact ? 0 : 2);
+                Grid.SetColumn(ReloadSectionButton, compact ? 1 : 3);
+                Grid.SetColumn(CategoriesButton, compact ? 2 : 4);
+                foreach (var control in new Control[] { SortOrderCombo, ReloadSectionButton, CategoriesButton })
                     Grid.SetRow(control, compact ? 1 : 0);
             }
         }
 
         void OnSecondaryListSelectionChanged(object? sender, SelectionChangedEventArgs args)
         {
-            // PlaylistBox (wide) and QualityCombo (narrow) hold the same choice, so the selection
+            // GroupListBox (wide) and GroupCombo (narrow) hold the same choice, so the selection
             // is copied across.
-            if (IsSearchOpen && !IsNavigating && PlaylistBox.SelectedIndex >= 0)
-                QualityCombo.SelectedIndex = PlaylistBox.SelectedIndex;
+            if (IsSearchOpen && !IsNavigating && GroupListBox.SelectedIndex >= 0)
+                GroupCombo.SelectedIndex = GroupListBox.SelectedIndex;
         }
 
         void OnFilterButtonClick(object? sender, RoutedEventArgs args)
@@ -434,11 +434,11 @@ namespace LorneLin.Desktop;
                 return;
             ActiveLibraryFilter = filter;
             SetActiveCategory(null);
-            GenreText.Text = GetMediaKindDescription(CurrentKind);
+            ViewSubtitleText.Text = GetMediaKindDescription(CurrentKind);
             // Both selectors are reset without firing their selection handlers. The catalog is
             // rendered once, below.
             IsNavigating = true;
-            QualityCombo.SelectedIndex = PlaylistBox.SelectedIndex = 0;
+            GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = 0;
             IsNavigating = false;
             UpdateFilterButtons();
             RenderCatalog(true);
@@ -446,15 +446,15 @@ namespace LorneLin.Desktop;
 
         void UpdateFilterButtons()
         {
-            foreach (var button in new[] { SignInButton, PairButton, ConnectButton, UnpairButton })
+            foreach (var button in new[] { AllFilterButton, FavoritesFilterButton, ContinueFilterButton, RecentFilterButton })
                 button.Classes.Set(StringTable.GetString114(), Equals(button.Tag, ActiveLibraryFilter.ToString()));
             // Language ordering applies only to the All and Favorites filters.
-            LanguageCombo.IsEnabled = ActiveLibraryFilter is LibraryFilter.All or LibraryFilter.Favorites;
+            SortOrderCombo.IsEnabled = ActiveLibraryFilter is LibraryFilter.All or LibraryFilter.Favorites;
         }
 
         void OnFilterSelectionChanged(object? sender, SelectionChangedEventArgs args)
         {
-            if (!IsSearchOpen || IsNavigating || IsSectionLoading || !ChannelGrid.IsVisible)
+            if (!IsSearchOpen || IsNavigating || IsSectionLoading || !CatalogGrid.IsVisible)
                 return;
             RenderCatalog(true);
         }

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         // Only reached by the Favorites and unfiltered views: 1 sorts by name with
         // _languageComparer, 2 puts the newest AddedAt first, and anything else keeps source
         // order.
-        return LanguageCombo.SelectedIndex switch
+        return SortOrderCombo.SelectedIndex switch
         {
             1 => items.OrderBy(v => v.Title, _languageComparer),
             2 => items.OrderByDescending(v => v.AddedAt),
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     {
         var favorite = IsFavorite(item);
         var label = favorite ? StringTable.GetString244() : StringTable.GetString243();
-        button.Content = button == TagButton ? label : favorite ? StringTable.GetString246() : StringTable.GetString245();
+        button.Content = button == DetailFavoriteButton ? label : favorite ? StringTable.GetString246() : StringTable.GetString245();
         AutomationProperties.SetName(button, label);
         ToolTip.SetTip(button, label);
     }
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         var item = SelectedItem;
         var details = SelectedDetails;
         if (item is not null && details is not null && _local.Allows(item.Adult || details.Adult))
-            ToggleFavorite(item, TagButton);
+            ToggleFavorite(item, DetailFavoriteButton);
     }
     private void ToggleFavorite(CatalogItem item, Button button)
     {
@@ -137,8 +137,8 @@ public partial class MainWindow : Window
 
     private void ShowEpisodes(Episode[] episodes, long? retune)
     {
-        NavFooterPanel.IsVisible = episodes.Length > 0;
-        SwitchPanelView(NavFooterPanel.IsVisible);
+        EpisodesPanel.IsVisible = episodes.Length > 0;
+        SwitchPanelView(EpisodesPanel.IsVisible);
         if (episodes.Length == 0) { UpdateEpisodeDetails(); return; }
         var seasons = episodes.GroupBy(e => e.Season)
             .Select(g => new SeasonGroup(g.Key, g.ToArray()))
@@ -151,14 +151,14 @@ public partial class MainWindow : Window
         // IsFilterChanging keeps OnSeasonSelectionChanged from running ShowSeason a second time
         // for this change.
         IsFilterChanging = true;
-        ViewCombo.ItemsSource = seasons; ViewCombo.SelectedItem = selected;
+        SeasonCombo.ItemsSource = seasons; SeasonCombo.SelectedItem = selected;
         IsFilterChanging = false;
         ShowSeason(selected, retune);
     }
     private void OnSeasonSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (IsFilterChanging) return;
-        if (ViewCombo.SelectedItem is SeasonGroup season) ShowSeason(season);
+        if (SeasonCombo.SelectedItem is SeasonGroup season) ShowSeason(season);
     }
 
     private void ShowSeason(SeasonGroup season, long? select = null)
@@ -174,12 +174,12 @@ public partial class MainWindow : Window
         // EpisodeLoadCancel is left as it was.
         if (SectionCancel is { } sectionCancel)
             EpisodeLoadCancel = CancellationTokenSource.CreateLinkedTokenSource(sectionCancel.Token);
-        ViewList.ItemsSource = EpisodeCards;
+        EpisodeListBox.ItemsSource = EpisodeCards;
         // Falls back to the first card when select is null or not in this season; a season built
         // by GroupBy is never empty.
         var first = EpisodeCards.FirstOrDefault(v => v.Episode.Id == select) ?? EpisodeCards[0];
-        ViewList.SelectedItem = first;
-        ViewList.ScrollIntoView(first);
+        EpisodeListBox.SelectedItem = first;
+        EpisodeListBox.ScrollIntoView(first);
         IsFilterChanging = false;
         UpdateEpisodeDetails();
     }
@@ -187,18 +187,18 @@ public partial class MainWindow : Window
     private void UpdateEpisodeDetails()
     {
         var episode = SelectedEpisode();
-        TotalText.Text = episode is null
+        EpisodeTitleText.Text = episode is null
             ? StringTable.GetString17()
             : $"{StringTable.GetString23()}{episode.Season}{StringTable.GetString24()}{episode.Number}{StringTable.GetString47()}{episode.Title}";
         UpdateTitleInfo();
-        ViewText.Text = episode?.Plot ?? StringTable.GetString17();
-        ViewText.IsVisible = ViewText.Text.Length > 0;
-        ConfirmButton.IsVisible = GetNextEpisode() is not null;
+        EpisodePlotText.Text = episode?.Plot ?? StringTable.GetString17();
+        EpisodePlotText.IsVisible = EpisodePlotText.Text.Length > 0;
+        DetailNextEpisodeButton.IsVisible = GetNextEpisode() is not null;
         var session = _session;
         var item = SelectedItem;
         var resuming = session is not null && item is not null &&
             _local.ResumeAt(CreateBookmark(session.ProfileId, item, episode).StorageKey()) >= 10000L;
-        BadgeButton.Content = resuming ? StringTable.GetString233() : StringTable.GetString251();
+        DetailPlayButton.Content = resuming ? StringTable.GetString233() : StringTable.GetString251();
         UpdateDownloadButton();
     }
     private Episode? GetNextEpisode()
@@ -211,12 +211,12 @@ public partial class MainWindow : Window
     }
     private void OnNextEpisodeRequested(object? sender, RoutedEventArgs e)
     {
-        if (GetNextEpisode() is not { } next || ViewCombo.ItemsSource is not SeasonGroup[] seasons) return;
+        if (GetNextEpisode() is not { } next || SeasonCombo.ItemsSource is not SeasonGroup[] seasons) return;
         var season = seasons.First(s => s.Number == next.Season);
         // Suppresses the selection handler so ShowSeason runs once, with the next episode
         // selected.
         IsFilterChanging = true;
-        ViewCombo.SelectedItem = season;
+        SeasonCombo.SelectedItem = season;
         IsFilterChanging = false;
         ShowSeason(season, next.Id);
     }
@@ -403,16 +403,16 @@ public partial class MainWindow : Window
 
     private void OnLiveChannelClick(object? sender, RoutedEventArgs e)
     {
-        if (NowPlayingItem is { } item) ToggleFavorite(item, SortButton);
+        if (NowPlayingItem is { } item) ToggleFavorite(item, LiveFavoriteButton);
     }
 
     private void RefreshLiveControls()
     {
         if (!IsLiveWorkspace) return;
-        SortButton.IsEnabled = NowPlayingItem is not null;
-        if (NowPlayingItem is { } channel) UpdateFavoriteButton(SortButton, channel);
-        FilterButton.IsEnabled = FindNextRecentChannel() is not null;
-        ClearButton.IsEnabled = _player is not null;
+        LiveFavoriteButton.IsEnabled = NowPlayingItem is not null;
+        if (NowPlayingItem is { } channel) UpdateFavoriteButton(LiveFavoriteButton, channel);
+        NextRecentChannelButton.IsEnabled = FindNextRecentChannel() is not null;
+        LiveStopButton.IsEnabled = _player is not null;
     }
 
     private void SetLiveChannel(CatalogItem? item)
@@ -480,8 +480,8 @@ public partial class MainWindow : Window
         NowPlayingItem = null;
         _livePlaying = false;
         LiveChannelId = StringTable.GetString17();
-        MuteButton.IsVisible = false;
-        SpeedText.IsVisible = false;
+        ReplayChannelButton.IsVisible = false;
+        VideoInfoText.IsVisible = false;
         UpdateSelectedCard();
         RefreshLiveControls();
     }

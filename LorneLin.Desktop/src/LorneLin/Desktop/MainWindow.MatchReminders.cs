@@ -35,13 +35,13 @@ public partial class MainWindow : Window
         // Fallback precedence: guide disabled, then guide loading, then nothing playing, then a
         // general message.
         var fallback = !_local.Preferences.TvGuideEnabled ? StringTable.GetString17() : EpgCancel != null ? StringTable.GetString259() : !_livePlaying && !VideoOverlayBorder.IsVisible ? StringTable.GetString258() : StringTable.GetString257();
-        SearchStatusText.Text = lines.Count > 0 ? lines[0] : fallback;
-        SearchHintText.Text = lines.Count > 1 ? lines[1] : StringTable.GetString17();
-        ResultCountText.Text = lines.Count > 2 ? lines[2] : StringTable.GetString17();
-        SearchHintText.IsVisible = lines.Count > 1; ResultCountText.IsVisible = lines.Count > 2;
+        GuideNowText.Text = lines.Count > 0 ? lines[0] : fallback;
+        GuideNextText.Text = lines.Count > 1 ? lines[1] : StringTable.GetString17();
+        GuideLaterText.Text = lines.Count > 2 ? lines[2] : StringTable.GetString17();
+        GuideNextText.IsVisible = lines.Count > 1; GuideLaterText.IsVisible = lines.Count > 2;
         // The channel id leads only when non-empty, followed by at most the first two guide lines.
-        SpeedText.Text = string.Join(StringTable.GetString260(), new[] { LiveChannelId }.Where(label => label?.Length > 0).Concat(lines.Take(2)));
-        SpeedText.IsVisible = SpeedText.Text.Length > 0;
+        VideoInfoText.Text = string.Join(StringTable.GetString260(), new[] { LiveChannelId }.Where(label => label?.Length > 0).Concat(lines.Take(2)));
+        VideoInfoText.IsVisible = VideoInfoText.Text.Length > 0;
     }
     static string FormatProgramme(Programme programme) => programme.Time.Length > 0 ? programme.Time + StringTable.GetString47() + programme.Title : programme.Title;
     private void OnTracksButtonClick(object? sender, RoutedEventArgs e)
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     {
         // Captures the reminder panel's initial parent before any move, so it can be returned
         // there when the video is hidden.
-        ChannelListPanel = StatusBorder.Parent as Panel;
+        ChannelListPanel = ReminderBorder.Parent as Panel;
         VideoView.PropertyChanged += (_, change) => { if (change.Property == Visual.IsVisibleProperty) MoveReminderPanel(); };
         // Reminders are rechecked every 10 seconds; the timer is stopped when the window closes.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
@@ -116,22 +116,22 @@ public partial class MainWindow : Window
             CurrentChannelName = MatchListKey(source!);
             SaveLocalState();
         }
-        StatusLabelText.Text = PendingReminder.Game.Title + StringTable.GetString47() + PendingReminder.Game.Time;
-        OpenButton.IsVisible = SportsChannels.Find(PendingReminder.Game, GetCatalogItems(MediaKind.Live).ToArray()) != null;
+        ReminderText.Text = PendingReminder.Game.Title + StringTable.GetString47() + PendingReminder.Game.Time;
+        ReminderWatchButton.IsVisible = SportsChannels.Find(PendingReminder.Game, GetCatalogItems(MediaKind.Live).ToArray()) != null;
         MoveReminderPanel();
-        StatusBorder.IsVisible = true;
+        ReminderBorder.IsVisible = true;
     }
     void MoveReminderPanel()
     {
         var host = VideoView.IsEffectivelyVisible ? PlayerGrid : ChannelListPanel;
         // Nothing to do when the host is missing or already holds the panel.
-        if (host == null || StatusBorder.Parent == host) return;
-        (StatusBorder.Parent as Panel)?.Children.Remove(StatusBorder);
-        host.Children.Add(StatusBorder);
+        if (host == null || ReminderBorder.Parent == host) return;
+        (ReminderBorder.Parent as Panel)?.Children.Remove(ReminderBorder);
+        host.Children.Add(ReminderBorder);
     }
     private void HideMatchReminder(object? sender, RoutedEventArgs? e)
     {
-        StatusBorder.IsVisible = false;
+        ReminderBorder.IsVisible = false;
         PendingReminder = null;
         CurrentChannelName = null;
     }
@@ -142,14 +142,14 @@ public partial class MainWindow : Window
         // A search counts as pending while the refresh timer runs and the box text differs from
         // the rendered query; the list is about to change, so the saved offset is zero.
         var searching = SectionRefreshTimer.IsEnabled && (SearchBox.Text ?? StringTable.GetString17()) != _renderedQuery;
-        var offset = searching ? 0d : PlaylistScroller.Offset.Y;
+        var offset = searching ? 0d : CatalogScroller.Offset.Y;
         // Scroll position is split into a row index and the remainder inside that row, with 314 as
         // the row step; an offset of 700 gives row 2 and a RowOffset of 72.
         var row = (int)(offset / 314d);
         // The first visible card index is the row times ResizeGeneration, so row 2 with a value of
         // 4 points at card 8; live views store no first item.
         var firstItem = CurrentKind == MediaKind.Live ? null : CatalogCards.ElementAtOrDefault(row * ResizeGeneration)?.Item.Key;
-        var state = new BrowseState((QualityCombo.SelectedItem as CategoryItem)?.Name, SearchBox.Text ?? StringTable.GetString17(), ActiveLibraryFilter, LanguageCombo.SelectedIndex, CurrentStreamUrl, offset, firstItem, offset % 314d);
+        var state = new BrowseState((GroupCombo.SelectedItem as CategoryItem)?.Name, SearchBox.Text ?? StringTable.GetString17(), ActiveLibraryFilter, SortOrderCombo.SelectedIndex, CurrentStreamUrl, offset, firstItem, offset % 314d);
         // Outside a pending search, an existing saved view keeps its scroll fields and only
         // filters, text and selection are refreshed.
         if (!searching && CurrentSectionView is { } previous)
@@ -173,10 +173,10 @@ public partial class MainWindow : Window
             ToolTip.SetTip(SearchBox, StringTable.GetString270());
             return;
         }
-        var category = (QualityCombo.SelectedItem as CategoryItem)?.Name ?? StringTable.GetString271();
+        var category = (GroupCombo.SelectedItem as CategoryItem)?.Name ?? StringTable.GetString271();
         var label = GetMediaKindTitle(CurrentKind) + StringTable.GetString47() + category;
         if (CurrentStreamUrl != null)
-            label = label + StringTable.GetString47() + StoragePanel.Children.OfType<Button>().Where(IsTagMatchingSelection).Select(AutomationProperties.GetName).FirstOrDefault();
+            label = label + StringTable.GetString47() + BrandPanel.Children.OfType<Button>().Where(IsTagMatchingSelection).Select(AutomationProperties.GetName).FirstOrDefault();
         label += ActiveLibraryFilter switch
         {
             LibraryFilter.Favorites => StringTable.GetString272(),
@@ -239,22 +239,22 @@ public partial class MainWindow : Window
     void UpdateNextEpisodeButtons()
     {
         var available = FindNextEpisode() != null;
-        HistoryButton.IsVisible = ZoomButton.IsVisible = GuideButton.IsVisible = available;
+        NextEpisodeButton.IsVisible = FullscreenNextEpisodeButton.IsVisible = PipNextEpisodeButton.IsVisible = available;
         // Next-episode buttons show whenever a next episode exists but are disabled during the
         // countdown.
-        HistoryButton.IsEnabled = ZoomButton.IsEnabled = GuideButton.IsEnabled = !IsCountdownActive;
+        NextEpisodeButton.IsEnabled = FullscreenNextEpisodeButton.IsEnabled = PipNextEpisodeButton.IsEnabled = !IsCountdownActive;
     }
     bool TryShowNextEpisodeCountdown()
     {
         if (!_local.Preferences.AutoPlayNextEpisode || FindNextEpisode() is not { } next) return false;
         _nextEpisodeCountdownAt = Stopwatch.GetTimestamp();
-        TrackText.Text = next.Label;
-        ChapterText.Text = StringTable.GetString286();
-        ControlsBorder2.IsVisible = true;
-        QueueButton.IsEnabled = VolumeSlider.IsEnabled = false;
+        NextEpisodeTitleText.Text = next.Label;
+        CountdownMessageText.Text = StringTable.GetString286();
+        NextEpisodeCountdownBorder.IsVisible = true;
+        PlayPauseButton.IsEnabled = PositionSlider.IsEnabled = false;
         SearchDebounceTimer.Start();
         RevealFullscreenControls();
-        TrackButton.Focus();
+        PlayNextNowButton.Focus();
         return true;
     }
     private void TickNextEpisode()
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         // Counts down from 10 whole seconds on a monotonic timestamp, clamped so late ticks show
         // 0; after 3.7 s elapsed it shows 7.
         var seconds = Math.Max(0, 10 - (int)Stopwatch.GetElapsedTime(startedAt).TotalSeconds);
-        ChapterText.Text = $"{StringTable.GetString287()}{seconds}{StringTable.GetString135()}" + (seconds == 1 ? StringTable.GetString289() : StringTable.GetString288());
+        CountdownMessageText.Text = $"{StringTable.GetString287()}{seconds}{StringTable.GetString135()}" + (seconds == 1 ? StringTable.GetString289() : StringTable.GetString288());
         // Not awaited, so the tick handler returns while playback starts.
         if (seconds == 0) _ = PlayNextEpisodeAsync();
     }
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
     {
         SearchDebounceTimer.Stop();
         _nextEpisodeCountdownAt = null;
-        ControlsBorder2.IsVisible = false;
+        NextEpisodeCountdownBorder.IsVisible = false;
     }
     private void OnNextEpisodeCancel(object? sender, RoutedEventArgs e)
     {
@@ -313,13 +313,13 @@ public partial class MainWindow : Window
         {
             _device = DeviceIdentity.LoadOrCreate(Path.GetDirectoryName(_local.DownloadsDirectory));
             ContactCache = new DeviceContactCache(Path.GetDirectoryName(_local.DownloadsDirectory), _device.Mac);
-            ErrorText.Text = _device.Mac;
-            InfoText.Text = _device.Key;
-            SidebarPanel.IsVisible = true;
+            DeviceMacText.Text = _device.Mac;
+            DeviceKeyText.Text = _device.Key;
+            DeviceIdPanel.IsVisible = true;
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or Win32Exception or JsonException or PlatformNotSupportedException or CryptographicException or FormatException)
         {
-            HintText.Text = StringTable.GetString291();
+            PairingStatusText.Text = StringTable.GetString291();
         }
     }
     private void OnPairingCancelClick(object? sender, RoutedEventArgs e)
@@ -328,11 +328,11 @@ public partial class MainWindow : Window
     }
     private void UpdatePairingButtons()
     {
-        RetryButton.Classes.Set(StringTable.GetString292(), PairedPlaylists.Length == 0);
-        LoadProgress.IsVisible = _refreshingLists || _signingIn;
+        LoadPlaylistsButton.Classes.Set(StringTable.GetString292(), PairedPlaylists.Length == 0);
+        PairingProgress.IsVisible = _refreshingLists || _signingIn;
         var idle = !_refreshingLists && !_signingIn;
-        StopButton.IsEnabled = PlayButton.IsEnabled = SortCombo.IsEnabled = idle;
-        PlayButton.Content = SignInCancel == null ? StringTable.GetString294() : StringTable.GetString293();
-        PauseButton.IsVisible = SignInCancel != null;
+        PairingDownloadsButton.IsEnabled = OpenPlaylistButton.IsEnabled = PairedPlaylistCombo.IsEnabled = idle;
+        OpenPlaylistButton.Content = SignInCancel == null ? StringTable.GetString294() : StringTable.GetString293();
+        CancelOpenButton.IsVisible = SignInCancel != null;
     }
 }

@@ -66,7 +66,7 @@ public partial class MainWindow
         MinHeight = 216;
         ApplyFloatingPlacement();
         UpdateLayout();
-        FavoriteButton.Focus();
+        PipRestoreButton.Focus();
     }
     void RestorePictureInPicture(bool stopping = false)
     {
@@ -178,7 +178,7 @@ public partial class MainWindow
         VideoView.SizeChanged += OnSizeChangedLayout;
     }
     Episode? SelectedEpisode() =>
-        (ViewList.SelectedItem as EpisodeCard)?.Episode;
+        (EpisodeListBox.SelectedItem as EpisodeCard)?.Episode;
     void OnPlayButtonClick(object? sender, RoutedEventArgs e)
     {
         if (SelectedItem is { } item)
@@ -191,7 +191,7 @@ public partial class MainWindow
         string progressKey, bool live, bool forceSoftware,
         long? resumePosition = null, PlaybackBookmark? bookmark = null,
         CatalogItem? liveChannel = null, bool keepPresentation = false) =>
-        // The settings' decoding choice (BitrateCombo, SoftwareDecoding) turns hardware decoding off.
+        // The settings' decoding choice (DecodingCombo, SoftwareDecoding) turns hardware decoding off.
         StartPlaybackImplAsync(title, source, progressKey, live, forceSoftware || _local.Preferences.SoftwareDecoding, resumePosition,
             bookmark, liveChannel, keepPresentation, false, false, true);
 }

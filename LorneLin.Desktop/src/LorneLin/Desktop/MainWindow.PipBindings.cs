@@ -14,9 +14,9 @@ public partial class MainWindow
 {
     void InitializeBindings()
     {
-        ChannelDownButton.Bind(ContentControl.ContentProperty, new Binding(nameof(ContentControl.Content)) { Source = QueueButton });
-        ChannelDownButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(InputElement.IsEnabled)) { Source = QueueButton });
-        ScrubSlider.Bind(Slider.ValueProperty, new Binding(nameof(Slider.Value)) { Source = BufferSlider, Mode = BindingMode.TwoWay });
+        PipPlayPauseButton.Bind(ContentControl.ContentProperty, new Binding(nameof(ContentControl.Content)) { Source = PlayPauseButton });
+        PipPlayPauseButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(InputElement.IsEnabled)) { Source = PlayPauseButton });
+        PipVolumeSlider.Bind(Slider.ValueProperty, new Binding(nameof(Slider.Value)) { Source = MainVolumeSlider, Mode = BindingMode.TwoWay });
         PositionChanged += OnPixelPointChanged;
         PropertyChanged += OnClientSizeChanged;
         Opened += OnWindowLayoutRefresh;

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         // A disabled chip means a lookup is already running, which keeps presses from overlapping.
         // With the store policy on, only a trailer the service supplies is ever opened.
         if (SelectedItem is not CatalogItem item || SelectedDetails is not TitleDetails detail || SectionCancel is null
-            || !ChipButton.IsEnabled || !_local.Allows(item.Adult || detail.Adult)
+            || !TrailerButton.IsEnabled || !_local.Allows(item.Adult || detail.Adult)
             || (StoreContentPolicy.Enabled && detail.Trailer is null)) return;
         var session = _session;
         if (session is null || !CanLookupPublicly(session, item, detail)) { Status(Received.PreviewNoLongerAvailable); return; }
@@ -36,10 +36,10 @@ public partial class MainWindow : Window
         Uri? preview = detail.Trailer;
         // After a failed search the chip shows WatchPreview, so the next press skips the lookup
         // and falls through to the web search link below.
-        if (preview is null && !Equals(ChipButton.Content, Received.WatchPreview))
+        if (preview is null && !Equals(TrailerButton.Content, Received.WatchPreview))
         {
-            ChipButton.IsEnabled = false;
-            ChipButton.Content = Received.Loading;
+            TrailerButton.IsEnabled = false;
+            TrailerButton.Content = Received.Loading;
             using var previewSearch = CancellationTokenSource.CreateLinkedTokenSource(linkedToken);
             // Linked to the section token and capped at eight seconds. A timeout or any of the
             // caught errors just leaves preview null.
@@ -55,11 +55,11 @@ public partial class MainWindow : Window
             // Leaving the section cancels the token, so results for a title no longer shown are
             // dropped.
             if (linkedToken.IsCancellationRequested) return;
-            ChipButton.IsEnabled = true;
+            TrailerButton.IsEnabled = true;
             // Caches the found trailer so later presses for this title open it without searching
             // again.
             if (preview is not null && SelectedDetails is not null) { SelectedDetails = SelectedDetails with { Trailer = preview }; CacheDetails(item, SelectedDetails); }
-            ChipButton.Content = preview is null ? Received.WatchPreview : Received.PreviewTilde;
+            TrailerButton.Content = preview is null ? Received.WatchPreview : Received.PreviewTilde;
             if (preview is null) { Status(Received.PreviewNotFound); return; }
         }
         if (linkedToken.IsCancellationRequested) return;
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
 
     private async void PlayDownloadedTitleAsync()
     {
-        if (SourceBox.SelectedItem is not DownloadedTitle entry || !_local.Allows(entry.Adult)) return;
+        if (DownloadedList.SelectedItem is not DownloadedTitle entry || !_local.Allows(entry.Adult)) return;
         var file = _offline.LocalPath(entry);
         if (file is null) { Status(Received.DownloadUnavailable); return; }
         try { await StartPlaybackAsync(entry.Title, new Uri(file), entry.Id, false); }
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             try
             {
                 var stream = session.Play(item, _local.Preferences.LiveFormat, episode);
-                if (ViewCombo.ItemsSource is SeasonGroup[] seasons)
+                if (SeasonCombo.ItemsSource is SeasonGroup[] seasons)
                 {
                     var season = seasons.FirstOrDefault(group => group.Number == episode.Season);
                     if (season is not null)
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                         // The flag is raised around the programmatic selection so code that checks
                         // it can tell this change came from here.
                         IsFilterChanging = true;
-                        ViewCombo.SelectedItem = season;
+                        SeasonCombo.SelectedItem = season;
                         IsFilterChanging = false;
                         ShowSeason(season, episode.Id);
                     }
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         // shutdown.
         if (PendingQuery != Received.StorageSection || _readingStorage || ShutdownCancel.IsCancellationRequested) return;
         _readingStorage = true;
-        CountdownButton.IsEnabled = false;
+        StorageRefreshButton.IsEnabled = false;
         try
         {
             // Waits for the earlier refresh so two reads cannot overwrite each other's figures.
@@ -181,28 +181,28 @@ public partial class MainWindow : Window
             var snapshot = await Task.Run(() => ReadDownloadStorage());
             if (ShutdownCancel.IsCancellationRequested) return;
             // A null snapshot hides the figures and shows only the unreadable message.
-            CountdownGrid.IsVisible = MatchProgress.IsVisible = snapshot is not null;
-            RoundText.IsVisible = snapshot?.BelowRecommendedReserve ?? false;
+            StorageGrid.IsVisible = StorageUsedBar.IsVisible = snapshot is not null;
+            StorageReserveText.IsVisible = snapshot?.BelowRecommendedReserve ?? false;
             if (snapshot is null)
             {
-                LeagueText.Text = Received.StorageUnreadable;
+                StorageAvailableText.Text = Received.StorageUnreadable;
                 return;
             }
-            MatchText.Text = FormatByteSize(snapshot.TotalBytes);
-            ScoreText.Text = FormatByteSize(snapshot.UsedBytes);
-            VenueText.Text = FormatByteSize(snapshot.FreeBytes);
-            KickoffText.Text = (snapshot.DownloadSizeComplete ? Received.Empty : Received.AtLeast) + FormatByteSize(snapshot.DownloadBytes);
-            MatchProgress.Value = snapshot.UsedPercent;
+            StorageTotalText.Text = FormatByteSize(snapshot.TotalBytes);
+            StorageUsedText.Text = FormatByteSize(snapshot.UsedBytes);
+            StorageFreeText.Text = FormatByteSize(snapshot.FreeBytes);
+            StorageDownloadsText.Text = (snapshot.DownloadSizeComplete ? Received.Empty : Received.AtLeast) + FormatByteSize(snapshot.DownloadBytes);
+            StorageUsedBar.Value = snapshot.UsedPercent;
             // The usable size is added only when it differs from the free size.
-            LeagueText.Text = Received.AvailablePrefix + snapshot.AvailablePercent.ToString(Received.PercentFormat, _culture) + Received.AvailableSuffix
+            StorageAvailableText.Text = Received.AvailablePrefix + snapshot.AvailablePercent.ToString(Received.PercentFormat, _culture) + Received.AvailableSuffix
                 + (snapshot.AvailableBytes != snapshot.FreeBytes ? Received.UsableOpen + FormatByteSize(snapshot.AvailableBytes) + Received.UsableClose : Received.Empty)
                 + (snapshot.DownloadSizeComplete ? Received.Empty : Received.SizeStillCounting);
-            RoundText.Text = Received.BelowReserve;
+            StorageReserveText.Text = Received.BelowReserve;
         }
         finally
         {
             _readingStorage = false;
-            CountdownButton.IsEnabled = true;
+            StorageRefreshButton.IsEnabled = true;
         }
     }
 }

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 		ActiveEngine = null;
 		engine?.CancelRead();
 		_tracksMenu?.Hide();
-		VideoBorder.IsVisible = false;
+		LoadingCardBorder.IsVisible = false;
 		ControlsHideTimer.Stop();
 		MediaPlayer? player = _player;
 		if (player == null)

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             {
                 // A fallback URI takes precedence over any retry, but only while the video border
                 // is visible; step 0 plays it from position 0.
-                if (playback.FallbackUri != null && window.VideoBorder.IsVisible)
+                if (playback.FallbackUri != null && window.LoadingCardBorder.IsVisible)
                 {
                     // Setting IsClosing makes the guard above fail for any later run on this same
                     // context.
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    bool canRetry = playback.IsRetrying && playback.Outcome != null && window.VideoBorder.IsVisible;
+                    bool canRetry = playback.IsRetrying && playback.Outcome != null && window.LoadingCardBorder.IsVisible;
                     reading = playback.IsCancelled && playback.Outcome?.Failure == null &&
                         MainWindow.IsMediaReading(playback.Player, playback.Outcome);
                     // A retry happens at most once, because context.IsRetry blocks a second. It
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             MainWindow window = Context.Owner;
             // After the wait the restart happens only if the same player is still active and the
             // video border is visible.
-            if (window._player == Player && window.VideoBorder.IsVisible)
+            if (window._player == Player && window.LoadingCardBorder.IsVisible)
             {
                 await RunStartPlaybackAsync(true);
             }

@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         MediaPlayer player = new(library)
         {
             EnableHardwareDecoding = !forceSoftware,
-            Volume = (int)BufferSlider.Value,
+            Volume = (int)MainVolumeSlider.Value,
         };
         PlaybackContext playback = new()
         {
@@ -103,17 +103,17 @@ public partial class MainWindow : Window
         // A live stream has no restart from the overlay; its channel button plays it again.
         PlaybackStopHandler = live ? null : playback.StartPlaybackAsync2;
 
-        PairingText.Text = title;
-        ViewerText.Text = string.Empty;
+        PlayerTitleText.Text = title;
+        PositionText.Text = string.Empty;
         IsSeeking = true;
-        VolumeSlider.Value = 0;
+        PositionSlider.Value = 0;
         IsSeeking = false;
-        QueueButton.Content = AppCatalog.PlayVector;
-        QueueButton.IsEnabled = VolumeSlider.IsEnabled = false;
+        PlayPauseButton.Content = AppCatalog.PlayVector;
+        PlayPauseButton.IsEnabled = PositionSlider.IsEnabled = false;
         VideoView.MediaPlayer = player;
         VideoView.IsVisible = true;
         VideoOverlayBorder.IsVisible = false;
-        VideoBorder.IsVisible = true;
+        LoadingCardBorder.IsVisible = true;
         UpdateLayout();
         Status(AppCatalog.LoadingState);
 

@@ -61,13 +61,13 @@ public partial class MainWindow
         StopNextEpisodeCountdown();
         _fileStartingAt = null;
         NextStepHandler = null;
-        VideoBorder.IsVisible = false;
+        LoadingCardBorder.IsVisible = false;
         string text = message ?? (NowPlayingItem is not null ? AppCatalog.StoppingLiveState :
             AppCatalog.LoadingState);
-        VolumeText.Text = text;
+        OverlayMessageText.Text = text;
         VideoOverlayBorder.IsVisible = true;
-        MuteButton.IsVisible = NowPlayingItem is not null;
-        ShuffleButton.IsVisible = allowRestart && PlaybackStopHandler is not null;
+        ReplayChannelButton.IsVisible = NowPlayingItem is not null;
+        OverlayRestartButton.IsVisible = allowRestart && PlaybackStopHandler is not null;
         if (NowPlayingItem is not null)
         {
             _livePlaying = false;
@@ -75,8 +75,8 @@ public partial class MainWindow
             UpdateSelectedCard();
             UpdateProgrammeGuide();
         }
-        QueueButton.Content = AppCatalog.PlayVector;
-        QueueButton.IsEnabled = VolumeSlider.IsEnabled = false;
+        PlayPauseButton.Content = AppCatalog.PlayVector;
+        PlayPauseButton.IsEnabled = PositionSlider.IsEnabled = false;
         Status(text);
         RevealFullscreenControls();
     }
@@ -113,14 +113,14 @@ public partial class MainWindow
             // Playback counts as opening while the loading border is shown, a non-live item is
             // playing, or a bookmark has not been resumed. The first tick that is playing with a
             // position or decoded frames hides the border and enables the controls.
-            bool opening = VideoBorder.IsVisible || (NowPlayingItem is not null && !_livePlaying) ||
+            bool opening = LoadingCardBorder.IsVisible || (NowPlayingItem is not null && !_livePlaying) ||
                 (_playbackBookmark is not null && !IsResumePending);
             if (opening && player.IsPlaying && (position > 0 || HasDecodedMedia(player)))
             {
                 _fileStartingAt = null;
                 NextStepHandler = null;
-                VideoBorder.IsVisible = false;
-                QueueButton.IsEnabled = true;
+                LoadingCardBorder.IsVisible = false;
+                PlayPauseButton.IsEnabled = true;
                 Status(player.EnableHardwareDecoding ? AppCatalog.HardwareState :
                     AppCatalog.SoftwareState);
                 OnLivePlaybackStarted(player);
@@ -158,16 +158,16 @@ public partial class MainWindow
                 _pendingSeek = 0;
                 position = player.Time;
             }
-            QueueButton.Content = player.IsPlaying ? AppCatalog.PauseVector : AppCatalog.PlayVector;
+            PlayPauseButton.Content = player.IsPlaying ? AppCatalog.PauseVector : AppCatalog.PlayVector;
             if (CurrentMediaPath is not null && length > 0)
             {
-                VolumeSlider.IsEnabled = player.IsSeekable;
+                PositionSlider.IsEnabled = player.IsSeekable;
                 // `IsSeeking` stops `OnSeekChanged` from treating this programmatic update as a
                 // user seek. The slider runs 0–1000, so 1,800,000 ms of 7,200,000 ms sets 250.
                 IsSeeking = true;
-                VolumeSlider.Value = Math.Clamp((double)position / length * 1000, 0, 1000);
+                PositionSlider.Value = Math.Clamp((double)position / length * 1000, 0, 1000);
                 IsSeeking = false;
-                ViewerText.Text = FormatTime(position) + AppCatalog.TimeSeparator + FormatTime(length);
+                PositionText.Text = FormatTime(position) + AppCatalog.TimeSeparator + FormatTime(length);
                 // Progress is saved at most every 15 seconds.
                 if (DateTimeOffset.UtcNow - LastProgressSaveAt >= TimeSpan.FromSeconds(15))
                 {
@@ -191,10 +191,10 @@ public partial class MainWindow
         if (resolution is null || resolution == CurrentResolution)
             return;
         CurrentResolution = resolution;
-        PairingHintText.Text = AppCatalog.ResolutionPrefix + resolution.Label;
-        PairingHintText.IsVisible = true;
-        SpeedText.Text = PairingHintText.Text;
-        SpeedText.IsVisible = true;
+        ResolutionText.Text = AppCatalog.ResolutionPrefix + resolution.Label;
+        ResolutionText.IsVisible = true;
+        VideoInfoText.Text = ResolutionText.Text;
+        VideoInfoText.IsVisible = true;
         PlaybackBookmark? bookmark = _playbackBookmark;
         if (bookmark is null)
             return;
@@ -247,7 +247,7 @@ public partial class MainWindow
     {
         // The queue button is enabled only once the media has opened, so a pause before that is
         // ignored.
-        if (QueueButton.IsEnabled) _player?.Pause();
+        if (PlayPauseButton.IsEnabled) _player?.Pause();
     }
     private void OnSeekChanged(object? sender,
         RangeBaseValueChangedEventArgs e)

@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         SearchCancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
         var cancellation = SearchCancel.Token;
 
-        if (CategoryCombo.ItemsSource is null)
+        if (SportCombo.ItemsSource is null)
         {
-            CategoryCombo.ItemsSource = new[] { StringTable.GetString136(), StringTable.CachedText1211(), StringTable.CachedText1212(), StringTable.CachedText1213(), StringTable.CachedText1214() };
-            CategoryCombo.SelectedIndex = 0;
+            SportCombo.ItemsSource = new[] { StringTable.GetString136(), StringTable.CachedText1211(), StringTable.CachedText1212(), StringTable.CachedText1213(), StringTable.CachedText1214() };
+            SportCombo.SelectedIndex = 0;
         }
 
         // Unforced refreshes reuse sports data fetched less than five minutes ago.
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        GenreText.Text = StringTable.CachedText1215();
+        ViewSubtitleText.Text = StringTable.CachedText1215();
 
         try
         {
@@ -116,10 +116,10 @@ public partial class MainWindow : Window
             // alone.
             if (cancellation.IsCancellationRequested || PendingQuery != StringTable.GetString113()) return;
             _sports = Array.Empty<SportsEvent>();
-            CategoryList.ItemsSource = null;
-            CategoryText.Text = StringTable.CachedText1216();
-            CategoryText.IsVisible = true;
-            GenreText.Text = StringTable.CachedText1217();
+            SportsList.ItemsSource = null;
+            SportsMessageText.Text = StringTable.CachedText1216();
+            SportsMessageText.IsVisible = true;
+            ViewSubtitleText.Text = StringTable.CachedText1217();
         }
     }
 
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             else library.HiddenCategories.Add(key);
         }
         UpdateSectionHeaders(null);
-        PopulateGroups((QualityCombo.SelectedItem as CategoryItem)?.Name);
+        PopulateGroups((GroupCombo.SelectedItem as CategoryItem)?.Name);
         RenderCatalog(true);
         Status(StringTable.CachedText1222());
         SaveLocalState();

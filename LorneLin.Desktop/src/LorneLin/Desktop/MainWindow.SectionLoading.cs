@@ -43,10 +43,10 @@ public partial class MainWindow : Window
             RenderSports();
         }
 
-        if (ChannelGrid.IsVisible && CurrentKind == kind && !IsFilmography)
+        if (CatalogGrid.IsVisible && CurrentKind == kind && !IsFilmography)
         {
             // The chosen group is read before PopulateGroups rebuilds the group list.
-            string? chapter = (QualityCombo.SelectedItem as CategoryItem)?.Name;
+            string? chapter = (GroupCombo.SelectedItem as CategoryItem)?.Name;
             PopulateGroups(chapter);
             RefreshFilterItems(false);
             RenderCatalog(false);
@@ -63,13 +63,13 @@ public partial class MainWindow : Window
         var loaded = _session is not null && Enum.TryParse(PendingQuery, out MediaKind visibleKind);
         _catalogStates.TryGetValue(CurrentKind, out var state);
         bool loading = LoadingKinds.Contains(CurrentKind);
-        PosterBorder.IsVisible = loaded && (loading || state is not null && !state.Complete);
-        ResumeProgress.IsVisible = loading;
-        YearText.Text = state?.Message ?? StringTable.GetString17();
-        SearchButton.IsVisible = !loading && state is not null && !state.Complete;
+        SectionLoadingBorder.IsVisible = loaded && (loading || state is not null && !state.Complete);
+        SectionLoadingBar.IsVisible = loading;
+        SectionLoadingText.Text = state?.Message ?? StringTable.GetString17();
+        SectionRetryButton.IsVisible = !loading && state is not null && !state.Complete;
         // The empty notice appears when there are no cards and either stored works finished
         // loading or no progress banner is showing.
-        NoticeBorder.IsVisible = CatalogCards.Length == 0 && (LoadedStorage is not null && !LoadedStorage.Loading || loaded && !PosterBorder.IsVisible);
+        NoticeBorder.IsVisible = CatalogCards.Length == 0 && (LoadedStorage is not null && !LoadedStorage.Loading || loaded && !SectionLoadingBorder.IsVisible);
         if (NoticeBorder.IsVisible)
         {
             string title, message;
@@ -91,16 +91,16 @@ public partial class MainWindow : Window
                 };
             }
 
-            NoticeText.Text = title;
-            HeaderText.Text = message;
+            NoticeTitleText.Text = title;
+            NoticeMessageText.Text = message;
         }
 
-        ToggleButton.IsEnabled = loaded && !loading;
-        ExitButton.IsEnabled = loaded && _catalog.In(CurrentKind).Count > 0;
-        LiveTimeText.IsVisible = loaded && _catalogUpdatedAt.TryGetValue(CurrentKind, out _);
+        ReloadSectionButton.IsEnabled = loaded && !loading;
+        CategoriesButton.IsEnabled = loaded && _catalog.In(CurrentKind).Count > 0;
+        UpdatedAtText.IsVisible = loaded && _catalogUpdatedAt.TryGetValue(CurrentKind, out _);
         // The dictionary is read only when the key exists, because the indexer throws for a
         // missing kind.
-        LiveTimeText.Text = !LiveTimeText.IsVisible ? StringTable.GetString17() : StringTable.GetString187() + _catalogUpdatedAt[CurrentKind].ToString(StringTable.GetString188(), _culture);
+        UpdatedAtText.Text = !UpdatedAtText.IsVisible ? StringTable.GetString17() : StringTable.GetString187() + _catalogUpdatedAt[CurrentKind].ToString(StringTable.GetString188(), _culture);
     }
 
     private void OnRetryClicked(object sender, RoutedEventArgs args)

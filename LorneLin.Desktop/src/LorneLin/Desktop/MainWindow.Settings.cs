@@ -64,60 +64,60 @@ public partial class MainWindow : Window
         // changes one call makes to it are seen by the calls after it.
         LibraryContext context;
         context.Profile = CurrentLibrary;
-        LoginBorder.IsVisible = context.Profile is not null;
+        RecentListsBorder.IsVisible = context.Profile is not null;
         // With no current library the login border is hidden and the three buttons are left
         // untouched.
         if (context.Profile is null)
         {
             return;
         }
-        UpdateRecentButton(LogoutButton, (MediaKind)0, ref context);
-        UpdateRecentButton(ReloadButton, (MediaKind)1, ref context);
-        UpdateRecentButton(ResetButton, (MediaKind)2, ref context);
+        UpdateRecentButton(ClearRecentLiveButton, (MediaKind)0, ref context);
+        UpdateRecentButton(ClearRecentMoviesButton, (MediaKind)1, ref context);
+        UpdateRecentButton(ClearRecentSeriesButton, (MediaKind)2, ref context);
     }
 
     private void LoadPreferenceControls()
     {
         // Each combo's ItemsSource is filled before its SelectedIndex is set, so the index points
         // into a list that already exists.
-        SourceCombo.ItemsSource = Enum.GetValues<PerformanceMode>().Select(PerformancePolicy.Label).ToArray();
-        SourceCombo.SelectedIndex = (int)_local.Preferences.Performance;
+        PerformanceCombo.ItemsSource = Enum.GetValues<PerformanceMode>().Select(PerformancePolicy.Label).ToArray();
+        PerformanceCombo.SelectedIndex = (int)_local.Preferences.Performance;
         UpdateBudgetStatus();
-        SubtitleCombo.ItemsSource = new[] { StringTable.GetString329(), StringTable.GetString330(), StringTable.GetString324() };
-        AudioCombo.ItemsSource = new[] { StringTable.GetString331(), StringTable.GetString332() };
-        BitrateCombo.ItemsSource = new[] { StringTable.GetString333(), StringTable.GetString334() };
-        RegionCombo.ItemsSource = new[] { StringTable.GetString322(), StringTable.GetString323(), StringTable.GetString324() };
+        TextScaleCombo.ItemsSource = new[] { StringTable.GetString329(), StringTable.GetString330(), StringTable.GetString324() };
+        LiveFormatCombo.ItemsSource = new[] { StringTable.GetString331(), StringTable.GetString332() };
+        DecodingCombo.ItemsSource = new[] { StringTable.GetString333(), StringTable.GetString334() };
+        SubtitleScaleCombo.ItemsSource = new[] { StringTable.GetString322(), StringTable.GetString323(), StringTable.GetString324() };
         // Stored enum values are clamped to the list range, so a saved value of 5 selects index 2
         // rather than nothing.
-        RegionCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.SubtitleScale, 0, 2);
-        MuteCheck.IsChecked = _local.Preferences.SubtitleContrast;
-        ShuffleCheck.IsChecked = _local.Preferences.TvGuideEnabled;
-        RepeatCheck.IsChecked = _local.Preferences.AutoPlayNextEpisode;
-        AudioCheck.IsChecked = _local.Preferences.CaptionSearch;
-        FullscreenCheck.IsChecked = _local.Preferences.CaptionAuto;
-        ThemeCombo.ItemsSource = _languageOptions.Select(item => item.Item2).ToArray();
+        SubtitleScaleCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.SubtitleScale, 0, 2);
+        SubtitleContrastCheck.IsChecked = _local.Preferences.SubtitleContrast;
+        TvGuideCheck.IsChecked = _local.Preferences.TvGuideEnabled;
+        AutoPlayNextCheck.IsChecked = _local.Preferences.AutoPlayNextEpisode;
+        CaptionSearchCheck.IsChecked = _local.Preferences.CaptionSearch;
+        CaptionAutoCheck.IsChecked = _local.Preferences.CaptionAuto;
+        CaptionLanguageCombo.ItemsSource = _languageOptions.Select(item => item.Item2).ToArray();
         // FindIndex returns -1 when no language matches, and Math.Max turns that into the first
         // option.
-        ThemeCombo.SelectedIndex = Math.Max(0, Array.FindIndex(_languageOptions, IsCaptionLanguageMatch));
-        NotifyCheck.IsChecked = _local.Preferences.SuggestionsEnabled;
-        AutoPlayCheck.IsChecked = _local.Preferences.SmartDownloads;
-        SubtitleCheck.IsChecked = _local.Preferences.RemoveWatchedDownloads;
-        SubtitleCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.TextScale, 0, 2);
-        AudioCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.LiveFormat, 0, 1);
+        CaptionLanguageCombo.SelectedIndex = Math.Max(0, Array.FindIndex(_languageOptions, IsCaptionLanguageMatch));
+        SuggestionsCheck.IsChecked = _local.Preferences.SuggestionsEnabled;
+        SmartDownloadsCheck.IsChecked = _local.Preferences.SmartDownloads;
+        RemoveWatchedCheck.IsChecked = _local.Preferences.RemoveWatchedDownloads;
+        TextScaleCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.TextScale, 0, 2);
+        LiveFormatCombo.SelectedIndex = Math.Clamp((int)_local.Preferences.LiveFormat, 0, 1);
         // Index 1 of this combo stands for software decoding, and any other index means hardware
         // decoding.
-        BitrateCombo.SelectedIndex = _local.Preferences.SoftwareDecoding ? 1 : 0;
+        DecodingCombo.SelectedIndex = _local.Preferences.SoftwareDecoding ? 1 : 0;
         ApplyFontSize();
         HookLifecycleEvents();
         UpdateParentalControls();
         // The startup toggle works only on Windows or Linux and only when a startup command can be
         // built; otherwise it stays disabled.
-        RememberCheck.IsEnabled = (OperatingSystem.IsWindows() || OperatingSystem.IsLinux()) && GetStartupCommand() is not null;
-        if (OperatingSystem.IsWindows() && RememberCheck.IsEnabled) SyncWindowsStartupToggle();
+        StartupCheck.IsEnabled = (OperatingSystem.IsWindows() || OperatingSystem.IsLinux()) && GetStartupCommand() is not null;
+        if (OperatingSystem.IsWindows() && StartupCheck.IsEnabled) SyncWindowsStartupToggle();
         if (OperatingSystem.IsLinux())
         {
-            RememberCheck.Content = StringTable.GetString335();
-            if (RememberCheck.IsEnabled) SyncLinuxAutostartToggle();
+            StartupCheck.Content = StringTable.GetString335();
+            if (StartupCheck.IsEnabled) SyncLinuxAutostartToggle();
         }
     }
 
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
     {
         // The budget sets both refresh timers and the size limits of the two caches.
         PerformanceBudget budget = _local.Budget;
-        SourceText.Text = budget.Status + StringTable.GetString337();
+        PerformanceStatusText.Text = budget.Status + StringTable.GetString337();
         EpgRefreshTimer.Interval = TimeSpan.FromSeconds(budget.GuideRefreshSeconds);
         // A reduced budget slows the section refresh from 180 ms to 300 ms.
         SectionRefreshTimer.Interval = TimeSpan.FromMilliseconds(budget.Reduced ? 300 : 180);
@@ -134,13 +134,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SourceCombo lists the modes in enum order; SetPerformance saves the choice, and the budget
+    /// PerformanceCombo lists the modes in enum order; SetPerformance saves the choice, and the budget
     /// status and timers follow it.
     /// </summary>
     private void OnPerformanceChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (!IsSearchOpen || SourceCombo.SelectedIndex < 0) return;
-        try { _local.SetPerformance((PerformanceMode)SourceCombo.SelectedIndex); }
+        if (!IsSearchOpen || PerformanceCombo.SelectedIndex < 0) return;
+        try { _local.SetPerformance((PerformanceMode)PerformanceCombo.SelectedIndex); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { Status(StringTable.GetString157()); }
         UpdateBudgetStatus();
         if (_local.Preferences.Performance == PerformanceMode.Standard) Status(PerformancePolicy.Warning);
@@ -150,15 +150,15 @@ public partial class MainWindow : Window
     {
         // Changes made while IsSearchOpen is false are ignored and not saved.
         if (!IsSearchOpen) return;
-        _local.Preferences.SubtitleScale = (LorneLin.Core.TextScale)Math.Clamp(RegionCombo.SelectedIndex, 0, 2);
-        _local.Preferences.SubtitleContrast = MuteCheck.IsChecked == true;
+        _local.Preferences.SubtitleScale = (LorneLin.Core.TextScale)Math.Clamp(SubtitleScaleCombo.SelectedIndex, 0, 2);
+        _local.Preferences.SubtitleContrast = SubtitleContrastCheck.IsChecked == true;
         SaveLocalState();
     }
 
     private void OnTvGuideToggled(object? sender, RoutedEventArgs e)
     {
         if (!IsSearchOpen) return;
-        _local.Preferences.TvGuideEnabled = ShuffleCheck.IsChecked == true;
+        _local.Preferences.TvGuideEnabled = TvGuideCheck.IsChecked == true;
         SaveLocalState();
         SyncLiveGuide();
     }
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
     private void OnAutoPlayToggled(object? sender, RoutedEventArgs e)
     {
         if (!IsSearchOpen) return;
-        _local.Preferences.AutoPlayNextEpisode = RepeatCheck.IsChecked == true;
+        _local.Preferences.AutoPlayNextEpisode = AutoPlayNextCheck.IsChecked == true;
         // Turning auto-play off while a next-episode countdown is running also cancels that
         // countdown.
         if (!_local.Preferences.AutoPlayNextEpisode && _nextEpisodeCountdownAt is not null)
@@ -183,9 +183,9 @@ public partial class MainWindow : Window
     private void OnTextSettingsChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (!IsSearchOpen) return;
-        _local.Preferences.TextScale = (LorneLin.Core.TextScale)Math.Clamp(SubtitleCombo.SelectedIndex, 0, 2);
-        _local.Preferences.LiveFormat = (LorneLin.Core.LiveFormat)Math.Clamp(AudioCombo.SelectedIndex, 0, 1);
-        _local.Preferences.SoftwareDecoding = BitrateCombo.SelectedIndex == 1;
+        _local.Preferences.TextScale = (LorneLin.Core.TextScale)Math.Clamp(TextScaleCombo.SelectedIndex, 0, 2);
+        _local.Preferences.LiveFormat = (LorneLin.Core.LiveFormat)Math.Clamp(LiveFormatCombo.SelectedIndex, 0, 1);
+        _local.Preferences.SoftwareDecoding = DecodingCombo.SelectedIndex == 1;
         ApplyFontSize();
         SaveLocalState();
     }
@@ -206,57 +206,57 @@ public partial class MainWindow : Window
         // While the store content policy is on, the PIN dialog never opens.
         if (LorneLin.Core.StoreContentPolicy.Enabled) return;
         ResetParentalPinFields();
-        // UrlBox holds the current PIN, so it is hidden when the default PIN is still in use and
+        // CurrentPinBox holds the current PIN, so it is hidden when the default PIN is still in use and
         // there is no PIN to confirm.
-        UrlBox.IsVisible = !_local.UsesDefaultParentalPin;
+        CurrentPinBox.IsVisible = !_local.UsesDefaultParentalPin;
         // The new-PIN panel shows when there is no current PIN (create mode) or when the sender
         // button's Tag matches the change marker (change mode); otherwise the dialog only toggles
         // parental control.
-        UrlPanel.IsVisible = !UrlBox.IsVisible || (sender as Button)?.Tag as string == StringTable.GetString338();
-        ScheduleText.Text = !UrlBox.IsVisible ? StringTable.GetString342() : UrlPanel.IsVisible ? StringTable.GetString341() : _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
-        ChannelWrapPanel.IsVisible = false;
-        ScheduleHostPanel.IsVisible = true;
-        (UrlBox.IsVisible ? UrlBox : UsernameBox).Focus();
+        NewPinPanel.IsVisible = !CurrentPinBox.IsVisible || (sender as Button)?.Tag as string == StringTable.GetString338();
+        PinPromptText.Text = !CurrentPinBox.IsVisible ? StringTable.GetString342() : NewPinPanel.IsVisible ? StringTable.GetString341() : _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
+        PinButtonsPanel.IsVisible = false;
+        PinPanel.IsVisible = true;
+        (CurrentPinBox.IsVisible ? CurrentPinBox : NewPinBox).Focus();
     }
 
     private void OnParentalPinCancelled(object? sender, RoutedEventArgs e)
     {
-        // Focus goes back to the button that matches the dialog's mode: ChannelButton for create
-        // or change, ScheduleButton for toggle.
-        bool change = UrlPanel.IsVisible;
+        // Focus goes back to the button that matches the dialog's mode: ChangePinButton for create
+        // or change, ParentalToggleButton for toggle.
+        bool change = NewPinPanel.IsVisible;
         ResetParentalPinFields();
-        (change ? (InputElement)ChannelButton : ScheduleButton).Focus();
+        (change ? (InputElement)ChangePinButton : ParentalToggleButton).Focus();
     }
 
     private void ResetParentalPinFields()
     {
         // All three PIN boxes are cleared, so a cancelled or finished dialog leaves no PIN text
         // behind.
-        PasswordBox.Text = UrlBox.Text = UsernameBox.Text = StringTable.GetString17();
-        LoginStatusText.IsVisible = ScheduleHostPanel.IsVisible = false;
-        ChannelWrapPanel.IsVisible = true;
+        ConfirmPinBox.Text = CurrentPinBox.Text = NewPinBox.Text = StringTable.GetString17();
+        PinErrorText.IsVisible = PinPanel.IsVisible = false;
+        PinButtonsPanel.IsVisible = true;
     }
 
     private void OnParentalPinSubmitted(object? sender, RoutedEventArgs e)
     {
-        if (LorneLin.Core.StoreContentPolicy.Enabled || !ScheduleHostPanel.IsVisible) return;
+        if (LorneLin.Core.StoreContentPolicy.Enabled || !PinPanel.IsVisible) return;
         // The current PIN is read and then wiped from its box before any check, so it is gone even
         // if the submit fails.
-        string currentPin = UrlBox.Text ?? StringTable.GetString17();
-        bool change = UrlPanel.IsVisible;
-        UrlBox.Text = StringTable.GetString17();
+        string currentPin = CurrentPinBox.Text ?? StringTable.GetString17();
+        bool change = NewPinPanel.IsVisible;
+        CurrentPinBox.Text = StringTable.GetString17();
         try
         {
             // In create and change mode a new PIN that differs from its confirmation fails here,
             // before anything is saved.
-            if (change && UsernameBox.Text != PasswordBox.Text) throw new LorneLin.Core.PlayerException(StringTable.GetString343());
+            if (change && NewPinBox.Text != ConfirmPinBox.Text) throw new LorneLin.Core.PlayerException(StringTable.GetString343());
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // Create mode passes both the new PIN and its confirmation, change mode needs the
             // current PIN, and toggle mode flips ParentalEnabled after checking the current PIN.
             bool saved = _local.UsesDefaultParentalPin
-                ? _local.CreateParentalPin(UsernameBox.Text ?? StringTable.GetString17(), PasswordBox.Text ?? StringTable.GetString17())
+                ? _local.CreateParentalPin(NewPinBox.Text ?? StringTable.GetString17(), ConfirmPinBox.Text ?? StringTable.GetString17())
                 : change
-                    ? _local.ChangeParentalPin(currentPin, UsernameBox.Text ?? StringTable.GetString17(), now)
+                    ? _local.ChangeParentalPin(currentPin, NewPinBox.Text ?? StringTable.GetString17(), now)
                     : _local.SetParentalEnabled(!_local.ParentalEnabled, currentPin, now);
             // A false result from _local shows up in the error label through the catch below, like
             // any thrown PlayerException.
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             Status(change ? StringTable.GetString347() : _local.ParentalEnabled ? StringTable.GetString346() : StringTable.GetString345());
             OnParentalPinCancelled(sender, e);
         }
-        catch (Exception ex) when (ex is PlayerException or IOException or UnauthorizedAccessException) { LoginStatusText.Text = Friendly(ex, StringTable.GetString348()); LoginStatusText.IsVisible = true; (UrlBox.IsVisible ? UrlBox : UsernameBox).Focus(); }
+        catch (Exception ex) when (ex is PlayerException or IOException or UnauthorizedAccessException) { PinErrorText.Text = Friendly(ex, StringTable.GetString348()); PinErrorText.IsVisible = true; (CurrentPinBox.IsVisible ? CurrentPinBox : NewPinBox).Focus(); }
     }
 
     private void UpdateParentalControls()
@@ -278,15 +278,15 @@ public partial class MainWindow : Window
         // shown.
         if (LorneLin.Core.StoreContentPolicy.Enabled)
         {
-            LiveChannelText.Text = StringTable.GetString349();
-            LiveProgrammeText.IsVisible = ChannelWrapPanel.IsVisible = ScheduleHostPanel.IsVisible = false;
+            ParentalStatusText.Text = StringTable.GetString349();
+            DefaultPinNoteText.IsVisible = PinButtonsPanel.IsVisible = PinPanel.IsVisible = false;
             return;
         }
-        LiveChannelText.Text = _local.ParentalEnabled ? StringTable.GetString351() : StringTable.GetString350();
-        LiveProgrammeText.IsVisible = _local.UsesDefaultParentalPin;
-        ScheduleButton.IsVisible = !_local.UsesDefaultParentalPin;
-        ChannelButton.Content = _local.UsesDefaultParentalPin ? StringTable.GetString352() : StringTable.GetString341();
-        ScheduleButton.Content = _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
+        ParentalStatusText.Text = _local.ParentalEnabled ? StringTable.GetString351() : StringTable.GetString350();
+        DefaultPinNoteText.IsVisible = _local.UsesDefaultParentalPin;
+        ParentalToggleButton.IsVisible = !_local.UsesDefaultParentalPin;
+        ChangePinButton.Content = _local.UsesDefaultParentalPin ? StringTable.GetString352() : StringTable.GetString341();
+        ParentalToggleButton.Content = _local.ParentalEnabled ? StringTable.GetString340() : StringTable.GetString339();
     }
 
     private static string? GetStartupCommand()
@@ -309,13 +309,13 @@ public partial class MainWindow : Window
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(StringTable.GetString354());
             // The box is checked only when the stored value equals the current command exactly, so
             // a missing key or value, or a different path, leaves it unchecked.
-            RememberCheck.IsChecked = (string?)key?.GetValue(StringTable.GetString355()) == GetStartupCommand();
+            StartupCheck.IsChecked = (string?)key?.GetValue(StringTable.GetString355()) == GetStartupCommand();
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             // If the registry can't be read, the toggle is disabled instead of showing a state
             // that may be wrong.
-            RememberCheck.IsEnabled = false;
+            StartupCheck.IsEnabled = false;
         }
     }
 
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         try
         {
             using RegistryKey key = Registry.CurrentUser.CreateSubKey(StringTable.GetString354(), true);
-            if (RememberCheck.IsChecked == true) key.SetValue(StringTable.GetString355(), executable);
+            if (StartupCheck.IsChecked == true) key.SetValue(StringTable.GetString355(), executable);
             else key.DeleteValue(StringTable.GetString355(), throwOnMissingValue: false);
             Status(StringTable.GetString356());
         }
@@ -345,10 +345,10 @@ public partial class MainWindow : Window
     {
         // The checkbox state comes from the result of LinuxConfigFile.UpdateValue for the current
         // executable path.
-        try { RememberCheck.IsChecked = GetStartupCommand() is { } path && LinuxConfigFile.UpdateValue(path); }
+        try { StartupCheck.IsChecked = GetStartupCommand() is { } path && LinuxConfigFile.UpdateValue(path); }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
-            RememberCheck.IsEnabled = false;
+            StartupCheck.IsEnabled = false;
         }
     }
 
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
     private void ApplyLinuxAutostart()
     {
         if (GetStartupCommand() is not { } applications) return;
-        try { LinuxConfigFile.SetEnabled(applications, RememberCheck.IsChecked == true); Status(StringTable.GetString356()); }
+        try { LinuxConfigFile.SetEnabled(applications, StartupCheck.IsChecked == true); Status(StringTable.GetString356()); }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             // After a failed change the checkbox is read back from the autostart file, so it shows
@@ -368,15 +368,15 @@ public partial class MainWindow : Window
 
     private void SetStatusText(string status)
     {
-        CountdownText.Text = status;
+        SmartDownloadStatusText.Text = status;
     }
 
     private void OnDownloadSettingsChanged(object? sender, RoutedEventArgs e)
     {
         if (!IsSearchOpen) return;
         // Both flags are saved before any jobs are stopped.
-        _local.Preferences.SmartDownloads = AutoPlayCheck.IsChecked == true;
-        _local.Preferences.RemoveWatchedDownloads = SubtitleCheck.IsChecked == true;
+        _local.Preferences.SmartDownloads = SmartDownloadsCheck.IsChecked == true;
+        _local.Preferences.RemoveWatchedDownloads = RemoveWatchedCheck.IsChecked == true;
         SaveLocalState();
         // Turning smart downloads off cancels the running update and every active job, and marks
         // each one failed with the same note that goes to the status line.
@@ -473,18 +473,18 @@ public partial class MainWindow : Window
     {
         // With no session, the name is null and every account label below is hidden or cleared.
         string? loginName = security is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PairingCode);
-        TitleText.Text = loginName is null ? StringTable.GetString17() : StringTable.GetString363() + loginName;
-        TitleText.IsVisible = security is not null;
-        MinimizeButton.IsVisible = security is not null;
+        PlaylistNameText.Text = loginName is null ? StringTable.GetString17() : StringTable.GetString363() + loginName;
+        PlaylistNameText.IsVisible = security is not null;
+        PickPlaylistButton.IsVisible = security is not null;
         // The prefix depends on whether the expiry is already past; the date is shown in local
         // time using _culture.
         string? expires = expiration is { } value ? (value <= DateTimeOffset.UtcNow ? StringTable.GetString365() : StringTable.GetString364()) + value.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null;
-        StatusText.Text = expires;
-        StatusText.IsVisible = expires is not null;
-        ProviderBorder.IsVisible = security is not null;
-        EpgText.Text = loginName;
+        ExpiryText.Text = expires;
+        ExpiryText.IsVisible = expires is not null;
+        AccountBorder.IsVisible = security is not null;
+        AccountNameText.Text = loginName;
         // Without an expiry, the guide label shows one of two messages, chosen by forceSync.
-        EpgTimeText.Text = expires ?? (forceSync ? StringTable.GetString367() : StringTable.GetString366());
+        AccountExpiryText.Text = expires ?? (forceSync ? StringTable.GetString367() : StringTable.GetString366());
     }
 
     private void ClearCatalogRows(bool primary)
@@ -503,12 +503,12 @@ public partial class MainWindow : Window
         {
             ReleaseContainer2(request.Key);
         }
-        (primary ? (ItemsControl)NavList : ActorList).ItemsSource = null;
+        (primary ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
         foreach (CatalogCard card in cards)
         {
             card.Dispose();
         }
         CardRows[index] = [];
-        (primary ? (Control)NavPanel : ActorPanel).IsVisible = false;
+        (primary ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
     }
 }

@@ -83,103 +83,103 @@ public partial class MainWindow : Window
     private void WireLayoutEvents()
     {
         // Title bar and device pairing.
-        foreach (var section in new[] { NextButton, PreviousButton, FullscreenButton, VolumeButton, SettingsButton, SubtitleButton, AudioButton })
+        foreach (var section in new[] { HomeSectionButton, LiveSectionButton, MoviesSectionButton, SeriesSectionButton, SportsSectionButton, DownloadsSectionButton, SettingsSectionButton })
             section.Click += OnNavButtonClick;
-        MinimizeButton.Click += (_, _) => OpenPlaylistPicker();
-        LoginButton.Click += PasteOtpButton_Click;
-        RetryButton.Click += (_, _) => RefreshPairing();
-        PlayButton.Click += OnOpenSelectedPlaylistClick;
-        StopButton.Click += OnSignInFinished;
-        PauseButton.Click += OnPairingCancelClick;
+        PickPlaylistButton.Click += (_, _) => OpenPlaylistPicker();
+        CopyDeviceIdButton.Click += PasteOtpButton_Click;
+        LoadPlaylistsButton.Click += (_, _) => RefreshPairing();
+        OpenPlaylistButton.Click += OnOpenSelectedPlaylistClick;
+        PairingDownloadsButton.Click += OnSignInFinished;
+        CancelOpenButton.Click += OnPairingCancelClick;
 
         // Catalogue and filmography.
-        foreach (var filter in new[] { SignInButton, PairButton, ConnectButton, UnpairButton })
+        foreach (var filter in new[] { AllFilterButton, FavoritesFilterButton, ContinueFilterButton, RecentFilterButton })
             filter.Click += OnFilterButtonClick;
-        foreach (var filter in new[] { UpdateButton, DownloadButton, CancelDownloadButton })
+        foreach (var filter in new[] { FilmographyAllButton, FilmographyMoviesButton, FilmographySeriesButton })
             filter.Click += OnFilterClicked;
-        CastButton.Click += (_, _) => ReloadCatalog();
+        FilmographyRetryButton.Click += (_, _) => ReloadCatalog();
         SearchBox.TextChanged += OnSearchTextChanged;
-        QualityCombo.SelectionChanged += OnGroupSelectionChanged;
-        PlaylistBox.SelectionChanged += OnSecondaryListSelectionChanged;
-        LanguageCombo.SelectionChanged += OnFilterSelectionChanged;
-        ToggleButton.Click += OnRetryClicked;
-        SearchButton.Click += OnRetryClicked;
-        ExitButton.Click += (_, _) => ConfigureCategoriesAsync();
-        foreach (var brand in StoragePanel.Children.OfType<Button>())
+        GroupCombo.SelectionChanged += OnGroupSelectionChanged;
+        GroupListBox.SelectionChanged += OnSecondaryListSelectionChanged;
+        SortOrderCombo.SelectionChanged += OnFilterSelectionChanged;
+        ReloadSectionButton.Click += OnRetryClicked;
+        SectionRetryButton.Click += OnRetryClicked;
+        CategoriesButton.Click += (_, _) => ConfigureCategoriesAsync();
+        foreach (var brand in BrandPanel.Children.OfType<Button>())
             brand.Click += OnGroupButtonClick;
-        PlaylistScroller.SizeChanged += OnLayoutSizeChanged;
+        CatalogScroller.SizeChanged += OnLayoutSizeChanged;
 
         // Home.
-        SeasonButton.Click += OnDetailsClick;
-        BackButton.Click += OnLoadMissingCatalogs;
+        HomeOpenButton.Click += OnDetailsClick;
+        LoadMissingButton.Click += OnLoadMissingCatalogs;
 
         // Downloads.
         RemoveDownloadButton.Click += (_, _) => DeleteSelectedDownload();
-        CountdownButton.Click += OnRefreshStorageClicked;
-        SourceHintText.Tapped += OnDownloadHintClicked;
+        StorageRefreshButton.Click += OnRefreshStorageClicked;
+        SmartDownloadHintText.Tapped += OnDownloadHintClicked;
 
         // Settings.
-        SourceCombo.SelectionChanged += OnPerformanceChanged;
-        RegionCombo.SelectionChanged += OnSubtitleSettingChanged;
-        MuteCheck.Click += OnSubtitleSettingChanged;
-        ShuffleCheck.Click += OnTvGuideToggled;
-        RepeatCheck.Click += OnAutoPlayToggled;
-        AudioCheck.Click += OnCaptionPreferencesChanged;
-        FullscreenCheck.Click += OnCaptionPreferencesChanged;
-        ThemeCombo.SelectionChanged += OnCaptionPreferencesChanged;
-        NotifyCheck.Click += OnSuggestionsToggled;
-        AutoPlayCheck.Click += OnDownloadSettingsChanged;
-        SubtitleCheck.Click += OnDownloadSettingsChanged;
-        SubtitleCombo.SelectionChanged += OnTextSettingsChanged;
-        AudioCombo.SelectionChanged += OnTextSettingsChanged;
-        BitrateCombo.SelectionChanged += OnTextSettingsChanged;
-        RememberCheck.Click += OnStartupToggled;
-        ChannelButton.Click += OnParentalPinRequested;
-        ScheduleButton.Click += OnParentalPinRequested;
-        foreach (var recent in new[] { LogoutButton, ReloadButton, ResetButton })
+        PerformanceCombo.SelectionChanged += OnPerformanceChanged;
+        SubtitleScaleCombo.SelectionChanged += OnSubtitleSettingChanged;
+        SubtitleContrastCheck.Click += OnSubtitleSettingChanged;
+        TvGuideCheck.Click += OnTvGuideToggled;
+        AutoPlayNextCheck.Click += OnAutoPlayToggled;
+        CaptionSearchCheck.Click += OnCaptionPreferencesChanged;
+        CaptionAutoCheck.Click += OnCaptionPreferencesChanged;
+        CaptionLanguageCombo.SelectionChanged += OnCaptionPreferencesChanged;
+        SuggestionsCheck.Click += OnSuggestionsToggled;
+        SmartDownloadsCheck.Click += OnDownloadSettingsChanged;
+        RemoveWatchedCheck.Click += OnDownloadSettingsChanged;
+        TextScaleCombo.SelectionChanged += OnTextSettingsChanged;
+        LiveFormatCombo.SelectionChanged += OnTextSettingsChanged;
+        DecodingCombo.SelectionChanged += OnTextSettingsChanged;
+        StartupCheck.Click += OnStartupToggled;
+        ChangePinButton.Click += OnParentalPinRequested;
+        ParentalToggleButton.Click += OnParentalPinRequested;
+        foreach (var recent in new[] { ClearRecentLiveButton, ClearRecentMoviesButton, ClearRecentSeriesButton })
             recent.Click += OnClearRecentClick;
-        DeviceButton.Click += OnUpdateRequested;
-        DeviceRemoveButton.Click += OnRefreshClicked;
-        ManageButton.Click += (_, _) => ShowPairingDialog();
-        ProviderButton.Click += OnConnectionTestClicked;
-        ProviderRetryButton.Click += CopyDiagnosticsButton_Click;
+        CheckUpdateButton.Click += OnUpdateRequested;
+        OpenUpdatePageButton.Click += OnRefreshClicked;
+        DeviceConnectionButton.Click += (_, _) => ShowPairingDialog();
+        ConnectionTestButton.Click += OnConnectionTestClicked;
+        CopyDiagnosticsButton.Click += CopyDiagnosticsButton_Click;
 
         // Sports.
-        CategoryCombo.SelectionChanged += OnSectionSelectionChanged;
-        RefreshButton.Click += OnRefreshClicked2;
+        SportCombo.SelectionChanged += OnSectionSelectionChanged;
+        SportsRefreshButton.Click += OnRefreshClicked2;
 
         // Title details.
-        RestartButton.Click += OnDetailCloseClick;
-        DetailGrid.SizeChanged += OnWindowSizeChanged;
-        BadgeButton.Click += OnPlayButtonClick;
-        TagButton.Click += OnFavoriteClick;
-        TagDeleteButton.Click += (_, _) => DownloadFile();
-        NavButton.Click += CancelDownload;
-        ChipButton.Click += (_, _) => PlayPreviewTrailerAsync();
-        DismissButton.Click += OnExternalLinkClick;
-        ConfirmButton.Click += OnNextEpisodeRequested;
-        ViewCombo.SelectionChanged += OnSeasonSelectionChanged;
-        ViewList.SelectionChanged += OnSelectionChanged;
+        DetailCloseButton.Click += OnDetailCloseClick;
+        DetailOverlayGrid.SizeChanged += OnWindowSizeChanged;
+        DetailPlayButton.Click += OnPlayButtonClick;
+        DetailFavoriteButton.Click += OnFavoriteClick;
+        DetailDownloadButton.Click += (_, _) => DownloadFile();
+        DetailCancelDownloadButton.Click += CancelDownload;
+        TrailerButton.Click += (_, _) => PlayPreviewTrailerAsync();
+        MetadataSourceButton.Click += OnExternalLinkClick;
+        DetailNextEpisodeButton.Click += OnNextEpisodeRequested;
+        SeasonCombo.SelectionChanged += OnSeasonSelectionChanged;
+        EpisodeListBox.SelectionChanged += OnSelectionChanged;
 
         // Player.
-        foreach (var close in new[] { PairingButton, ClearButton, CloseButton })
+        foreach (var close in new[] { PlayerCloseButton, LiveStopButton, PipCloseButton })
             close.Click += ClosePlayer;
-        SortButton.Click += OnLiveChannelClick;
-        FilterButton.Click += (_, _) => PlayNextRecentChannelAsync();
-        MuteButton.Click += (_, _) => PlayNowPlayingItemAsync();
-        ShuffleButton.Click += (_, _) => StopOverlayPlayback();
-        foreach (var pause in new[] { QueueButton, AspectButton, ChannelDownButton })
+        LiveFavoriteButton.Click += OnLiveChannelClick;
+        NextRecentChannelButton.Click += (_, _) => PlayNextRecentChannelAsync();
+        ReplayChannelButton.Click += (_, _) => PlayNowPlayingItemAsync();
+        OverlayRestartButton.Click += (_, _) => StopOverlayPlayback();
+        foreach (var pause in new[] { PlayPauseButton, FullscreenPlayPauseButton, PipPlayPauseButton })
             pause.Click += OnPauseClick;
-        VolumeSlider.ValueChanged += OnSeekChanged;
-        BufferSlider.ValueChanged += OnVolumeChanged;
-        foreach (var next in new[] { HistoryButton, ZoomButton, GuideButton, TrackButton })
+        PositionSlider.ValueChanged += OnSeekChanged;
+        MainVolumeSlider.ValueChanged += OnVolumeChanged;
+        foreach (var next in new[] { NextEpisodeButton, FullscreenNextEpisodeButton, PipNextEpisodeButton, PlayNextNowButton })
             next.Click += (_, _) => PlayNextEpisode();
-        RepeatButton.Click += OnNextEpisodeCancel;
-        UpgradeButton.Click += OnTracksButtonClick;
-        ShareButton.Click += ShowChromecast;
-        ChannelUpButton.Click += ToggleFullscreen;
-        BookmarkButton.Click += ToggleFullscreen;
-        VideoCloseButton.Click += TogglePictureInPicture;
-        FavoriteButton.Click += TogglePictureInPicture;
+        CancelCountdownButton.Click += OnNextEpisodeCancel;
+        TracksButton.Click += OnTracksButtonClick;
+        ChromecastButton.Click += ShowChromecast;
+        FullscreenToggleButton.Click += ToggleFullscreen;
+        FullscreenExitButton.Click += ToggleFullscreen;
+        PipToggleButton.Click += TogglePictureInPicture;
+        PipRestoreButton.Click += TogglePictureInPicture;
     }
 }

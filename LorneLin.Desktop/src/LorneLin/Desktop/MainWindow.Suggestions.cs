@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         if (_device == null) LoadDeviceIdentity();
         var device = _device; if (device == null) return;
         _refreshingLists = true; UpdatePairingButtons();
-        if (!showStatus) HintText.Text = StringTable.CachedText1262();
+        if (!showStatus) PairingStatusText.Text = StringTable.CachedText1262();
         PairedPlaylist? fallbackSelection = null;
         try
         {
@@ -44,15 +44,15 @@ public partial class MainWindow : Window
             linked.Token.ThrowIfCancellationRequested();
             // The current selection is read before the item source is replaced. It falls back to
             // the remembered playlist id, then to the first playlist.
-            var remembered = _local.Preferences.LastPlaylistId; var selectedId = (SortCombo.SelectedItem as PairedPlaylist)?.Id ?? remembered; PairedPlaylists = playlists;
-            SortCombo.ItemsSource = playlists; SortCombo.SelectedItem = playlists.FirstOrDefault(p => p.Id == selectedId) ?? playlists.FirstOrDefault();
-            FilterPanel.IsVisible = playlists.Length != 0;
-            HintText.Text = playlists.Length == 0 ? StringTable.CachedText1263() : playlists.Length == 1 ? StringTable.CachedText1264() : $"{playlists.Length}{StringTable.CachedText1265()}";
+            var remembered = _local.Preferences.LastPlaylistId; var selectedId = (PairedPlaylistCombo.SelectedItem as PairedPlaylist)?.Id ?? remembered; PairedPlaylists = playlists;
+            PairedPlaylistCombo.ItemsSource = playlists; PairedPlaylistCombo.SelectedItem = playlists.FirstOrDefault(p => p.Id == selectedId) ?? playlists.FirstOrDefault();
+            PairedPlaylistPanel.IsVisible = playlists.Length != 0;
+            PairingStatusText.Text = playlists.Length == 0 ? StringTable.CachedText1263() : playlists.Length == 1 ? StringTable.CachedText1264() : $"{playlists.Length}{StringTable.CachedText1265()}";
             // Auto-loads the remembered playlist, or the only playlist when there is exactly one.
             if (preferLastPlaylist) fallbackSelection = playlists.FirstOrDefault(p => p.Id == remembered) ?? (playlists.Length == 1 ? playlists[0] : null);
         }
         catch (OperationCanceledException) when (ShutdownCancel.IsCancellationRequested) { }
-        catch (Exception ex) when (ex is PlayerException || ex is JsonException || ex is IOException || ex is OperationCanceledException) { HintText.Text = ex is PlayerException ? ex.Message : StringTable.CachedText1266(); }
+        catch (Exception ex) when (ex is PlayerException || ex is JsonException || ex is IOException || ex is OperationCanceledException) { PairingStatusText.Text = ex is PlayerException ? ex.Message : StringTable.CachedText1266(); }
         finally { _refreshingLists = false; UpdatePairingButtons(); }
         // Runs after the finally block, so the refreshing flag is already cleared when the load
         // starts. It never runs after a failed or cancelled sync.
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
     private async void DeleteSelectedDownload()
     {
-        var selected = SourceBox.SelectedItem as DownloadedTitle;
+        var selected = DownloadedList.SelectedItem as DownloadedTitle;
         if (selected == null || !_local.Allows(selected.Adult)) return;
         var confirmed = await ShowConfirmationAsync(StringTable.CachedText1268(), selected.Title + StringTable.CachedText1269(), StringTable.CachedText1270(), StringTable.GetString51(), false);
         if (confirmed != true) return;
@@ -149,13 +149,13 @@ public partial class MainWindow : Window
             // ranked snapshot stays cached.
             if (token.IsCancellationRequested || _session != session || !_local.Preferences.SuggestionsEnabled || (isFeatured && SelectedItem != anchor)) return;
             CardRows[slot] = FilterByParentalRules(ranked).Select(item => CreateCatalogCard(item)).ToArray();
-            (isFeatured ? (ItemsControl)NavList : ActorList).ItemsSource = CardRows[slot];
-            (isFeatured ? (Control)NavPanel : ActorPanel).IsVisible = true;
+            (isFeatured ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = CardRows[slot];
+            (isFeatured ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = true;
             // Uses the ranked count from before parental filtering.
-            if (!isFeatured) TitleHeader.IsVisible = ranked.Length == 0;
+            if (!isFeatured) HomeSuggestionsEmptyText.IsVisible = ranked.Length == 0;
         }
         catch (OperationCanceledException) { }
-        catch { (isFeatured ? (Control)NavPanel : ActorPanel).IsVisible = false; }
+        catch { (isFeatured ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false; }
     }
 
     private async void ReloadCatalog()

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private void OnSuggestionsToggled(object? sender, RoutedEventArgs e)
     {
         if (!IsSearchOpen) return;
-        _local.Preferences.SuggestionsEnabled = NotifyCheck.IsChecked == true;
+        _local.Preferences.SuggestionsEnabled = SuggestionsCheck.IsChecked == true;
         SaveLocalState();
         // Both row sets and snapshots are dropped so cached rows don't keep the old setting.
         ClearCatalogRows(false);
@@ -58,8 +58,8 @@ public partial class MainWindow : Window
         // The store edition returns before the update timer and Opened handler are attached.
         if (StoreContentPolicy.Enabled)
         {
-            DeviceText.Text = StringTable.GetString369();
-            DeviceButton.IsVisible = DeviceRemoveButton.IsVisible = ManageButton.IsVisible = false;
+            UpdateStatusText.Text = StringTable.GetString369();
+            CheckUpdateButton.IsVisible = OpenUpdatePageButton.IsVisible = DeviceConnectionButton.IsVisible = false;
             return;
         }
         _updateTimer.Tick += OnSessionRestoreAsync;
@@ -71,31 +71,31 @@ public partial class MainWindow : Window
         try
         {
             if (await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, ShutdownCancel.Token) is { } update) await CheckVersionAsync(update);
-            else DeviceText.Text = UpdateText.Ton();
+            else UpdateStatusText.Text = UpdateText.Ton();
         }
-        catch { DeviceText.Text = UpdateText.dmump(); }
+        catch { UpdateStatusText.Text = UpdateText.dmump(); }
     }
 
     private async void OnRefreshClicked(object? sender, RoutedEventArgs e)
     {
-        DeviceRemoveButton.IsEnabled = false;
-        DeviceText.Text = UpdateText.otar();
+        OpenUpdatePageButton.IsEnabled = false;
+        UpdateStatusText.Text = UpdateText.otar();
         // Updates are installed from the release page; on success the button stays disabled, only
         // a failure re-enables it.
         try { if (!await Launcher.LaunchUriAsync(PlayerUpdates.DownloadPage)) throw new InvalidOperationException(); }
         catch
         {
-            DeviceText.Text = UpdateText.dtas();
-            DeviceRemoveButton.IsEnabled = true;
+            UpdateStatusText.Text = UpdateText.dtas();
+            OpenUpdatePageButton.IsEnabled = true;
         }
     }
 
     private async Task CheckVersionAsync(Version version)
     {
-        DeviceText.Text = UpdateText.tfob(version);
+        UpdateStatusText.Text = UpdateText.tfob(version);
         await new UpdatePrompt(version).ShowDialog(this);
-        DeviceText.Text = UpdateText.tfob(version);
-        DeviceRemoveButton.IsEnabled = true;
+        UpdateStatusText.Text = UpdateText.tfob(version);
+        OpenUpdatePageButton.IsEnabled = true;
     }
 
     /// <summary>The running release, as DesktopEdition reports it; 0.0.0 when it has none.</summary>
@@ -114,8 +114,8 @@ public partial class MainWindow : Window
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
             LatestVersion = await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, timeout.Token);
-            if (LatestVersion is { } latest) DeviceText.Text = UpdateText.tfob(latest);
-            DeviceRemoveButton.IsEnabled = LatestVersion is not null;
+            if (LatestVersion is { } latest) UpdateStatusText.Text = UpdateText.tfob(latest);
+            OpenUpdatePageButton.IsEnabled = LatestVersion is not null;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException or IOException or InvalidOperationException) { }
         finally { _checkingUpdate = false; }

@@ -16,8 +16,8 @@ public partial class MainWindow : Window
 {
     void WireItemsEvents()
     {
-        ViewList.ContainerPrepared += OnEpisodeContainerPrepared;
-        ViewList.ContainerClearing += OnEpisodeContainerCleared;
+        EpisodeListBox.ContainerPrepared += OnEpisodeContainerPrepared;
+        EpisodeListBox.ContainerClearing += OnEpisodeContainerCleared;
     }
 
     void ReleaseContainer(Control container)
@@ -34,9 +34,9 @@ public partial class MainWindow : Window
 
     void ResetPreview()
     {
-        ListFrameBorder.Classes.Set(StringTable.GetString104(), false);
-        LogoBorder.IsVisible = false;
-        LogoImage.Source = null;
+        ArtworkFrameBorder.Classes.Set(StringTable.GetString104(), false);
+        BackdropBorder.IsVisible = false;
+        BackdropImage.Source = null;
         // CoverBitmap is set to null after disposal so a second reset does not dispose it again.
         CoverBitmap?.Dispose();
         CoverBitmap = null;
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         EpisodeLoadCancel?.Dispose();
         EpisodeLoadCancel = null;
         // The list is detached before the cards it shows are disposed.
-        ViewList.ItemsSource = null;
+        EpisodeListBox.ItemsSource = null;
         foreach (var card in EpisodeCards) card.Dispose();
         EpisodeCards = Array.Empty<EpisodeCard>();
     }
@@ -169,28 +169,28 @@ public partial class MainWindow : Window
         if (view != StringTable.GetString113()) SearchCancel?.Cancel();
         PendingQuery = view;
         UpdateCatalogNotice();
-        MainScroller.IsVisible = view == StringTable.GetString105();
-        FilmographyGrid.IsVisible = !MainScroller.IsVisible;
+        PairingScroller.IsVisible = view == StringTable.GetString105();
+        ViewAreaGrid.IsVisible = !PairingScroller.IsVisible;
 
         // A view name that parses as a MediaKind is a catalog section.
         var isCatalog = Enum.TryParse<MediaKind>(view, out var kind);
-        ChannelText.IsVisible = GenreText.IsVisible = !isCatalog && !IsFilmography && view != StringTable.GetString109();
-        ChannelGrid.IsVisible = isCatalog || IsFilmography;
-        ConnectPanel.IsVisible = IsFilmography;
-        TileWrapPanel.IsVisible = LanguageCombo.IsVisible = ToggleButton.IsVisible = ExitButton.IsVisible = !IsFilmography;
-        LiveGrid.IsVisible = view == StringTable.GetString113();
-        CategoryScroller.IsVisible = view == StringTable.GetString110();
+        ViewEyebrowText.IsVisible = ViewSubtitleText.IsVisible = !isCatalog && !IsFilmography && view != StringTable.GetString109();
+        CatalogGrid.IsVisible = isCatalog || IsFilmography;
+        FilmographyHeaderPanel.IsVisible = IsFilmography;
+        LibraryFilterPanel.IsVisible = SortOrderCombo.IsVisible = ReloadSectionButton.IsVisible = CategoriesButton.IsVisible = !IsFilmography;
+        SportsGrid.IsVisible = view == StringTable.GetString113();
+        DownloadsScroller.IsVisible = view == StringTable.GetString110();
         // The storage timer runs only while the category scroller is visible.
-        if (CategoryScroller.IsVisible) _storageTimer.Start();
+        if (DownloadsScroller.IsVisible) _storageTimer.Start();
         else _storageTimer.Stop();
-        SourceScroller.IsVisible = view == StringTable.GetString111();
-        DetailScroller.IsVisible = view == StringTable.GetString109();
-        ActionPanel.IsVisible = _session != null;
+        SettingsScroller.IsVisible = view == StringTable.GetString111();
+        HomeScroller.IsVisible = view == StringTable.GetString109();
+        SectionButtonsPanel.IsVisible = _session != null;
 
         // In filmography mode, the button for the current section stays highlighted instead of one
         // for the view name.
         var activeTag = IsFilmography ? CurrentKind.ToString() : view;
-        foreach (var button in new[] { NextButton, PreviousButton, FullscreenButton, VolumeButton, SettingsButton, SubtitleButton, AudioButton })
+        foreach (var button in new[] { HomeSectionButton, LiveSectionButton, MoviesSectionButton, SeriesSectionButton, SportsSectionButton, DownloadsSectionButton, SettingsSectionButton })
             button.Classes.Set(StringTable.GetString114(), Equals(button.Tag, activeTag));
 
         if (isCatalog)
@@ -209,14 +209,14 @@ public partial class MainWindow : Window
             CastPanel.IsVisible = kind == MediaKind.Series;
             PopulateGroups(state?.Category);
             // The saved sort index is clamped to the list, e.g. 5 with 3 items gives 2.
-            // LanguageCombo must hold at least one item, or Math.Clamp gets a maximum below its
+            // SortOrderCombo must hold at least one item, or Math.Clamp gets a maximum below its
             // minimum and throws.
-            LanguageCombo.SelectedIndex = Math.Clamp(state?.Sort ?? 0, 0, LanguageCombo.Items.Count - 1);
+            SortOrderCombo.SelectedIndex = Math.Clamp(state?.Sort ?? 0, 0, SortOrderCombo.Items.Count - 1);
             UpdateFilterButtons();
             UpdateSectionHeaders();
-            ChannelText.Text = StringTable.GetString115();
-            ProgrammeText.Text = GetMediaKindTitle(kind);
-            GenreText.Text = GetMediaKindDescription(kind);
+            ViewEyebrowText.Text = StringTable.GetString115();
+            ViewTitleText.Text = GetMediaKindTitle(kind);
+            ViewSubtitleText.Text = GetMediaKindDescription(kind);
             IsSectionLoading = false;
             RenderCatalog(true);
             // RenderCatalog(true) sets CurrentSectionView to null, so the saved state is put back
@@ -235,29 +235,29 @@ public partial class MainWindow : Window
             ClearCatalogCards();
             if (view == StringTable.GetString109())
             {
-                ProgrammeText.Text = StringTable.GetString116();
+                ViewTitleText.Text = StringTable.GetString116();
                 RenderHome();
             }
             else if (view == StringTable.GetString110())
             {
-                ChannelText.Text = StringTable.GetString117();
-                ProgrammeText.Text = StringTable.GetString110();
-                GenreText.Text = StringTable.GetString118();
+                ViewEyebrowText.Text = StringTable.GetString117();
+                ViewTitleText.Text = StringTable.GetString110();
+                ViewSubtitleText.Text = StringTable.GetString118();
                 RenderDownloads();
                 if (_session == null) Status(StringTable.GetString119());
             }
             else if (view == StringTable.GetString111())
             {
-                ChannelText.Text = StringTable.GetString120();
-                ProgrammeText.Text = StringTable.GetString121();
-                GenreText.Text = StringTable.GetString122();
+                ViewEyebrowText.Text = StringTable.GetString120();
+                ViewTitleText.Text = StringTable.GetString121();
+                ViewSubtitleText.Text = StringTable.GetString122();
                 UpdateMediaSections();
             }
             else if (view == StringTable.GetString113())
             {
-                ChannelText.Text = StringTable.GetString123();
-                ProgrammeText.Text = StringTable.GetString124();
-                GenreText.Text = StringTable.GetString125();
+                ViewEyebrowText.Text = StringTable.GetString123();
+                ViewTitleText.Text = StringTable.GetString124();
+                ViewSubtitleText.Text = StringTable.GetString125();
                 RefreshCatalogAsync(false);
             }
         }
@@ -283,9 +283,9 @@ public partial class MainWindow : Window
 
     void UpdateSectionHeaders(MediaKind? kind = null)
     {
-        if (kind is null or MediaKind.Live) UpdateSectionHeader(PreviousButton, ElapsedText, MediaKind.Live);
-        if (kind is null or MediaKind.Movie) UpdateSectionHeader(FullscreenButton, RemainingText, MediaKind.Movie);
-        if (kind is null or MediaKind.Series) UpdateSectionHeader(VolumeButton, BufferText, MediaKind.Series);
+        if (kind is null or MediaKind.Live) UpdateSectionHeader(LiveSectionButton, LiveCountText, MediaKind.Live);
+        if (kind is null or MediaKind.Movie) UpdateSectionHeader(MoviesSectionButton, MoviesCountText, MediaKind.Movie);
+        if (kind is null or MediaKind.Series) UpdateSectionHeader(SeriesSectionButton, SeriesCountText, MediaKind.Series);
     }
 
     void PopulateGroups(string category = null)
@@ -305,18 +305,18 @@ public partial class MainWindow : Window
         var options = new[] { new CategoryItem(null, StringTable.GetString126() + FormatNumber(items.Length)) }
             .Concat(groups)
             .ToArray();
-        QualityCombo.ItemsSource = PlaylistBox.ItemsSource = options;
+        GroupCombo.ItemsSource = GroupListBox.ItemsSource = options;
         // FindIndex returns -1 when the saved category no longer exists, and Max turns that into
         // 0, the all-items option.
         var index = Math.Max(0, Array.FindIndex(options, context.MatchesName));
-        QualityCombo.SelectedIndex = PlaylistBox.SelectedIndex = index;
+        GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = index;
         IsNavigating = false;
     }
 
     void OnSearchTextChanged(object sender, TextChangedEventArgs e)
     {
         // Text equal to the query already rendered does not restart the timer.
-        if (!IsSearchOpen || IsSectionLoading || !ChannelGrid.IsVisible ||
+        if (!IsSearchOpen || IsSectionLoading || !CatalogGrid.IsVisible ||
             (SearchBox.Text ?? StringTable.GetString17()) == _renderedQuery)
             return;
 
@@ -328,15 +328,15 @@ public partial class MainWindow : Window
 
     void OnGroupSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!IsSearchOpen || IsNavigating || IsSectionLoading || !ChannelGrid.IsVisible) return;
+        if (!IsSearchOpen || IsNavigating || IsSectionLoading || !CatalogGrid.IsVisible) return;
 
         IsNavigating = true;
         // Both group lists are kept on the same index. IsNavigating stops this handler from
         // re-entering through the second list.
-        PlaylistBox.SelectedIndex = QualityCombo.SelectedIndex;
+        GroupListBox.SelectedIndex = GroupCombo.SelectedIndex;
         IsNavigating = false;
         SetActiveCategory(null);
-        GenreText.Text = GetMediaKindDescription(CurrentKind);
+        ViewSubtitleText.Text = GetMediaKindDescription(CurrentKind);
         RenderCatalog(true);
     }
 
@@ -348,9 +348,9 @@ public partial class MainWindow : Window
         SetActiveCategory(category);
         IsNavigating = true;
         // Choosing a group button returns the group lists to the all-items option.
-        QualityCombo.SelectedIndex = PlaylistBox.SelectedIndex = 0;
+        GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = 0;
         IsNavigating = false;
-        GenreText.Text = category == null
+        ViewSubtitleText.Text = category == null
             ? StringTable.GetString128()
             : StringTable.GetString127() + AutomationProperties.GetName(button);
         RenderCatalog(true);
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
     void SetActiveCategory(string category)
     {
         CurrentStreamUrl = category;
-        foreach (var button in StoragePanel.Children.OfType<Button>())
+        foreach (var button in BrandPanel.Children.OfType<Button>())
             button.Classes.Set(StringTable.GetString114(), category != null && Equals(button.Tag, category));
     }
 
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
         var filter = new CatalogBrandFilter { Owner = this };
         if (resetScroll) CurrentSectionView = null;
         SectionRefreshTimer.Stop();
-        filter.Category3 = (QualityCombo.SelectedItem as CategoryItem)?.Name;
+        filter.Category3 = (GroupCombo.SelectedItem as CategoryItem)?.Name;
         var query = SearchBox.Text ?? StringTable.GetString17();
         // Recorded so OnSearchTextChanged can skip text that is already shown.
         _renderedQuery = query;
@@ -381,7 +381,7 @@ public partial class MainWindow : Window
             : FilterCatalog(GetCatalogItems(CurrentKind).Where(filter.Matches)).ToArray();
         // The scroll offset is taken before the cards are rebuilt and put back afterwards. A reset
         // goes to the zero offset.
-        var offset = resetScroll ? default(Vector) : PlaylistScroller.Offset;
+        var offset = resetScroll ? default(Vector) : CatalogScroller.Offset;
         // Cards are updated in place when possible and rebuilt only on a reset or when the update
         // fails.
         if (resetScroll || !TryUpdateCards(items))
@@ -393,15 +393,15 @@ public partial class MainWindow : Window
             // count.
             if (CurrentKind == MediaKind.Live)
             {
-                HistoryList.ItemsSource = new AvaloniaList<CatalogCard>(CatalogCards);
+                LiveChannelList.ItemsSource = new AvaloniaList<CatalogCard>(CatalogCards);
             }
             else
             {
                 ResizeGeneration = ComputeColumnCount();
-                DownloadList.ItemsSource = new AvaloniaList<CatalogRow>(BuildRows());
+                CatalogRowList.ItemsSource = new AvaloniaList<CatalogRow>(BuildRows());
             }
         }
-        PlaylistScroller.Offset = offset;
+        CatalogScroller.Offset = offset;
 
         // The singular noun is used only for exactly one item; zero takes the plural.
         var noun = IsFilmography
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
             : CurrentKind == MediaKind.Live
                 ? items.Length == 1 ? StringTable.GetString132() : StringTable.GetString131()
                 : items.Length == 1 ? StringTable.GetString130() : StringTable.GetString129();
-        FooterText.Text = FormatNumber(items.Length) + StringTable.GetString135() + noun;
+        ItemCountText.Text = FormatNumber(items.Length) + StringTable.GetString135() + noun;
         UpdateCatalogNotice();
         PostRestoreViewState();
     }
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
     void ClearCatalogCards()
     {
         CancelAllContainerLoads();
-        DownloadList.ItemsSource = HistoryList.ItemsSource = null;
+        CatalogRowList.ItemsSource = LiveChannelList.ItemsSource = null;
         CatalogCards = Array.Empty<CatalogCard>();
     }
 
@@ -437,28 +437,28 @@ public partial class MainWindow : Window
         var context = new CardContainsFilter();
         ClearCatalogRows(true);
         ClearCast();
-        ListBorder.IsVisible = false;
+        DetailPanelBorder.IsVisible = false;
         UpdateNavigationFocus();
         SwitchPanelView(false);
         FocusedCard = null;
         ResetPreview();
-        context.Card = HostContent.Content as CatalogCard;
+        context.Card = DetailCardHost.Content as CatalogCard;
         if (context.Card != null)
         {
-            HostContent.Content = null;
+            DetailCardHost.Content = null;
             // The card is disposed only when no pending load request still holds it.
             if (!CardLoadRequests.Values.Any(context.ContainsCard))
                 context.Card.Dispose();
         }
-        HostContent.IsVisible = false;
+        DetailCardHost.IsVisible = false;
         SelectedItem = null;
         SelectedDetails = null;
         UpdateSelectedCard();
-        BadgeButton.IsVisible = ChipButton.IsVisible = TagDeleteButton.IsVisible = false;
-        NavFooterPanel.IsVisible = MessagePanel.IsVisible = TagButton.IsVisible = false;
-        LongText.IsVisible = ProgressText.IsVisible = false;
-        MessageText.IsVisible = DismissButton.IsVisible = ChipText.IsVisible = NavButton.IsVisible = false;
-        ViewCombo.ItemsSource = null;
+        DetailPlayButton.IsVisible = TrailerButton.IsVisible = DetailDownloadButton.IsVisible = false;
+        EpisodesPanel.IsVisible = CastListPanel.IsVisible = DetailFavoriteButton.IsVisible = false;
+        DetailFactsText.IsVisible = EpisodeResolutionText.IsVisible = false;
+        CastStatusText.IsVisible = MetadataSourceButton.IsVisible = DownloadNoteText.IsVisible = DetailCancelDownloadButton.IsVisible = false;
+        SeasonCombo.ItemsSource = null;
         ClearEpisodeCards();
     }
 
@@ -484,7 +484,7 @@ public partial class MainWindow : Window
     {
         var filter = new CoverMatchFilter { Item = item };
         // Nothing happens for a title without a cover, or when a card is already shown.
-        if (filter.Item.Cover == null || HostContent.Content != null) return;
+        if (filter.Item.Cover == null || DetailCardHost.Content != null) return;
 
         // An existing card with the same cover is reused. Otherwise a new one is created and
         // loaded under the given session and token.
@@ -494,8 +494,8 @@ public partial class MainWindow : Window
             card = new CatalogCard(filter.Item);
             OpenCardAsync(card, session, cancel);
         }
-        HostContent.Content = card;
-        HostContent.IsVisible = true;
+        DetailCardHost.Content = card;
+        DetailCardHost.IsVisible = true;
     }
 
     void CacheDetails(CatalogItem item, TitleDetails details)
@@ -513,17 +513,17 @@ public partial class MainWindow : Window
         var context = new SportsContext
         {
             Owner = this,
-            SportName = CategoryCombo.SelectedItem as string ?? StringTable.GetString136()
+            SportName = SportCombo.SelectedItem as string ?? StringTable.GetString136()
         };
         var events = _sports.Where(context.IsSportMatch).ToArray();
         context.Now = DateTimeOffset.UtcNow;
         context.Channels = GetCatalogItems(MediaKind.Live).ToArray();
         var rows = events.Select(context.BuildRow).ToArray();
-        CategoryList.ItemsSource = rows;
-        CategoryText.Text = StringTable.GetString137();
+        SportsList.ItemsSource = rows;
+        SportsMessageText.Text = StringTable.GetString137();
         // The empty-list message shows only when there are no rows.
-        CategoryText.IsVisible = rows.Length == 0;
-        GenreText.Text = events.Length == 0
+        SportsMessageText.IsVisible = rows.Length == 0;
+        ViewSubtitleText.Text = events.Length == 0
             ? StringTable.GetString140()
             : StringTable.GetString138() + FormatNumber(events.Length) + StringTable.GetString139();
     }
