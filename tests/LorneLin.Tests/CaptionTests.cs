@@ -81,11 +81,11 @@ public sealed class CaptionTests
         using var t = await PlayingWindow();
         var player = t.Field<MediaPlayer>("_player");
         // The default caption language has no speech model.
-        await (Task)t.Call("SelectCaptionTrackAsync", player, t.Field<LocalState>("_local").Preferences.CaptionLanguage)!;
+        await (Task)t.Call("StartSpeechCaptionsAsync", player, t.Field<LocalState>("_local").Preferences.CaptionLanguage)!;
         Assert.Equal(AppCatalog.CaptionLanguageUnavailable, t.Window.StatusLineText.Text);
         // A settings language has one; its download stops at the hidden Guid format (GetString45) of the
         // temp folder's name, an error the run does not catch: the status stays at loading, the run is cleared.
-        await Assert.ThrowsAsync<FormatException>(() => (Task)t.Call("SelectCaptionTrackAsync", player, StringTable.GetString20())!);
+        await Assert.ThrowsAsync<FormatException>(() => (Task)t.Call("StartSpeechCaptionsAsync", player, StringTable.GetString20())!);
         Assert.Equal(AppCatalog.CaptionModelLoading, t.Window.StatusLineText.Text);
         Assert.Null(t.Field<CancellationTokenSource?>("_speechCts"));
         Assert.False(t.Window.SpeechCaptionText.IsVisible);

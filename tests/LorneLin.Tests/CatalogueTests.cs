@@ -22,7 +22,7 @@ public sealed class CatalogueTests
         var t = new TestWindow();
         t.Window.MinWidth = 0;
         t.Window.Width = 600;
-        typeof(MainWindow).GetField("ConfirmResult", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(t.Window, (bool?)true);
+        typeof(MainWindow).GetField("IsCompactLayout", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(t.Window, (bool?)true);
         await TestWindow.Until(() => t.Field<Catalog>("_catalog") is { Live.Count: 3, Movies.Count: 2, Series.Count: 1 });
         return t;
     }
@@ -63,7 +63,7 @@ public sealed class CatalogueTests
         Assert.True(t.Window.CastStatusText.IsVisible);
 
         // A cast member opens the filmography: the portal is not reached, the catalogue's own cast confirms.
-        t.Call("Cast_Click", new Button { Tag = new CastMember("Ana Ribeiro") }, new RoutedEventArgs());
+        t.Call("OnCastMemberClick", new Button { Tag = new CastMember("Ana Ribeiro") }, new RoutedEventArgs());
         t.Window.SearchBox.Text = "";
         await TestWindow.Until(() => Shown(t).Length == 1 && t.Window.FilmographyStatusText.Text == StringTable.CachedText1203());
         Assert.Equal(["Tidewater"], Shown(t));
@@ -107,7 +107,7 @@ public sealed class CatalogueTests
 
             Click(t.Window.AllFilterButton);
             library.HiddenCategories.Add(MediaKind.Movie + StringTable.GetString43() + "Drama");
-            t.Call("PopulateGroups", (string?)null);
+            t.Call("PopulateCategories", (string?)null);
             t.Call("RenderCatalog", true);
             Assert.Equal([paper.Title], Shown(t));
         }

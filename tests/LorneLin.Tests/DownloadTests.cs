@@ -131,11 +131,11 @@ public sealed class DownloadTests : IDisposable
         await TestWindow.Until(() => t.Field<TitleDetails?>("SelectedDetails") is not null);
         string id = OfflineLibrary.DownloadId(t.Session, film, null);
         // Cancelled before it runs, the job leaves the list and nothing is saved.
-        t.Call("DownloadFile");
+        t.Call("QueueSelectedDownload");
         t.Call("CancelDownload", null, null);
         await TestWindow.Until(() => t.Field<List<DownloadJob>>("Downloads").Count == 0);
         Assert.DoesNotContain(local.Preferences.Downloads, entry => entry.Id == id);
-        t.Call("DownloadFile");
+        t.Call("QueueSelectedDownload");
         await TestWindow.Until(() => local.Preferences.Downloads.Any(entry => entry.Id == id));
 
         t.Call("ShowView", StringTable.GetString110());
@@ -166,7 +166,7 @@ public sealed class DownloadTests : IDisposable
         t.Server.Dispose();
         _ = t.Call("OpenDetailsAsync", film, null, false);
         await TestWindow.Until(() => t.Field<TitleDetails?>("SelectedDetails") is not null);
-        t.Call("DownloadFile");
+        t.Call("QueueSelectedDownload");
         var job = t.Field<List<DownloadJob>>("Downloads").Single();
         await TestWindow.Until(() => job is { Failed: true, Running: false });
         t.Call("RetryDownload", new Button { DataContext = job }, null);
@@ -207,7 +207,7 @@ public sealed class DownloadTests : IDisposable
         if (fetched())
         {
             // A press on the hint checks again the series whose last check found no next episode.
-            await TestWindow.Until(() => t.Field<CancellationTokenSource?>("UpdateCancel") is null);
+            await TestWindow.Until(() => t.Field<CancellationTokenSource?>("SmartDownloadCancel") is null);
             var checkedAt = local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck;
             window.SmartDownloadHintText.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!));
             await TestWindow.Until(() => local.Preferences.Downloads.Single(entry => entry.Id == next).LastEpisodeCheck > checkedAt);

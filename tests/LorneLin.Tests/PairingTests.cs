@@ -93,7 +93,7 @@ public sealed class PairingTests : IDisposable
         session.RenewAuthorization(600);
         Call("StartSession", session);
         Field(typeof(MainWindow), "_nextAuthorizationCheck").SetValue(window, DateTimeOffset.MinValue);
-        Call("OnWindowOpenedAsync", null, EventArgs.Empty); // the authorisation timer's tick
+        Call("OnAuthorizationTimerTick", null, EventArgs.Empty);
         await TestWindow.Until(() => !(bool)Field(typeof(MainWindow), "AuthorizationPending").GetValue(window)!);
 
         Assert.Equal(ended, Field(typeof(MainWindow), "_session").GetValue(window) is null);
@@ -116,7 +116,7 @@ public sealed class PairingTests : IDisposable
 
         Assert.Equal(paired ? StringTable.CachedText1368() : StringTable.CachedText1364(), window.PairingStatusText.Text);
         Assert.Null(Field(typeof(MainWindow), "_session").GetValue(window));
-        Assert.Null(Field(typeof(MainWindow), "SignInCancel").GetValue(window));
+        Assert.Null(Field(typeof(MainWindow), "PlaylistOpenCancel").GetValue(window));
         Assert.True(window.OpenPlaylistButton.IsEnabled);
     }
 }

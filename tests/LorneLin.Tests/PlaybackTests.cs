@@ -53,7 +53,7 @@ public sealed class PlaybackTests
         _ = t.Call("OpenDetailsAsync", film, null, false);
         await TestWindow.Until(() => window.DetailPlayButton.IsVisible);
         window.DetailPlayButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => t.Field<HttpMediaInput?>("ActiveEngine") is { HasRead: true });
+        await TestWindow.Until(() => t.Field<HttpMediaInput?>("ActiveMediaInput") is { HasRead: true });
         // Once open, the overlay goes and the seek slider follows the film; moving it seeks.
         await TestWindow.Until(() => window.PositionSlider.IsEnabled);
         window.PositionSlider.Value = 500;
@@ -121,7 +121,7 @@ public sealed class PlaybackTests
         await (Task)t.Call("OpenDetailsAsync", sport, null, false)!;
         await TestWindow.Until(() => window.GuideNowText.Text!.Contains("Cup Final") && window.NextRecentChannelButton.IsEnabled);
         window.NextRecentChannelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => t.Field<CatalogItem?>("NowPlayingItem")?.Id == 101 && t.Field<bool>("_livePlaying"));
+        await TestWindow.Until(() => t.Field<CatalogItem?>("LiveChannel")?.Id == 101 && t.Field<bool>("_livePlaying"));
     }
 
     /// <summary>Changes the stand-in's n-th answer (0 = the first) before the connection sees it.</summary>

@@ -61,7 +61,7 @@ public sealed class SportsTests
 
         // Watch plays the row's channel: the live workspace opens.
         RowButton(window, "Watch").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await TestWindow.Until(() => t.Field<string>("PendingQuery") == StringTable.GetString252());
+        await TestWindow.Until(() => t.Field<string>("CurrentView") == StringTable.GetString252());
         window.ReminderWatchButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await TestWindow.Until(() => !window.ReminderBorder.IsVisible);
     }

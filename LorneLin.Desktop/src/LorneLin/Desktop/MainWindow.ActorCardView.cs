@@ -31,7 +31,7 @@ namespace LorneLin.Desktop
             {
                 // The card and scope arguments are unused; a result that is not a Control becomes
                 // null.
-                return new FuncDataTemplate<ActorCard>((card, scope) => Populate(serviceProvider) as Control);
+                return new FuncDataTemplate<ActorCard>((card, scope) => BuildActorCard(serviceProvider) as Control);
             }
 
             /// <summary>
@@ -39,7 +39,7 @@ namespace LorneLin.Desktop
             /// the character and, for a Commons photo, its attribution; a corner button opens the
             /// photo's credit page. Clicks go to the root window's handlers.
             /// </summary>
-            public static object Populate(IServiceProvider serviceProvider)
+            public static object BuildActorCard(IServiceProvider serviceProvider)
             {
                 var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as MainWindow;
                 var initials = new TextBlock
@@ -118,7 +118,7 @@ namespace LorneLin.Desktop
                 credit.Bind(Visual.IsVisibleProperty, new Binding("HasCredit"));
                 if (root is not null)
                 {
-                    card.Click += root.Cast_Click;
+                    card.Click += root.OnCastMemberClick;
                     credit.Click += root.OnExternalLinkClick;
                 }
 

@@ -19,7 +19,7 @@ namespace LorneLin.Desktop
         /// Throttles poster loads through a shared semaphore and returns null instead of throwing
         /// when cancelled, so callers only need a null check.
         /// </summary>
-        private async Task<Bitmap?> LoadPosterAsync(SourceSession session, Uri uri, int width, CancellationToken cancellationToken)
+        private async Task<Bitmap?> LoadArtworkAsync(SourceSession session, Uri uri, int width, CancellationToken cancellationToken)
         {
             // Set only after WaitAsync succeeds, so a cancelled wait never releases a slot it did
             // not take.
@@ -55,11 +55,11 @@ namespace LorneLin.Desktop
             }
         }
 
-        private async Task OpenCardAsync(CatalogCard card, SourceSession session, CancellationToken cancellationToken)
+        private async Task LoadCardCoverAsync(CatalogCard card, SourceSession session, CancellationToken cancellationToken)
         {
             if (card.Item.Cover is not { } uri)
                 return;
-            var bitmap = await LoadPosterAsync(session, uri, 240, cancellationToken);
+            var bitmap = await LoadArtworkAsync(session, uri, 240, cancellationToken);
             if (bitmap is null)
                 return;
             // Cancellation can arrive after the load finishes. The bitmap has no owner yet, so it
@@ -72,9 +72,9 @@ namespace LorneLin.Desktop
             card.SetCover(bitmap);
         }
 
-        private async Task PlaySourceAsync(CatalogItem item, SourceSession session, Uri uri, CancellationToken cancellationToken)
+        private async Task LoadBackdropAsync(CatalogItem item, SourceSession session, Uri uri, CancellationToken cancellationToken)
         {
-            var bitmap = await LoadPosterAsync(session, uri, 1280, cancellationToken);
+            var bitmap = await LoadArtworkAsync(session, uri, 1280, cancellationToken);
             // The selection may have changed while loading. A stale bitmap is dropped instead of
             // replacing the current item's art.
             if (cancellationToken.IsCancellationRequested || !ReferenceEquals(SelectedItem, item))
@@ -96,9 +96,9 @@ namespace LorneLin.Desktop
             BackdropBorder.IsVisible = true;
         }
 
-        private async Task PlayEpisodeAsync(EpisodeCard card, SourceSession session, Uri uri, CancellationToken cancellationToken)
+        private async Task LoadEpisodeThumbnailAsync(EpisodeCard card, SourceSession session, Uri uri, CancellationToken cancellationToken)
         {
-            var bitmap = await LoadPosterAsync(session, uri, 180, cancellationToken);
+            var bitmap = await LoadArtworkAsync(session, uri, 180, cancellationToken);
             if (bitmap is null)
                 return;
             if (cancellationToken.IsCancellationRequested)
@@ -109,7 +109,7 @@ namespace LorneLin.Desktop
             card.SetThumbnail(bitmap);
         }
 
-        private async Task LoadCatalogAsync(ArtistState target, SourceSession session, bool forceRefresh)
+        private async Task LoadFilmographyAsync(ArtistState target, SourceSession session, bool forceRefresh)
         {
             var refresher = new CatalogRefresher2
             {
@@ -128,7 +128,7 @@ namespace LorneLin.Desktop
                 DetailsCancel = invocation;
                 refresher.Token = invocation.Token;
                 refresher.View.Loading = true;
-                SetStatusText(StringTable.CachedText1201(), false);
+                SetFilmographyStatus(StringTable.CachedText1201(), false);
                 UpdateCatalogNotice();
                 refresher.ItemsByKey = new Dictionary<string, CatalogItem>(StringComparer.Ordinal);
                 try
@@ -206,7 +206,7 @@ namespace LorneLin.Desktop
                             || builder.NeedsDetails.Any(refresher.IsNew)
                             || _catalogStates.GetValueOrDefault(MediaKind.Movie)?.Complete != true
                             || _catalogStates.GetValueOrDefault(MediaKind.Series)?.Complete != true;
-                        SetStatusText(filmography is null ? StringTable.CachedText1203() : incomplete ? StringTable.CachedText1202() : StringTable.GetString17(), incomplete);
+                        SetFilmographyStatus(filmography is null ? StringTable.CachedText1203() : incomplete ? StringTable.CachedText1202() : StringTable.GetString17(), incomplete);
                         var sources = (refresher.View.Metadata?.Sources ?? Array.Empty<string>())
                             .Select(DelegateCache2.Instance.ThemeName)
                             .Where(DelegateCache2.Instance.HasLength);
@@ -228,7 +228,7 @@ namespace LorneLin.Desktop
                     // A superseded request must not overwrite the status of the one that replaced
                     // it.
                     if (refresher.IsCurrent())
-                        SetStatusText(StringTable.CachedText1205(), true);
+                        SetFilmographyStatus(StringTable.CachedText1205(), true);
                 }
                 finally
                 {

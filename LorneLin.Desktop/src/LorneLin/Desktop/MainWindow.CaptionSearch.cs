@@ -74,10 +74,10 @@ public partial class MainWindow : Window
             }
             // The dialog is skipped only on the automatic path, with the preference set, when the
             // current subtitle language equals the normalized ItemKey.
-            if (automatic && Owner._local.Preferences.CaptionAuto && MainWindow.GetSubtitleLanguage(Player) == MainWindow.NormalizeLanguageCode(ItemKey))
+            if (automatic && Owner._local.Preferences.CaptionAuto && MainWindow.GetAudioLanguage(Player) == MainWindow.NormalizeLanguageCode(ItemKey))
             {
                 CaptionDialog.Close();
-                Owner.SelectCaptionTrackAsync(Player, ItemKey);
+                Owner.StartSpeechCaptionsAsync(Player, ItemKey);
                 return;
             }
             Label3.Text += StringTable.CachedText1142();
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         internal void PlayCaptionNow()
         {
             CaptionDialog.Close();
-            Owner.SelectCaptionTrackAsync(Player, ItemKey);
+            Owner.StartSpeechCaptionsAsync(Player, ItemKey);
         }
 
         internal void StopAndClose()
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
                 response.EnsureSuccessStatusCode();
                 using var stream = await response.Content.ReadAsStreamAsync(Context.Cancellation.Token);
                 using var document = await JsonDocument.ParseAsync(stream, default, Context.Cancellation.Token);
-                CaptionTrack[] tracks = MainWindow.ParseRemoteEntries(document.RootElement, Context.ItemKey);
+                CaptionTrack[] tracks = MainWindow.ParseCaptionTracks(document.RootElement, Context.ItemKey);
                 // The dialog may have closed or the player may have changed while the request was
                 // in flight. In that case the UI is left untouched.
                 if (Context.Cancellation.IsCancellationRequested || Context.Player != Context.Owner._player)
@@ -247,15 +247,15 @@ public partial class MainWindow : Window
                         {
                             throw new InvalidDataException();
                         }
-                        context.Owner.SearchHistory.Add(tempPath);
+                        context.Owner.AttachedSubtitleFiles.Add(tempPath);
                     }
                     finally
                     {
-                        // The temp file is deleted unless it was recorded in SearchHistory, so a
+                        // The temp file is deleted unless it was recorded in AttachedSubtitleFiles, so a
                         // failed write, a cancellation or a rejected AddSlave leaves no file
                         // behind. Once the file is attached it stays, because the player reads it
                         // from there.
-                        if (!context.Owner.SearchHistory.Contains(tempPath))
+                        if (!context.Owner.AttachedSubtitleFiles.Contains(tempPath))
                         {
                             File.Delete(tempPath);
                         }
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
             }
             // Exclusion keys combine kind and category, so the same category name can be hidden
             // for one kind only.
-            return !excluded.Contains(MainWindow.BuildRecentKey(item.Kind, item.Category));
+            return !excluded.Contains(MainWindow.HiddenCategoryKey(item.Kind, item.Category));
         }
     }
 
@@ -543,7 +543,7 @@ public partial class MainWindow : Window
 
         internal Task FetchStream(long offset, CancellationToken token)
         {
-            return Owner.SeekSessionAsync(Job.Session, offset, token);
+            return Owner.EnsureDownloadAllowedAsync(Job.Session, offset, token);
         }
 
         internal bool IsSameTitle(CatalogItem item)
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
 
         internal bool IsCurrent()
         {
-            return !Token.IsCancellationRequested && Owner._session == Session && Owner.LoadedStorage == View;
+            return !Token.IsCancellationRequested && Owner._session == Session && Owner.CurrentFilmography == View;
         }
 
         internal void Rebuild()

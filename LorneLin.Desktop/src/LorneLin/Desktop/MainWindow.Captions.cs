@@ -1,7 +1,7 @@
 /*
  * The captions dialog of the player: subtitles are searched on the portal for the playing title
  * (CaptionFetcher) and added to the player as a slave track (CaptionDownloader). Captions can
- * also be made from the audio (SelectCaptionTrackAsync): the speech model for the language is
+ * also be made from the audio (StartSpeechCaptionsAsync): the speech model for the language is
  * fetched, the process audio is recognised, and the words show in SpeechCaptionText.
  */
 using System.ComponentModel;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OpenCaptions(object? sender, RoutedEventArgs e)
     {
-        if (_player is not { } player || CaptionState is not { } session)
+        if (_player is not { } player || CaptionQuery is not { } session)
             return;
         _captionDialog?.Close();
         CaptionContext context = new()
@@ -106,10 +106,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Starts captions from the audio of <paramref name="player"/> in <paramref name="language"/>.
-    /// A seek or stop bumps SpeechRetries, which resets the recogniser; StopCaptionSpeech ends
+    /// A seek or stop bumps SpeechGeneration, which resets the recogniser; StopCaptionSpeech ends
     /// the run.
     /// </summary>
-    private async Task SelectCaptionTrackAsync(MediaPlayer player, string language)
+    private async Task StartSpeechCaptionsAsync(MediaPlayer player, string language)
     {
         StopCaptionSpeech();
         if (player != _player || !SpeechEngine.ModelCatalog.ContainsKey(language))
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         CancellationTokenSource speech = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
         _speechCts = speech;
         // A negative start disables the jump check until the first position arrives.
-        SpeechStartedTicks = -1;
+        LastSpeechPlayerTime = -1;
         _speechInfo = AppCatalog.CaptionModelLoading;
         Status(_speechInfo);
         try
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             // post back to it.
             await Task.Run(() => SpeechEngine.RunRecognitionAsync(model,
                 text => Dispatcher.UIThread.Post(() => ShowSpeechCaption(speech, text)),
-                () => Volatile.Read(ref SpeechRetries),
+                () => Volatile.Read(ref SpeechGeneration),
                 () => Dispatcher.UIThread.Post(() => OnSpeechReady(speech)),
                 speech.Token), speech.Token);
         }
@@ -173,6 +173,6 @@ public partial class MainWindow : Window
             return;
         SpeechCaptionText.Text = text;
         SpeechCaptionText.IsVisible = text.Length > 0;
-        LastSpeechTicks = text.Length > 0 ? Environment.TickCount64 + 4000 : 0;
+        SpeechCaptionHideAt = text.Length > 0 ? Environment.TickCount64 + 4000 : 0;
     }
 }

@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         if (_session is not { } session) return;
         if (item.Kind == MediaKind.Live)
         {
-            await PlayCatalogItemAsync(item, false);
+            await PlayLiveChannelAsync(item, false);
             return;
         }
         if (!_local.Allows(item.Adult))
@@ -143,8 +143,8 @@ public partial class MainWindow : Window
             TrailerButton.Content = _trailerChipLabel ??= TrailerButton.Content;
             // Opens the bookmarked episode's season, or the first one.
             ShowEpisodes(details.Episodes, bookmark?.EpisodeId);
-            if ((details.Backdrop ?? item.Cover) is { } art) _ = PlaySourceAsync(item, session, art, token);
-            var showing = ShowTitleAsync(session, item, details, token);
+            if ((details.Backdrop ?? item.Cover) is { } art) _ = LoadBackdropAsync(item, session, art, token);
+            var showing = CompleteTitleDetailsAsync(session, item, details, token);
             // With no bookmarked episode, PlayCatalogItemAsync starts the selected one from its
             // saved position.
             if (resume) await PlayCatalogItemAsync(item, SelectedEpisode());

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
             var template = new DataTemplate
             {
                 DataType = typeof(CatalogCard),
-                Content = new Func<IServiceProvider, object>(provider => Build3(provider ?? serviceProvider))
+                Content = new Func<IServiceProvider, object>(provider => BuildCatalogCard(provider ?? serviceProvider))
             };
             return template;
         }
@@ -33,10 +33,10 @@ public partial class MainWindow : Window
         /// Template content: Avalonia calls it without a provider, so the factory above passes its
         /// own, whose root object is the window the card's handlers belong to.
         /// </summary>
-        public static object Build3(IServiceProvider serviceProvider)
+        public static object BuildCatalogCard(IServiceProvider serviceProvider)
         {
             var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as MainWindow;
-            return new TemplateResult<Control>(Build3(root!), new NameScope());
+            return new TemplateResult<Control>(BuildCatalogCard(root!), new NameScope());
         }
     }
 }

@@ -22,7 +22,7 @@ namespace LorneLin.Desktop
         private static partial class ViewBuilder
         {
             // Catalogue card: cover area on top, title and status lines below.
-            public static Control Build3(MainWindow root)
+            public static Control BuildCatalogCard(MainWindow root)
             {
                 var card = new Button
                 {

@@ -24,18 +24,18 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow : Window
 {
-    private void OnSectionSelectionChanged(object sender, SelectionChangedEventArgs args)
+    private void OnSportSelectionChanged(object sender, SelectionChangedEventArgs args)
     {
         // Changing section only re-renders while the search view is open on the sports query.
-        if (IsSearchOpen && PendingQuery == StringTable.GetString113()) RenderSports();
+        if (AcceptsUserChanges && CurrentView == StringTable.GetString113()) RenderSports();
     }
 
-    private void OnRefreshClicked2(object sender, RoutedEventArgs args)
+    private void OnSportsRefreshClick(object sender, RoutedEventArgs args)
     {
-        RefreshCatalogAsync(true);
+        RefreshSportsAsync(true);
     }
 
-    private static string NormalizeCategory(string value)
+    private static string NormalizeSportName(string value)
     {
         string folded = CatalogRules.Fold(value);
         // Three folded spellings collapse to one category and a fourth is renamed. Any other value
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     /// property makes GetProperty throw, and a non-string value makes GetString throw. An empty
     /// array gives an empty result.
     /// </summary>
-    private static CaptionTrack[] ParseRemoteEntries(JsonElement root, string kind)
+    private static CaptionTrack[] ParseCaptionTracks(JsonElement root, string kind)
     {
         var entries = root.GetProperty(StringTable.GetString158());
         var tracks = new List<CaptionTrack>();
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
     private void OnCaptionPreferencesChanged(object sender, RoutedEventArgs args)
     {
         // SelectedIndex indexes _languageOptions, so the combo order must match that list.
-        if (!IsSearchOpen || CaptionLanguageCombo.SelectedIndex < 0) return;
+        if (!AcceptsUserChanges || CaptionLanguageCombo.SelectedIndex < 0) return;
 
         _local.Preferences.CaptionSearch = CaptionSearchCheck.IsChecked == true;
         _local.Preferences.CaptionAuto = CaptionAutoCheck.IsChecked == true;
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         SaveLocalState();
     }
 
-    private CaptionSession? BuildResumeInfo(string title, PlaybackBookmark? bookmark)
+    private CaptionSession? BuildCaptionQuery(string title, PlaybackBookmark? bookmark)
     {
         CatalogItem? saved = bookmark is null
             ? null
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Reports the language of the currently selected audio track, not of a text track.
     /// </summary>
-    private static string GetSubtitleLanguage(LibVLCSharp.Shared.MediaPlayer player)
+    private static string GetAudioLanguage(LibVLCSharp.Shared.MediaPlayer player)
     {
         using var media = player.Media;
         LibVLCSharp.Shared.MediaTrack? track = media?.Tracks.FirstOrDefault(item => item.TrackType == LibVLCSharp.Shared.TrackType.Audio && item.Id == player.AudioTrack);
@@ -226,10 +226,10 @@ public partial class MainWindow : Window
         _speechCts = null;
         speech?.Cancel();
         _speechInfo = StringTable.GetString17();
-        LastSpeechTicks = 0;
+        SpeechCaptionHideAt = 0;
         SpeechCaptionText.IsVisible = false;
         SpeechCaptionText.Text = StringTable.GetString17();
-        Interlocked.Increment(ref SpeechRetries);
+        Interlocked.Increment(ref SpeechGeneration);
     }
 
     private void UpdateCaptionPosition(long time)
@@ -238,15 +238,15 @@ public partial class MainWindow : Window
         // A jump outside -400/+2500 of the previous position hides the caption. With a previous
         // value of 10000, 9500 hides it and 12400 does not. A negative previous value disables the
         // check.
-        if (SpeechStartedTicks >= 0 && (time < SpeechStartedTicks - 400 || time > SpeechStartedTicks + 2500))
+        if (LastSpeechPlayerTime >= 0 && (time < LastSpeechPlayerTime - 400 || time > LastSpeechPlayerTime + 2500))
         {
             SpeechCaptionText.IsVisible = false;
-            Interlocked.Increment(ref SpeechRetries);
+            Interlocked.Increment(ref SpeechGeneration);
         }
 
-        // LastSpeechTicks is a TickCount64 deadline, and 0 means no deadline.
-        if (LastSpeechTicks != 0 && Environment.TickCount64 > LastSpeechTicks) SpeechCaptionText.IsVisible = false;
-        SpeechStartedTicks = time;
+        // SpeechCaptionHideAt is a TickCount64 deadline, and 0 means no deadline.
+        if (SpeechCaptionHideAt != 0 && Environment.TickCount64 > SpeechCaptionHideAt) SpeechCaptionText.IsVisible = false;
+        LastSpeechPlayerTime = time;
     }
 
     private Func<CatalogItem, bool> BuildCatalogFilter()
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
             Progress = SavedProgress.Count > 0 ? SavedProgress.GetValueOrDefault(item.Key) : null,
             IsFavorite = CurrentLibrary?.Favorites.Contains(item.Key) ?? false,
             ShowFilmographyInfo = IsFilmography,
-            IsSelected = item.Key == (CurrentKind == MediaKind.Live ? (_livePlaying ? NowPlayingItem?.Key : null) : SelectedItem?.Key)
+            IsSelected = item.Key == (CurrentKind == MediaKind.Live ? (_livePlaying ? LiveChannel?.Key : null) : SelectedItem?.Key)
         };
     }
 
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
         var targetRows = CatalogRowList.ItemsSource as AvaloniaList<CatalogRow>;
         // The ternary binds looser than ||, so the column-count check applies only to rows, not
         // the live list.
-        if (CurrentKind == MediaKind.Live ? targetCards is null : targetRows is null || ResizeGeneration != ComputeColumnCount()) return false;
+        if (CurrentKind == MediaKind.Live ? targetCards is null : targetRows is null || ColumnCount != ComputeColumnCount()) return false;
 
         HashSet<string>? favorites = CurrentLibrary?.Favorites;
         bool hasFavorites = favorites is not null && favorites.Count > 0;
@@ -310,14 +310,14 @@ public partial class MainWindow : Window
         {
             // The partial last row is rebuilt, then new full rows are appended. With 4 columns, 10
             // old cards and 15 items, row 2 becomes cards 8-11 and cards 12-14 form row 3.
-            int groupIndex = count / ResizeGeneration;
-            if (count % ResizeGeneration != 0)
+            int groupIndex = count / ColumnCount;
+            if (count % ColumnCount != 0)
             {
-                targetRows![groupIndex] = new CatalogRow(CatalogCards.Skip(groupIndex * ResizeGeneration).Take(ResizeGeneration).ToArray(), ResizeGeneration);
+                targetRows![groupIndex] = new CatalogRow(CatalogCards.Skip(groupIndex * ColumnCount).Take(ColumnCount).ToArray(), ColumnCount);
                 groupIndex++;
             }
 
-            targetRows!.AddRange(CatalogCards.Skip(groupIndex * ResizeGeneration).Chunk(ResizeGeneration).Select(BuildCatalogRow));
+            targetRows!.AddRange(CatalogCards.Skip(groupIndex * ColumnCount).Chunk(ColumnCount).Select(BuildCatalogRow));
         }
 
         return true;
@@ -334,9 +334,9 @@ public partial class MainWindow : Window
         _resizeTimer.Tick += OnResizeTimerTick;
     }
 
-    private void OnLayoutSizeChanged(object? sender, SizeChangedEventArgs args)
+    private void OnCatalogScrollerSizeChanged(object? sender, SizeChangedEventArgs args)
     {
-        if (!IsSearchOpen || !CatalogGrid.IsVisible) return;
+        if (!AcceptsUserChanges || !CatalogGrid.IsVisible) return;
         // Restarting the timer turns a burst of size changes into one tick after the last change.
         _resizeTimer.Stop();
         _resizeTimer.Start();
@@ -347,24 +347,24 @@ public partial class MainWindow : Window
         double width = CatalogScroller.Bounds.Width;
         // A zero or NaN width keeps the current column count. Columns are 156 px after 14 px
         // padding, so a width of 800 gives 5.
-        return !(width > 0) ? ResizeGeneration : Math.Clamp((int)((width - 14) / 156), 1, 18);
+        return !(width > 0) ? ColumnCount : Math.Clamp((int)((width - 14) / 156), 1, 18);
     }
 
     private CatalogRow[] BuildRows()
     {
-        return CatalogCards.Chunk(ResizeGeneration).Select(BuildSecondaryCatalogRow).ToArray();
+        return CatalogCards.Chunk(ColumnCount).Select(BuildSecondaryCatalogRow).ToArray();
     }
 
     private void ReflowCatalog()
     {
         int columns = ComputeColumnCount();
-        if (columns == ResizeGeneration) return;
+        if (columns == ColumnCount) return;
         double offset = CatalogScroller.Offset.Y;
         // 314 is the row height used to keep the first visible card in view. Offset 700 with 5
         // columns gives row 2 and card 10. At 3 columns that card sits on row 3, so the restore
         // offset is 3*314+72=1014.
-        int firstCard = (int)(offset / 314) * ResizeGeneration;
-        ResizeGeneration = columns;
+        int firstCard = (int)(offset / 314) * ColumnCount;
+        ColumnCount = columns;
         // Loads tied to the old containers are cancelled before the rows are replaced.
         CancelAllContainerLoads();
 
@@ -397,11 +397,11 @@ public partial class MainWindow : Window
         {
             // The session is captured once, and only cards whose cover has not been loaded start a
             // load.
-            if (card.Item.Cover is not null && !card.HasCover) _ = OpenCardAsync(card, session, cardLifetime.Token);
+            if (card.Item.Cover is not null && !card.HasCover) _ = LoadCardCoverAsync(card, session, cardLifetime.Token);
         }
     }
 
-    private void ReleaseContainer2(Control control)
+    private void ReleaseCardLoadRequest(Control control)
     {
         if (!CardLoadRequests.Remove(control, out var ready)) return;
         ready.Item2.Cancel();
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
 
     private void CancelAllContainerLoads()
     {
-        // Copied first because ReleaseContainer2 removes entries while the loop runs.
-        foreach (Control control in CardLoadRequests.Keys.ToArray()) ReleaseContainer2(control);
+        // Copied first because ReleaseCardLoadRequest removes entries while the loop runs.
+        foreach (Control control in CardLoadRequests.Keys.ToArray()) ReleaseCardLoadRequest(control);
     }
 }

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         /// DataContext, so that object must expose IsLive, IsSelected, ShowFilmographyInfo, Item,
         /// HasCover and the other named properties.
         /// </summary>
-        public static object BuildRoot(IServiceProvider serviceProvider)
+        public static object BuildCatalogTile(IServiceProvider serviceProvider)
         {
             var context = CreateXamlContext(serviceProvider);
             var window = context.RootObject;
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             card.BindClass(StringTable.CachedString1053(), new Binding("ShowFilmographyInfo"), null);
             // The bound Item is kept on the tile itself through Tag.
             card.Bind(Control.TagProperty, new Binding("Item"));
-            card.Click += window.ChooseCard;
+            card.Click += window.OnCatalogCardClick;
             card.Bind(AutomationProperties.NameProperty, new Binding("Item.Title"));
             card.Bind(ToolTip.TipProperty, new Binding("Item.Title"));
 

@@ -16,12 +16,12 @@ public partial class MainWindow : Window
 {
     private partial class ViewBuilder
     {
-        public static object BuildEmptyPanel2(IServiceProvider serviceProvider)
+        public static object BuildLiveChannelsPanel(IServiceProvider serviceProvider)
         {
             return new VirtualizingStackPanel();
         }
 
-        public static object BuildButton(IServiceProvider serviceProvider)
+        public static object BuildLiveChannelRow(IServiceProvider serviceProvider)
         {
             // Owner comes from the XAML root object and is null when the root is not a MainWindow;
             // then the card gets no click handler and the placeholder gets no geometry.
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             button.Bind(Control.TagProperty, new Binding("Item"));
             if (owner is not null)
             {
-                button.AddHandler(Button.ClickEvent, owner.ChooseCard, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+                button.AddHandler(Button.ClickEvent, owner.OnCatalogCardClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             }
             button.Bind(AutomationProperties.NameProperty, new Binding("Item.Title"));
             button.Bind(ToolTip.TipProperty, new Binding("Item.Title"));

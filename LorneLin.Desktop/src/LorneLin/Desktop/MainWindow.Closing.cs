@@ -28,7 +28,7 @@ public partial class MainWindow : Window {
     private async void OnWindowClosing(object? sender, WindowClosingEventArgs e) {
         // The second pass through this handler, started by Close() in the finally block below,
         // lets the window close.
-        if (IsVlcReady) {
+        if (IsShutdownComplete) {
             return;
         }
 
@@ -43,18 +43,18 @@ public partial class MainWindow : Window {
         e.Cancel = true;
         // A shutdown is already running, so further close requests are cancelled and ignored until
         // it finishes.
-        if (IsUpdatingLayout) {
+        if (IsShuttingDown) {
             return;
         }
 
-        IsUpdatingLayout = true;
+        IsShuttingDown = true;
         try {
-            await InitializeAsync();
+            await ShutdownAsync();
         }
         finally {
-            // This is set even if InitializeAsync throws, so the repeated Close() always gets
+            // This is set even if ShutdownAsync throws, so the repeated Close() always gets
             // through and the window cannot get stuck open.
-            IsVlcReady = true;
+            IsShutdownComplete = true;
             Close();
         }
     }
@@ -64,7 +64,7 @@ public partial class MainWindow : Window {
     /// lets running downloads end (they clean their partial files), stops playback, which saves
     /// its progress, and saves the local state.
     /// </summary>
-    private async Task InitializeAsync() {
+    private async Task ShutdownAsync() {
         _authorizationTimer.Stop();
         _updateTimer.Stop();
         _storageTimer.Stop();
@@ -80,13 +80,13 @@ public partial class MainWindow : Window {
         SaveLocalState();
     }
 
-    private async Task RefreshCatalogMetadataAsync() {
+    private async Task StopPlayerAndRefreshAsync() {
         StopPlayer(false);
         // The tick value is captured before waiting. If playback restarts while the stop finishes,
         // the value changes and the stale refresh is skipped.
-        long generation = PlayerStartTicks;
+        long generation = PlayerGeneration;
         await _playerStop;
-        if (generation != PlayerStartTicks || ShutdownCancel.IsCancellationRequested) {
+        if (generation != PlayerGeneration || ShutdownCancel.IsCancellationRequested) {
             return;
         }
 
@@ -97,14 +97,14 @@ public partial class MainWindow : Window {
         if (DetailPanelBorder.IsVisible) {
             UpdateEpisodeDetails();
         }
-        ShowMediaKindStatus();
+        ShowViewStatus();
     }
 
     /// <summary>
     /// This method owns both the client and the token source and disposes them in every case.
     /// Sign-out failures and the 3 second timeout are ignored.
     /// </summary>
-    private static async Task ProbePortalAsync(X3Portal portal, HttpClient client) {
+    private static async Task SignOutAndDisposeAsync(X3Portal portal, HttpClient client) {
         CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(3));
         try {
             await portal.SignOutAsync(cancellation.Token).ConfigureAwait(false);
@@ -118,7 +118,7 @@ public partial class MainWindow : Window {
         }
     }
 
-    private async Task ShowTitleAsync(
+    private async Task CompleteTitleDetailsAsync(
         SourceSession session,
         CatalogItem item,
         TitleDetails details,
@@ -184,7 +184,7 @@ public partial class MainWindow : Window {
         ShowTitleDetails(session, details, ct);
     }
 
-    private async void PasteOtpButton_Click(object? sender, RoutedEventArgs e) {
+    private async void OnCopyDeviceIdClick(object? sender, RoutedEventArgs e) {
         if (_device is null || TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard) {
             return;
         }
@@ -199,8 +199,8 @@ public partial class MainWindow : Window {
         }
     }
 
-    private async void CopyDiagnosticsButton_Click(object? sender, RoutedEventArgs e) {
-        string diagnostics = $"{DesktopEdition.Label}{Environment.NewLine}{SelectedQuality.Summary()}";
+    private async void OnCopyDiagnosticsClick(object? sender, RoutedEventArgs e) {
+        string diagnostics = $"{DesktopEdition.Label}{Environment.NewLine}{PlaybackTelemetry.Summary()}";
         try {
             if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard) {
                 Status(diagnostics);
@@ -215,7 +215,7 @@ public partial class MainWindow : Window {
         }
     }
 
-    private async void DownloadFile() {
+    private async void QueueSelectedDownload() {
         if (_session is not { } session || SelectedItem is not { } item || SelectedDetails is not { } details) {
             return;
         }
@@ -245,7 +245,7 @@ public partial class MainWindow : Window {
         RequeueDownload(new DownloadJob(session, item, details, episode));
     }
 
-    private async Task SeekSessionAsync(
+    private async Task EnsureDownloadAllowedAsync(
         SourceSession sessionForJob,
         long requiredBytes,
         CancellationToken ct
@@ -281,13 +281,13 @@ public partial class MainWindow : Window {
         }
     }
 
-    private async void Cast_Click(object? sender, RoutedEventArgs e) {
+    private async void OnCastMemberClick(object? sender, RoutedEventArgs e) {
         if (sender is not Button { Tag: CastMember f } || _session is not { IsAuthorized: true } session ||
             !DetailOverlayGrid.IsVisible) {
             return;
         }
 
-        if (LoadedStorage is { } active && CatalogRules.Fold(active.Name) == CatalogRules.Fold(f.Name)) {
+        if (CurrentFilmography is { } active && CatalogRules.Fold(active.Name) == CatalogRules.Fold(f.Name)) {
             OnDetailCloseClick(sender, e);
             return;
         }
@@ -295,8 +295,8 @@ public partial class MainWindow : Window {
         ArtistState load = new(f.Name);
         // This is assigned before the await, so a second click on the same member during loading
         // closes the view instead of loading it again.
-        LoadedStorage = load;
+        CurrentFilmography = load;
         ShowView(StringTable.GetString112());
-        await LoadCatalogAsync(load, session, false);
+        await LoadFilmographyAsync(load, session, false);
     }
 }

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         internal CheckBox CreateCategoryCheckBox(string category) => new()
         {
             Content = category,
-            IsChecked = !Profile.HiddenCategories.Contains(BuildRecentKey(Kind5, category)),
+            IsChecked = !Profile.HiddenCategories.Contains(HiddenCategoryKey(Kind5, category)),
         };
 
         internal void OnConfirm(object? sender, RoutedEventArgs e)
@@ -177,12 +177,12 @@ public partial class MainWindow : Window
         /// </summary>
         internal void RestoreNormalPlacement()
         {
-            if (Generation != Owner.ScrollRestoreIndex)
+            if (Generation != Owner.PlacementRestoreGeneration)
             {
                 return;
             }
 
-            Owner.IsScrolling = false;
+            Owner.IsPlacementRestoreQueued = false;
             if (Owner.ShutdownCancel.IsCancellationRequested || Owner.WindowState != Avalonia.Controls.WindowState.Normal || Owner.IsPictureInPicture)
             {
                 return;
@@ -196,16 +196,16 @@ public partial class MainWindow : Window
 
             // A counter above zero means a previous attempt already moved the window, so a
             // matching placement now means the restore is complete.
-            if (Owner.ScrollOffsetSaved > 0 && Owner.ClientSize == placement.Size && Owner.Position == placement.Position)
+            if (Owner.PlacementRestoreAttempts > 0 && Owner.ClientSize == placement.Size && Owner.Position == placement.Position)
             {
                 Owner._linuxNormalPlacementRestore = null;
-                Owner.IsRefreshingGuide = false;
+                Owner.IsFullscreenRestoreArmed = false;
                 return;
             }
 
             // The counter is incremented before the test, so eight attempts run. The ninth call
             // gives up and keeps whatever placement the window ended with.
-            if (++Owner.ScrollOffsetSaved > 8)
+            if (++Owner.PlacementRestoreAttempts > 8)
             {
                 Owner.ResetLinuxPlacementState();
                 Owner.SaveNormalPlacement();
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             if (Owner.ClientSize == placement.Size && Owner.Position == placement.Position)
             {
                 Owner._linuxNormalPlacementRestore = null;
-                Owner.IsRefreshingGuide = false;
+                Owner.IsFullscreenRestoreArmed = false;
             }
         }
     }
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
             // Live channels, or a request with no FirstItem or no matching card, use the saved
             // absolute Offset. Otherwise the card's row is scaled by 314 and RowOffset is added,
             // so the first card lands exactly at RowOffset.
-            double offset = Kind6 != MediaKind.Live && index >= 0 ? index / Owner.ResizeGeneration * 314d + Request.RowOffset : Request.Offset;
+            double offset = Kind6 != MediaKind.Live && index >= 0 ? index / Owner.ColumnCount * 314d + Request.RowOffset : Request.Offset;
             Owner.CatalogScroller.Offset = new Vector(0d, offset);
             // Clearing the section view makes every later posted scroll for this request fail
             // IsStillCurrent, so the restore happens once.
@@ -533,9 +533,9 @@ public partial class MainWindow : Window
             }
 
             Context.Owner.ApplyVideoCrop();
-            // Once IsPlayerInitialized is set, playback runs at normal speed instead of the
+            // Once IsLivePlayback is set, playback runs at normal speed instead of the
             // preferred speed.
-            Player.SetRate(Context.Owner.IsPlayerInitialized ? 1f : Context.Owner._local.Preferences.PlaybackSpeed);
+            Player.SetRate(Context.Owner.IsLivePlayback ? 1f : Context.Owner._local.Preferences.PlaybackSpeed);
         }
 
         internal void OnEndReached(object? sender, EventArgs e)
@@ -579,8 +579,8 @@ public partial class MainWindow : Window
 
             // The larger of the player's value and the saved value is taken, since either can
             // still be zero.
-            long length = Math.Max(Player.Length, owner.MediaDurationTicks);
-            long time = Math.Max(Player.Time, owner.LastPositionTicks);
+            long length = Math.Max(Player.Length, owner.MediaDurationMs);
+            long time = Math.Max(Player.Time, owner.LastPositionMs);
             // Stopping more than 5000 before the end counts as interrupted. For length 3,600,000,
             // time 3,594,000 is interrupted and 3,596,000 is finished.
             if (length > 0 && time < length - 5000)
@@ -589,12 +589,12 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var path = owner.CurrentMediaPath;
+            var path = owner.CurrentProgressKey;
             if (path != null)
             {
                 owner.SaveProgressAsync(path, 0, 0, true, null);
             }
-            owner.CurrentMediaPath = null;
+            owner.CurrentProgressKey = null;
 
             var download = owner.CurrentDownload;
             if (download != null)

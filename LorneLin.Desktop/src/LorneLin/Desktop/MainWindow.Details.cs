@@ -45,7 +45,7 @@ public partial class MainWindow : Window
   // Photos are fetched only for people who have one, and the fetch uses the same cancellation as
   // the details.
   foreach (ActorCard card in ActorCards)
-   if (card.Person.Photo != null) OpenActorAsync(card, session, cancellation);
+   if (card.Person.Photo != null) LoadActorPhotoAsync(card, session, cancellation);
  }
 
  private void ClearCast()
@@ -103,23 +103,23 @@ public partial class MainWindow : Window
  {
   DetailPanelBorder.IsVisible = true;
   DetailPanelScroller.Offset = default;
-  UpdateNavigationFocus();
+  UpdateDetailOverlay();
  }
 
- private void SwitchPanelView(bool showMessage)
+ private void MovePlotPanel(bool showEpisodes)
  {
-  if (EpisodesBorder.IsVisible == showMessage) return;
-  Border from = showMessage ? PlotBorder : SidePlotBorder;
-  Border to = showMessage ? SidePlotBorder : PlotBorder;
+  if (EpisodesBorder.IsVisible == showEpisodes) return;
+  Border from = showEpisodes ? PlotBorder : SidePlotBorder;
+  Border to = showEpisodes ? SidePlotBorder : PlotBorder;
   // A control can have only one parent, so the panel is taken from the old border before it is
   // given to the new one.
   from.Child = null;
   to.Child = PlotPanel;
-  PlotBorder.IsVisible = !showMessage;
-  EpisodesBorder.IsVisible = showMessage;
+  PlotBorder.IsVisible = !showEpisodes;
+  EpisodesBorder.IsVisible = showEpisodes;
  }
 
- private void UpdateNavigationFocus()
+ private void UpdateDetailOverlay()
  {
   bool visible = DetailPanelBorder.IsVisible && ViewAreaGrid.IsVisible && CatalogGrid.IsVisible;
   // Focus moves only when the grid changes from hidden to visible, not on every call.
@@ -128,13 +128,13 @@ public partial class MainWindow : Window
   if (visible) DetailCloseButton.Focus();
  }
 
- private void OnWindowSizeChanged(object sender, SizeChangedEventArgs args)
+ private void OnDetailGridSizeChanged(object sender, SizeChangedEventArgs args)
  {
   // Below 770 pixels of height, the class switches the detail grid to its compact style.
   DetailOverlayGrid.Classes.Set(StringTable.GetString203(), args.NewSize.Height < 770);
  }
 
- private void OnPointerPressed(object sender, PointerPressedEventArgs args)
+ private void OnDetailScrimPressed(object sender, PointerPressedEventArgs args)
  {
   if (args.GetCurrentPoint(DetailOverlayGrid).Properties.IsLeftButtonPressed) OnDetailCloseClick(sender, args);
  }
@@ -151,9 +151,9 @@ public partial class MainWindow : Window
 
  private void StartBackgroundServices()
  {
-  StorageRefreshTask = Task.Run(() => _offline.CleanInterruptedDownloads());
-  _storageTimer.Tick += OnStorageRefreshRequested;
-  Closed += OnStorageTimerTick;
+  DownloadCleanupTask = Task.Run(() => _offline.CleanInterruptedDownloads());
+  _storageTimer.Tick += OnStorageTimerTick;
+  Closed += OnClosedStopStorageTimer;
  }
 
  private void OnRefreshStorageClicked(object sender, RoutedEventArgs args) => _ = RefreshDownloadStorageAsync();
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
  {
   // The full list is rebuilt only while the downloads view is showing; the button is always
   // updated.
-  if (PendingQuery == StringTable.GetString110()) RenderDownloads();
+  if (CurrentView == StringTable.GetString110()) RenderDownloads();
   UpdateDownloadButton();
  }
 
@@ -286,46 +286,46 @@ public partial class MainWindow : Window
   ViewSubtitleText.Text = videos.Length == 0 ? StringTable.GetString218() :
    videos.Length == 1 ? StringTable.GetString217() : FormatNumber(videos.Length) + StringTable.GetString216();
  }
- private bool IsFilmography => PendingQuery == StringTable.GetString112();
+ private bool IsFilmography => CurrentView == StringTable.GetString112();
 
- private void ShowCatalogHome()
+ private void ShowFilmography()
  {
   ViewTitleText.Text = StringTable.GetString219();
-  FilmographyNameText.Text = LoadedStorage?.Name;
+  FilmographyNameText.Text = CurrentFilmography?.Name;
   FilmographyStatusText.IsVisible = FilmographySourcesText.IsVisible = FilmographyRetryButton.IsVisible = false;
   CastPanel.IsVisible = LiveChannelList.IsVisible = false;
   CatalogRowList.IsVisible = true;
   SavedProgress.Clear();
-  IsSectionLoading = true;
+  IsRestoringSection = true;
   SearchBox.Text = StringTable.GetString17();
-  IsSectionLoading = false;
+  IsRestoringSection = false;
   UpdateResponsiveLayout();
   RenderCatalog(true);
   FilmographyAllButton.Focus();
  }
 
- private void OnFilmographyClicked(object? sender, RoutedEventArgs args)
+ private void LeaveFilmography(object? sender, RoutedEventArgs args)
  {
   if (!IsFilmography) return;
   ShowView(CurrentKind.ToString());
   SearchBox.Focus();
  }
 
- private void ClearSelectedTitle()
+ private void ClearFilmography()
  {
-  LoadedStorage = null;
+  CurrentFilmography = null;
   DetailsCancel?.Cancel();
   DetailsCancel = null;
  }
 
- private void OnFilterClicked(object sender, RoutedEventArgs args)
+ private void OnFilmographyFilterClick(object sender, RoutedEventArgs args)
  {
-  if (LoadedStorage is not { } view || sender is not Button { Tag: string tag }) return;
+  if (CurrentFilmography is not { } view || sender is not Button { Tag: string tag }) return;
   view.Filter = Enum.TryParse(tag, out MediaKind kind) ? kind : null;
   RenderCatalog(true);
  }
 
- private CatalogItem[] FilterCatalogItems(ArtistState panel, string query)
+ private CatalogItem[] FilterFilmographyWorks(ArtistState panel, string query)
  {
   CatalogItem[] works = FilterByParentalRules(panel.Works).ToArray();
   int movies = works.Count(x => x.Kind == MediaKind.Movie);
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
   button.Classes.Set("selected", selected);
  }
 
- private void SetStatusText(string text, bool showButton = false)
+ private void SetFilmographyStatus(string text, bool showButton = false)
  {
   FilmographyStatusText.Text = text;
   FilmographyStatusText.IsVisible = text.Length > 0;

@@ -35,13 +35,13 @@ public partial class MainWindow : Window
             {
                 // Automatic jobs seek the session to position 0 and need a smart connection before
                 // downloading.
-                await SeekSessionAsync(job.Session, 0, token);
+                await EnsureDownloadAllowedAsync(job.Session, 0, token);
                 if (!await _catalogApi.SmartConnectionAvailableAsync(job.Session, token))
                     throw new PlayerException(StringTable.CachedText1274());
             }
 
             await _offline.DownloadAsync(job.Session, job.Item, job.Details, job.Episode, progress, token,
-                job.Automatic ? (long position, CancellationToken _) => SeekSessionAsync(job.Session, position, token) : null);
+                job.Automatic ? (long position, CancellationToken _) => EnsureDownloadAllowedAsync(job.Session, position, token) : null);
             RemoveWatchedDownloadFiles();
             message = StringTable.CachedText1275();
             progress = null;
@@ -290,15 +290,15 @@ public partial class MainWindow : Window
     private void ShowChromecast(object? sender, RoutedEventArgs e) => ShowChromecastGuide();
 
     /// <summary>
-    /// Opens one paired playlist from the pairing screen. While it opens, SignInCancel lets the
+    /// Opens one paired playlist from the pairing screen. While it opens, PlaylistOpenCancel lets the
     /// pairing cancel button stop it; a refusal or failure is shown in the hint line.
     /// </summary>
     private async Task LoadPlaylistAsync(PairedPlaylist playlist)
     {
-        if (SignInCancel is not null)
+        if (PlaylistOpenCancel is not null)
             return;
         using CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
-        SignInCancel = cancellation;
+        PlaylistOpenCancel = cancellation;
         UpdatePairingButtons();
         try
         {
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SignInCancel = null;
+            PlaylistOpenCancel = null;
             UpdatePairingButtons();
         }
     }
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
     /// <summary>The pairing screen's open button: opens the playlist chosen in the list, or cancels the opening one.</summary>
     private async void OnOpenSelectedPlaylistClick(object? sender, RoutedEventArgs e)
     {
-        if (SignInCancel is { } opening)
+        if (PlaylistOpenCancel is { } opening)
         {
             opening.Cancel();
             return;
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
     /// Shows the provider contact for this device (brand and WhatsApp), refreshed from the portal
     /// while the dialog is open. Closing the dialog cancels the refresh.
     /// </summary>
-    private async void ShowPairingDialog()
+    private async void ShowContactDialog()
     {
         if (_device is null)
             LoadDeviceIdentity();
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
         // Loads the device identity so the picker receives it.
         if (_device is null)
             LoadDeviceIdentity();
-        PlaylistPickerWindow picker = new(PairedPlaylists, GetActiveSessionId, _device, LoadPairedPlaylistsAsync, OpenPlaylistAsync);
+        PlaylistPickerWindow picker = new(PairedPlaylists, GetOpenPlaylistId, _device, LoadPairedPlaylistsAsync, OpenPlaylistAsync);
         PlaylistPicker = picker;
         try
         {

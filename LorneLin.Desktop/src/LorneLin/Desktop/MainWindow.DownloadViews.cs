@@ -22,7 +22,7 @@ public partial class MainWindow : Window
             return (MainWindow)provider.RootObject;
         }
 
-        public static object BuildDownloadBar(IServiceProvider serviceProvider)
+        public static object BuildDownloadJobRow(IServiceProvider serviceProvider)
         {
             var window = GetRootWindow(serviceProvider);
 
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             return grid;
         }
 
-        public static object BuildStatusRow(IServiceProvider serviceProvider)
+        public static object BuildDownloadedTitleRow(IServiceProvider serviceProvider)
         {
             var window = GetRootWindow(serviceProvider);
 
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             return grid;
         }
 
-        public static object BuildIconFrame(IServiceProvider serviceProvider)
+        public static object BuildDetailCardFrame(IServiceProvider serviceProvider)
         {
             var window = GetRootWindow(serviceProvider);
 
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             return frame;
         }
 
-        public static object BuildVirtualList(IServiceProvider serviceProvider)
+        public static object BuildDetailSuggestionsPanel(IServiceProvider serviceProvider)
         {
             var panel = new VirtualizingStackPanel();
             // Template priority lets a local value set on the panel override Horizontal, while a

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         /// Builds one episode card. No DataContext is set here, so the context it receives must
         /// expose HasThumbnail, Thumbnail, Episode, HasDuration, ResolutionLabel and HasResolution.
         /// </summary>
-        public static object Build2(IServiceProvider serviceProvider)
+        public static object BuildEpisodeCard(IServiceProvider serviceProvider)
         {
             // The first column is a fixed 88 pixels for the thumbnail; the text takes the rest,
             // with a 12-pixel gap.

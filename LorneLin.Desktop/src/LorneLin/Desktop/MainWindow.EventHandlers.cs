@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     {
         // Release first, so a reused container drops any earlier request before it can be given a
         // new one.
-        ReleaseContainer(e.Container);
+        ReleaseEpisodeCardRequest(e.Container);
         // Out-of-range indexes, no session or no shared cancel source mean no thumbnail load is
         // started.
         if (e.Index < 0 || e.Index >= EpisodeCards.Length || _session is not { } session ||
@@ -65,18 +65,18 @@ public partial class MainWindow : Window
         var cts = CancellationTokenSource.CreateLinkedTokenSource(cancel.Token);
         EpisodeCardRequests[e.Container] = (card, cts);
         // Not awaited; the token stored above is the only handle on this load.
-        _ = PlayEpisodeAsync(card, session, thumbnail, cts.Token);
+        _ = LoadEpisodeThumbnailAsync(card, session, thumbnail, cts.Token);
     }
 
     private void OnEpisodeContainerCleared(object? sender, ContainerClearingEventArgs e)
     {
-        ReleaseContainer(e.Container);
+        ReleaseEpisodeCardRequest(e.Container);
     }
 
     private void OnRenderTimerTick(object? s, EventArgs e)
     {
         // Stopped first so each start of the timer gives a single, debounced render.
-        SectionRefreshTimer.Stop();
+        SearchDebounceTimer.Stop();
         if (CatalogGrid.IsVisible)
         {
             RenderCatalog(true);
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         }
         else if (IsFilmography && ViewAreaGrid.IsVisible)
         {
-            OnFilmographyClicked(null, e);
+            LeaveFilmography(null, e);
         }
         else
         {
@@ -116,11 +116,11 @@ public partial class MainWindow : Window
         AutomationProperties.SetName(button, count.IsVisible ? string.Concat(label, StringTable.GetString221(), count.Text, StringTable.GetString38()) : label);
     }
 
-    private CatalogRow BuildCatalogRow(CatalogCard[] cards) => new(cards, ResizeGeneration);
+    private CatalogRow BuildCatalogRow(CatalogCard[] cards) => new(cards, ColumnCount);
 
     private void OnCatalogContainerCleared(object? sender, ContainerClearingEventArgs e)
     {
-        ReleaseContainer2(e.Container);
+        ReleaseCardLoadRequest(e.Container);
     }
 
     private void OnResizeTimerTick(object? sender, EventArgs e)
@@ -133,17 +133,17 @@ public partial class MainWindow : Window
         }
     }
 
-    private CatalogRow BuildSecondaryCatalogRow(CatalogCard[] cards) => new(cards, ResizeGeneration);
+    private CatalogRow BuildSecondaryCatalogRow(CatalogCard[] cards) => new(cards, ColumnCount);
 
-    private void OnWindowDeactivated(object? sender, EventArgs e)
+    private void OnConnectionTimerTick(object? sender, EventArgs e)
     {
-        if (PendingQuery != StringTable.GetString111() || !IsActive || HasActivePlaybackOrDownload())
+        if (CurrentView != StringTable.GetString111() || !IsActive || HasActivePlaybackOrDownload())
         {
             ConnectionCancel?.Cancel();
         }
     }
 
-    private void OnWindowClosing(object? sender, EventArgs e)
+    private void OnClosedDisposeConnectionTest(object? sender, EventArgs e)
     {
         // Stop the timer before cancelling so no new connection test starts while the test object
         // is being disposed.
@@ -152,12 +152,12 @@ public partial class MainWindow : Window
         _connectionTest.Dispose();
     }
 
-    private void OnStorageRefreshRequested(object? sender, EventArgs e)
+    private void OnStorageTimerTick(object? sender, EventArgs e)
     {
         RefreshDownloadStorageAsync();
     }
 
-    private void OnStorageTimerTick(object? sender, EventArgs e)
+    private void OnClosedStopStorageTimer(object? sender, EventArgs e)
     {
         _storageTimer.Stop();
     }
@@ -180,10 +180,10 @@ public partial class MainWindow : Window
         RevealFullscreenControls();
     }
 
-    private void OnPointerPressed2(object? sender, PointerPressedEventArgs e)
+    private void OnPlayerPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         // While this flag is set, the hide tick leaves the fullscreen controls shown.
-        IsCursorHidden = true;
+        IsPointerDown = true;
         RevealFullscreenControls();
         // Only a left-button double-click outside an overlay toggles fullscreen.
         if (e.ClickCount == 2 && e.GetCurrentPoint(PlayerGrid).Properties.IsLeftButtonPressed &&
@@ -196,19 +196,19 @@ public partial class MainWindow : Window
 
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        IsCursorHidden = false;
+        IsPointerDown = false;
         RevealFullscreenControls();
     }
 
     private void OnPointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
     {
         // Clears the flag when no release event will follow, so the controls can hide again.
-        IsCursorHidden = false;
+        IsPointerDown = false;
     }
 
     private void OnFullscreenHideTick(object? sender, EventArgs e)
     {
-        if (IsCursorHidden || _tracksMenu is not null || NextEpisodeCountdownBorder.IsVisible)
+        if (IsPointerDown || _tracksMenu is not null || NextEpisodeCountdownBorder.IsVisible)
         {
             return;
         }
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
                 _beforeFullscreen = state;
             }
         }
-        UpdateLayout();
+        UpdateWindowLayout();
     }
 
     private void FocusVideoIfFullscreen()
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
 
     private void OnHomeTimerTick(object? sender, EventArgs e)
     {
-        ProgressSaveTimer.Stop();
+        HomeRenderTimer.Stop();
         RenderHome();
     }
 
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         return CreateCatalogCardWithProgress(item);
     }
 
-    private bool IsCatalogLoading(MediaKind mode)
+    private bool IsCatalogIncomplete(MediaKind mode)
     {
         // A kind with no state yet counts as loading.
         return _catalogStates.GetValueOrDefault(mode)?.Complete != true;
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
             .SequenceEqual(items.Select(card => (card.Item, card.Progress, card.IsFavorite)));
     }
 
-    private void OnSizeChangedRefresh(object? sender, SizeChangedEventArgs e)
+    private void OnCatalogGridSizeChanged(object? sender, SizeChangedEventArgs e)
     {
         UpdateResponsiveLayout();
     }
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
     private bool IsTagMatchingSelection(Button control)
     {
         // Static Equals also handles a null tag.
-        return Equals(control.Tag, CurrentStreamUrl);
+        return Equals(control.Tag, ActiveBrand);
     }
 
     private void OnNextEpisodeTick(object? sender, EventArgs e)
@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         TickNextEpisode();
     }
 
-    private void OnPixelPointChanged(object? sender, PixelPointEventArgs e)
+    private void OnPositionChangedSavePlacement(object? sender, PixelPointEventArgs e)
     {
         SaveNormalPlacement();
     }
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnWindowLayoutRefresh(object? sender, EventArgs e)
+    private void OnOpenedSavePlacement(object? sender, EventArgs e)
     {
         SaveNormalPlacement();
     }
@@ -374,15 +374,15 @@ public partial class MainWindow : Window
         UpdatePlayback();
     }
 
-    private void OnSizeChangedLayout(object? sender, SizeChangedEventArgs e)
+    private void OnVideoViewSizeChanged(object? sender, SizeChangedEventArgs e)
     {
         ApplyVideoCrop();
     }
 
-    private Guid? GetActiveSessionId()
+    private Guid? GetOpenPlaylistId()
     {
         // With no session, no device id is reported.
-        return _session is null ? null : PairedDeviceId;
+        return _session is null ? null : OpenPlaylistId;
     }
 
     private static void UpdateRecentButton(Button button, MediaKind kind, ref LibraryContext state)

@@ -62,11 +62,11 @@ public partial class MainWindow : Window
     private readonly XtreamCatalog _catalogApi;
     private readonly PublicMetadata PublicMetadataClient;
     private readonly OfflineLibrary _offline;
-    private readonly DispatcherTimer SectionRefreshTimer;
+    private readonly DispatcherTimer SearchDebounceTimer;
     private readonly Dictionary<string, TitleDetails> _knownDetails = [];
     private CancellationTokenSource? SectionCancel;
     private CancellationTokenSource? DetailsCancel;
-    private CancellationTokenSource? SearchCancel;
+    private CancellationTokenSource? SportsCancel;
     private CancellationTokenSource? _catalogRequest;
     private readonly Dictionary<MediaKind, CatalogLoad> _catalogStates = [];
     private readonly HashSet<MediaKind> LoadingKinds = [];
@@ -83,20 +83,20 @@ public partial class MainWindow : Window
     private CatalogItem? SelectedItem;
     private TitleDetails? SelectedDetails;
     private MediaKind CurrentKind;
-    private string? PendingQuery;
-    private string? CurrentStreamUrl;
-    private bool IsNavigating;
-    private bool IsSearchOpen;
-    private CaptionSession? CaptionState;
+    private string? CurrentView;
+    private string? ActiveBrand;
+    private bool IsSettingSelection;
+    private bool AcceptsUserChanges;
+    private CaptionSession? CaptionQuery;
 
     // --- legendas ---
     private const string CaptionHintText = "Para gerar legendas pelo áudio, aumente o volume do IXRONIX. As legendas prontas funcionam no mudo.";
     private CancellationTokenSource? _speechCts;
     private Window? _captionDialog;
-    private int SpeechRetries;
-    private long LastSpeechTicks, SpeechStartedTicks;
+    private int SpeechGeneration;
+    private long SpeechCaptionHideAt, LastSpeechPlayerTime;
     private string? _speechInfo;
-    private readonly List<string> SearchHistory = [];
+    private readonly List<string> AttachedSubtitleFiles = [];
 
     private readonly Dictionary<MediaKind, Task> _sectionTasks = [];
     private readonly Dictionary<MediaKind, DateTimeOffset> _catalogUpdatedAt = [];
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly Dictionary<Control, (CatalogCard[] Cards, CancellationTokenSource Cts)> CardLoadRequests = [];
     private readonly DispatcherTimer _resizeTimer;
-    private int ResizeGeneration = 1;
+    private int ColumnCount = 1;
     private Window? _chromecastGuide;
     private readonly ConnectionTest _connectionTest;
     private CancellationTokenSource? ConnectionCancel;
@@ -114,112 +114,112 @@ public partial class MainWindow : Window
     private (Button Button, CatalogCard Card)? FocusedCard;
     private readonly List<DownloadJob> Downloads = [];
     private readonly DispatcherTimer _storageTimer;
-    private Task? StorageRefreshTask;
+    private Task? DownloadCleanupTask;
     private bool _readingStorage;
-    private ArtistState? LoadedStorage;
+    private ArtistState? CurrentFilmography;
     private readonly DispatcherTimer _fullscreenIdle;
-    private bool IsCursorHidden;
+    private bool IsPointerDown;
     private Point? LastPointerPosition;
     /// <summary>
     /// A cursor of type None shows no pointer. It is created once with the window.
     /// </summary>
     private readonly Cursor HiddenCursor = new(StandardCursorType.None);
     private CatalogCard[] FeaturedCards = [];
-    private readonly DispatcherTimer ProgressSaveTimer;
+    private readonly DispatcherTimer HomeRenderTimer;
     private readonly Dictionary<string, ProgressPoint> SavedProgress = [];
     private LibraryFilter ActiveLibraryFilter;
-    private bool IsFilterChanging;
-    private bool? ConfirmResult;
-    private bool IsPlayerOpen;
+    private bool IsSettingSeason;
+    private bool? IsCompactLayout;
+    private bool IsVideoAlignmentQueued;
     private bool IsLinuxFullscreen;
     private WindowPlacement? _linuxFullscreenPlacement;
     private WindowPlacement? _linuxNormalPlacementRestore;
-    private int ScrollRestoreIndex;
-    private int ScrollOffsetSaved;
-    private bool IsScrolling;
-    private bool IsRefreshingGuide;
+    private int PlacementRestoreGeneration;
+    private int PlacementRestoreAttempts;
+    private bool IsPlacementRestoreQueued;
+    private bool IsFullscreenRestoreArmed;
 
     // --- guia de programação e canais ao vivo ---
     private readonly Dictionary<string, (DateTimeOffset FetchedAt, IReadOnlyList<Programme> Programmes)> EpgCache = [];
     private readonly DispatcherTimer EpgRefreshTimer;
-    private CatalogItem? NowPlayingItem;
+    private CatalogItem? LiveChannel;
     private bool _livePlaying;
-    private string? LiveChannelId;
+    private string? LiveVideoSize;
     private CancellationTokenSource? EpgCancel;
     private MenuFlyout? _tracksMenu;
     private MatchReminder? PendingReminder;
-    private string? CurrentChannelName;
-    private Panel? ChannelListPanel;
+    private string? PendingReminderListKey;
+    private Panel? ReminderPanelHome;
     private readonly Dictionary<MediaKind, BrowseState> SectionViews = [];
     private BrowseState? CurrentSectionView;
-    private bool IsSectionLoading;
+    private bool IsRestoringSection;
     private string? _renderedQuery;
-    private readonly DispatcherTimer SearchDebounceTimer;
-    private SourceSession? PlaybackSession;
-    private CatalogItem? PlayingItem;
+    private readonly DispatcherTimer NextEpisodeCountdownTimer;
+    private SourceSession? NextEpisodeSession;
+    private CatalogItem? NextEpisodeSeries;
     private Episode[]? SeriesEpisodes;
     private long? _nextEpisodeCountdownAt;
-    private bool IsCountdownActive;
+    private bool IsStartingNextEpisode;
 
     // --- pareamento de listas com outros aparelhos ---
     private readonly DispatcherTimer _pairingTimer;
     private DeviceIdentity? _device;
     private DeviceContactCache? ContactCache;
     private PairedPlaylist[]? PairedPlaylists;
-    private string? PairingCode;
-    private Guid? PairedDeviceId;
+    private string? PlaylistName;
+    private Guid? OpenPlaylistId;
     private bool _refreshingLists;
     private bool _signingIn;
-    private CancellationTokenSource? SignInCancel;
+    private CancellationTokenSource? PlaylistOpenCancel;
 
     // --- posição da janela e reprodução ---
     private WindowPlacement? _floatingPlacement;
     private WindowPlacement? NormalPlacement;
     private PixelPoint _normalPosition;
     private Size _normalSize;
-    private bool IsUpdatingLayout;
-    private bool IsVlcReady;
-    private bool IsPlayerInitialized;
+    private bool IsShuttingDown;
+    private bool IsShutdownComplete;
+    private bool IsLivePlayback;
     private LibVLC? LibVlc;
     private (TextScale Scale, bool Enabled) TextScaleSetting;
     private MediaPlayer? _player;
-    private HttpMediaInput? ActiveEngine;
-    private string? CurrentMediaPath;
+    private HttpMediaInput? ActiveMediaInput;
+    private string? CurrentProgressKey;
     private PlaybackBookmark? _playbackBookmark;
     private bool IsResumePending;
     private VideoResolution CurrentResolution;
     private long _pendingSeek;
-    private long LastPositionTicks;
-    private long MediaDurationTicks;
+    private long LastPositionMs;
+    private long MediaDurationMs;
     private bool IsSeeking;
     private bool IsBuffering;
-    private PlaybackQuality SelectedQuality;
+    private PlaybackQuality PlaybackTelemetry;
     private DateTimeOffset LastProgressSaveAt;
     private WindowState _beforeFullscreen;
-    private readonly DispatcherTimer ControlsHideTimer;
+    private readonly DispatcherTimer PlaybackTickTimer;
     private CancellationTokenSource? PlaybackCancel;
-    private Func<Task>? PlaybackStopHandler;
-    private long? _fileStartingAt;
-    private Func<Task>? NextStepHandler;
+    private Func<Task>? OverlayRestartHandler;
+    private long? _startWatchdogSince;
+    private Func<Task>? StartWatchdogHandler;
     private Task? _playerStop;
-    private long PlayerStartTicks;
+    private long PlayerGeneration;
     private PlaylistPickerWindow? PlaylistPicker;
-    private bool IsPickerOpen;
+    private bool IsOpeningPlaylist;
     private Func<(HttpClient Http, X3Portal Portal)>? PortalFactory;
 
     // --- início com o sistema, downloads e atualizações ---
     private const string RunKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
     private const string StartupValueName = "LorneLinDesktop";
-    private CancellationTokenSource? UpdateCancel;
+    private CancellationTokenSource? SmartDownloadCancel;
     private bool IsUpdateDownloading;
     private DownloadedTitle? CurrentDownload;
     /// <summary>
     /// Readonly fixes only the array reference, and its elements can still be replaced. Having no
     /// initializer, it must be assigned in the constructor.
     /// </summary>
-    private readonly CancellationTokenSource[] TitleCancels;
-    private readonly CatalogCard[][] CardRows;
-    private readonly List<(Catalog Catalog, string Category, string Query, CatalogItem[] Items)> CatalogSnapshots;
+    private readonly CancellationTokenSource[] SuggestionCancels;
+    private readonly CatalogCard[][] SuggestionCards;
+    private readonly List<(Catalog Catalog, string Category, string Query, CatalogItem[] Items)> SuggestionCache;
     private readonly DispatcherTimer _updateTimer;
     private Version? LatestVersion;
     private bool _checkingUpdate;

@@ -15,7 +15,7 @@ using LorneLin.Core;
 namespace LorneLin.Desktop;
     public partial class MainWindow : Window
     {
-        void InitializeBindings2()
+        void InitializePlayerInput()
         {
             SubscribeLinuxPlacementEvents();
             SubscribeLinuxWindowEvents();
@@ -35,7 +35,7 @@ namespace LorneLin.Desktop;
             AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
             PlayerGrid.AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
             PlayerGrid.PointerMoved += OnPointerMoved;
-            PlayerGrid.AddHandler(PointerPressedEvent, OnPointerPressed2, RoutingStrategies.Tunnel);
+            PlayerGrid.AddHandler(PointerPressedEvent, OnPlayerPointerPressed, RoutingStrategies.Tunnel);
             // handledEventsToo makes sure the release still arrives when a child control has
             // already marked it handled, so a press started on PlayerGrid is always paired with a
             // release.
@@ -117,7 +117,7 @@ namespace LorneLin.Desktop;
                 // Saved so ExitVideoFullscreen can return to the previous state.
                 _beforeFullscreen = WindowState;
                 WindowState = WindowState.FullScreen;
-                UpdateLayout();
+                UpdateWindowLayout();
                 // Posted so that focus is applied after the new fullscreen layout has been
                 // processed.
                 Dispatcher.UIThread.Post(FocusVideoIfFullscreen);
@@ -146,10 +146,10 @@ namespace LorneLin.Desktop;
                 _normalSize = restored.Size;
                 _normalPosition = restored.Position;
             }
-            UpdateLayout();
+            UpdateWindowLayout();
         }
 
-        new void UpdateLayout()
+        new void UpdateWindowLayout()
         {
             var fullscreen = IsVideoFullscreen;
             var pictureInPicture = IsPictureInPicture;
@@ -164,11 +164,11 @@ namespace LorneLin.Desktop;
             Grid.SetColumn(PlayerAreaGrid, splitVideo ? 1 : 0);
             Grid.SetColumnSpan(PlayerAreaGrid, splitVideo ? 1 : 2);
             PlayerAreaGrid.IsVisible = playbackActive || splitVideo;
-            // PairingScroller and ViewAreaGrid are keyed on the same PendingQuery comparison, so
+            // PairingScroller and ViewAreaGrid are keyed on the same CurrentView comparison, so
             // at most one of them is shown.
-            PairingScroller.IsVisible = PendingQuery == StringTable.GetString105() && !playbackActive;
-            ViewAreaGrid.IsVisible = !pictureInPicture && PendingQuery != StringTable.GetString105() && (splitVideo || !playbackActive);
-            UpdateNavigationFocus();
+            PairingScroller.IsVisible = CurrentView == StringTable.GetString105() && !playbackActive;
+            ViewAreaGrid.IsVisible = !pictureInPicture && CurrentView != StringTable.GetString105() && (splitVideo || !playbackActive);
+            UpdateDetailOverlay();
             TitleBarBorder.IsVisible = StatusLineBorder.IsVisible = !fullscreen && !pictureInPicture;
             PlayerHeaderGrid.IsVisible = !fullscreen && !pictureInPicture;
             TransportGrid.IsVisible = !fullscreen && !pictureInPicture && playbackActive;
@@ -177,11 +177,11 @@ namespace LorneLin.Desktop;
             ChromecastButton.IsVisible = TracksButton.IsVisible = playbackActive;
             ChannelInfoText.IsVisible = !splitVideo;
             SplitPlaceholderPanel.IsVisible = splitVideo && !playbackActive;
-            LiveControlsBorder.IsVisible = splitVideo && NowPlayingItem is not null;
+            LiveControlsBorder.IsVisible = splitVideo && LiveChannel is not null;
 
             if (splitVideo && !playbackActive)
                 PlayerTitleText.Text = StringTable.GetString151();
-            IsCursorHidden = false;
+            IsPointerDown = false;
             if (fullscreen)
                 RevealFullscreenControls();
             else
@@ -207,20 +207,20 @@ namespace LorneLin.Desktop;
             PlayerGrid.Cursor = IsVideoFullscreen ? HiddenCursor : Cursor.Default;
         }
 
-        void StartRefreshTimer() => ProgressSaveTimer.Tick += OnHomeTimerTick;
+        void HookHomeRenderTimer() => HomeRenderTimer.Tick += OnHomeTimerTick;
 
-        void ResetRefreshTimer()
+        void RestartHomeRenderTimer()
         {
-            if (PendingQuery != StringTable.GetString109())
+            if (CurrentView != StringTable.GetString109())
                 return;
-            // Restarts the timer, but only while PendingQuery matches the view RenderHome serves.
-            ProgressSaveTimer.Stop();
-            ProgressSaveTimer.Start();
+            // Restarts the timer, but only while CurrentView matches the view RenderHome serves.
+            HomeRenderTimer.Stop();
+            HomeRenderTimer.Start();
         }
 
         void RenderHome()
         {
-            if (PendingQuery != StringTable.GetString109() || _session is not { } session) return;
+            if (CurrentView != StringTable.GetString109() || _session is not { } session) return;
             var items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
             // Cleared before marking resume points so progress from a previous profile or render
             // does not linger.
@@ -264,8 +264,8 @@ namespace LorneLin.Desktop;
                 !ItemsMatchCards(FavoritesList, favoriteCards) ||
                 !ItemsMatchCards(RecentList, recentCards))
             {
-                // Details are not reset here because ShowDetails runs just below.
-                ClearCatalogView(false);
+                // Details are not reset here because ShowHomeHighlight runs just below.
+                ClearHomeRows(false);
                 FeaturedCards = [.. continueCards, .. favoriteCards, .. recentCards];
                 ContinueList.ItemsSource = continueCards;
                 FavoritesList.ItemsSource = favoriteCards;
@@ -274,20 +274,20 @@ namespace LorneLin.Desktop;
             // Selects the first continue-watching card, otherwise the first recent card.
             // Favourites are never chosen here.
             var selected = ContinueList.Items.OfType<CatalogCard>().FirstOrDefault() ?? RecentList.Items.OfType<CatalogCard>().FirstOrDefault();
-            ShowDetails(selected);
+            ShowHomeHighlight(selected);
             RenderSuggestionsAsync(false);
 
             ContinuePanel.IsVisible = continueCards.Length != 0;
             FavoritesPanel.IsVisible = favoriteCards.Length != 0;
             RecentEmptyText.IsVisible = recentCards.Length == 0;
             HomeLoadingBar.IsVisible = LoadingKinds.Count > 0;
-            // Shown only when nothing is in LoadingKinds but IsCatalogLoading holds for some kind.
-            LoadMissingButton.IsVisible = LoadingKinds.Count == 0 && Enum.GetValues<MediaKind>().Any(IsCatalogLoading);
+            // Shown only when nothing is in LoadingKinds but IsCatalogIncomplete holds for some kind.
+            LoadMissingButton.IsVisible = LoadingKinds.Count == 0 && Enum.GetValues<MediaKind>().Any(IsCatalogIncomplete);
             HomeLoadingText.IsVisible = HomeLoadingBar.IsVisible || LoadMissingButton.IsVisible;
             HomeLoadingText.Text = HomeLoadingBar.IsVisible ? StringTable.GetString230() : StringTable.GetString229();
         }
 
-        void ShowDetails(CatalogCard? card)
+        void ShowHomeHighlight(CatalogCard? card)
         {
             HomeOpenButton.DataContext = card;
             HomePosterImage.DataContext = card;
@@ -314,17 +314,17 @@ namespace LorneLin.Desktop;
             HomeProgressBar.IsVisible = card?.HasDuration ?? false;
         }
 
-        void ClearCatalogView(bool resetDetails = true)
+        void ClearHomeRows(bool resetDetails = true)
         {
             if (resetDetails)
-                ShowDetails(null);
-            ClearCatalogRows(false);
-            ProgressSaveTimer.Stop();
+                ShowHomeHighlight(null);
+            ClearSuggestionRow(false);
+            HomeRenderTimer.Stop();
             var cards = FeaturedCards.ToHashSet();
             // Load requests that reference any featured card are released before those cards are
             // disposed.
             foreach (var entry in CardLoadRequests.Where(entry => entry.Value.Item1.Any(cards.Contains)).ToArray())
-                ReleaseContainer2(entry.Key);
+                ReleaseCardLoadRequest(entry.Key);
             // Lists are detached first so they stop showing cards that are about to be disposed.
             ContinueList.ItemsSource = FavoritesList.ItemsSource = RecentList.ItemsSource = null;
             foreach (var card in FeaturedCards)
@@ -332,7 +332,7 @@ namespace LorneLin.Desktop;
             FeaturedCards = [];
         }
 
-        void OnDetailsClick(object? sender, RoutedEventArgs args)
+        void OnHomeHighlightClick(object? sender, RoutedEventArgs args)
         {
             if (sender is not Button { DataContext: CatalogCard card } || _session is null)
                 return;
@@ -355,7 +355,7 @@ namespace LorneLin.Desktop;
 
         LocalLibraryProfile? CurrentLibrary => _session is { } session ? _local.Library(session.ProfileId) : null;
 
-        void SubscribeSizeChanged() => CatalogGrid.SizeChanged += OnSizeChangedRefresh;
+        void SubscribeSizeChanged() => CatalogGrid.SizeChanged += OnCatalogGridSizeChanged;
 
         void ResetLibraryView()
         {
@@ -366,12 +366,12 @@ namespace LorneLin.Desktop;
             LiveChannelList.IsVisible = live;
             RecentFilterButton.IsVisible = !live;
             SearchBox.Watermark = StringTable.GetString238();
-            RefreshFilterItems(true);
+            RefreshSortOptions(true);
             UpdateFilterButtons();
             UpdateResponsiveLayout();
         }
 
-        void RefreshFilterItems(bool reset = false)
+        void RefreshSortOptions(bool reset = false)
         {
             var hasRecent = CurrentKind != MediaKind.Live && _catalog.In(CurrentKind).Any(item => item.AddedAt is not null);
             // The combo holds three entries when the kind has dated items and two otherwise. It is
@@ -379,16 +379,16 @@ namespace LorneLin.Desktop;
             if (!reset && SortOrderCombo.Items.Count == (hasRecent ? 3 : 2))
                 return;
             var selectedIndex = reset ? 0 : SortOrderCombo.SelectedIndex;
-            // While IsNavigating is set, handlers such as OnFilterSelectionChanged ignore the
+            // While IsSettingSelection is set, handlers such as OnSortSelectionChanged ignore the
             // programmatic selection change.
-            IsNavigating = true;
+            IsSettingSelection = true;
             SortOrderCombo.ItemsSource = hasRecent
                 ? new[] { StringTable.GetString239(), StringTable.GetString240(), StringTable.GetString228() }
                 : new[] { StringTable.GetString239(), StringTable.GetString240() };
             // The index is clamped to the new list. For example, index 2 with only two entries
             // becomes 0, and -1 also becomes 0.
             SortOrderCombo.SelectedIndex = selectedIndex >= SortOrderCombo.Items.Count ? 0 : Math.Max(0, selectedIndex);
-            IsNavigating = false;
+            IsSettingSelection = false;
         }
 
         void UpdateResponsiveLayout()
@@ -404,9 +404,9 @@ namespace LorneLin.Desktop;
             GuideText.IsVisible = width >= 1000;
             var compact = width < 640;
             // The grid is only rearranged when the compact state flips at the 640 px boundary.
-            if (ConfirmResult != compact)
+            if (IsCompactLayout != compact)
             {
-                ConfirmResult = compact;
+                IsCompactLayout = compact;
                 SearchRowGrid.ColumnDefinitions = new ColumnDefinitions(compact ? StringTable.GetString242() : StringTable.GetString241());
                 Grid.SetColumnSpan(SearchBox, compact ? 2 : 1);
                 Grid.SetColumn(GroupCombo, compact ? 2 : 1);
@@ -420,11 +420,11 @@ namespace LorneLin.Desktop;
             }
         }
 
-        void OnSecondaryListSelectionChanged(object? sender, SelectionChangedEventArgs args)
+        void OnCategoryListSelectionChanged(object? sender, SelectionChangedEventArgs args)
         {
             // GroupListBox (wide) and GroupCombo (narrow) hold the same choice, so the selection
             // is copied across.
-            if (IsSearchOpen && !IsNavigating && GroupListBox.SelectedIndex >= 0)
+            if (AcceptsUserChanges && !IsSettingSelection && GroupListBox.SelectedIndex >= 0)
                 GroupCombo.SelectedIndex = GroupListBox.SelectedIndex;
         }
 
@@ -433,13 +433,13 @@ namespace LorneLin.Desktop;
             if (sender is not Button { Tag: string tag } || !Enum.TryParse<LibraryFilter>(tag, out var filter))
                 return;
             ActiveLibraryFilter = filter;
-            SetActiveCategory(null);
+            SetActiveBrand(null);
             ViewSubtitleText.Text = GetMediaKindDescription(CurrentKind);
             // Both selectors are reset without firing their selection handlers. The catalog is
             // rendered once, below.
-            IsNavigating = true;
+            IsSettingSelection = true;
             GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = 0;
-            IsNavigating = false;
+            IsSettingSelection = false;
             UpdateFilterButtons();
             RenderCatalog(true);
         }
@@ -452,9 +452,9 @@ namespace LorneLin.Desktop;
             SortOrderCombo.IsEnabled = ActiveLibraryFilter is LibraryFilter.All or LibraryFilter.Favorites;
         }
 
-        void OnFilterSelectionChanged(object? sender, SelectionChangedEventArgs args)
+        void OnSortSelectionChanged(object? sender, SelectionChangedEventArgs args)
         {
-            if (!IsSearchOpen || IsNavigating || IsSectionLoading || !CatalogGrid.IsVisible)
+            if (!AcceptsUserChanges || IsSettingSelection || IsRestoringSection || !CatalogGrid.IsVisible)
                 return;
             RenderCatalog(true);
         }

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         UpdateFavoriteButton(button, item);
         // Every card with the same key is updated, not only the clicked one.
         foreach (var card in CatalogCards.Where(c => c.Item.Key == item.Key)) card.IsFavorite = added;
-        ResetRefreshTimer();
+        RestartHomeRenderTimer();
         // Only the Favorites view needs a full render, so a removed title leaves the grid.
         if (!IsFilmography && ActiveLibraryFilter == LibraryFilter.Favorites) RenderCatalog(resetScroll: false);
         Status(added ? StringTable.GetString248() : StringTable.GetString247());
@@ -133,12 +133,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// The key of a category of one kind in the profile's hidden categories.
     /// </summary>
-    private static string BuildRecentKey(MediaKind kind, string targetKey) => $"{kind}{StringTable.GetString43()}{targetKey}";
+    private static string HiddenCategoryKey(MediaKind kind, string targetKey) => $"{kind}{StringTable.GetString43()}{targetKey}";
 
     private void ShowEpisodes(Episode[] episodes, long? retune)
     {
         EpisodesPanel.IsVisible = episodes.Length > 0;
-        SwitchPanelView(EpisodesPanel.IsVisible);
+        MovePlotPanel(EpisodesPanel.IsVisible);
         if (episodes.Length == 0) { UpdateEpisodeDetails(); return; }
         var seasons = episodes.GroupBy(e => e.Season)
             .Select(g => new SeasonGroup(g.Key, g.ToArray()))
@@ -148,22 +148,22 @@ public partial class MainWindow : Window
         var selected = seasons.FirstOrDefault(v => v.Episodes.Any(e => e.Id == retune))
             ?? seasons[0];
         if (retune is not null && episodes.All(e => e.Id != retune)) Status(StringTable.GetString250());
-        // IsFilterChanging keeps OnSeasonSelectionChanged from running ShowSeason a second time
+        // IsSettingSeason keeps OnSeasonSelectionChanged from running ShowSeason a second time
         // for this change.
-        IsFilterChanging = true;
+        IsSettingSeason = true;
         SeasonCombo.ItemsSource = seasons; SeasonCombo.SelectedItem = selected;
-        IsFilterChanging = false;
+        IsSettingSeason = false;
         ShowSeason(selected, retune);
     }
     private void OnSeasonSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (IsFilterChanging) return;
+        if (IsSettingSeason) return;
         if (SeasonCombo.SelectedItem is SeasonGroup season) ShowSeason(season);
     }
 
     private void ShowSeason(SeasonGroup season, long? select = null)
     {
-        IsFilterChanging = true;
+        IsSettingSeason = true;
         ClearEpisodeCards();
         EpisodeCards = [.. season.Episodes.Select(e => new EpisodeCard(e))];
         var session = _session;
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         var first = EpisodeCards.FirstOrDefault(v => v.Episode.Id == select) ?? EpisodeCards[0];
         EpisodeListBox.SelectedItem = first;
         EpisodeListBox.ScrollIntoView(first);
-        IsFilterChanging = false;
+        IsSettingSeason = false;
         UpdateEpisodeDetails();
     }
 
@@ -215,9 +215,9 @@ public partial class MainWindow : Window
         var season = seasons.First(s => s.Number == next.Season);
         // Suppresses the selection handler so ShowSeason runs once, with the next episode
         // selected.
-        IsFilterChanging = true;
+        IsSettingSeason = true;
         SeasonCombo.SelectedItem = season;
-        IsFilterChanging = false;
+        IsSettingSeason = false;
         ShowSeason(season, next.Id);
     }
 
@@ -235,10 +235,10 @@ public partial class MainWindow : Window
 
     private void ScheduleVideoAlignment(object? sender, EventArgs? e)
     {
-        if (IsLinuxFullscreen || IsPlayerOpen || ShutdownCancel.IsCancellationRequested) return;
-        // IsPlayerOpen marks a pass as already queued, so a burst of layout and move events posts
+        if (IsLinuxFullscreen || IsVideoAlignmentQueued || ShutdownCancel.IsCancellationRequested) return;
+        // IsVideoAlignmentQueued marks a pass as already queued, so a burst of layout and move events posts
         // only one alignment, run at Loaded priority after layout has settled.
-        IsPlayerOpen = true;
+        IsVideoAlignmentQueued = true;
         Dispatcher.UIThread.Post(AlignVideoView, DispatcherPriority.Loaded);
     }
 
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
     {
         // The flag is cleared before any work, so size or position changes made by this pass can
         // queue one more pass.
-        IsPlayerOpen = false;
+        IsVideoAlignmentQueued = false;
         if (IsLinuxFullscreen || ShutdownCancel.IsCancellationRequested || !VideoView.IsEffectivelyVisible) return;
         // Alignment applies only when PlayerGrid sits in a separate, visible window, not in this
         // one.
@@ -310,16 +310,16 @@ public partial class MainWindow : Window
             window.BeforeFullscreen is not (WindowState.Normal or WindowState.Maximized)) return;
         if (window.Size.Width <= 0 || window.Size.Height <= 0) return;
         _linuxFullscreenPlacement = window;
-        // RestoreNormalPlacement acts only while IsRefreshingGuide is true, so a placement
+        // RestoreNormalPlacement acts only while IsFullscreenRestoreArmed is true, so a placement
         // captured from a maximized window is armed at once; otherwise
         // MarkFullscreenRestorePending arms it.
-        IsRefreshingGuide = wasMaximized;
+        IsFullscreenRestoreArmed = wasMaximized;
     }
 
     private void MarkFullscreenRestorePending()
     {
         if (_linuxFullscreenPlacement is null) return;
-        IsRefreshingGuide = true;
+        IsFullscreenRestoreArmed = true;
     }
 
     private void OnWindowStatePropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
@@ -329,15 +329,15 @@ public partial class MainWindow : Window
 
     private void RestoreNormalPlacement()
     {
-        if (!IsRefreshingGuide || WindowState != WindowState.Normal || IsPictureInPicture ||
+        if (!IsFullscreenRestoreArmed || WindowState != WindowState.Normal || IsPictureInPicture ||
             _linuxFullscreenPlacement is not { } placement) return;
 
         // The placement moves from the fullscreen slot to the restore slot, so it is used once per
         // fullscreen exit.
         _linuxFullscreenPlacement = null;
         _linuxNormalPlacementRestore = placement;
-        ScrollRestoreIndex++;
-        ScrollOffsetSaved = 0;
+        PlacementRestoreGeneration++;
+        PlacementRestoreAttempts = 0;
         SchedulePlacementRestore();
     }
 
@@ -353,22 +353,22 @@ public partial class MainWindow : Window
 
     private void SchedulePlacementRestore()
     {
-        if (_linuxNormalPlacementRestore is null || IsScrolling || ShutdownCancel.IsCancellationRequested) return;
+        if (_linuxNormalPlacementRestore is null || IsPlacementRestoreQueued || ShutdownCancel.IsCancellationRequested) return;
 
-        // IsScrolling lets many resize and move events queue only one restore pass;
+        // IsPlacementRestoreQueued lets many resize and move events queue only one restore pass;
         // ResetLinuxPlacementState clears it.
-        IsScrolling = true;
-        // ScrollRestoreIndex is read when the pass is posted; RestoreNormalPlacement and
+        IsPlacementRestoreQueued = true;
+        // PlacementRestoreGeneration is read when the pass is posted; RestoreNormalPlacement and
         // ResetLinuxPlacementState raise it afterwards.
-        var version = ScrollRestoreIndex;
+        var version = PlacementRestoreGeneration;
         Dispatcher.UIThread.Post(() => ApplyLinuxNormalPlacement(version), DispatcherPriority.Loaded);
     }
 
     private void ResetLinuxPlacementState()
     {
-        ScrollRestoreIndex++;
-        IsScrolling = false;
-        IsRefreshingGuide = false;
+        PlacementRestoreGeneration++;
+        IsPlacementRestoreQueued = false;
+        IsFullscreenRestoreArmed = false;
         _linuxFullscreenPlacement = null;
         _linuxNormalPlacementRestore = null;
     }
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
 
     private TimeSpan GuideCacheLifetime => TimeSpan.FromMinutes(_local.Budget.GuideLifetimeMinutes);
 
-    private bool IsLiveWorkspace => PendingQuery == StringTable.GetString252() && _session is not null;
+    private bool IsLiveWorkspace => CurrentView == StringTable.GetString252() && _session is not null;
 
     private void SubscribeGuideTimer()
     {
@@ -397,34 +397,34 @@ public partial class MainWindow : Window
         if (CurrentLibrary is not { } library) return null;
         var channels = GetCatalogItems(MediaKind.Live);
         foreach (var key in library.RecentChannels)
-            if (key != NowPlayingItem?.Key && channels.FirstOrDefault(item => item.Key == key) is { } recent) return recent;
+            if (key != LiveChannel?.Key && channels.FirstOrDefault(item => item.Key == key) is { } recent) return recent;
         return null;
     }
 
     private void OnLiveChannelClick(object? sender, RoutedEventArgs e)
     {
-        if (NowPlayingItem is { } item) ToggleFavorite(item, LiveFavoriteButton);
+        if (LiveChannel is { } item) ToggleFavorite(item, LiveFavoriteButton);
     }
 
     private void RefreshLiveControls()
     {
         if (!IsLiveWorkspace) return;
-        LiveFavoriteButton.IsEnabled = NowPlayingItem is not null;
-        if (NowPlayingItem is { } channel) UpdateFavoriteButton(LiveFavoriteButton, channel);
+        LiveFavoriteButton.IsEnabled = LiveChannel is not null;
+        if (LiveChannel is { } channel) UpdateFavoriteButton(LiveFavoriteButton, channel);
         NextRecentChannelButton.IsEnabled = FindNextRecentChannel() is not null;
         LiveStopButton.IsEnabled = _player is not null;
     }
 
     private void SetLiveChannel(CatalogItem? item)
     {
-        NowPlayingItem = item;
+        LiveChannel = item;
         RefreshLiveControls();
         UpdateProgrammeGuide();
     }
 
     private void OnLivePlaybackStarted(MediaPlayer player)
     {
-        if (NowPlayingItem is not { } channel) return;
+        if (LiveChannel is not { } channel) return;
         _livePlaying = true;
         RememberRecentPlay(MediaKind.Live, channel.Key);
         UpdateSelectedCard();
@@ -435,15 +435,15 @@ public partial class MainWindow : Window
 
     private void UpdateVideoSize(MediaPlayer player)
     {
-        // The size is read once per channel; StopLivePlayback resets LiveChannelId so the next
+        // The size is read once per channel; StopLivePlayback resets LiveVideoSize so the next
         // channel is measured again.
-        if (NowPlayingItem is null || LiveChannelId.Length > 0) return;
+        if (LiveChannel is null || LiveVideoSize.Length > 0) return;
         uint width = 0, height = 0;
         // Asks for the size of video track 0; a zero width or height means no frame size is known
         // yet.
         if (player.Size(0, ref width, ref height) && width > 0 && height > 0)
         {
-            LiveChannelId = $"{width}{StringTable.GetString253()}{height}";
+            LiveVideoSize = $"{width}{StringTable.GetString253()}{height}";
             UpdateProgrammeGuide();
         }
     }
@@ -477,9 +477,9 @@ public partial class MainWindow : Window
     private void StopLivePlayback()
     {
         StopGuideRefresh();
-        NowPlayingItem = null;
+        LiveChannel = null;
         _livePlaying = false;
-        LiveChannelId = StringTable.GetString17();
+        LiveVideoSize = StringTable.GetString17();
         ReplayChannelButton.IsVisible = false;
         VideoInfoText.IsVisible = false;
         UpdateSelectedCard();
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
 
     private void RefreshLiveGuide()
     {
-        if (!_local.Preferences.TvGuideEnabled || !_livePlaying || NowPlayingItem is not { } channel) return;
+        if (!_local.Preferences.TvGuideEnabled || !_livePlaying || LiveChannel is not { } channel) return;
         if (EpgCancel is null)
         {
             // No new load while one is running. Otherwise a load starts when the channel has no

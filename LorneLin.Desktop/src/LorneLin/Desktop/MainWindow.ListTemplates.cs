@@ -17,7 +17,7 @@ namespace LorneLin.Desktop
     {
         private partial class ViewBuilder
         {
-            public static object BuildCompiledTextBlock(IServiceProvider serviceProvider)
+            public static object BuildPlaylistNameText(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 // The INPC accessor refreshes the text whenever the source raises PropertyChanged
@@ -27,7 +27,7 @@ namespace LorneLin.Desktop
                 return textBlock;
             }
 
-            public static object BuildOrientedPanel(IServiceProvider serviceProvider)
+            public static object BuildContinuePanel(IServiceProvider serviceProvider)
             {
                 var panel = new VirtualizingStackPanel();
                 // Template priority lets a style or local value on this panel override the
@@ -36,28 +36,28 @@ namespace LorneLin.Desktop
                 return panel;
             }
 
-            public static object BuildOrientedPanelSecond(IServiceProvider serviceProvider)
+            public static object BuildFavoritesPanel(IServiceProvider serviceProvider)
             {
                 var panel = new VirtualizingStackPanel();
                 panel.SetValue(VirtualizingStackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object BuildOrientedPanelThird(IServiceProvider serviceProvider)
+            public static object BuildRecentPanel(IServiceProvider serviceProvider)
             {
                 var panel = new VirtualizingStackPanel();
                 panel.SetValue(VirtualizingStackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object BuildOrientedPanelFourth(IServiceProvider serviceProvider)
+            public static object BuildHomeSuggestionsPanel(IServiceProvider serviceProvider)
             {
                 var panel = new VirtualizingStackPanel();
                 panel.SetValue(VirtualizingStackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object BuildTextBlockWithTooltip(IServiceProvider serviceProvider)
+            public static object BuildCategoryOptionText(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 // When the bound value is null, the fallback string is shown instead of an empty
@@ -68,7 +68,7 @@ namespace LorneLin.Desktop
                 return textBlock;
             }
 
-            public static object BuildWrappedTextBlock(IServiceProvider serviceProvider)
+            public static object BuildCategoryListItem(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding(StringTable.CachedString1036()));
@@ -79,12 +79,12 @@ namespace LorneLin.Desktop
                 return textBlock;
             }
 
-            public static object BuildEmptyPanel(IServiceProvider serviceProvider)
+            public static object BuildCatalogRowsPanel(IServiceProvider serviceProvider)
             {
                 return new VirtualizingStackPanel();
             }
 
-            public static object BuildCatalogItemsControl(IServiceProvider serviceProvider)
+            public static object BuildCatalogRowView(IServiceProvider serviceProvider)
             {
                 var itemsControl = new ItemsControl();
                 itemsControl.Bind(ItemsControl.ItemsSourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.CatalogRowCardsInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
@@ -94,14 +94,14 @@ namespace LorneLin.Desktop
                 itemsControl.Margin = new Thickness(0d, 0d, 0d, 12d);
                 // The factory runs per items control, so each catalogue row gets its own grid
                 // instance.
-                itemsControl.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildUniformGrid(serviceProvider));
+                itemsControl.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildCatalogRowGrid(serviceProvider));
                 // The card argument is unused; each built card receives its item through its data
                 // context.
-                itemsControl.ItemTemplate = new FuncDataTemplate<CatalogCard>((card, nameScope) => (Control)BuildRoot(serviceProvider));
+                itemsControl.ItemTemplate = new FuncDataTemplate<CatalogCard>((card, nameScope) => (Control)BuildCatalogTile(serviceProvider));
                 return itemsControl;
             }
 
-            public static object BuildUniformGrid(IServiceProvider serviceProvider)
+            public static object BuildCatalogRowGrid(IServiceProvider serviceProvider)
             {
                 var grid = new UniformGrid();
                 // Column width is (available width − 12 × (Columns − 1)) / Columns, so 4 columns

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     void UpdateProgrammeGuide()
     {
         var guide = new GuideContext();
-        var selected = NowPlayingItem;
+        var selected = LiveChannel;
         // A channel missing from the cache yields a default entry, so programmes is null and every
         // list below is empty.
         var programmes = selected != null ? EpgCache.GetValueOrDefault(selected.Key).Item2 : null;
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         GuideLaterText.Text = lines.Count > 2 ? lines[2] : StringTable.GetString17();
         GuideNextText.IsVisible = lines.Count > 1; GuideLaterText.IsVisible = lines.Count > 2;
         // The channel id leads only when non-empty, followed by at most the first two guide lines.
-        VideoInfoText.Text = string.Join(StringTable.GetString260(), new[] { LiveChannelId }.Where(label => label?.Length > 0).Concat(lines.Take(2)));
+        VideoInfoText.Text = string.Join(StringTable.GetString260(), new[] { LiveVideoSize }.Where(label => label?.Length > 0).Concat(lines.Take(2)));
         VideoInfoText.IsVisible = VideoInfoText.Text.Length > 0;
     }
     static string FormatProgramme(Programme programme) => programme.Time.Length > 0 ? programme.Time + StringTable.GetString47() + programme.Title : programme.Title;
@@ -58,19 +58,19 @@ public partial class MainWindow : Window
         foreach (var track in player.SpuDescription.Where(track => track.Id >= 0)) builder.AddTrackMenuItem(captions, track.Id, track.Name, player.Spu, player.SetSpu);
         if (captions.Items.Count > 0) builder.AddTrackMenuItem(captions, -1, StringTable.GetString263(), player.Spu, player.SetSpu);
         builder.AddSubmenu(audio, StringTable.GetString264());
-        if (!IsPlayerInitialized && CaptionState != null) { var choose = new MenuItem { Header = StringTable.GetString265() }; choose.Click += OpenCaptions; captions.Items.Add(choose); }
+        if (!IsLivePlayback && CaptionQuery != null) { var choose = new MenuItem { Header = StringTable.GetString265() }; choose.Click += OpenCaptions; captions.Items.Add(choose); }
         builder.AddSubmenu(captions, StringTable.GetString266());
         _tracksMenu = builder.Flyout; builder.Flyout.Closed += builder.OnTracksMenuClosed; builder.Flyout.ShowAt(button);
     }
     /// <summary>
     /// Reminder lists are kept per profile and paired device, hashed into one key.
     /// </summary>
-    string MatchListKey(SourceSession source) => CatalogRules.KeyHash(source.ProfileId + StringTable.GetString267() + PairedDeviceId.ToString());
+    string MatchListKey(SourceSession source) => CatalogRules.KeyHash(source.ProfileId + StringTable.GetString267() + OpenPlaylistId.ToString());
     void InitializeOverlayPanel()
     {
         // Captures the reminder panel's initial parent before any move, so it can be returned
         // there when the video is hidden.
-        ChannelListPanel = ReminderBorder.Parent as Panel;
+        ReminderPanelHome = ReminderBorder.Parent as Panel;
         VideoView.PropertyChanged += (_, change) => { if (change.Property == Visual.IsVisibleProperty) MoveReminderPanel(); };
         // Reminders are rechecked every 10 seconds; the timer is stopped when the window closes.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         {
             // A pending reminder survives only while the active session yields the same list key
             // it was claimed from.
-            var current = reminders != null && CurrentChannelName == MatchListKey(source!) ? MatchReminder.Current(reminders, pending, now) : null;
+            var current = reminders != null && PendingReminderListKey == MatchListKey(source!) ? MatchReminder.Current(reminders, pending, now) : null;
             if (current == null)
                 HideMatchReminder(null, null);
             else
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             // and saved with it.
             PendingReminder = MatchReminder.Claim(reminders, now);
             if (PendingReminder == null) return;
-            CurrentChannelName = MatchListKey(source!);
+            PendingReminderListKey = MatchListKey(source!);
             SaveLocalState();
         }
         ReminderText.Text = PendingReminder.Game.Title + StringTable.GetString47() + PendingReminder.Game.Time;
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
     }
     void MoveReminderPanel()
     {
-        var host = VideoView.IsEffectivelyVisible ? PlayerGrid : ChannelListPanel;
+        var host = VideoView.IsEffectivelyVisible ? PlayerGrid : ReminderPanelHome;
         // Nothing to do when the host is missing or already holds the panel.
         if (host == null || ReminderBorder.Parent == host) return;
         (ReminderBorder.Parent as Panel)?.Children.Remove(ReminderBorder);
@@ -133,23 +133,23 @@ public partial class MainWindow : Window
     {
         ReminderBorder.IsVisible = false;
         PendingReminder = null;
-        CurrentChannelName = null;
+        PendingReminderListKey = null;
     }
     void SaveViewState()
     {
-        // Nothing is stored unless a session exists and PendingQuery parses as a MediaKind.
-        if (_session == null || !Enum.TryParse<MediaKind>(PendingQuery, out var kind)) return;
+        // Nothing is stored unless a session exists and CurrentView parses as a MediaKind.
+        if (_session == null || !Enum.TryParse<MediaKind>(CurrentView, out var kind)) return;
         // A search counts as pending while the refresh timer runs and the box text differs from
         // the rendered query; the list is about to change, so the saved offset is zero.
-        var searching = SectionRefreshTimer.IsEnabled && (SearchBox.Text ?? StringTable.GetString17()) != _renderedQuery;
+        var searching = SearchDebounceTimer.IsEnabled && (SearchBox.Text ?? StringTable.GetString17()) != _renderedQuery;
         var offset = searching ? 0d : CatalogScroller.Offset.Y;
         // Scroll position is split into a row index and the remainder inside that row, with 314 as
         // the row step; an offset of 700 gives row 2 and a RowOffset of 72.
         var row = (int)(offset / 314d);
-        // The first visible card index is the row times ResizeGeneration, so row 2 with a value of
+        // The first visible card index is the row times ColumnCount, so row 2 with a value of
         // 4 points at card 8; live views store no first item.
-        var firstItem = CurrentKind == MediaKind.Live ? null : CatalogCards.ElementAtOrDefault(row * ResizeGeneration)?.Item.Key;
-        var state = new BrowseState((GroupCombo.SelectedItem as CategoryItem)?.Name, SearchBox.Text ?? StringTable.GetString17(), ActiveLibraryFilter, SortOrderCombo.SelectedIndex, CurrentStreamUrl, offset, firstItem, offset % 314d);
+        var firstItem = CurrentKind == MediaKind.Live ? null : CatalogCards.ElementAtOrDefault(row * ColumnCount)?.Item.Key;
+        var state = new BrowseState((GroupCombo.SelectedItem as CategoryItem)?.Name, SearchBox.Text ?? StringTable.GetString17(), ActiveLibraryFilter, SortOrderCombo.SelectedIndex, ActiveBrand, offset, firstItem, offset % 314d);
         // Outside a pending search, an existing saved view keeps its scroll fields and only
         // filters, text and selection are refreshed.
         if (!searching && CurrentSectionView is { } previous)
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
     }
     void UpdateSearchBoxLabels()
     {
-        var storage = LoadedStorage;
+        var storage = CurrentFilmography;
         if (storage != null)
         {
             SearchBox.Watermark = StringTable.GetString268();
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         }
         var category = (GroupCombo.SelectedItem as CategoryItem)?.Name ?? StringTable.GetString271();
         var label = GetMediaKindTitle(CurrentKind) + StringTable.GetString47() + category;
-        if (CurrentStreamUrl != null)
+        if (ActiveBrand != null)
             label = label + StringTable.GetString47() + BrandPanel.Children.OfType<Button>().Where(IsTagMatchingSelection).Select(AutomationProperties.GetName).FirstOrDefault();
         label += ActiveLibraryFilter switch
         {
@@ -188,9 +188,9 @@ public partial class MainWindow : Window
         ToolTip.SetTip(SearchBox, label + StringTable.GetString275());
         AutomationProperties.SetName(SearchBox, StringTable.GetString276() + label);
     }
-    void ShowMediaKindStatus()
+    void ShowViewStatus()
     {
-        var status = PendingQuery switch
+        var status = CurrentView switch
         {
             var kind when kind == StringTable.GetString109() => StringTable.GetString279(),
             var kind when kind == StringTable.GetString252() => StringTable.GetString280(),
@@ -206,18 +206,18 @@ public partial class MainWindow : Window
     }
     void SubscribeCountdownTick()
     {
-        SearchDebounceTimer.Tick += OnNextEpisodeTick;
+        NextEpisodeCountdownTimer.Tick += OnNextEpisodeTick;
     }
-    void ResolveResumeEpisode(SourceSession? source, PlaybackBookmark? bookmark)
+    void PrepareNextEpisodes(SourceSession? source, PlaybackBookmark? bookmark)
     {
         // Cleared first so a failed check leaves no series state from earlier playback.
-        PlaybackSession = null;
-        PlayingItem = null;
+        NextEpisodeSession = null;
+        NextEpisodeSeries = null;
         SeriesEpisodes = [];
         if (source != null && bookmark != null && bookmark.EpisodeId.HasValue && bookmark.ProfileId == source.ProfileId && SelectedItem is { } item && item.Kind == MediaKind.Series && item.Key == bookmark.ItemKey && SelectedDetails is { } details && _local.Allows(item.Adult || details.Adult))
         {
-            PlaybackSession = source;
-            PlayingItem = item;
+            NextEpisodeSession = source;
+            NextEpisodeSeries = item;
             // Season, episode number and then id give a fixed order, so "next" stays stable even
             // when numbers repeat.
             SeriesEpisodes = details.Episodes.OrderBy(DelegateCache2.Instance.SeasonNumber).ThenBy(DelegateCache2.Instance.EpisodeNumber).ThenBy(DelegateCache2.Instance.EpisodeId).ToArray();
@@ -229,9 +229,9 @@ public partial class MainWindow : Window
         var matcher = new EpisodeIdMatcher();
         // The next episode is offered only for the same session instance that was current when the
         // resume was resolved.
-        if (_player == null || PlayingItem == null || PlaybackSession is not { IsAuthorized: true } source || !ReferenceEquals(source, _session) || _playbackBookmark is not { EpisodeId: { } episodeId } bookmark) return null;
+        if (_player == null || NextEpisodeSeries == null || NextEpisodeSession is not { IsAuthorized: true } source || !ReferenceEquals(source, _session) || _playbackBookmark is not { EpisodeId: { } episodeId } bookmark) return null;
         matcher.EpisodeId = episodeId;
-        if (!_local.Allows(bookmark.Adult || PlayingItem.Adult)) return null;
+        if (!_local.Allows(bookmark.Adult || NextEpisodeSeries.Adult)) return null;
         var index = Array.FindIndex(SeriesEpisodes, matcher.MatchesId);
         // Null when the playing episode is not in the list or is the last one.
         return index < 0 || index + 1 >= SeriesEpisodes.Length ? null : SeriesEpisodes[index + 1];
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         NextEpisodeButton.IsVisible = FullscreenNextEpisodeButton.IsVisible = PipNextEpisodeButton.IsVisible = available;
         // Next-episode buttons show whenever a next episode exists but are disabled during the
         // countdown.
-        NextEpisodeButton.IsEnabled = FullscreenNextEpisodeButton.IsEnabled = PipNextEpisodeButton.IsEnabled = !IsCountdownActive;
+        NextEpisodeButton.IsEnabled = FullscreenNextEpisodeButton.IsEnabled = PipNextEpisodeButton.IsEnabled = !IsStartingNextEpisode;
     }
     bool TryShowNextEpisodeCountdown()
     {
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         CountdownMessageText.Text = StringTable.GetString286();
         NextEpisodeCountdownBorder.IsVisible = true;
         PlayPauseButton.IsEnabled = PositionSlider.IsEnabled = false;
-        SearchDebounceTimer.Start();
+        NextEpisodeCountdownTimer.Start();
         RevealFullscreenControls();
         PlayNextNowButton.Focus();
         return true;
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
     }
     void StopNextEpisodeCountdown()
     {
-        SearchDebounceTimer.Stop();
+        NextEpisodeCountdownTimer.Stop();
         _nextEpisodeCountdownAt = null;
         NextEpisodeCountdownBorder.IsVisible = false;
     }
@@ -289,21 +289,21 @@ public partial class MainWindow : Window
     void InitializePairing()
     {
         LoadDeviceIdentity();
-        _pairingTimer.Tick += OnNextEpisodeAsync;
-        Opened += OnPlaybackTickAsync;
+        _pairingTimer.Tick += OnPairingTimerTick;
+        Opened += OnOpenedStartPairing;
     }
     /// <summary>
     /// The pairing timer re-syncs the paired playlists; RefreshPairingAsync skips the sync unless
     /// the pairing view shows and nothing else is running.
     /// </summary>
-    private async void OnNextEpisodeAsync(object? sender, EventArgs e) => await RefreshPairingAsync(false, false);
+    private async void OnPairingTimerTick(object? sender, EventArgs e) => await RefreshPairingAsync(false, false);
     /// <summary>
     /// Once the window is open the paired playlists are synced with their status shown, the
     /// remembered playlist is loaded, and the periodic sync starts.
     /// </summary>
-    private async void OnPlaybackTickAsync(object? sender, EventArgs e)
+    private async void OnOpenedStartPairing(object? sender, EventArgs e)
     {
-        Opened -= OnPlaybackTickAsync;
+        Opened -= OnOpenedStartPairing;
         _pairingTimer.Start();
         await RefreshPairingAsync(true, true);
     }
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
     }
     private void OnPairingCancelClick(object? sender, RoutedEventArgs e)
     {
-        SignInCancel?.Cancel();
+        PlaylistOpenCancel?.Cancel();
     }
     private void UpdatePairingButtons()
     {
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
         PairingProgress.IsVisible = _refreshingLists || _signingIn;
         var idle = !_refreshingLists && !_signingIn;
         PairingDownloadsButton.IsEnabled = OpenPlaylistButton.IsEnabled = PairedPlaylistCombo.IsEnabled = idle;
-        OpenPlaylistButton.Content = SignInCancel == null ? StringTable.GetString294() : StringTable.GetString293();
-        CancelOpenButton.IsVisible = SignInCancel != null;
+        OpenPlaylistButton.Content = PlaylistOpenCancel == null ? StringTable.GetString294() : StringTable.GetString293();
+        CancelOpenButton.IsVisible = PlaylistOpenCancel != null;
     }
 }

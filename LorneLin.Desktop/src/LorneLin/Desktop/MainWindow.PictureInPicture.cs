@@ -65,7 +65,7 @@ public partial class MainWindow
         MinWidth = 360;
         MinHeight = 216;
         ApplyFloatingPlacement();
-        UpdateLayout();
+        UpdateWindowLayout();
         PipRestoreButton.Focus();
     }
     void RestorePictureInPicture(bool stopping = false)
@@ -109,7 +109,7 @@ public partial class MainWindow
             ? placement.BeforeFullscreen : placement.State;
         _beforeFullscreen = placement.BeforeFullscreen;
         CaptureFullscreenPlacement(placement, stopping);
-        UpdateLayout();
+        UpdateWindowLayout();
         RestoreNormalPlacement();
     }
     void ApplyFloatingPlacement()
@@ -170,12 +170,12 @@ public partial class MainWindow
     }
     void WireUpEvents()
     {
-        ControlsHideTimer.Tick += OnPlaybackUpdateTick;
-        InitializeBindings2();
-        InitializeBindings();
+        PlaybackTickTimer.Tick += OnPlaybackUpdateTick;
+        InitializePlayerInput();
+        BindPipControls();
         SubscribeGuideTimer();
         SubscribeCountdownTick();
-        VideoView.SizeChanged += OnSizeChangedLayout;
+        VideoView.SizeChanged += OnVideoViewSizeChanged;
     }
     Episode? SelectedEpisode() =>
         (EpisodeListBox.SelectedItem as EpisodeCard)?.Episode;

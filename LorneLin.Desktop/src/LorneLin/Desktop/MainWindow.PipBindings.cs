@@ -12,13 +12,13 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow
 {
-    void InitializeBindings()
+    void BindPipControls()
     {
         PipPlayPauseButton.Bind(ContentControl.ContentProperty, new Binding(nameof(ContentControl.Content)) { Source = PlayPauseButton });
         PipPlayPauseButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(InputElement.IsEnabled)) { Source = PlayPauseButton });
         PipVolumeSlider.Bind(Slider.ValueProperty, new Binding(nameof(Slider.Value)) { Source = MainVolumeSlider, Mode = BindingMode.TwoWay });
-        PositionChanged += OnPixelPointChanged;
+        PositionChanged += OnPositionChangedSavePlacement;
         PropertyChanged += OnClientSizeChanged;
-        Opened += OnWindowLayoutRefresh;
+        Opened += OnOpenedSavePlacement;
     }
 }

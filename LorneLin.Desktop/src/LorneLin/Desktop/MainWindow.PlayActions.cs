@@ -78,7 +78,7 @@ public partial class MainWindow : Window
     {
         // Updates are cancelled first, then each unfinished download is marked failed and its
         // request cancelled.
-        UpdateCancel?.Cancel();
+        SmartDownloadCancel?.Cancel();
         var drains = new List<Task>();
         foreach (var download in Downloads.Where(download => !download.Finished))
         {
@@ -101,17 +101,17 @@ public partial class MainWindow : Window
         catch (Exception error) { Status(Friendly(error, Received.CouldNotPlay)); }
     }
 
-    private async void PlayNextRecentChannelAsync() { var item = FindNextRecentChannel(); if (item is not null) await PlayCatalogItemAsync(item, false); }
+    private async void PlayNextRecentChannelAsync() { var item = FindNextRecentChannel(); if (item is not null) await PlayLiveChannelAsync(item, false); }
 
     private async void PlayNextEpisode() { await PlayNextEpisodeAsync(); }
 
     private async Task PlayNextEpisodeAsync()
     {
-        // IsCountdownActive is the re-entry guard. It is set before the first await and cleared in
+        // IsStartingNextEpisode is the re-entry guard. It is set before the first await and cleared in
         // finally.
-        if (IsCountdownActive || FindNextEpisode() is not { } episode || PlayingItem is not { } item
-            || PlaybackSession is not { } session) return;
-        IsCountdownActive = true;
+        if (IsStartingNextEpisode || FindNextEpisode() is not { } episode || NextEpisodeSeries is not { } item
+            || NextEpisodeSession is not { } session) return;
+        IsStartingNextEpisode = true;
         StopNextEpisodeCountdown();
         UpdateNextEpisodeButtons();
         try
@@ -126,9 +126,9 @@ public partial class MainWindow : Window
                     {
                         // The flag is raised around the programmatic selection so code that checks
                         // it can tell this change came from here.
-                        IsFilterChanging = true;
+                        IsSettingSeason = true;
                         SeasonCombo.SelectedItem = season;
-                        IsFilterChanging = false;
+                        IsSettingSeason = false;
                         ShowSeason(season, episode.Id);
                     }
                 }
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            IsCountdownActive = false;
+            IsStartingNextEpisode = false;
             UpdateNextEpisodeButtons();
         }
     }
@@ -164,19 +164,19 @@ public partial class MainWindow : Window
         catch (Exception error) { Status(Friendly(error, Received.TitleCouldNotPlay)); }
     }
 
-    private async void PlayNowPlayingItemAsync() { var item = NowPlayingItem; if (item is not null) await PlayCatalogItemAsync(item, true); }
+    private async void ReplayLiveChannel() { var item = LiveChannel; if (item is not null) await PlayLiveChannelAsync(item, true); }
 
     private async Task RefreshStorageAsync()
     {
         // Runs only while the storage section is showing, one read at a time, and never during
         // shutdown.
-        if (PendingQuery != Received.StorageSection || _readingStorage || ShutdownCancel.IsCancellationRequested) return;
+        if (CurrentView != Received.StorageSection || _readingStorage || ShutdownCancel.IsCancellationRequested) return;
         _readingStorage = true;
         StorageRefreshButton.IsEnabled = false;
         try
         {
             // Waits for the earlier refresh so two reads cannot overwrite each other's figures.
-            await StorageRefreshTask;
+            await DownloadCleanupTask;
             // The disk is read off the UI thread.
             var snapshot = await Task.Run(() => ReadDownloadStorage());
             if (ShutdownCancel.IsCancellationRequested) return;

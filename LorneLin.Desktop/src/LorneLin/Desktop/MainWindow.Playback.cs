@@ -5,7 +5,7 @@
  * pending start or stops and disposes the current MediaPlayer. OpenPlaylistAsync opens and
  * authorizes a session on a fresh portal and swaps it into the window's fields only if the bound
  * session is unchanged. PlayRemindedMatch resolves a reminder to a channel and passes it to
- * PlayCatalogItemAsync.
+ * PlayLiveChannelAsync.
  */
 using System;
 using System.IO;
@@ -33,40 +33,40 @@ public partial class MainWindow : Window
 	private async Task StopPlaybackAsync(Task pendingTask, long sessionStamp, bool keepWindow)
 	{
 		StopNextEpisodeCountdown();
-		SelectedQuality.End(false);
+		PlaybackTelemetry.End(false);
 		IsUpdateDownloading = false;
 		CurrentDownload = null;
 		PlaybackCancel?.Cancel();
 		PlaybackCancel = null;
-		_fileStartingAt = null;
-		NextStepHandler = null;
-		PlaybackStopHandler = null;
-		HttpMediaInput? engine = ActiveEngine;
-		ActiveEngine = null;
+		_startWatchdogSince = null;
+		StartWatchdogHandler = null;
+		OverlayRestartHandler = null;
+		HttpMediaInput? engine = ActiveMediaInput;
+		ActiveMediaInput = null;
 		engine?.CancelRead();
 		_tracksMenu?.Hide();
 		LoadingCardBorder.IsVisible = false;
-		ControlsHideTimer.Stop();
+		PlaybackTickTimer.Stop();
 		MediaPlayer? player = _player;
 		if (player == null)
 		{
-			// With no player, the pending start is awaited first. If PlayerStartTicks changed
+			// With no player, the pending start is awaited first. If PlayerGeneration changed
 			// meanwhile, a newer session owns the window, so only the engine is disposed.
 			await pendingTask;
-			if (sessionStamp != PlayerStartTicks)
+			if (sessionStamp != PlayerGeneration)
 			{
 				engine?.Dispose();
 				return;
 			}
-			if (!keepWindow && !IsUpdatingLayout)
+			if (!keepWindow && !IsShuttingDown)
 				RestorePictureInPicture(true);
-			if (!keepWindow && !IsUpdatingLayout)
+			if (!keepWindow && !IsShuttingDown)
 				ExitVideoFullscreen();
 			engine?.Dispose();
 			return;
 		}
 
-		string? mediaPath = CurrentMediaPath;
+		string? mediaPath = CurrentProgressKey;
 		// Progress is saved only when _pendingSeek is 0, using the time and length read before the
 		// player stops. The save is not awaited.
 		if (mediaPath != null && _pendingSeek == 0L)
@@ -74,15 +74,15 @@ public partial class MainWindow : Window
 		// _player is cleared before the await on Stop, so other code cannot reach this player
 		// while it stops.
 		_player = null;
-		CurrentMediaPath = null;
+		CurrentProgressKey = null;
 		_playbackBookmark = null;
-		ResolveResumeEpisode(null, null);
+		PrepareNextEpisodes(null, null);
 		_pendingSeek = 0L;
 		// Stop runs on a worker thread so the UI thread is not blocked while it completes.
 		await Task.Run(player.Stop);
-		if (IsUpdatingLayout)
+		if (IsShuttingDown)
 			_floatingPlacement = null;
-		if (!keepWindow && !IsUpdatingLayout)
+		if (!keepWindow && !IsShuttingDown)
 		{
 			RestorePictureInPicture(true);
 			ExitVideoFullscreen();
@@ -91,11 +91,11 @@ public partial class MainWindow : Window
 		VideoView.IsVisible = false;
 		VideoOverlayBorder.IsVisible = false;
 		StopLivePlayback();
-		UpdateLayout();
+		UpdateWindowLayout();
 		player.Dispose();
 		// An IOException on one file is ignored so the loop continues, and the list is cleared
 		// regardless.
-		foreach (string file in SearchHistory)
+		foreach (string file in AttachedSubtitleFiles)
 		{
 			try
 			{
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
 			{
 			}
 		}
-		SearchHistory.Clear();
+		AttachedSubtitleFiles.Clear();
 		engine?.Dispose();
 	}
 
@@ -114,9 +114,9 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task<string?> OpenPlaylistAsync(PairedPlaylist playlist, CancellationToken cancellationToken)
 	{
-		if (IsPickerOpen || _signingIn)
+		if (IsOpeningPlaylist || _signingIn)
 			return StringTable.CachedText1363();
-		if (_session is not null && PairedDeviceId == playlist.Id)
+		if (_session is not null && OpenPlaylistId == playlist.Id)
 			return null;
 		DeviceIdentity? device = _device;
 		if (device == null)
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 		if (Downloads.Any(job => !job.IsFailed))
 			return StringTable.CachedText1365();
 
-		IsPickerOpen = true;
+		IsOpeningPlaylist = true;
 		SourceSession? boundSession = _session;
 		HttpClient? httpClient = null;
 		X3Portal? portal = null;
@@ -153,13 +153,13 @@ public partial class MainWindow : Window
 			// Nulling httpClient and openedSession hands ownership to the fields, so finally
 			// neither probes nor revokes them.
 			httpClient = null;
-			PairingCode = playlist.DisplayName;
-			PairedDeviceId = playlist.Id;
+			PlaylistName = playlist.DisplayName;
+			OpenPlaylistId = playlist.Id;
 			_local.Preferences.LastPlaylistId = playlist.Id;
 			Downloads.Clear();
 			StartSession(openedSession);
 			openedSession = null;
-			ProbePortalAsync(previousPortal, previousHttp);
+			SignOutAndDisposeAsync(previousPortal, previousHttp);
 			return null;
 		}
 		catch (UnreviewedSourceException ex)
@@ -183,8 +183,8 @@ public partial class MainWindow : Window
 			// Runs on every exit, cleaning up whatever was not handed to the fields.
 			openedSession?.Revoke();
 			if (httpClient != null && portal is not null)
-				ProbePortalAsync(portal, httpClient);
-			IsPickerOpen = false;
+				SignOutAndDisposeAsync(portal, httpClient);
+			IsOpeningPlaylist = false;
 		}
 	}
 
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async void SaveProgressAsync(string itemKey, long position, long duration, bool finished, PlaybackBookmark? bookmark)
 	{
-		PlaybackQuality quality = SelectedQuality;
+		PlaybackQuality quality = PlaybackTelemetry;
 		try
 		{
 			await _local.RememberAsync(itemKey, position, duration, finished, bookmark, IsBuffering);
@@ -202,12 +202,12 @@ public partial class MainWindow : Window
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 		{
 			quality.StorageFailure();
-			if (!IsUpdatingLayout)
+			if (!IsShuttingDown)
 				Status(StringTable.CachedText1369());
 		}
 	}
 
-	private async Task PlayCatalogItemAsync(CatalogItem item, bool skipChecks)
+	private async Task PlayLiveChannelAsync(CatalogItem item, bool skipChecks)
 	{
 		SourceSession? session = _session;
 		// Only live items allowed by the local adult filter are played.
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
 			return;
 		// Re-selecting the item already playing does nothing unless skipChecks is set or the
 		// overlay is visible.
-		if (!skipChecks && NowPlayingItem?.Key == item.Key && !VideoOverlayBorder.IsVisible)
+		if (!skipChecks && LiveChannel?.Key == item.Key && !VideoOverlayBorder.IsVisible)
 			return;
 		if (!IsLiveWorkspace)
 			ShowView(StringTable.GetString252());
@@ -239,8 +239,8 @@ public partial class MainWindow : Window
 			SourceSession? session = _session;
 			// A reminder counts only when the match list key of the authorized session equals the
 			// current channel name.
-			if (session is not null && session.IsAuthorized && MatchListKey(session) == CurrentChannelName)
-				game = MatchReminder.Current(_local.Library(CurrentChannelName).MatchReminders, reminder, DateTimeOffset.UtcNow)?.Game;
+			if (session is not null && session.IsAuthorized && MatchListKey(session) == PendingReminderListKey)
+				game = MatchReminder.Current(_local.Library(PendingReminderListKey).MatchReminders, reminder, DateTimeOffset.UtcNow)?.Game;
 		}
 		// The reminder is hidden even when no game or channel is found.
 		HideMatchReminder(null, null);
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
 		CatalogItem? channel = SportsChannels.Find(game, GetCatalogItems(MediaKind.Live).ToArray());
 		if (channel is null)
 			return;
-		await PlayCatalogItemAsync(channel, false);
+		await PlayLiveChannelAsync(channel, false);
 	}
 
 	private partial class ViewBuilder
@@ -279,6 +279,6 @@ public partial class MainWindow : Window
 		/// <summary>
 		/// The featured rows show the same catalogue card as the grid.
 		/// </summary>
-		public static object BuildContent(IServiceProvider services) => Build3(services);
+		public static object BuildContent(IServiceProvider services) => BuildCatalogCard(services);
 	}
 }

@@ -437,7 +437,7 @@ public partial class MainWindow : Window
             try
             {
                 Owner._local.SetContinueDismissed(Session.ProfileId, Card.Item.Key, true);
-                if (Owner.PendingQuery == StringTable.GetString109())
+                if (Owner.CurrentView == StringTable.GetString109())
                 {
                     Owner.RenderHome();
                 }
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
                     // A null or empty blocked set hides nothing; otherwise the key is built from
                     // kind and category.
                     return BlockedCategories == null || BlockedCategories.Count <= 0 ||
-                        !BlockedCategories.Contains(MainWindow.BuildRecentKey(item.Kind, item.Category));
+                        !BlockedCategories.Contains(MainWindow.HiddenCategoryKey(item.Kind, item.Category));
                 }
             }
             return false;
@@ -499,11 +499,11 @@ public partial class MainWindow : Window
 
         internal bool Matches(CatalogItem item)
         {
-            // A null Category3 matches every category, and a null CurrentStreamUrl skips the brand
+            // A null Category3 matches every category, and a null ActiveBrand skips the brand
             // check.
             if (Category3 == null || item.Category == Category3)
             {
-                if (Owner.CurrentStreamUrl == null || CatalogRules.MatchesBrand(item, Owner.CurrentStreamUrl))
+                if (Owner.ActiveBrand == null || CatalogRules.MatchesBrand(item, Owner.ActiveBrand))
                 {
                     return Predicate(item);
                 }
@@ -544,7 +544,7 @@ public partial class MainWindow : Window
             // The GetString136 name matches every sport; other names are compared after
             // normalizing both sides.
             return SportName == StringTable.GetString136() ||
-                MainWindow.NormalizeCategory(sportsEvent.Sport) == MainWindow.NormalizeCategory(SportName);
+                MainWindow.NormalizeSportName(sportsEvent.Sport) == MainWindow.NormalizeSportName(SportName);
         }
 
         internal SportsRow BuildRow(SportsEvent sportsEvent)

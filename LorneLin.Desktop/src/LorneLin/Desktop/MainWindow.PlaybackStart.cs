@@ -37,10 +37,10 @@ public partial class MainWindow : Window
         // The previous player is stopped and its teardown awaited. A newer start or stop during
         // that wait owns the window, so this one gives up.
         StopPlayer(keepPresentation);
-        long generation = PlayerStartTicks;
+        long generation = PlayerGeneration;
         if (_playerStop is { } stopping)
             await stopping;
-        if (generation != PlayerStartTicks || ShutdownCancel.IsCancellationRequested)
+        if (generation != PlayerGeneration || ShutdownCancel.IsCancellationRequested)
             return;
 
         LibVLC library = LibVlc ??= CreateLibVlc();
@@ -84,24 +84,24 @@ public partial class MainWindow : Window
         CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
         PlaybackCancel = cancel;
         _player = player;
-        IsPlayerInitialized = live;
-        CurrentMediaPath = progressKey;
+        IsLivePlayback = live;
+        CurrentProgressKey = progressKey;
         _playbackBookmark = bookmark;
         _pendingSeek = resumePosition ?? (progressKey is null ? 0 : _local.ResumeAt(progressKey));
         IsResumePending = false;
         IsBuffering = false;
-        LastPositionTicks = 0;
-        MediaDurationTicks = 0;
+        LastPositionMs = 0;
+        MediaDurationMs = 0;
         LastProgressSaveAt = DateTimeOffset.UtcNow;
         CurrentResolution = bookmark is null ? null : _local.ResolutionAt(bookmark);
         CurrentDownload = source.IsFile ? _local.Preferences.Downloads.FirstOrDefault(context.MatchesDownloadedTitle) : null;
-        CaptionState = live ? null : BuildResumeInfo(title, bookmark);
-        ResolveResumeEpisode(session, bookmark);
+        CaptionQuery = live ? null : BuildCaptionQuery(title, bookmark);
+        PrepareNextEpisodes(session, bookmark);
         SetLiveChannel(liveChannel);
-        SelectedQuality = session?.Quality ?? SelectedQuality ?? new PlaybackQuality();
-        SelectedQuality.Begin(PlaybackQuality.Detect(source));
+        PlaybackTelemetry = session?.Quality ?? PlaybackTelemetry ?? new PlaybackQuality();
+        PlaybackTelemetry.Begin(PlaybackQuality.Detect(source));
         // A live stream has no restart from the overlay; its channel button plays it again.
-        PlaybackStopHandler = live ? null : playback.StartPlaybackAsync2;
+        OverlayRestartHandler = live ? null : playback.StartPlaybackAsync2;
 
         PlayerTitleText.Text = title;
         PositionText.Text = string.Empty;
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         VideoView.IsVisible = true;
         VideoOverlayBorder.IsVisible = false;
         LoadingCardBorder.IsVisible = true;
-        UpdateLayout();
+        UpdateWindowLayout();
         Status(AppCatalog.LoadingState);
 
         try
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
                 playback.Outcome = input;
                 // A retry resumes at a position, so it needs a seekable source.
                 playback.IsRetrying = connection.CanSeek;
-                ActiveEngine = input;
+                ActiveMediaInput = input;
                 media = new Media(library, input);
             }
             // The player keeps its own reference to the media.
@@ -166,10 +166,10 @@ public partial class MainWindow : Window
 
         // The start watchdog restarts a player that shows no picture after 30 seconds; a live
         // channel with a fallback gets it after 15.
-        NextStepHandler = playback.RestartPlaybackAsync;
-        _fileStartingAt = Stopwatch.GetTimestamp();
+        StartWatchdogHandler = playback.RestartPlaybackAsync;
+        _startWatchdogSince = Stopwatch.GetTimestamp();
         // The playback tick (UpdatePlayback) follows this player until StopPlaybackAsync stops it.
-        ControlsHideTimer.Start();
+        PlaybackTickTimer.Start();
         if (playback.FallbackUri is not null)
             _ = playback.RetryAfterDelayAsync();
     }

@@ -57,18 +57,18 @@ public partial class MainWindow
     /// </summary>
     void ResetPlaybackView(string? message = null, bool allowRestart = true)
     {
-        SelectedQuality.End(true);
+        PlaybackTelemetry.End(true);
         StopNextEpisodeCountdown();
-        _fileStartingAt = null;
-        NextStepHandler = null;
+        _startWatchdogSince = null;
+        StartWatchdogHandler = null;
         LoadingCardBorder.IsVisible = false;
-        string text = message ?? (NowPlayingItem is not null ? AppCatalog.StoppingLiveState :
+        string text = message ?? (LiveChannel is not null ? AppCatalog.StoppingLiveState :
             AppCatalog.LoadingState);
         OverlayMessageText.Text = text;
         VideoOverlayBorder.IsVisible = true;
-        ReplayChannelButton.IsVisible = NowPlayingItem is not null;
-        OverlayRestartButton.IsVisible = allowRestart && PlaybackStopHandler is not null;
-        if (NowPlayingItem is not null)
+        ReplayChannelButton.IsVisible = LiveChannel is not null;
+        OverlayRestartButton.IsVisible = allowRestart && OverlayRestartHandler is not null;
+        if (LiveChannel is not null)
         {
             _livePlaying = false;
             StopGuideRefresh();
@@ -94,31 +94,31 @@ public partial class MainWindow
             long length = player.Length;
             long position = player.Time;
             if (position >= 0)
-                LastPositionTicks = position;
+                LastPositionMs = position;
             // Buffering is cleared only after 10 seconds of playback, which matches the 10-second
             // threshold set in `OnSeekChanged`.
             if (position >= 10000)
                 IsBuffering = false;
-            SelectedQuality.Buffering(player.State == VLCState.Buffering);
+            PlaybackTelemetry.Buffering(player.State == VLCState.Buffering);
             if (player.IsPlaying)
             {
                 uint width = 0, height = 0;
                 using Media? playing = player.Media;
                 if (playing?.Statistics.DisplayedPictures > 0 &&
                     player.Size(0, ref width, ref height))
-                    SelectedQuality.Picture((int)width, (int)height);
+                    PlaybackTelemetry.Picture((int)width, (int)height);
             }
             if (length > 0)
-                MediaDurationTicks = length;
+                MediaDurationMs = length;
             // Playback counts as opening while the loading border is shown, a non-live item is
             // playing, or a bookmark has not been resumed. The first tick that is playing with a
             // position or decoded frames hides the border and enables the controls.
-            bool opening = LoadingCardBorder.IsVisible || (NowPlayingItem is not null && !_livePlaying) ||
+            bool opening = LoadingCardBorder.IsVisible || (LiveChannel is not null && !_livePlaying) ||
                 (_playbackBookmark is not null && !IsResumePending);
             if (opening && player.IsPlaying && (position > 0 || HasDecodedMedia(player)))
             {
-                _fileStartingAt = null;
-                NextStepHandler = null;
+                _startWatchdogSince = null;
+                StartWatchdogHandler = null;
                 LoadingCardBorder.IsVisible = false;
                 PlayPauseButton.IsEnabled = true;
                 Status(player.EnableHardwareDecoding ? AppCatalog.HardwareState :
@@ -136,19 +136,19 @@ public partial class MainWindow
                         AppCatalog.SeriesItemPrefix, StringComparison.Ordinal) ? MediaKind.Series : MediaKind.Movie, opened.ItemKey);
                 }
             }
-            // Start watchdog: if the media has not opened 30 seconds after `_fileStartingAt`, the
+            // Start watchdog: if the media has not opened 30 seconds after `_startWatchdogSince`, the
             // fallback runs once and the rest of this tick is skipped.
-            if (_fileStartingAt is { } start && System.Diagnostics.Stopwatch.GetElapsedTime(start) >=
-                TimeSpan.FromSeconds(30) && NextStepHandler is { } fallback)
+            if (_startWatchdogSince is { } start && System.Diagnostics.Stopwatch.GetElapsedTime(start) >=
+                TimeSpan.FromSeconds(30) && StartWatchdogHandler is { } fallback)
             {
-                _fileStartingAt = null;
-                NextStepHandler = null;
+                _startWatchdogSince = null;
+                StartWatchdogHandler = null;
                 fallback();
                 return;
             }
             if (_livePlaying && player.IsPlaying)
                 UpdateVideoSize(player);
-            if (NowPlayingItem is null && player.IsPlaying)
+            if (LiveChannel is null && player.IsPlaying)
                 UpdateResolution(player);
             if (_pendingSeek > 0 && length > 0 && player.IsSeekable && player.IsPlaying)
             {
@@ -159,7 +159,7 @@ public partial class MainWindow
                 position = player.Time;
             }
             PlayPauseButton.Content = player.IsPlaying ? AppCatalog.PauseVector : AppCatalog.PlayVector;
-            if (CurrentMediaPath is not null && length > 0)
+            if (CurrentProgressKey is not null && length > 0)
             {
                 PositionSlider.IsEnabled = player.IsSeekable;
                 // `IsSeeking` stops `OnSeekChanged` from treating this programmatic update as a
@@ -171,7 +171,7 @@ public partial class MainWindow
                 // Progress is saved at most every 15 seconds.
                 if (DateTimeOffset.UtcNow - LastProgressSaveAt >= TimeSpan.FromSeconds(15))
                 {
-                    SaveProgressAsync(CurrentMediaPath, position, length, false, _playbackBookmark);
+                    SaveProgressAsync(CurrentProgressKey, position, length, false, _playbackBookmark);
                     LastProgressSaveAt = DateTimeOffset.UtcNow;
                 }
             }
@@ -215,17 +215,17 @@ public partial class MainWindow
         UpdateTitleInfo();
     }
     /// <summary>
-    /// Each stop bumps `PlayerStartTicks` and queues teardown behind any earlier stop, so two
+    /// Each stop bumps `PlayerGeneration` and queues teardown behind any earlier stop, so two
     /// disposals never overlap.
     /// </summary>
     void StopPlayer(bool keepPresentation = false)
     {
         // The first stop has no earlier teardown to wait for.
         Task previous = _playerStop ?? Task.CompletedTask;
-        long generation = ++PlayerStartTicks;
+        long generation = ++PlayerGeneration;
         _captionDialog?.Close();
         StopCaptionSpeech();
-        CaptionState = null;
+        CaptionQuery = null;
         _playerStop = StopPlaybackAsync(previous, generation, keepPresentation);
     }
     async void ClosePlayer(object? sender, RoutedEventArgs args)
@@ -235,7 +235,7 @@ public partial class MainWindow
         // brings the smart downloads, the lists and the status line up to date.
         try
         {
-            await RefreshCatalogMetadataAsync();
+            await StopPlayerAndRefreshAsync();
         }
         catch (Exception error)
         {
@@ -253,7 +253,7 @@ public partial class MainWindow
         RangeBaseValueChangedEventArgs e)
     {
         if (!IsSeeking && _player is { IsSeekable: true } player &&
-            CurrentMediaPath is not null)
+            CurrentProgressKey is not null)
         {
             // The slider is scaled 0–1000, so the value divided by 1000 is the fraction of the
             // length. On a 3,600,000 ms file, value 2 targets 7,200 ms, which is under 10 seconds
@@ -274,9 +274,9 @@ public partial class MainWindow
             Status(AppCatalog.CaptionReadAloudOffState);
         }
     }
-    void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    void OnEpisodeSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (IsSearchOpen && !IsFilterChanging) UpdateEpisodeDetails();
+        if (AcceptsUserChanges && !IsSettingSeason) UpdateEpisodeDetails();
     }
     static string FormatTime(long milliseconds)
     {
@@ -314,9 +314,9 @@ public partial class MainWindow
         }
 
         menu.Items.Add(layout);
-        // The speed menu appears only when `IsPlayerInitialized` is false, matching the guard in
+        // The speed menu appears only when `IsLivePlayback` is false, matching the guard in
         // `SetVideoSpeed`.
-        if (!IsPlayerInitialized)
+        if (!IsLivePlayback)
         {
             MenuItem speed = new()
             {
@@ -376,7 +376,7 @@ public partial class MainWindow
     void SetVideoSpeed(float speed)
     {
         MediaPlayer? player = _player;
-        if (player is null || IsPlayerInitialized)
+        if (player is null || IsLivePlayback)
             return;
         speed = PlaybackOptions.Speed(speed);
         // LibVLC returns 0 on success. The speed preference is saved only then, so a rejected rate

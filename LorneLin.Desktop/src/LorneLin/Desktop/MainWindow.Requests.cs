@@ -50,7 +50,7 @@ public partial class MainWindow : Window
 
         // Drop the result if it was cancelled, the session changed or playback moved to another
         // channel while the request ran.
-        if (cancellation.IsCancellationRequested || _session != session || NowPlayingItem != item) return;
+        if (cancellation.IsCancellationRequested || _session != session || LiveChannel != item) return;
         EpgCache[item.Key] = (DateTimeOffset.UtcNow, programmes);
         // Each insert evicts at most the one entry with the oldest fetch time, keeping the cache
         // within the configured channel budget.
@@ -59,11 +59,11 @@ public partial class MainWindow : Window
         UpdateProgrammeGuide();
     }
 
-    private async Task OpenActorAsync(ActorCard card, SourceSession session, CancellationToken cancellation)
+    private async Task LoadActorPhotoAsync(ActorCard card, SourceSession session, CancellationToken cancellation)
     {
         var photo = card.Person.Photo;
         if (photo is null) return;
-        var bitmap = await LoadPosterAsync(session, photo, 240, cancellation).ConfigureAwait(true);
+        var bitmap = await LoadArtworkAsync(session, photo, 240, cancellation).ConfigureAwait(true);
         if (bitmap is null) return;
         // Once the card is no longer listed, nothing else owns the bitmap, so it is disposed here;
         // otherwise the card takes it.
@@ -71,13 +71,13 @@ public partial class MainWindow : Window
         else card.SetPhoto(bitmap);
     }
 
-    private async Task RefreshCatalogAsync(bool forced)
+    private async Task RefreshSportsAsync(bool forced)
     {
         // Cancel any earlier catalogue search so its late result cannot overwrite this one.
-        SearchCancel?.Cancel();
-        SearchCancel?.Dispose();
-        SearchCancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
-        var cancellation = SearchCancel.Token;
+        SportsCancel?.Cancel();
+        SportsCancel?.Dispose();
+        SportsCancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
+        var cancellation = SportsCancel.Token;
 
         if (SportCombo.ItemsSource is null)
         {
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         {
             var events = await _portal.SportsAsync(cancellation).ConfigureAwait(true);
             // Ignore the result if the user has left the sports query while it loaded.
-            if (cancellation.IsCancellationRequested || PendingQuery != StringTable.GetString113()) return;
+            if (cancellation.IsCancellationRequested || CurrentView != StringTable.GetString113()) return;
 
             _sports = events.ToArray();
             // Local state is saved only when reconciling the match reminders reports a change.
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         {
             // Same guard as on success, so an error from a stale request leaves the current view
             // alone.
-            if (cancellation.IsCancellationRequested || PendingQuery != StringTable.GetString113()) return;
+            if (cancellation.IsCancellationRequested || CurrentView != StringTable.GetString113()) return;
             _sports = Array.Empty<SportsEvent>();
             SportsList.ItemsSource = null;
             SportsMessageText.Text = StringTable.CachedText1216();
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task LoadSessionAsync(SourceSession session, CancellationToken cancellation)
+    private async Task LoadSubscriptionExpiryAsync(SourceSession session, CancellationToken cancellation)
     {
         // The expiry lookup is capped at nine seconds; on timeout or any listed failure the expiry
         // stays null and the session info is still updated.
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         if (names.Length == 0) return;
 
         // A ticked box means visible; the hidden set is keyed by kind and display name.
-        var boxes = names.Select(name => new CheckBox { Content = name, IsChecked = !library.HiddenCategories.Contains(BuildRecentKey(kind, name)), Classes = { Strings.Get("category_row") } }).ToArray();
+        var boxes = names.Select(name => new CheckBox { Content = name, IsChecked = !library.HiddenCategories.Contains(HiddenCategoryKey(kind, name)), Classes = { Strings.Get("category_row") } }).ToArray();
         var window = new Window { Title = StringTable.CachedText1218() + GetMediaKindTitle(kind), Width = 450, Height = 485, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         window.Classes.Add(StringTable.GetString638());
         var list = new StackPanel { Spacing = 5 };
@@ -175,12 +175,12 @@ public partial class MainWindow : Window
         if (!await window.ShowDialog<bool>(this) || session != _session || kind != CurrentKind) return;
         foreach (var box in boxes)
         {
-            var key = BuildRecentKey(kind, (string)box.Content!);
+            var key = HiddenCategoryKey(kind, (string)box.Content!);
             if (box.IsChecked == true) library.HiddenCategories.Remove(key);
             else library.HiddenCategories.Add(key);
         }
         UpdateSectionHeaders(null);
-        PopulateGroups((GroupCombo.SelectedItem as CategoryItem)?.Name);
+        PopulateCategories((GroupCombo.SelectedItem as CategoryItem)?.Name);
         RenderCatalog(true);
         Status(StringTable.CachedText1222());
         SaveLocalState();
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         LoadingKinds.Add(kind);
         _catalogStates[kind] = new CatalogLoad(cached, false, backgroundRefresh ? StringTable.CachedText1208() + title + StringTable.CachedText1209() : StringTable.CachedText1206() + title + StringTable.CachedText1207());
         UpdateCatalogNotice();
-        ResetRefreshTimer();
+        RestartHomeRenderTimer();
         try
         {
             var progress = backgroundRefresh ? null : new Progress<CatalogLoad>(load =>
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
                 if (_session != session) return;
                 _catalogStates[kind] = load;
                 UpdateCatalogNotice();
-                ResetRefreshTimer();
+                RestartHomeRenderTimer();
             });
             var load = await _catalogApi.LoadSectionAsync(session, kind, cancellation, progress, BuildCatalogFilter()).ConfigureAwait(true);
             // A cancellation arriving after the response must not apply the result.
@@ -243,9 +243,9 @@ public partial class MainWindow : Window
                 LoadingKinds.Remove(kind);
                 // Re-render sports once the live section finishes, as the sports view depends on
                 // it.
-                if (kind == MediaKind.Live && PendingQuery == StringTable.GetString113() && _sports.Length != 0) RenderSports();
+                if (kind == MediaKind.Live && CurrentView == StringTable.GetString113() && _sports.Length != 0) RenderSports();
                 UpdateCatalogNotice();
-                ResetRefreshTimer();
+                RestartHomeRenderTimer();
             }
         }
     }

@@ -37,18 +37,18 @@ public partial class MainWindow : Window
             _ => _catalog with { Series = items }
         };
         UpdateSectionHeaders(kind);
-        ResetRefreshTimer();
-        if (kind == MediaKind.Live && PendingQuery == StringTable.GetString113() && _sports.Length > 0)
+        RestartHomeRenderTimer();
+        if (kind == MediaKind.Live && CurrentView == StringTable.GetString113() && _sports.Length > 0)
         {
             RenderSports();
         }
 
         if (CatalogGrid.IsVisible && CurrentKind == kind && !IsFilmography)
         {
-            // The chosen group is read before PopulateGroups rebuilds the group list.
+            // The chosen group is read before PopulateCategories rebuilds the group list.
             string? chapter = (GroupCombo.SelectedItem as CategoryItem)?.Name;
-            PopulateGroups(chapter);
-            RefreshFilterItems(false);
+            PopulateCategories(chapter);
+            RefreshSortOptions(false);
             RenderCatalog(false);
         }
 
@@ -58,9 +58,9 @@ public partial class MainWindow : Window
 
     private void UpdateCatalogNotice()
     {
-        // Counts as loaded only when a session exists and PendingQuery parses as a MediaKind,
+        // Counts as loaded only when a session exists and CurrentView parses as a MediaKind,
         // which also accepts numeric text.
-        var loaded = _session is not null && Enum.TryParse(PendingQuery, out MediaKind visibleKind);
+        var loaded = _session is not null && Enum.TryParse(CurrentView, out MediaKind visibleKind);
         _catalogStates.TryGetValue(CurrentKind, out var state);
         bool loading = LoadingKinds.Contains(CurrentKind);
         SectionLoadingBorder.IsVisible = loaded && (loading || state is not null && !state.Complete);
@@ -69,13 +69,13 @@ public partial class MainWindow : Window
         SectionRetryButton.IsVisible = !loading && state is not null && !state.Complete;
         // The empty notice appears when there are no cards and either stored works finished
         // loading or no progress banner is showing.
-        NoticeBorder.IsVisible = CatalogCards.Length == 0 && (LoadedStorage is not null && !LoadedStorage.Loading || loaded && !SectionLoadingBorder.IsVisible);
+        NoticeBorder.IsVisible = CatalogCards.Length == 0 && (CurrentFilmography is not null && !CurrentFilmography.Loading || loaded && !SectionLoadingBorder.IsVisible);
         if (NoticeBorder.IsVisible)
         {
             string title, message;
-            if (LoadedStorage is not null)
+            if (CurrentFilmography is not null)
             {
-                message = LoadedStorage.Works.Length == 0 ? StringTable.GetString175() : StringTable.GetString174();
+                message = CurrentFilmography.Works.Length == 0 ? StringTable.GetString175() : StringTable.GetString174();
                 title = StringTable.GetString176();
             }
             else
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         UpdatedAtText.Text = !UpdatedAtText.IsVisible ? StringTable.GetString17() : StringTable.GetString187() + _catalogUpdatedAt[CurrentKind].ToString(StringTable.GetString188(), _culture);
     }
 
-    private void OnRetryClicked(object sender, RoutedEventArgs args)
+    private void OnReloadSectionClick(object sender, RoutedEventArgs args)
     {
         EnsureSectionLoaded(CurrentKind, true);
     }
@@ -138,9 +138,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private void HookLifecycleEvents()
+    private void HookConnectionTestEvents()
     {
-        ConnectionTimer.Tick += OnWindowDeactivated;
-        Closed += OnWindowClosing;
+        ConnectionTimer.Tick += OnConnectionTimerTick;
+        Closed += OnClosedDisposeConnectionTest;
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Builds the floating-player menu and keeps the settings panel in step with the saved preferences
  * in _local. Each checkbox or combo handler writes its value back and persists it with
- * SaveLocalState, but only while IsSearchOpen is true. The parental PIN dialog runs in one of
+ * SaveLocalState, but only while AcceptsUserChanges is true. The parental PIN dialog runs in one of
  * three modes (create, change or toggle), chosen from _local's PIN state and the button that
  * opened it. Launch at sign-in uses a per-user registry value on Windows and LinuxConfigFile on
  * Linux. The rest of the file prunes watched downloads with a rollback if saving fails, shows the
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         flyout.Items.Add(scales);
     }
 
-    private void UpdateMediaSections()
+    private void UpdateRecentButtons()
     {
         // Only Profile is set here, and the same context is passed by ref to all three calls, so
         // changes one call makes to it are seen by the calls after it.
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         // decoding.
         DecodingCombo.SelectedIndex = _local.Preferences.SoftwareDecoding ? 1 : 0;
         ApplyFontSize();
-        HookLifecycleEvents();
+        HookConnectionTestEvents();
         UpdateParentalControls();
         // The startup toggle works only on Windows or Linux and only when a startup command can be
         // built; otherwise it stays disabled.
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         PerformanceStatusText.Text = budget.Status + StringTable.GetString337();
         EpgRefreshTimer.Interval = TimeSpan.FromSeconds(budget.GuideRefreshSeconds);
         // A reduced budget slows the section refresh from 180 ms to 300 ms.
-        SectionRefreshTimer.Interval = TimeSpan.FromMilliseconds(budget.Reduced ? 300 : 180);
+        SearchDebounceTimer.Interval = TimeSpan.FromMilliseconds(budget.Reduced ? 300 : 180);
         while (_knownDetails.Count > budget.DesktopDetails) _knownDetails.Remove(_knownDetails.Keys.First());
         while (EpgCache.Count > budget.GuideChannels) EpgCache.Remove(EpgCache.MinBy(item => item.Value.Item1).Key);
     }
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnPerformanceChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (!IsSearchOpen || PerformanceCombo.SelectedIndex < 0) return;
+        if (!AcceptsUserChanges || PerformanceCombo.SelectedIndex < 0) return;
         try { _local.SetPerformance((PerformanceMode)PerformanceCombo.SelectedIndex); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { Status(StringTable.GetString157()); }
         UpdateBudgetStatus();
@@ -148,8 +148,8 @@ public partial class MainWindow : Window
 
     private void OnSubtitleSettingChanged(object? sender, RoutedEventArgs e)
     {
-        // Changes made while IsSearchOpen is false are ignored and not saved.
-        if (!IsSearchOpen) return;
+        // Changes made while AcceptsUserChanges is false are ignored and not saved.
+        if (!AcceptsUserChanges) return;
         _local.Preferences.SubtitleScale = (LorneLin.Core.TextScale)Math.Clamp(SubtitleScaleCombo.SelectedIndex, 0, 2);
         _local.Preferences.SubtitleContrast = SubtitleContrastCheck.IsChecked == true;
         SaveLocalState();
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
 
     private void OnTvGuideToggled(object? sender, RoutedEventArgs e)
     {
-        if (!IsSearchOpen) return;
+        if (!AcceptsUserChanges) return;
         _local.Preferences.TvGuideEnabled = TvGuideCheck.IsChecked == true;
         SaveLocalState();
         SyncLiveGuide();
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
 
     private void OnAutoPlayToggled(object? sender, RoutedEventArgs e)
     {
-        if (!IsSearchOpen) return;
+        if (!AcceptsUserChanges) return;
         _local.Preferences.AutoPlayNextEpisode = AutoPlayNextCheck.IsChecked == true;
         // Turning auto-play off while a next-episode countdown is running also cancels that
         // countdown.
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnTextSettingsChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (!IsSearchOpen) return;
+        if (!AcceptsUserChanges) return;
         _local.Preferences.TextScale = (LorneLin.Core.TextScale)Math.Clamp(TextScaleCombo.SelectedIndex, 0, 2);
         _local.Preferences.LiveFormat = (LorneLin.Core.LiveFormat)Math.Clamp(LiveFormatCombo.SelectedIndex, 0, 1);
         _local.Preferences.SoftwareDecoding = DecodingCombo.SelectedIndex == 1;
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
             // any thrown PlayerException.
             if (!saved) throw new LorneLin.Core.PlayerException(StringTable.GetString344());
             RestoreCardFocus(default);
-            ResetRefreshTimer();
+            RestartHomeRenderTimer();
             UpdateParentalControls();
             // The status message is picked after UpdateParentalControls, so it reflects the new
             // ParentalEnabled value.
@@ -366,14 +366,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SetStatusText(string status)
+    private void SetSmartDownloadStatus(string status)
     {
         SmartDownloadStatusText.Text = status;
     }
 
     private void OnDownloadSettingsChanged(object? sender, RoutedEventArgs e)
     {
-        if (!IsSearchOpen) return;
+        if (!AcceptsUserChanges) return;
         // Both flags are saved before any jobs are stopped.
         _local.Preferences.SmartDownloads = SmartDownloadsCheck.IsChecked == true;
         _local.Preferences.RemoveWatchedDownloads = RemoveWatchedCheck.IsChecked == true;
@@ -382,14 +382,14 @@ public partial class MainWindow : Window
         // each one failed with the same note that goes to the status line.
         if (!_local.Preferences.SmartDownloads)
         {
-            UpdateCancel?.Cancel();
+            SmartDownloadCancel?.Cancel();
             foreach (DownloadJob job in Downloads.Where(item => item.Active))
             {
                 job.Failed = true;
                 job.Note = StringTable.GetString359();
                 job.Request?.Cancel();
             }
-            SetStatusText(StringTable.GetString359());
+            SetSmartDownloadStatus(StringTable.GetString359());
             return;
         }
         // The catalog reload runs in the background and is not awaited.
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
         {
             // A failed save has already been rolled back by ReplaceDownloadedTitle, so only a
             // status message is needed here.
-            SetStatusText(StringTable.GetString360());
+            SetSmartDownloadStatus(StringTable.GetString360());
         }
     }
 
@@ -464,7 +464,7 @@ public partial class MainWindow : Window
             {
                 // A failure on one title shows a status message, and the loop goes on to the next
                 // title.
-                SetStatusText(StringTable.GetString362());
+                SetSmartDownloadStatus(StringTable.GetString362());
             }
         }
     }
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
     private void UpdateSessionInfo(LorneLin.Core.SourceSession? security, DateTimeOffset? expiration, bool forceSync = false)
     {
         // With no session, the name is null and every account label below is hidden or cleared.
-        string? loginName = security is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PairingCode);
+        string? loginName = security is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PlaylistName);
         PlaylistNameText.Text = loginName is null ? StringTable.GetString17() : StringTable.GetString363() + loginName;
         PlaylistNameText.IsVisible = security is not null;
         PickPlaylistButton.IsVisible = security is not null;
@@ -487,28 +487,28 @@ public partial class MainWindow : Window
         AccountExpiryText.Text = expires ?? (forceSync ? StringTable.GetString367() : StringTable.GetString366());
     }
 
-    private void ClearCatalogRows(bool primary)
+    private void ClearSuggestionRow(bool primary)
     {
-        // The primary row uses slot 1 and the other row uses slot 0 in TitleCancels and CardRows.
+        // The primary row uses slot 1 and the other row uses slot 0 in SuggestionCancels and SuggestionCards.
         int index = primary ? 1 : 0;
-        TitleCancels[index]?.Cancel();
-        TitleCancels[index]?.Dispose();
+        SuggestionCancels[index]?.Cancel();
+        SuggestionCancels[index]?.Dispose();
         // The token source is cancelled, disposed and cleared, so it is never cancelled again
         // after disposal.
-        TitleCancels[index] = null;
-        HashSet<CatalogCard> cards = CardRows[index].ToHashSet();
+        SuggestionCancels[index] = null;
+        HashSet<CatalogCard> cards = SuggestionCards[index].ToHashSet();
         // The matching load requests are copied out first with ToArray, so releasing them cannot
         // disturb the loop over CardLoadRequests.
         foreach (KeyValuePair<Control, (CatalogCard[], CancellationTokenSource)> request in CardLoadRequests.Where(item => item.Value.Item1.Any(cards.Contains)).ToArray())
         {
-            ReleaseContainer2(request.Key);
+            ReleaseCardLoadRequest(request.Key);
         }
         (primary ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
         foreach (CatalogCard card in cards)
         {
             card.Dispose();
         }
-        CardRows[index] = [];
+        SuggestionCards[index] = [];
         (primary ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
     }
 }

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
 {
     private partial class ViewBuilder
     {
-        public static object BuildContent2(IServiceProvider serviceProvider)
+        public static object BuildSportsRow(IServiceProvider serviceProvider)
         {
             var context = CreateXamlContext(serviceProvider);
             var window = context.RootObject;

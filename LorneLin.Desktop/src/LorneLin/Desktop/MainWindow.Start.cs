@@ -27,40 +27,40 @@ public partial class MainWindow : Window
         PublicMetadataClient = new PublicMetadata(_artHttp);
         _offline = new OfflineLibrary(_local, _mediaHttp);
         _connectionTest = new ConnectionTest();
-        SelectedQuality = new PlaybackQuality();
+        PlaybackTelemetry = new PlaybackQuality();
         _catalog = Catalog.Empty;
         PairedPlaylists = [];
-        LiveChannelId = StringTable.GetString17();
+        LiveVideoSize = StringTable.GetString17();
         // Slot 0 holds the suggestion row of the home view, slot 1 the one of the details.
-        TitleCancels = new CancellationTokenSource[2];
-        CardRows = [[], []];
-        CatalogSnapshots = [];
+        SuggestionCancels = new CancellationTokenSource[2];
+        SuggestionCards = [[], []];
+        SuggestionCache = [];
 
         _authorizationTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-        SectionRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+        SearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
         _resizeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
         ConnectionTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _storageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         _fullscreenIdle = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        ProgressSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        HomeRenderTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         EpgRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
-        SearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        NextEpisodeCountdownTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _pairingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-        ControlsHideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        PlaybackTickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
 
-        WireItemsEvents();
+        WireEpisodeListEvents();
         StartAuthorizationTimer();
         LoadPreferenceControls();
         InitializeOverlayPanel();
         InitializePairing();
         InitializeStoreMode();
         StartBackgroundServices();
-        StartRefreshTimer();
+        HookHomeRenderTimer();
         SubscribeContainerEvents();
         SubscribeSizeChanged();
         WireUpEvents();
-        SectionRefreshTimer.Tick += OnRenderTimerTick;
+        SearchDebounceTimer.Tick += OnRenderTimerTick;
         Closing += OnWindowClosing;
         KeyDown += OnWindowKeyDown;
         WireLayoutEvents();
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         ShowView(StringTable.GetString105());
         UpdatePairingButtons();
         // From here on, changes of the settings controls come from the user and are saved.
-        IsSearchOpen = true;
+        AcceptsUserChanges = true;
     }
 
     private static (HttpClient Http, X3Portal Portal) CreatePortal()
@@ -86,31 +86,31 @@ public partial class MainWindow : Window
         foreach (var section in new[] { HomeSectionButton, LiveSectionButton, MoviesSectionButton, SeriesSectionButton, SportsSectionButton, DownloadsSectionButton, SettingsSectionButton })
             section.Click += OnNavButtonClick;
         PickPlaylistButton.Click += (_, _) => OpenPlaylistPicker();
-        CopyDeviceIdButton.Click += PasteOtpButton_Click;
+        CopyDeviceIdButton.Click += OnCopyDeviceIdClick;
         LoadPlaylistsButton.Click += (_, _) => RefreshPairing();
         OpenPlaylistButton.Click += OnOpenSelectedPlaylistClick;
-        PairingDownloadsButton.Click += OnSignInFinished;
+        PairingDownloadsButton.Click += OnPairingDownloadsClick;
         CancelOpenButton.Click += OnPairingCancelClick;
 
         // Catalogue and filmography.
         foreach (var filter in new[] { AllFilterButton, FavoritesFilterButton, ContinueFilterButton, RecentFilterButton })
             filter.Click += OnFilterButtonClick;
         foreach (var filter in new[] { FilmographyAllButton, FilmographyMoviesButton, FilmographySeriesButton })
-            filter.Click += OnFilterClicked;
-        FilmographyRetryButton.Click += (_, _) => ReloadCatalog();
+            filter.Click += OnFilmographyFilterClick;
+        FilmographyRetryButton.Click += (_, _) => ReloadFilmography();
         SearchBox.TextChanged += OnSearchTextChanged;
-        GroupCombo.SelectionChanged += OnGroupSelectionChanged;
-        GroupListBox.SelectionChanged += OnSecondaryListSelectionChanged;
-        SortOrderCombo.SelectionChanged += OnFilterSelectionChanged;
-        ReloadSectionButton.Click += OnRetryClicked;
-        SectionRetryButton.Click += OnRetryClicked;
+        GroupCombo.SelectionChanged += OnCategorySelectionChanged;
+        GroupListBox.SelectionChanged += OnCategoryListSelectionChanged;
+        SortOrderCombo.SelectionChanged += OnSortSelectionChanged;
+        ReloadSectionButton.Click += OnReloadSectionClick;
+        SectionRetryButton.Click += OnReloadSectionClick;
         CategoriesButton.Click += (_, _) => ConfigureCategoriesAsync();
         foreach (var brand in BrandPanel.Children.OfType<Button>())
-            brand.Click += OnGroupButtonClick;
-        CatalogScroller.SizeChanged += OnLayoutSizeChanged;
+            brand.Click += OnBrandButtonClick;
+        CatalogScroller.SizeChanged += OnCatalogScrollerSizeChanged;
 
         // Home.
-        HomeOpenButton.Click += OnDetailsClick;
+        HomeOpenButton.Click += OnHomeHighlightClick;
         LoadMissingButton.Click += OnLoadMissingCatalogs;
 
         // Downloads.
@@ -138,36 +138,36 @@ public partial class MainWindow : Window
         ParentalToggleButton.Click += OnParentalPinRequested;
         foreach (var recent in new[] { ClearRecentLiveButton, ClearRecentMoviesButton, ClearRecentSeriesButton })
             recent.Click += OnClearRecentClick;
-        CheckUpdateButton.Click += OnUpdateRequested;
-        OpenUpdatePageButton.Click += OnRefreshClicked;
-        DeviceConnectionButton.Click += (_, _) => ShowPairingDialog();
+        CheckUpdateButton.Click += OnCheckUpdateClick;
+        OpenUpdatePageButton.Click += OnOpenUpdatePageClick;
+        DeviceConnectionButton.Click += (_, _) => ShowContactDialog();
         ConnectionTestButton.Click += OnConnectionTestClicked;
-        CopyDiagnosticsButton.Click += CopyDiagnosticsButton_Click;
+        CopyDiagnosticsButton.Click += OnCopyDiagnosticsClick;
 
         // Sports.
-        SportCombo.SelectionChanged += OnSectionSelectionChanged;
-        SportsRefreshButton.Click += OnRefreshClicked2;
+        SportCombo.SelectionChanged += OnSportSelectionChanged;
+        SportsRefreshButton.Click += OnSportsRefreshClick;
 
         // Title details.
         DetailCloseButton.Click += OnDetailCloseClick;
-        DetailOverlayGrid.SizeChanged += OnWindowSizeChanged;
+        DetailOverlayGrid.SizeChanged += OnDetailGridSizeChanged;
         DetailPlayButton.Click += OnPlayButtonClick;
         DetailFavoriteButton.Click += OnFavoriteClick;
-        DetailDownloadButton.Click += (_, _) => DownloadFile();
+        DetailDownloadButton.Click += (_, _) => QueueSelectedDownload();
         DetailCancelDownloadButton.Click += CancelDownload;
         TrailerButton.Click += (_, _) => PlayPreviewTrailerAsync();
         MetadataSourceButton.Click += OnExternalLinkClick;
         DetailNextEpisodeButton.Click += OnNextEpisodeRequested;
         SeasonCombo.SelectionChanged += OnSeasonSelectionChanged;
-        EpisodeListBox.SelectionChanged += OnSelectionChanged;
+        EpisodeListBox.SelectionChanged += OnEpisodeSelectionChanged;
 
         // Player.
         foreach (var close in new[] { PlayerCloseButton, LiveStopButton, PipCloseButton })
             close.Click += ClosePlayer;
         LiveFavoriteButton.Click += OnLiveChannelClick;
         NextRecentChannelButton.Click += (_, _) => PlayNextRecentChannelAsync();
-        ReplayChannelButton.Click += (_, _) => PlayNowPlayingItemAsync();
-        OverlayRestartButton.Click += (_, _) => StopOverlayPlayback();
+        ReplayChannelButton.Click += (_, _) => ReplayLiveChannel();
+        OverlayRestartButton.Click += (_, _) => RestartFromOverlay();
         foreach (var pause in new[] { PlayPauseButton, FullscreenPlayPauseButton, PipPlayPauseButton })
             pause.Click += OnPauseClick;
         PositionSlider.ValueChanged += OnSeekChanged;

@@ -83,7 +83,7 @@ public partial class MainWindow
     }
 
     /// <summary>The authorization timer's tick.</summary>
-    private async void OnWindowOpenedAsync(object? sender, EventArgs e)
+    private async void OnAuthorizationTimerTick(object? sender, EventArgs e)
     {
         await CheckAuthorizationAsync();
     }
@@ -149,14 +149,14 @@ public partial class MainWindow
 
     private async Task QueueNextSmartDownloadAsync(bool forceRecheck)
     {
-        // A non-null UpdateCancel means another run holds the slot, so runs never overlap.
-        if (UpdateCancel is not null || !_local.Preferences.SmartDownloads)
+        // A non-null SmartDownloadCancel means another run holds the slot, so runs never overlap.
+        if (SmartDownloadCancel is not null || !_local.Preferences.SmartDownloads)
             return;
         var session = _session;
         if (session is null || !session.IsAuthorized || ShutdownCancel.IsCancellationRequested)
             return;
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
-        UpdateCancel = cancel;
+        SmartDownloadCancel = cancel;
         var token = cancel.Token;
         try
         {
@@ -167,7 +167,7 @@ public partial class MainWindow
                 // in flight.
                 if (IsUpdateDownloading || Downloads.Any(job => job.Request is not null || !job.Failed))
                     return;
-                await SeekSessionAsync(session, 0, token);
+                await EnsureDownloadAllowedAsync(session, 0, token);
                 // Chooses the least recently checked title for this profile; titles never checked
                 // sort first via MinValue. A title with a NextDownload set is skipped unless
                 // forceRecheck.
@@ -177,7 +177,7 @@ public partial class MainWindow
                 var series = title?.Series;
                 if (series is null)
                 {
-                    SetStatusText(StringTable.CachedText1177());
+                    SetSmartDownloadStatus(StringTable.CachedText1177());
                     return;
                 }
                 var item = new CatalogItem(series.SeriesId, MediaKind.Series, series.Name, series.Category, null, title!.Adult, StringTable.CachedText1178(), StringTable.GetString17(), StringTable.GetString17(), StringTable.GetString17(), StringTable.GetString17(), StringTable.GetString17(), null, null, null, null, null, null, null);
@@ -195,7 +195,7 @@ public partial class MainWindow
                 {
                     // Setting NextDownload excludes this title from later non-forced runs.
                     ReplaceDownloadedTitle(title, title with { NextDownload = StringTable.CachedText1160(), LastEpisodeCheck = DateTimeOffset.UtcNow });
-                    SetStatusText(StringTable.CachedText1179());
+                    SetSmartDownloadStatus(StringTable.CachedText1179());
                     return;
                 }
                 if (!_local.Allows(details.Adult) || OfflineLibrary.Restriction(item, details, episode) is not null)
@@ -210,7 +210,7 @@ public partial class MainWindow
                         RequeueDownload(new DownloadJob(session, item, details, episode) { Automatic = true });
                     else if (job.Automatic && job.Failed && job.Request is null)
                         RequeueDownload(job);
-                    SetStatusText(StringTable.CachedText1181());
+                    SetSmartDownloadStatus(StringTable.CachedText1181());
                 }
                 RemoveWatchedDownloadFiles();
             }
@@ -219,22 +219,22 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                SetStatusText(Friendly(ex, StringTable.CachedText1182()));
+                SetSmartDownloadStatus(Friendly(ex, StringTable.CachedText1182()));
             }
         }
         finally
         {
             // Cleared only if no other run has replaced the slot meanwhile.
-            if (UpdateCancel == cancel)
-                UpdateCancel = null;
+            if (SmartDownloadCancel == cancel)
+                SmartDownloadCancel = null;
             RefreshDownloadsView();
         }
     }
 
-    private async void OnOpenedAsync(object? sender, EventArgs e)
+    private async void OnOpenedCheckForUpdates(object? sender, EventArgs e)
     {
         // Unsubscribing makes this run only on the first open.
-        Opened -= OnOpenedAsync;
+        Opened -= OnOpenedCheckForUpdates;
         _updateTimer.Start();
         await CheckForUpdatesAsync();
         var latest = LatestVersion;
@@ -242,16 +242,16 @@ public partial class MainWindow
         // will actually be shown.
         if (latest is null || ShutdownCancel.IsCancellationRequested || !IsVisible || IsUpdateAvailable || !_local.TryMarkUpdateNotified(latest))
             return;
-        await CheckVersionAsync(latest);
+        await ShowUpdatePromptAsync(latest);
     }
 
-    /// <summary>The sports row's watch button (ViewBuilder.BuildContent2): its Tag is the whole SportsRow, whose
+    /// <summary>The sports row's watch button (ViewBuilder.BuildSportsRow): its Tag is the whole SportsRow, whose
     /// Channel is the live item that carries the event.</summary>
     private async void OnPlayClicked(object? sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not SportsRow { Channel: { } item })
             return;
-        await PlayCatalogItemAsync(item, false);
+        await PlayLiveChannelAsync(item, false);
     }
 
     private async void OnClearRecentClick(object? sender, RoutedEventArgs e)
@@ -271,7 +271,7 @@ public partial class MainWindow
         {
             if (_local.ClearRecent(session.ProfileId, kind))
                 Status(string.Concat(StringTable.CachedText1186(), label, StringTable.GetString39()));
-            UpdateMediaSections();
+            UpdateRecentButtons();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

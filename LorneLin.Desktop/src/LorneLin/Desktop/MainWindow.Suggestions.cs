@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     {
         // Skips the refresh while another refresh or a sign-in runs, a picker is open, a query is
         // pending, or the app is shutting down.
-        if (_refreshingLists || _signingIn || PlaylistPicker != null || IsPickerOpen || PendingQuery != StringTable.GetString105() || ShutdownCancel.IsCancellationRequested) return;
+        if (_refreshingLists || _signingIn || PlaylistPicker != null || IsOpeningPlaylist || CurrentView != StringTable.GetString105() || ShutdownCancel.IsCancellationRequested) return;
         if (_device == null) LoadDeviceIdentity();
         var device = _device; if (device == null) return;
         _refreshingLists = true; UpdatePairingButtons();
@@ -110,17 +110,17 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task LoadSuggestionsAsync(bool isFeatured)
+    private async Task LoadSuggestionsAsync(bool forDetails)
     {
-        ClearCatalogRows(isFeatured);
+        ClearSuggestionRow(forDetails);
         if (!_local.Preferences.SuggestionsEnabled) return;
         var session = _session;
-        if (session == null || (isFeatured && SelectedItem == null)) return;
-        var slot = isFeatured ? 1 : 0;
-        var anchor = isFeatured ? SelectedItem : null;
+        if (session == null || (forDetails && SelectedItem == null)) return;
+        var slot = forDetails ? 1 : 0;
+        var anchor = forDetails ? SelectedItem : null;
         var catalog = _catalog;
         var cancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
-        TitleCancels[slot] = cancel;
+        SuggestionCancels[slot] = cancel;
         var token = cancel.Token;
         // Holds up to 20 favourites plus up to 20 distinct recently watched keys. The two lists
         // are not deduplicated against each other.
@@ -134,43 +134,43 @@ public partial class MainWindow : Window
         var cacheKey = string.Join(StringTable.GetString267(), categories) + StringTable.GetString43() + _local.ParentalEnabled.ToString() + StringTable.GetString43() + string.Join(StringTable.GetString267(), CurrentLibrary?.HiddenCategories ?? new HashSet<string>());
         try
         {
-            var ranked = CatalogSnapshots.FirstOrDefault(s => s.Item1 == catalog && s.Item2 == session.ProfileId && s.Item3 == cacheKey).Item4;
+            var ranked = SuggestionCache.FirstOrDefault(s => s.Item1 == catalog && s.Item2 == session.ProfileId && s.Item3 == cacheKey).Item4;
             if (ranked == null)
             {
                 var items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
                 // Gives cancellation of this slot a window before the ranking work starts.
                 await Task.Delay(200, token);
                 ranked = await Task.Run(() => RankSuggestions(items, categories), token);
-                CatalogSnapshots.Insert(0, (catalog, session.ProfileId, cacheKey, ranked));
+                SuggestionCache.Insert(0, (catalog, session.ProfileId, cacheKey, ranked));
                 // Keeps only the three newest snapshots.
-                if (CatalogSnapshots.Count > 3) CatalogSnapshots.RemoveAt(3);
+                if (SuggestionCache.Count > 3) SuggestionCache.RemoveAt(3);
             }
             // Anything may have changed during the awaits, so stale results are dropped. A freshly
             // ranked snapshot stays cached.
-            if (token.IsCancellationRequested || _session != session || !_local.Preferences.SuggestionsEnabled || (isFeatured && SelectedItem != anchor)) return;
-            CardRows[slot] = FilterByParentalRules(ranked).Select(item => CreateCatalogCard(item)).ToArray();
-            (isFeatured ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = CardRows[slot];
-            (isFeatured ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = true;
+            if (token.IsCancellationRequested || _session != session || !_local.Preferences.SuggestionsEnabled || (forDetails && SelectedItem != anchor)) return;
+            SuggestionCards[slot] = FilterByParentalRules(ranked).Select(item => CreateCatalogCard(item)).ToArray();
+            (forDetails ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = SuggestionCards[slot];
+            (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = true;
             // Uses the ranked count from before parental filtering.
-            if (!isFeatured) HomeSuggestionsEmptyText.IsVisible = ranked.Length == 0;
+            if (!forDetails) HomeSuggestionsEmptyText.IsVisible = ranked.Length == 0;
         }
         catch (OperationCanceledException) { }
-        catch { (isFeatured ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false; }
+        catch { (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false; }
     }
 
-    private async void ReloadCatalog()
+    private async void ReloadFilmography()
     {
         var session = _session;
         if (session == null || !session.IsAuthorized) return;
-        var storage = LoadedStorage;
+        var storage = CurrentFilmography;
         if (storage == null || storage.Loading) return;
-        await LoadCatalogAsync(storage, session, true);
+        await LoadFilmographyAsync(storage, session, true);
     }
 
-    private async void StopOverlayPlayback()
+    private async void RestartFromOverlay()
     {
         if (!VideoOverlayBorder.IsVisible) return;
-        var stop = PlaybackStopHandler;
+        var stop = OverlayRestartHandler;
         if (stop == null) return;
         // Failures are shown as a status message instead of escaping this async void method.
         try { await stop(); }

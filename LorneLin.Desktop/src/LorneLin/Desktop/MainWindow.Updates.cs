@@ -18,13 +18,13 @@ public partial class MainWindow : Window
 {
     private void OnSuggestionsToggled(object? sender, RoutedEventArgs e)
     {
-        if (!IsSearchOpen) return;
+        if (!AcceptsUserChanges) return;
         _local.Preferences.SuggestionsEnabled = SuggestionsCheck.IsChecked == true;
         SaveLocalState();
         // Both row sets and snapshots are dropped so cached rows don't keep the old setting.
-        ClearCatalogRows(false);
-        ClearCatalogRows(true);
-        CatalogSnapshots.Clear();
+        ClearSuggestionRow(false);
+        ClearSuggestionRow(true);
+        SuggestionCache.Clear();
     }
 
     /// <summary>
@@ -62,21 +62,21 @@ public partial class MainWindow : Window
             CheckUpdateButton.IsVisible = OpenUpdatePageButton.IsVisible = DeviceConnectionButton.IsVisible = false;
             return;
         }
-        _updateTimer.Tick += OnSessionRestoreAsync;
-        Opened += OnOpenedAsync;
+        _updateTimer.Tick += OnUpdateTimerTick;
+        Opened += OnOpenedCheckForUpdates;
     }
 
-    private async void OnUpdateRequested(object? sender, RoutedEventArgs e)
+    private async void OnCheckUpdateClick(object? sender, RoutedEventArgs e)
     {
         try
         {
-            if (await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, ShutdownCancel.Token) is { } update) await CheckVersionAsync(update);
+            if (await PlayerUpdates.CheckAsync(CatalogHttp, CurrentVersion, ShutdownCancel.Token) is { } update) await ShowUpdatePromptAsync(update);
             else UpdateStatusText.Text = UpdateText.Ton();
         }
         catch { UpdateStatusText.Text = UpdateText.dmump(); }
     }
 
-    private async void OnRefreshClicked(object? sender, RoutedEventArgs e)
+    private async void OnOpenUpdatePageClick(object? sender, RoutedEventArgs e)
     {
         OpenUpdatePageButton.IsEnabled = false;
         UpdateStatusText.Text = UpdateText.otar();
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task CheckVersionAsync(Version version)
+    private async Task ShowUpdatePromptAsync(Version version)
     {
         UpdateStatusText.Text = UpdateText.tfob(version);
         await new UpdatePrompt(version).ShowDialog(this);
@@ -122,5 +122,5 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The update timer's tick: checks again in the background.</summary>
-    private void OnSessionRestoreAsync(object? sender, EventArgs e) => CheckForUpdatesInBackground();
+    private void OnUpdateTimerTick(object? sender, EventArgs e) => CheckForUpdatesInBackground();
 }

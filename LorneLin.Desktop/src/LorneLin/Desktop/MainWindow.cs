@@ -14,13 +14,13 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow : Window
 {
-    void WireItemsEvents()
+    void WireEpisodeListEvents()
     {
         EpisodeListBox.ContainerPrepared += OnEpisodeContainerPrepared;
         EpisodeListBox.ContainerClearing += OnEpisodeContainerCleared;
     }
 
-    void ReleaseContainer(Control container)
+    void ReleaseEpisodeCardRequest(Control container)
     {
         // Containers without a pending request have nothing to release.
         if (!EpisodeCardRequests.Remove(container, out var entry)) return;
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         entry.Item1.Dispose();
     }
 
-    void ResetPreview()
+    void ResetBackdrop()
     {
         ArtworkFrameBorder.Classes.Set(StringTable.GetString104(), false);
         BackdropBorder.IsVisible = false;
@@ -44,9 +44,9 @@ public partial class MainWindow : Window
 
     void ClearEpisodeCards()
     {
-        // The keys are copied first because ReleaseContainer removes entries from
+        // The keys are copied first because ReleaseEpisodeCardRequest removes entries from
         // EpisodeCardRequests, which would break a live enumeration.
-        foreach (var container in EpisodeCardRequests.Keys.ToArray()) ReleaseContainer(container);
+        foreach (var container in EpisodeCardRequests.Keys.ToArray()) ReleaseEpisodeCardRequest(container);
         EpisodeLoadCancel?.Cancel();
         EpisodeLoadCancel?.Dispose();
         EpisodeLoadCancel = null;
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     void StartAuthorizationTimer()
     {
         // Each call adds another Tick handler, so this should run only once.
-        _authorizationTimer.Tick += OnWindowOpenedAsync;
+        _authorizationTimer.Tick += OnAuthorizationTimerTick;
         _authorizationTimer.Start();
     }
 
@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         _catalogRequest?.Cancel();
         SectionCancel?.Cancel();
         DetailsCancel?.Cancel();
-        SearchCancel?.Cancel();
-        PairingCode = null;
-        PairedDeviceId = null;
+        SportsCancel?.Cancel();
+        PlaylistName = null;
+        OpenPlaylistId = null;
         SectionViews.Clear();
         EpgCache.Clear();
         _catalog = Catalog.Empty;
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         StopPlayer(false);
         SectionCancel?.Cancel();
         DetailsCancel?.Cancel();
-        SearchCancel?.Cancel();
+        SportsCancel?.Cancel();
         _knownDetails.Clear();
         _session?.Revoke();
         _session = session;
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         UpdateSessionInfo(session, null, true);
         // Neither load is awaited here. Both run while the view switches and the three sections
         // are requested below.
-        LoadSessionAsync(session, _catalogRequest.Token);
+        LoadSubscriptionExpiryAsync(session, _catalogRequest.Token);
         QueueNextSmartDownloadAsync(false);
         // CurrentKind is set before ShowView, which uses it to pick the highlighted button in
         // filmography mode.
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         SaveLocalState();
     }
 
-    void OnSignInFinished(object sender, RoutedEventArgs e)
+    void OnPairingDownloadsClick(object sender, RoutedEventArgs e)
     {
         if (!_signingIn) ShowView(StringTable.GetString110());
     }
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     void OnNavButtonClick(object sender, RoutedEventArgs e)
     {
         // Clicking the button for the view already shown does nothing.
-        if (sender is Button button && button.Tag is string view && view != PendingQuery)
+        if (sender is Button button && button.Tag is string view && view != CurrentView)
             ShowView(view);
     }
 
@@ -156,18 +156,18 @@ public partial class MainWindow : Window
         }
         // The outgoing view's state is saved before the clearing steps below reset it.
         SaveViewState();
-        if (view != StringTable.GetString112()) ClearSelectedTitle();
-        if (view != StringTable.GetString109()) ClearCatalogView(true);
+        if (view != StringTable.GetString112()) ClearFilmography();
+        if (view != StringTable.GetString109()) ClearHomeRows(true);
         if (view == StringTable.GetString105()) SectionViews.Clear();
-        SectionRefreshTimer.Stop();
+        SearchDebounceTimer.Stop();
         CurrentSectionView = null;
-        // The player keeps running only when the requested view equals PendingQuery, which holds
+        // The player keeps running only when the requested view equals CurrentView, which holds
         // the view currently shown.
-        if (view != PendingQuery && _player != null) StopPlayer(false);
+        if (view != CurrentView && _player != null) StopPlayer(false);
         SectionCancel?.Cancel();
         ClearDetail();
-        if (view != StringTable.GetString113()) SearchCancel?.Cancel();
-        PendingQuery = view;
+        if (view != StringTable.GetString113()) SportsCancel?.Cancel();
+        CurrentView = view;
         UpdateCatalogNotice();
         PairingScroller.IsVisible = view == StringTable.GetString105();
         ViewAreaGrid.IsVisible = !PairingScroller.IsVisible;
@@ -195,19 +195,19 @@ public partial class MainWindow : Window
 
         if (isCatalog)
         {
-            // IsSectionLoading stays true while the search text, sort and group selection are
+            // IsRestoringSection stays true while the search text, sort and group selection are
             // restored, so the change handlers ignore those edits; it is cleared before the single
             // RenderCatalog below.
-            IsSectionLoading = true;
+            IsRestoringSection = true;
             var state = SectionViews.GetValueOrDefault(kind);
             CurrentKind = kind;
             ResetLibraryView();
             ActiveLibraryFilter = state?.Filter ?? LibraryFilter.All;
-            SetActiveCategory(state?.Brand);
+            SetActiveBrand(state?.Brand);
             SearchBox.Text = state?.Query ?? StringTable.GetString17();
-            SectionRefreshTimer.Stop();
+            SearchDebounceTimer.Stop();
             CastPanel.IsVisible = kind == MediaKind.Series;
-            PopulateGroups(state?.Category);
+            PopulateCategories(state?.Category);
             // The saved sort index is clamped to the list, e.g. 5 with 3 items gives 2.
             // SortOrderCombo must hold at least one item, or Math.Clamp gets a maximum below its
             // minimum and throws.
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
             ViewEyebrowText.Text = StringTable.GetString115();
             ViewTitleText.Text = GetMediaKindTitle(kind);
             ViewSubtitleText.Text = GetMediaKindDescription(kind);
-            IsSectionLoading = false;
+            IsRestoringSection = false;
             RenderCatalog(true);
             // RenderCatalog(true) sets CurrentSectionView to null, so the saved state is put back
             // only after rendering; set earlier, it would be wiped.
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         }
         else if (IsFilmography)
         {
-            ShowCatalogHome();
+            ShowFilmography();
         }
         else
         {
@@ -251,19 +251,19 @@ public partial class MainWindow : Window
                 ViewEyebrowText.Text = StringTable.GetString120();
                 ViewTitleText.Text = StringTable.GetString121();
                 ViewSubtitleText.Text = StringTable.GetString122();
-                UpdateMediaSections();
+                UpdateRecentButtons();
             }
             else if (view == StringTable.GetString113())
             {
                 ViewEyebrowText.Text = StringTable.GetString123();
                 ViewTitleText.Text = StringTable.GetString124();
                 ViewSubtitleText.Text = StringTable.GetString125();
-                RefreshCatalogAsync(false);
+                RefreshSportsAsync(false);
             }
         }
 
-        ShowMediaKindStatus();
-        UpdateLayout();
+        ShowViewStatus();
+        UpdateWindowLayout();
     }
 
     IEnumerable<CatalogItem> GetCatalogItems(MediaKind kind) =>
@@ -288,12 +288,12 @@ public partial class MainWindow : Window
         if (kind is null or MediaKind.Series) UpdateSectionHeader(SeriesSectionButton, SeriesCountText, MediaKind.Series);
     }
 
-    void PopulateGroups(string category = null)
+    void PopulateCategories(string category = null)
     {
         var context = new GroupContext { Name2 = category };
-        // IsNavigating keeps OnGroupSelectionChanged from reacting while the selection is set in
+        // IsSettingSelection keeps OnCategorySelectionChanged from reacting while the selection is set in
         // code.
-        IsNavigating = true;
+        IsSettingSelection = true;
         // The items are read once so the total count and the groups come from the same set.
         var items = GetCatalogItems(CurrentKind).ToArray();
         var groups = items
@@ -310,55 +310,55 @@ public partial class MainWindow : Window
         // 0, the all-items option.
         var index = Math.Max(0, Array.FindIndex(options, context.MatchesName));
         GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = index;
-        IsNavigating = false;
+        IsSettingSelection = false;
     }
 
     void OnSearchTextChanged(object sender, TextChangedEventArgs e)
     {
         // Text equal to the query already rendered does not restart the timer.
-        if (!IsSearchOpen || IsSectionLoading || !CatalogGrid.IsVisible ||
+        if (!AcceptsUserChanges || IsRestoringSection || !CatalogGrid.IsVisible ||
             (SearchBox.Text ?? StringTable.GetString17()) == _renderedQuery)
             return;
 
         // Stop then Start restarts the interval on every edit instead of letting an earlier
         // countdown run out.
-        SectionRefreshTimer.Stop();
-        SectionRefreshTimer.Start();
+        SearchDebounceTimer.Stop();
+        SearchDebounceTimer.Start();
     }
 
-    void OnGroupSelectionChanged(object sender, SelectionChangedEventArgs e)
+    void OnCategorySelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!IsSearchOpen || IsNavigating || IsSectionLoading || !CatalogGrid.IsVisible) return;
+        if (!AcceptsUserChanges || IsSettingSelection || IsRestoringSection || !CatalogGrid.IsVisible) return;
 
-        IsNavigating = true;
-        // Both group lists are kept on the same index. IsNavigating stops this handler from
+        IsSettingSelection = true;
+        // Both group lists are kept on the same index. IsSettingSelection stops this handler from
         // re-entering through the second list.
         GroupListBox.SelectedIndex = GroupCombo.SelectedIndex;
-        IsNavigating = false;
-        SetActiveCategory(null);
+        IsSettingSelection = false;
+        SetActiveBrand(null);
         ViewSubtitleText.Text = GetMediaKindDescription(CurrentKind);
         RenderCatalog(true);
     }
 
-    void OnGroupButtonClick(object sender, RoutedEventArgs e)
+    void OnBrandButtonClick(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
 
         var category = button.Tag as string;
-        SetActiveCategory(category);
-        IsNavigating = true;
+        SetActiveBrand(category);
+        IsSettingSelection = true;
         // Choosing a group button returns the group lists to the all-items option.
         GroupCombo.SelectedIndex = GroupListBox.SelectedIndex = 0;
-        IsNavigating = false;
+        IsSettingSelection = false;
         ViewSubtitleText.Text = category == null
             ? StringTable.GetString128()
             : StringTable.GetString127() + AutomationProperties.GetName(button);
         RenderCatalog(true);
     }
 
-    void SetActiveCategory(string category)
+    void SetActiveBrand(string category)
     {
-        CurrentStreamUrl = category;
+        ActiveBrand = category;
         foreach (var button in BrandPanel.Children.OfType<Button>())
             button.Classes.Set(StringTable.GetString114(), category != null && Equals(button.Tag, category));
     }
@@ -367,7 +367,7 @@ public partial class MainWindow : Window
     {
         var filter = new CatalogBrandFilter { Owner = this };
         if (resetScroll) CurrentSectionView = null;
-        SectionRefreshTimer.Stop();
+        SearchDebounceTimer.Stop();
         filter.Category3 = (GroupCombo.SelectedItem as CategoryItem)?.Name;
         var query = SearchBox.Text ?? StringTable.GetString17();
         // Recorded so OnSearchTextChanged can skip text that is already shown.
@@ -375,9 +375,9 @@ public partial class MainWindow : Window
         UpdateSearchBoxLabels();
         filter.Predicate = CatalogRules.Search(query);
 
-        var storage = LoadedStorage;
+        var storage = CurrentFilmography;
         var items = storage != null
-            ? FilterCatalogItems(storage, query)
+            ? FilterFilmographyWorks(storage, query)
             : FilterCatalog(GetCatalogItems(CurrentKind).Where(filter.Matches)).ToArray();
         // The scroll offset is taken before the cards are rebuilt and put back afterwards. A reset
         // goes to the zero offset.
@@ -397,7 +397,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                ResizeGeneration = ComputeColumnCount();
+                ColumnCount = ComputeColumnCount();
                 CatalogRowList.ItemsSource = new AvaloniaList<CatalogRow>(BuildRows());
             }
         }
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
         CatalogCards = Array.Empty<CatalogCard>();
     }
 
-    void ChooseCard(object sender, RoutedEventArgs args)
+    void OnCatalogCardClick(object sender, RoutedEventArgs args)
     {
         if (sender is not Button button || button.Tag is not CatalogItem item) return;
 
@@ -435,13 +435,13 @@ public partial class MainWindow : Window
     void ClearDetail()
     {
         var context = new CardContainsFilter();
-        ClearCatalogRows(true);
+        ClearSuggestionRow(true);
         ClearCast();
         DetailPanelBorder.IsVisible = false;
-        UpdateNavigationFocus();
-        SwitchPanelView(false);
+        UpdateDetailOverlay();
+        MovePlotPanel(false);
         FocusedCard = null;
-        ResetPreview();
+        ResetBackdrop();
         context.Card = DetailCardHost.Content as CatalogCard;
         if (context.Card != null)
         {
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         // For live titles, the highlighted card follows what is playing, and nothing is
         // highlighted when playback is stopped.
         var key = CurrentKind == MediaKind.Live
-            ? _livePlaying ? NowPlayingItem?.Key : null
+            ? _livePlaying ? LiveChannel?.Key : null
             : SelectedItem?.Key;
         foreach (var card in CatalogCards) card.IsSelected = card.Item.Key == key;
     }
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
         if (card == null)
         {
             card = new CatalogCard(filter.Item);
-            OpenCardAsync(card, session, cancel);
+            LoadCardCoverAsync(card, session, cancel);
         }
         DetailCardHost.Content = card;
         DetailCardHost.IsVisible = true;
