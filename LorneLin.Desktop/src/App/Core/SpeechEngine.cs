@@ -17,7 +17,7 @@ internal static class SpeechEngine
 {
     private static readonly SemaphoreSlim DownloadLock = new(1);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(4) };
-    internal static readonly Dictionary<string, (string 文件名, string SHA256)> ModelCatalog = new()
+    internal static readonly Dictionary<string, (string Suffix, string SHA256)> ModelCatalog = new()
     {
         [StringTable.GetString96()] = (StringTable.GetString97(), StringTable.GetString98()),
         [StringTable.GetString99()] = (StringTable.GetString100(), StringTable.GetString101()),
@@ -28,7 +28,7 @@ internal static class SpeechEngine
         OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348) ||
         (OperatingSystem.IsLinux() && File.Exists(StringTable.GetString91()) && File.Exists(StringTable.GetString92()));
 
-    /// <summary>确保模型可用，并返回模型根目录。</summary>
+    /// <summary>Makes sure the model is available and returns its root folder.</summary>
     internal static async Task<string> FetchModelAsync(string modelsRoot, string modelId, CancellationToken cancellationToken)
     {
         // An unknown modelId throws KeyNotFoundException.
@@ -81,14 +81,15 @@ internal static class SpeechEngine
                 // The marker goes in before the move, so the target only ever appears together
                 // with it.
                 await File.WriteAllTextAsync(Path.Combine(extractedRoot, StringTable.CachedString1067()), expectedHash, cancellationToken);
-                // 原子发布：完整校验后再迁移，崩溃时不能留下可被误判为可用的半成品。
+                // Published atomically: moved only once fully verified, so a crash leaves no half-made
+                // model that could be taken for a usable one.
                 try
                 {
                     Directory.Move(extractedRoot, target);
                 }
                 catch (IOException) when (File.Exists(Path.Combine(target, StringTable.CachedString1067())))
                 {
-                    // 另一个进程抢先完成了相同验证的发布。
+                    // Another process published the same verified model first.
                 }
                 return target;
             }
@@ -115,7 +116,7 @@ internal static class SpeechEngine
         // ever receives full chunks of this size.
         var pcm = new byte[6400];
         int fill = 0;
-        void 输出(byte[] buffer, int length)
+        void onAudio(byte[] buffer, int length)
         {
             cancellationToken.ThrowIfCancellationRequested();
             int current = revision();
@@ -170,15 +171,15 @@ internal static class SpeechEngine
             }
         }
         if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348))
-            await CaptureWindowsAsync(输出, onReady, cancellationToken);
+            await CaptureWindowsAsync(onAudio, onReady, cancellationToken);
         else if (OperatingSystem.IsLinux())
-            await CaptureLinuxAsync(输出, onReady, cancellationToken);
+            await CaptureLinuxAsync(onAudio, onReady, cancellationToken);
         else
             throw new PlatformNotSupportedException();
     }
 
     [SupportedOSPlatform("windows10.0.20348")]
-    private static async Task CaptureWindowsAsync(Action<byte[], int> 输出, Action onReady, CancellationToken cancellationToken)
+    private static async Task CaptureWindowsAsync(Action<byte[], int> onAudio, Action onReady, CancellationToken cancellationToken)
     {
         // Only this process tree is captured, at 16 kHz 16-bit mono to match the recognizer rate.
         using var recorder = await new WasapiRecorderBuilder()
@@ -201,14 +202,14 @@ internal static class SpeechEngine
         {
             await foreach (var buffer in audio.Reader.ReadAllAsync(cancellationToken))
             {
-                输出(buffer, buffer.Length);
+                onAudio(buffer, buffer.Length);
             }
         }
         finally { recorder.StopRecording(); }
     }
 
     [SupportedOSPlatform("linux")]
-    private static async Task CaptureLinuxAsync(Action<byte[], int> 输出, Action onReady, CancellationToken cancellationToken)
+    private static async Task CaptureLinuxAsync(Action<byte[], int> onAudio, Action onReady, CancellationToken cancellationToken)
     {
         string marker = StringTable.CachedString1073() + Environment.ProcessId.ToString() + StringTable.GetString60();
         string streamId = StringTable.GetString17();
@@ -256,7 +257,7 @@ internal static class SpeechEngine
             // never split across two calls. For example, 101 bytes read with no carry passes 100
             // bytes and keeps 1; the next read lands after it.
             count += carry; int aligned = count & ~1;
-            输出(buffer, aligned);
+            onAudio(buffer, aligned);
             carry = count & 1;
             if (carry != 0) buffer[0] = buffer[count - 1];
         }

@@ -109,13 +109,13 @@ namespace LorneLin.Desktop
             card.SetThumbnail(bitmap);
         }
 
-        private async Task LoadFilmographyAsync(ArtistState target, SourceSession session, bool forceRefresh)
+        private async Task LoadFilmographyAsync(FilmographyState target, SourceSession session, bool forceRefresh)
         {
-            var refresher = new CatalogRefresher2
+            var refresher = new FilmographyRefresher
             {
                 Owner = this,
                 Session = session,
-                View = target,
+                State = target,
                 ShowLoading = forceRefresh
             };
             // Cancels the previous request before this one becomes current, so only one detail
@@ -127,17 +127,17 @@ namespace LorneLin.Desktop
             {
                 DetailsCancel = invocation;
                 refresher.Token = invocation.Token;
-                refresher.View.Loading = true;
+                refresher.State.Loading = true;
                 SetFilmographyStatus(StringTable.CachedText1201(), false);
                 UpdateCatalogNotice();
                 refresher.ItemsByKey = new Dictionary<string, CatalogItem>(StringComparer.Ordinal);
                 try
                 {
-                    var builder = new CatalogIndexBuilder { Refresh = refresher };
-                    var emptyIndex = new FilmographyIndex(refresher.View.Name, []);
+                    var builder = new FilmographyMatcher { Refresh = refresher };
+                    var emptyIndex = new FilmographyIndex(refresher.State.Name, []);
                     // With no known works, titles whose cached details already match exactly are
                     // shown before any network call finishes.
-                    if (refresher.View.Works.Length == 0)
+                    if (refresher.State.Works.Length == 0)
                     {
                         foreach (var item in GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)))
                         {
@@ -150,8 +150,8 @@ namespace LorneLin.Desktop
                     Filmography? filmography = null;
                     try
                     {
-                        if (refresher.Session.AllowsPublicLookup(new[] { refresher.View.Name }))
-                            filmography = await _portal.FilmographyAsync(refresher.View.Name, refresher.Token);
+                        if (refresher.Session.AllowsPublicLookup(new[] { refresher.State.Name }))
+                            filmography = await _portal.FilmographyAsync(refresher.State.Name, refresher.Token);
                     }
                     catch (Exception exception) when (exception is HttpRequestException or JsonException or OperationCanceledException or IOException or PlayerException)
                     {
@@ -159,10 +159,10 @@ namespace LorneLin.Desktop
                     }
                     refresher.Token.ThrowIfCancellationRequested();
                     // A failed or skipped lookup keeps earlier metadata instead of clearing it.
-                    refresher.View.Metadata = filmography ?? refresher.View.Metadata;
-                    var metadata = refresher.View.Metadata;
+                    refresher.State.Metadata = filmography ?? refresher.State.Metadata;
+                    var metadata = refresher.State.Metadata;
                     builder.Index = metadata is not null
-                        ? new FilmographyIndex(refresher.View.Name, metadata.Credits)
+                        ? new FilmographyIndex(refresher.State.Name, metadata.Credits)
                         : emptyIndex;
                     builder.Items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
                     // A copy, so the background build does not read the live cache.
@@ -207,9 +207,9 @@ namespace LorneLin.Desktop
                             || _catalogStates.GetValueOrDefault(MediaKind.Movie)?.Complete != true
                             || _catalogStates.GetValueOrDefault(MediaKind.Series)?.Complete != true;
                         SetFilmographyStatus(filmography is null ? StringTable.CachedText1203() : incomplete ? StringTable.CachedText1202() : StringTable.GetString17(), incomplete);
-                        var sources = (refresher.View.Metadata?.Sources ?? Array.Empty<string>())
-                            .Select(DelegateCache2.Instance.ThemeName)
-                            .Where(DelegateCache2.Instance.HasLength);
+                        var sources = (refresher.State.Metadata?.Sources ?? Array.Empty<string>())
+                            .Select(DelegateCache.Instance.SourceName)
+                            .Where(DelegateCache.Instance.HasLength);
                         var sourceSummary = string.Join(StringTable.CachedText1166(), sources);
                         FilmographySourcesText.Text = StringTable.CachedText1204() + sourceSummary;
                         FilmographySourcesText.IsVisible = sourceSummary.Length > 0;
@@ -234,7 +234,7 @@ namespace LorneLin.Desktop
                 {
                     if (refresher.IsCurrent())
                     {
-                        refresher.View.Loading = false;
+                        refresher.State.Loading = false;
                         UpdateCatalogNotice();
                     }
                     // A newer call may already have stored its own source. Only this call's source

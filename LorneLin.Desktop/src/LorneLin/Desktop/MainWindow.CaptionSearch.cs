@@ -28,9 +28,9 @@ public partial class MainWindow : Window
 {
     private sealed partial class CaptionContext
     {
-        internal bool MatchesItemKey((string, string) item)
+        internal bool MatchesLanguage((string, string) item)
         {
-            return item.Item1 == ItemKey;
+            return item.Item1 == Language;
         }
 
         internal void OnDialogClosed(object sender, EventArgs e)
@@ -62,36 +62,36 @@ public partial class MainWindow : Window
             }
             if (!SpeechEngine.Available)
             {
-                Label3.Text += StringTable.CachedText1140();
+                StatusText.Text += StringTable.CachedText1140();
                 return;
             }
             // Speech captions are not offered while the player is muted or MainVolumeSlider is below
             // 1.
             if (Owner.MainVolumeSlider.Value < 1d || Player.Mute)
             {
-                Label3.Text += StringTable.CachedText1141();
+                StatusText.Text += StringTable.CachedText1141();
                 return;
             }
             // The dialog is skipped only on the automatic path, with the preference set, when the
-            // current subtitle language equals the normalized ItemKey.
-            if (automatic && Owner._local.Preferences.CaptionAuto && MainWindow.GetAudioLanguage(Player) == MainWindow.NormalizeLanguageCode(ItemKey))
+            // current subtitle language equals the normalized Language.
+            if (automatic && Owner._local.Preferences.CaptionAuto && MainWindow.GetAudioLanguage(Player) == MainWindow.NormalizeLanguageCode(Language))
             {
                 CaptionDialog.Close();
-                Owner.StartSpeechCaptionsAsync(Player, ItemKey);
+                Owner.StartSpeechCaptionsAsync(Player, Language);
                 return;
             }
-            Label3.Text += StringTable.CachedText1142();
+            StatusText.Text += StringTable.CachedText1142();
             // The guard keeps repeated calls from adding a second caption button.
-            if (Button == null)
+            if (SpeechButton == null)
             {
-                Button = AddCaptionButton(StringTable.CachedText1143() + CaptionSuffix, PlayCaptionNow);
+                SpeechButton = AddCaptionButton(StringTable.CachedText1143() + LanguageName, PlayCaptionNow);
             }
         }
 
         internal void PlayCaptionNow()
         {
             CaptionDialog.Close();
-            Owner.StartSpeechCaptionsAsync(Player, ItemKey);
+            Owner.StartSpeechCaptionsAsync(Player, Language);
         }
 
         internal void StopAndClose()
@@ -124,35 +124,35 @@ public partial class MainWindow : Window
             TriggerButton.IsEnabled = false;
             // The speech-caption button is removed while searching. OfferCaptions may add it again
             // afterwards.
-            if (Context.Button != null)
+            if (Context.SpeechButton != null)
             {
-                Context.ButtonPanel.Children.Remove(Context.Button);
-                Context.Button = null;
+                Context.ButtonPanel.Children.Remove(Context.SpeechButton);
+                Context.SpeechButton = null;
             }
             // If the player already carries a track in this language, that track is used and the
             // portal is never queried.
-            if (MainWindow.SelectSubtitleTrack(Context.Player, Context.ItemKey))
+            if (MainWindow.SelectSubtitleTrack(Context.Player, Context.Language))
             {
                 Context.Owner.StopCaptionSpeech();
                 Context.Owner.Status(StringTable.CachedText1454());
                 Context.CaptionDialog.Close();
                 return;
             }
-            Context.Label3.Text = StringTable.CachedText1455();
+            Context.StatusText.Text = StringTable.CachedText1455();
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, StringTable.CachedText1456())
                 {
                     Content = JsonContent.Create(new
                     {
-                        Kind = Context.Parent.Kind,
-                        Title = Context.Parent.Title,
-                        Year = Context.Parent.Year,
-                        Imdb = Context.Parent.Imdb,
-                        Tmdb = Context.Parent.Tmdb,
-                        Season = Context.Parent.Season,
-                        Episode = Context.Parent.Episode,
-                        Language = Context.ItemKey
+                        Kind = Context.Query.Kind,
+                        Title = Context.Query.Title,
+                        Year = Context.Query.Year,
+                        Imdb = Context.Query.Imdb,
+                        Tmdb = Context.Query.Tmdb,
+                        Season = Context.Query.Season,
+                        Episode = Context.Query.Episode,
+                        Language = Context.Language
                     })
                 };
                 request.Headers.TryAddWithoutValidation(StringTable.CachedText1457(), Context.Owner._portalHttp.BaseAddress.GetLeftPart(UriPartial.Authority));
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
                 response.EnsureSuccessStatusCode();
                 using var stream = await response.Content.ReadAsStreamAsync(Context.Cancellation.Token);
                 using var document = await JsonDocument.ParseAsync(stream, default, Context.Cancellation.Token);
-                CaptionTrack[] tracks = MainWindow.ParseCaptionTracks(document.RootElement, Context.ItemKey);
+                CaptionTrack[] tracks = MainWindow.ParseCaptionTracks(document.RootElement, Context.Language);
                 // The dialog may have closed or the player may have changed while the request was
                 // in flight. In that case the UI is left untouched.
                 if (Context.Cancellation.IsCancellationRequested || Context.Player != Context.Owner._player)
@@ -169,14 +169,14 @@ public partial class MainWindow : Window
                 }
                 if (tracks.Length == 0)
                 {
-                    Context.Label3.Text = StringTable.CachedText1458();
+                    Context.StatusText.Text = StringTable.CachedText1458();
                     // An empty result may switch to speech captions automatically, if the
                     // preferences allow it.
                     Context.OfferCaptions(true);
                 }
                 else
                 {
-                    Context.Label3.Text = StringTable.CachedText1459();
+                    Context.StatusText.Text = StringTable.CachedText1459();
                     foreach (CaptionTrack track in tracks)
                     {
                         var downloader = new CaptionDownloader { Parent = this, Track = track };
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
                 {
                     return;
                 }
-                Context.Label3.Text = StringTable.CachedText1461();
+                Context.StatusText.Text = StringTable.CachedText1461();
                 TriggerButton.IsEnabled = true;
                 // false means a failed search never auto-starts speech captions; it only offers
                 // them.
@@ -216,10 +216,10 @@ public partial class MainWindow : Window
             // Only one subtitle download runs at a time. Starting another cancels the previous
             // one, and closing the dialog cancels both, because the token is linked to the
             // dialog's token.
-            context.Cancellation2?.Cancel();
+            context.DownloadCancel?.Cancel();
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(context.Cancellation.Token);
-            context.Cancellation2 = linkedCts;
-            context.Label3.Text = StringTable.CachedText1462();
+            context.DownloadCancel = linkedCts;
+            context.StatusText.Text = StringTable.CachedText1462();
             try
             {
                 try
@@ -269,16 +269,16 @@ public partial class MainWindow : Window
                 }
                 catch (Exception)
                 {
-                    context.Label3.Text = StringTable.CachedText1467();
+                    context.StatusText.Text = StringTable.CachedText1467();
                 }
             }
             finally
             {
-                // A newer Start may already have replaced Cancellation2 with its own source, so it
+                // A newer Start may already have replaced DownloadCancel with its own source, so it
                 // is cleared only if it still holds this call's source.
-                if (context.Cancellation2 == linkedCts)
+                if (context.DownloadCancel == linkedCts)
                 {
-                    context.Cancellation2 = null;
+                    context.DownloadCancel = null;
                 }
             }
         }
@@ -417,13 +417,13 @@ public partial class MainWindow : Window
     {
         public MemoryStream Data;
 
-        public ImageSize Size2;
+        public ImageSize Size;
 
         internal Bitmap Decode()
         {
             // The stream is rewound because an earlier read or write may have left it at the end.
             Data.Position = 0L;
-            return Bitmap.DecodeToWidth(Data, Size2.Width, BitmapInterpolationMode.HighQuality);
+            return Bitmap.DecodeToWidth(Data, Size.Width, BitmapInterpolationMode.HighQuality);
         }
     }
 
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
 
     private sealed class CatalogFilterState
     {
-        public ArtistState View;
+        public FilmographyState View;
 
         public Func<CatalogItem, bool> Predicate;
 
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class CatalogRefresher2
+    private sealed class FilmographyRefresher
     {
         public CancellationToken Token;
 
@@ -609,7 +609,7 @@ public partial class MainWindow : Window
 
         public SourceSession Session;
 
-        public ArtistState View;
+        public FilmographyState State;
 
         public Dictionary<string, CatalogItem> ItemsByKey;
 
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
 
         internal bool IsCurrent()
         {
-            return !Token.IsCancellationRequested && Owner._session == Session && Owner.CurrentFilmography == View;
+            return !Token.IsCancellationRequested && Owner._session == Session && Owner.CurrentFilmography == State;
         }
 
         internal void Rebuild()
@@ -633,11 +633,11 @@ public partial class MainWindow : Window
                 .ThenBy(item => item.Title, MainWindow._languageComparer)
                 .ToArray();
             // An unchanged sequence skips re-rendering.
-            if (new ReadOnlySpan<CatalogItem>(View.Works).SequenceEqual(items))
+            if (new ReadOnlySpan<CatalogItem>(State.Works).SequenceEqual(items))
             {
                 return;
             }
-            View.Works = items;
+            State.Works = items;
             Owner.RenderCatalog(false);
         }
 
@@ -655,7 +655,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class CatalogIndexBuilder
+    private sealed partial class FilmographyMatcher
     {
         public CatalogItem[] Items;
 
@@ -667,7 +667,7 @@ public partial class MainWindow : Window
 
         public CancellationTokenSource Cancellation;
 
-        public CatalogRefresher2 Refresh;
+        public FilmographyRefresher Refresh;
 
         public Func<CatalogItem, bool> Filter2;
 

@@ -25,20 +25,20 @@ public partial class MainWindow : Window
         public MainWindow Owner;
         public MediaPlayer Player;
         /// <summary>The caption language code.</summary>
-        public string ItemKey;
+        public string Language;
         /// <summary>The language's display name, shown on the speech-caption button.</summary>
-        public string CaptionSuffix;
+        public string LanguageName;
         /// <summary>The title the subtitles are searched for.</summary>
-        public CaptionSession Parent;
+        public CaptionSession Query;
         public Window CaptionDialog;
-        public TextBlock Label3;
+        public TextBlock StatusText;
         public StackPanel ButtonPanel;
         /// <summary>The speech-caption button, while it is offered.</summary>
-        public Button? Button;
+        public Button? SpeechButton;
         /// <summary>Cancelled when the dialog closes.</summary>
         public CancellationTokenSource Cancellation;
         /// <summary>The running subtitle download, linked to <see cref="Cancellation"/>.</summary>
-        public CancellationTokenSource? Cancellation2;
+        public CancellationTokenSource? DownloadCancel;
 
         internal void OnKeyDown(object? sender, KeyEventArgs e)
         {
@@ -63,14 +63,14 @@ public partial class MainWindow : Window
         {
             Owner = this,
             Player = player,
-            Parent = session,
-            ItemKey = _local.Preferences.CaptionLanguage,
+            Query = session,
+            Language = _local.Preferences.CaptionLanguage,
             Cancellation = new CancellationTokenSource(),
         };
-        context.CaptionSuffix = Array.Find(_languageOptions, context.MatchesItemKey).Name ?? context.ItemKey;
+        context.LanguageName = Array.Find(_languageOptions, context.MatchesLanguage).Name ?? context.Language;
 
         var heading = new TextBlock { Text = session.Title, FontSize = 18, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        context.Label3 = new TextBlock { Text = CaptionHintText, TextWrapping = TextWrapping.Wrap };
+        context.StatusText = new TextBlock { Text = CaptionHintText, TextWrapping = TextWrapping.Wrap };
         context.ButtonPanel = new StackPanel { Spacing = 6 };
         var search = new Button { Content = AppCatalog.CaptionSearchCommand, HorizontalAlignment = HorizontalAlignment.Stretch };
         var close = new Button { Content = AppCatalog.CloseCommand, HorizontalAlignment = HorizontalAlignment.Right };
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             Content = new Border
             {
                 Padding = new Thickness(21),
-                Child = new StackPanel { Spacing = 12, Children = { heading, context.Label3, search, context.ButtonPanel, close } },
+                Child = new StackPanel { Spacing = 12, Children = { heading, context.StatusText, search, context.ButtonPanel, close } },
             },
         };
         context.CaptionDialog = dialog;

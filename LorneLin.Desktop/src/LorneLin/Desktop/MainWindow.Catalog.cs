@@ -27,22 +27,22 @@ public partial class MainWindow : Window
     /// Cached delegates for the catalogue's group, guide and episode orderings, shared by every
     /// window so each call does not allocate a new lambda.
     /// </summary>
-    private sealed class DelegateCache2
+    private sealed class DelegateCache
     {
-        public static readonly DelegateCache2 Instance = new();
+        public static readonly DelegateCache Instance = new();
 
         /// <summary>Groups are keyed by the exact category, as CatalogBrandFilter compares it.</summary>
         internal string CategoryOf(CatalogItem item) => item.Category;
 
         /// <summary>The sort key of a category group is its name.</summary>
-        internal string CreateSeasonGroup(IGrouping<string, CatalogItem> group) => group.Key;
+        internal string CategoryGroupKey(IGrouping<string, CatalogItem> group) => group.Key;
 
         /// <summary>The group option is named by the category and labelled with its item count.</summary>
         internal CategoryItem CreateCategoryGroup(IGrouping<string, CatalogItem> group) =>
             new(group.Key, group.Key + StringTable.GetString47() + FormatNumber(group.Count()));
 
         /// <summary>The shown name of a filmography source.</summary>
-        internal string ThemeName(string source) => source.Trim();
+        internal string SourceName(string source) => source.Trim();
 
         internal bool HasLength(string value) => value.Length > 0;
 
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
     private struct ProgressIndex
     {
         public Dictionary<string, ProgressPoint> ProgressPoints;
-        public string Key;
+        public string ProfileId;
     }
 
     /// <summary>The library profile shared by the recent-list buttons of one update.</summary>
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
                 if (data.Length + read > MaxImageBytes) return null;
                 data.Write(buffer, 0, read);
             }
-            var loader = new PosterBitmapLoader { Data = data, Size2 = new ImageSize { Width = Math.Max(1, width) } };
+            var loader = new PosterBitmapLoader { Data = data, Size = new ImageSize { Width = Math.Max(1, width) } };
             // Decoded off the UI thread.
             return await Task.Run(loader.Decode, cancellationToken);
         }

@@ -292,7 +292,7 @@ public partial class MainWindow : Window {
             return;
         }
 
-        ArtistState load = new(f.Name);
+        FilmographyState load = new(f.Name);
         // This is assigned before the await, so a second click on the same member during loading
         // closes the view instead of loading it again.
         CurrentFilmography = load;

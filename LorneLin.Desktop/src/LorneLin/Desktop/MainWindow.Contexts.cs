@@ -13,7 +13,7 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class CatalogIndexBuilder
+    private sealed partial class FilmographyMatcher
     {
         /// <summary>
         /// Both the five-second timeout and outer cancellation surface as
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
 
     private sealed class CardScroller
     {
-        public MediaKind Kind6;
+        public MediaKind Kind;
         public MainWindow Owner = null!;
         public BrowseState Request = null!;
         public CatalogCard[] Cards = null!;
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (Kind6 != MediaKind.Live)
+            if (Kind != MediaKind.Live)
             {
                 Owner.ReflowCatalog();
             }
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
             // Live channels, or a request with no FirstItem or no matching card, use the saved
             // absolute Offset. Otherwise the card's row is scaled by 314 and RowOffset is added,
             // so the first card lands exactly at RowOffset.
-            double offset = Kind6 != MediaKind.Live && index >= 0 ? index / Owner.ColumnCount * 314d + Request.RowOffset : Request.Offset;
+            double offset = Kind != MediaKind.Live && index >= 0 ? index / Owner.ColumnCount * 314d + Request.RowOffset : Request.Offset;
             Owner.CatalogScroller.Offset = new Vector(0d, offset);
             // Clearing the section view makes every later posted scroll for this request fail
             // IsStillCurrent, so the restore happens once.
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             Owner.CatalogCards == Cards &&
             ReferenceEquals(Owner.CurrentSectionView, Request) &&
             Owner.CatalogGrid.IsVisible &&
-            Owner.CurrentKind == Kind6;
+            Owner.CurrentKind == Kind;
     }
 
     private sealed class EpisodeIdMatcher
@@ -468,18 +468,18 @@ public partial class MainWindow : Window
         internal bool MatchesSecondId(PairedPlaylist playlist) => playlist.Id == SecondId;
     }
 
-    private sealed class DownloadedTitleContext
+    private sealed class PlaybackRequest
     {
         public MainWindow Owner = null!;
         public Uri Uri = null!;
-        public string Title3 = null!;
-        public string TitleKey = null!;
-        public bool AutoPlay;
+        public string Title = null!;
+        public string ProgressKey = null!;
+        public bool ForceSoftware;
         public PlaybackBookmark? Bookmark;
-        public CatalogItem? Item;
+        public CatalogItem? LiveChannel;
         public bool IsRetry;
-        public bool HasError;
-        public bool IsResumed;
+        public bool IsLive;
+        public bool AllowFallback;
 
         /// <summary>
         /// Downloads are matched to the active session's profile, or to the last used profile when
@@ -493,27 +493,27 @@ public partial class MainWindow : Window
     private sealed partial class PlaybackContext
     {
         public MediaPlayer Player = null!;
-        public long Position3;
+        public long ResumePosition;
         public Uri Uri = null!;
-        public bool IsClosing;
+        public bool IsHandedOff;
         public Uri? FallbackUri;
-        public bool IsRetrying;
-        public global::App.Core.HttpMediaInput? Outcome;
-        public bool IsCancelled;
+        public bool CanSeek;
+        public global::App.Core.HttpMediaInput? Input;
+        public bool CanRetryInSoftware;
         public int HasOpened;
-        public int HasStopped;
-        public DownloadedTitleContext Context = null!;
+        public int HasFailed;
+        public PlaybackRequest Context = null!;
         public Action? ApplyRateAction;
         public Action? RetryAction;
         public Action? CheckPlaybackAction;
 
-        internal Task StartPlaybackAsync2()
+        internal Task RestartFromPositionAsync()
         {
             var owner = Context.Owner;
             // A pending seek wins. Then the live player time is used when a resume is pending, and
             // the stored position otherwise.
-            long position = owner._pendingSeek > 0 ? owner._pendingSeek : owner.IsResumePending ? Player.Time : Position3;
-            return owner.StartPlaybackCoreAsync(Context.Title3, Uri, Context.TitleKey, false, Context.AutoPlay, position, Context.Bookmark, null, true);
+            long position = owner._pendingSeek > 0 ? owner._pendingSeek : owner.IsResumePending ? Player.Time : ResumePosition;
+            return owner.StartPlaybackCoreAsync(Context.Title, Uri, Context.ProgressKey, false, Context.ForceSoftware, position, Context.Bookmark, null, true);
         }
 
         internal void OnOpened(object? sender, EventArgs e)
@@ -538,40 +538,40 @@ public partial class MainWindow : Window
             Player.SetRate(Context.Owner.IsLivePlayback ? 1f : Context.Owner._local.Preferences.PlaybackSpeed);
         }
 
-        internal void OnEndReached(object? sender, EventArgs e)
+        internal void OnEncounteredError(object? sender, EventArgs e)
         {
-            Interlocked.Exchange(ref HasStopped, 1);
-            Dispatcher.UIThread.Post(RetryAction ??= RetryPlayback);
+            Interlocked.Exchange(ref HasFailed, 1);
+            Dispatcher.UIThread.Post(RetryAction ??= RetryAfterError);
         }
 
-        internal void RetryPlayback()
+        internal void RetryAfterError()
         {
             RunStartPlaybackAsync(false);
         }
 
-        internal void OnPlaybackStalled(object? sender, EventArgs e)
+        internal void OnEndReached(object? sender, EventArgs e)
         {
-            Dispatcher.UIThread.Post(CheckPlaybackAction ??= CheckPlaybackState);
+            Dispatcher.UIThread.Post(CheckPlaybackAction ??= HandleEndReached);
         }
 
-        internal void CheckPlaybackState()
+        internal void HandleEndReached()
         {
             var owner = Context.Owner;
-            if (!ReferenceEquals(owner._player, Player) | IsClosing || owner.VideoOverlayBorder.IsVisible)
+            if (!ReferenceEquals(owner._player, Player) | IsHandedOff || owner.VideoOverlayBorder.IsVisible)
             {
                 return;
             }
 
-            // Restart when playback ended, never opened, reported an input failure, or shows video
+            // Restart when playback failed, never opened, reported an input failure, or shows video
             // without decoded media.
-            if (Volatile.Read(ref HasStopped) != 0 || Volatile.Read(ref HasOpened) == 0 ||
-                Outcome?.Failure != null || owner.LoadingCardBorder.IsVisible && !HasDecodedMedia(Player))
+            if (Volatile.Read(ref HasFailed) != 0 || Volatile.Read(ref HasOpened) == 0 ||
+                Input?.Failure != null || owner.LoadingCardBorder.IsVisible && !HasDecodedMedia(Player))
             {
                 RunStartPlaybackAsync(false);
                 return;
             }
 
-            if (Context.HasError)
+            if (Context.IsLive)
             {
                 owner.ResetPlaybackView(StringTable.CachedText1157(), true);
                 return;

@@ -325,7 +325,7 @@ public partial class MainWindow : Window
   RenderCatalog(true);
  }
 
- private CatalogItem[] FilterFilmographyWorks(ArtistState panel, string query)
+ private CatalogItem[] FilterFilmographyWorks(FilmographyState panel, string query)
  {
   CatalogItem[] works = FilterByParentalRules(panel.Works).ToArray();
   int movies = works.Count(x => x.Kind == MediaKind.Movie);

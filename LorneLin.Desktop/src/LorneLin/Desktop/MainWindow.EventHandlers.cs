@@ -314,7 +314,7 @@ public partial class MainWindow : Window
     private void RestoreBookmarkIfNewer(PlaybackBookmark bookmark, ProgressPoint point, ref ProgressIndex loaded)
     {
         // Dismissed items are never restored to continue-watching.
-        if (_local.Library(loaded.Key).DismissedContinue.Contains(bookmark.ItemKey))
+        if (_local.Library(loaded.ProfileId).DismissedContinue.Contains(bookmark.ItemKey))
         {
             return;
         }

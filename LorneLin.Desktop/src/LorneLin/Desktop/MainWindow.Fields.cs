@@ -116,7 +116,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _storageTimer;
     private Task? DownloadCleanupTask;
     private bool _readingStorage;
-    private ArtistState? CurrentFilmography;
+    private FilmographyState? CurrentFilmography;
     private readonly DispatcherTimer _fullscreenIdle;
     private bool IsPointerDown;
     private Point? LastPointerPosition;

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         ProgressIndex progressPoints;
         progressPoints.ProgressPoints = new Dictionary<string, ProgressPoint>(StringComparer.Ordinal);
-        progressPoints.Key = profileId;
+        progressPoints.ProfileId = profileId;
         foreach (var (key, point) in _local.Preferences.Progress)
         {
             // Progress under 10000 ms, that is 10 seconds, does not count; UpdateEpisodeDetails

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         var programmes = selected != null ? EpgCache.GetValueOrDefault(selected.Key).Item2 : null;
         guide.Time = DateTimeOffset.UtcNow;
         var current = programmes?.FirstOrDefault(guide.IsAiring);
-        var upcoming = programmes?.Where(guide.StartsAfterTime).OrderBy(DelegateCache2.Instance.StartsAt).Take(2).ToArray() ?? [];
+        var upcoming = programmes?.Where(guide.StartsAfterTime).OrderBy(DelegateCache.Instance.StartsAt).Take(2).ToArray() ?? [];
         var focused = programmes?.Where(guide.IsOpenEndedAndStarted).Take(3).ToArray() ?? [];
         var lines = new List<string>(3);
         if (current != null) lines.Add(StringTable.GetString254() + FormatProgramme(current));
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
     {
         var request = CurrentSectionView;
         if (request == null) return;
-        var scroller = new CardScroller { Owner = this, Request = request, Cards = CatalogCards, Kind6 = CurrentKind };
+        var scroller = new CardScroller { Owner = this, Request = request, Cards = CatalogCards, Kind = CurrentKind };
         Dispatcher.UIThread.Post(scroller.ScheduleScroll, DispatcherPriority.Loaded);
     }
     void UpdateSearchBoxLabels()
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             NextEpisodeSeries = item;
             // Season, episode number and then id give a fixed order, so "next" stays stable even
             // when numbers repeat.
-            SeriesEpisodes = details.Episodes.OrderBy(DelegateCache2.Instance.SeasonNumber).ThenBy(DelegateCache2.Instance.EpisodeNumber).ThenBy(DelegateCache2.Instance.EpisodeId).ToArray();
+            SeriesEpisodes = details.Episodes.OrderBy(DelegateCache.Instance.SeasonNumber).ThenBy(DelegateCache.Instance.EpisodeNumber).ThenBy(DelegateCache.Instance.EpisodeId).ToArray();
         }
         UpdateNextEpisodeButtons();
     }

@@ -30,51 +30,51 @@ public partial class MainWindow : Window
             bool reading = false;
             // Nothing is started if another player has replaced this one, this context is already
             // closing, or the overlay is showing; step stays -1 and the task completes normally.
-            if (window._player == playback.Player && !playback.IsClosing && !window.VideoOverlayBorder.IsVisible)
+            if (window._player == playback.Player && !playback.IsHandedOff && !window.VideoOverlayBorder.IsVisible)
             {
                 // A fallback URI takes precedence over any retry, but only while the video border
                 // is visible; step 0 plays it from position 0.
                 if (playback.FallbackUri != null && window.LoadingCardBorder.IsVisible)
                 {
-                    // Setting IsClosing makes the guard above fail for any later run on this same
+                    // Setting IsHandedOff makes the guard above fail for any later run on this same
                     // context.
-                    playback.IsClosing = true;
+                    playback.IsHandedOff = true;
                     step = 0;
                 }
                 else
                 {
-                    bool canRetry = playback.IsRetrying && playback.Outcome != null && window.LoadingCardBorder.IsVisible;
-                    reading = playback.IsCancelled && playback.Outcome?.Failure == null &&
-                        MainWindow.IsMediaReading(playback.Player, playback.Outcome);
+                    bool canRetry = playback.CanSeek && playback.Input != null && window.LoadingCardBorder.IsVisible;
+                    reading = playback.CanRetryInSoftware && playback.Input?.Failure == null &&
+                        MainWindow.IsMediaReading(playback.Player, playback.Input);
                     // A retry happens at most once, because context.IsRetry blocks a second. It
                     // fires on restart, on media still reading, or on an IO, HTTP or cancellation
                     // failure.
                     bool retry = canRetry && !context.IsRetry &&
-                        (restart || reading || playback.Outcome?.Failure is IOException or HttpRequestException
+                        (restart || reading || playback.Input?.Failure is IOException or HttpRequestException
                             or OperationCanceledException);
                     if (retry)
                     {
-                        playback.IsClosing = true;
+                        playback.IsHandedOff = true;
                         // A positive pending seek wins over the stored position: pending seek 0
-                        // with Position3 120000 resumes at 120000.
-                        position = window._pendingSeek > 0 ? window._pendingSeek : playback.Position3;
+                        // with ResumePosition 120000 resumes at 120000.
+                        position = window._pendingSeek > 0 ? window._pendingSeek : playback.ResumePosition;
                         step = 1;
                     }
                     else if (restart)
                     {
                         // A restart that cannot retry stops the input's reads and resets the view
-                        // with text chosen by HasError.
-                        playback.Outcome?.CancelRead();
-                        window.ResetPlaybackView(context.HasError ? StringTable.CachedText1471() :
+                        // with text chosen by IsLive.
+                        playback.Input?.CancelRead();
+                        window.ResetPlaybackView(context.IsLive ? StringTable.CachedText1471() :
                             StringTable.CachedText1470(), true);
                     }
                     else if (reading && !canRetry)
                     {
-                        playback.IsClosing = true;
+                        playback.IsHandedOff = true;
                         // After an error playback restarts at 0. Otherwise it resumes at the later
                         // of pending seek and player time, so pending seek 0 with Time 45000 gives
                         // 45000.
-                        position = context.HasError ? 0L :
+                        position = context.IsLive ? 0L :
                             Math.Max(window._pendingSeek, playback.Player.Time);
                         step = 2;
                     }
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                     {
                         // The view gets a friendly message only when the outcome carries a
                         // failure, otherwise null.
-                        window.ResetPlaybackView(playback.Outcome?.Failure is { } failure ?
+                        window.ResetPlaybackView(playback.Input?.Failure is { } failure ?
                             MainWindow.Friendly(failure, StringTable.Oi()) : null, true);
                     }
                 }
@@ -96,13 +96,13 @@ public partial class MainWindow : Window
                     // item; step 2 passes both.
                     await (step switch
                     {
-                        0 => window.StartPlaybackImplAsync(context.Title3, playback.FallbackUri!, null,
-                            true, context.AutoPlay, 0L, null, context.Item,
+                        0 => window.StartPlaybackImplAsync(context.Title, playback.FallbackUri!, null,
+                            true, context.ForceSoftware, 0L, null, context.LiveChannel,
                             true, false, false, false),
-                        1 => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, false,
-                            context.AutoPlay || reading, position, context.Bookmark, null, true, true, !reading, true),
-                        _ => window.StartPlaybackImplAsync(context.Title3, playback.Uri, context.TitleKey, context.HasError,
-                            true, position, context.Bookmark, context.Item, true, false, false, context.IsResumed),
+                        1 => window.StartPlaybackImplAsync(context.Title, playback.Uri, context.ProgressKey, false,
+                            context.ForceSoftware || reading, position, context.Bookmark, null, true, true, !reading, true),
+                        _ => window.StartPlaybackImplAsync(context.Title, playback.Uri, context.ProgressKey, context.IsLive,
+                            true, position, context.Bookmark, context.LiveChannel, true, false, false, context.AllowFallback),
                     });
                 }
                 catch (Exception error)
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         public MainWindow Owner;
     }
 
-    private sealed class AudioTrackMenuItem
+    private sealed class LayoutMenuItem
     {
         public string LayoutName;
         public MenuContext Holder;
@@ -262,15 +262,15 @@ public partial class MainWindow : Window
 
     private sealed class FloatingPositionHandler
     {
-        public double X2;
-        public double Y2;
+        public double X;
+        public double Y;
         public MainWindow Owner;
 
         internal void OnFloatingPositionClick(object sender, RoutedEventArgs e)
         {
             Owner.SaveFloatingPreferences();
-            Owner._local.Preferences.FloatingX = X2;
-            Owner._local.Preferences.FloatingY = Y2;
+            Owner._local.Preferences.FloatingX = X;
+            Owner._local.Preferences.FloatingY = Y;
             Owner.ApplyFloatingPlacement();
             Owner.SaveLocalState();
         }
@@ -483,25 +483,25 @@ public partial class MainWindow : Window
 
     private sealed class GroupContext
     {
-        public string Name2;
+        public string Name;
 
         internal bool MatchesName(CategoryItem item)
         {
-            return item.Name == Name2;
+            return item.Name == Name;
         }
     }
 
     private sealed class CatalogBrandFilter
     {
-        public string Category3;
+        public string Category;
         public MainWindow Owner;
         public Func<CatalogItem, bool> Predicate;
 
         internal bool Matches(CatalogItem item)
         {
-            // A null Category3 matches every category, and a null ActiveBrand skips the brand
+            // A null Category matches every category, and a null ActiveBrand skips the brand
             // check.
-            if (Category3 == null || item.Category == Category3)
+            if (Category == null || item.Category == Category)
             {
                 if (Owner.ActiveBrand == null || CatalogRules.MatchesBrand(item, Owner.ActiveBrand))
                 {

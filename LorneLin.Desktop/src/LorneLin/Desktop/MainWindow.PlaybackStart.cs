@@ -45,18 +45,18 @@ public partial class MainWindow : Window
 
         LibVLC library = LibVlc ??= CreateLibVlc();
         SourceSession? session = _session;
-        DownloadedTitleContext context = new()
+        PlaybackRequest context = new()
         {
             Owner = this,
             Uri = source,
-            Title3 = title,
-            TitleKey = progressKey,
-            HasError = live,
-            AutoPlay = forceSoftware,
+            Title = title,
+            ProgressKey = progressKey,
+            IsLive = live,
+            ForceSoftware = forceSoftware,
             Bookmark = bookmark,
-            Item = liveChannel,
+            LiveChannel = liveChannel,
             IsRetry = isRetry,
-            IsResumed = allowFallback,
+            AllowFallback = allowFallback,
         };
         MediaPlayer player = new(library)
         {
@@ -66,11 +66,11 @@ public partial class MainWindow : Window
         PlaybackContext playback = new()
         {
             Player = player,
-            Position3 = resumePosition ?? 0,
+            ResumePosition = resumePosition ?? 0,
             Uri = source,
             // Hardware decoding is on, so a start that reads but shows nothing can be retried in
             // software.
-            IsCancelled = !forceSoftware,
+            CanRetryInSoftware = !forceSoftware,
             Context = context,
             // A live channel falls back to the other stream format of the same channel.
             FallbackUri = live && allowFallback && liveChannel is not null && session is not null
@@ -78,8 +78,8 @@ public partial class MainWindow : Window
                 : null,
         };
         player.Playing += playback.OnOpened;
-        player.EncounteredError += playback.OnEndReached;
-        player.EndReached += playback.OnPlaybackStalled;
+        player.EncounteredError += playback.OnEncounteredError;
+        player.EndReached += playback.OnEndReached;
 
         CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(ShutdownCancel.Token);
         PlaybackCancel = cancel;
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         PlaybackTelemetry = session?.Quality ?? PlaybackTelemetry ?? new PlaybackQuality();
         PlaybackTelemetry.Begin(PlaybackQuality.Detect(source));
         // A live stream has no restart from the overlay; its channel button plays it again.
-        OverlayRestartHandler = live ? null : playback.StartPlaybackAsync2;
+        OverlayRestartHandler = live ? null : playback.RestartFromPositionAsync;
 
         PlayerTitleText.Text = title;
         PositionText.Text = string.Empty;
@@ -143,9 +143,9 @@ public partial class MainWindow : Window
                     return;
                 }
                 HttpMediaInput input = new(connection);
-                playback.Outcome = input;
+                playback.Input = input;
                 // A retry resumes at a position, so it needs a seekable source.
-                playback.IsRetrying = connection.CanSeek;
+                playback.CanSeek = connection.CanSeek;
                 ActiveMediaInput = input;
                 media = new Media(library, input);
             }

@@ -309,7 +309,7 @@ public partial class MainWindow
                 Header = (value == _local.Preferences.VideoLayout ? AppCatalog.Checkmark :
                     AppCatalog.CheckmarkSpacer) + title
             };
-            item.Click += new AudioTrackMenuItem { LayoutName = value, Holder = holder }.OnLayoutClick;
+            item.Click += new LayoutMenuItem { LayoutName = value, Holder = holder }.OnLayoutClick;
             layout.Items.Add(item);
         }
 

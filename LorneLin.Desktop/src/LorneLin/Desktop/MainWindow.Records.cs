@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     /// Starts as loading with an empty, non-null Works array, so readers can enumerate before
     /// results arrive.
     /// </summary>
-    private sealed class ArtistState { public ArtistState(string name) => Name = name; public string Name { get; } public MediaKind? Filter { get; set; } public CatalogItem[] Works { get; set; } = Array.Empty<CatalogItem>(); public Filmography? Metadata { get; set; } public bool Loading { get; set; } = true; }
+    private sealed class FilmographyState { public FilmographyState(string name) => Name = name; public string Name { get; } public MediaKind? Filter { get; set; } public CatalogItem[] Works { get; set; } = Array.Empty<CatalogItem>(); public Filmography? Metadata { get; set; } public bool Loading { get; set; } = true; }
     /// <summary>
     /// Season 0 is shown as the specials label. Otherwise the text is the season label plus the
     /// number, then the episode count. For example, season 2 with 10 episodes gives "Sezon 2  ·
@@ -48,21 +48,21 @@ public partial class MainWindow : Window
         private readonly WindowState beforeFullscreen;
         private readonly PixelPoint position;
         private readonly Size size;
-        private readonly double minWidthValue;
-        private readonly double height;
-        private readonly bool canMaximizeValue;
-        private readonly bool flagTwo;
+        private readonly double minWidth;
+        private readonly double minHeight;
+        private readonly bool canMaximize;
+        private readonly bool topmost;
 
-        public WindowPlacement(WindowState state, WindowState beforeFullscreen, PixelPoint position, Size size, double minWidth, double height, bool canMaximize, bool flagTwo)
+        public WindowPlacement(WindowState state, WindowState beforeFullscreen, PixelPoint position, Size size, double minWidth, double minHeight, bool canMaximize, bool topmost)
         {
             this.state = state;
             this.beforeFullscreen = beforeFullscreen;
             this.position = position;
             this.size = size;
-            minWidthValue = minWidth;
-            this.height = height;
-            canMaximizeValue = canMaximize;
-            this.flagTwo = flagTwo;
+            this.minWidth = minWidth;
+            this.minHeight = minHeight;
+            this.canMaximize = canMaximize;
+            this.topmost = topmost;
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         foreach ((double x, double y, string label) in positions)
         {
             MenuItem item = new() { Header = label };
-            item.Click += new FloatingPositionHandler { Owner = this, X2 = x, Y2 = y }.OnFloatingPositionClick;
+            item.Click += new FloatingPositionHandler { Owner = this, X = x, Y = y }.OnFloatingPositionClick;
             scales.Items.Add(item);
         }
         flyout.Items.Add(scales);

@@ -7,14 +7,13 @@ public partial class MainWindow : Window
 {
     private sealed partial record WindowPlacement
     {
-        // The values the constructor stores (MainWindow.Records.cs); the last two are the window's
-        // minimum height and its Topmost flag.
+        // The values the constructor stores (MainWindow.Records.cs).
         public PixelPoint Position { get => position; init => position = value; }
         public Size Size { get => size; init => size = value; }
-        public double MinWidth { get => minWidthValue; init => minWidthValue = value; }
-        public double MinHeight { get => height; init => height = value; }
-        public bool CanMaximize { get => canMaximizeValue; init => canMaximizeValue = value; }
-        public bool Topmost { get => flagTwo; init => flagTwo = value; }
+        public double MinWidth { get => minWidth; init => minWidth = value; }
+        public double MinHeight { get => minHeight; init => minHeight = value; }
+        public bool CanMaximize { get => canMaximize; init => canMaximize = value; }
+        public bool Topmost { get => topmost; init => topmost = value; }
 
         /// <summary>
         /// Callers deconstruct by position, so keep this order; swapping the two WindowState or two

@@ -290,16 +290,16 @@ public partial class MainWindow : Window
 
     void PopulateCategories(string category = null)
     {
-        var context = new GroupContext { Name2 = category };
+        var context = new GroupContext { Name = category };
         // IsSettingSelection keeps OnCategorySelectionChanged from reacting while the selection is set in
         // code.
         IsSettingSelection = true;
         // The items are read once so the total count and the groups come from the same set.
         var items = GetCatalogItems(CurrentKind).ToArray();
         var groups = items
-            .GroupBy(DelegateCache2.Instance.CategoryOf)
-            .OrderBy(DelegateCache2.Instance.CreateSeasonGroup, StringComparer.CurrentCultureIgnoreCase)
-            .Select(DelegateCache2.Instance.CreateCategoryGroup);
+            .GroupBy(DelegateCache.Instance.CategoryOf)
+            .OrderBy(DelegateCache.Instance.CategoryGroupKey, StringComparer.CurrentCultureIgnoreCase)
+            .Select(DelegateCache.Instance.CreateCategoryGroup);
         // The first option has a null name and stands for every item, labelled with the total
         // count.
         var options = new[] { new CategoryItem(null, StringTable.GetString126() + FormatNumber(items.Length)) }
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
         var filter = new CatalogBrandFilter { Owner = this };
         if (resetScroll) CurrentSectionView = null;
         SearchDebounceTimer.Stop();
-        filter.Category3 = (GroupCombo.SelectedItem as CategoryItem)?.Name;
+        filter.Category = (GroupCombo.SelectedItem as CategoryItem)?.Name;
         var query = SearchBox.Text ?? StringTable.GetString17();
         // Recorded so OnSearchTextChanged can skip text that is already shown.
         _renderedQuery = query;
