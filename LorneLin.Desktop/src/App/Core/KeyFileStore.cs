@@ -51,13 +51,13 @@ internal static class KeyFileStore
     /// </summary>
     internal static FileStream CreateNewSecureFile(string path)
     {
-        var o = new FileStreamOptions
+        var options = new FileStreamOptions
         {
             Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None, UnixCreateMode = OwnerFile
         };
         // UnixCreateMode is applied at creation, so the file never exists with wider permissions
         // than 0600.
-        return new FileStream(path, o);
+        return new FileStream(path, options);
     }
 
     /// <summary>

@@ -48,14 +48,14 @@ static class LinuxConfigFile
 
     internal static bool IsCurrentValue(string command)
     {
-        var entry = Changes(GetConfigPath());
+        var entry = ReadOwnEntry(GetConfigPath());
         return entry.HasValue && entry.Value.value == command;
     }
 
     internal static bool UpdateValue(string command)
     {
         string path = GetConfigPath();
-        var entry = Changes(path);
+        var entry = ReadOwnEntry(path);
         // False means no recognized entry exists. The file is rewritten only when Exec differs.
         if (!entry.HasValue)
             return false;
@@ -69,9 +69,9 @@ static class LinuxConfigFile
         return true;
     }
 
-    static (string[] lines, int index, string value)? Changes(string path)
+    static (string[] lines, int index, string value)? ReadOwnEntry(string path)
     {
-        Inspect(path);
+        RejectSymlink(path);
         // A missing file, or one over 8 KiB, counts as unrecognized.
         if (!File.Exists(path) || new FileInfo(path).Length > 8 * 1024)
             return null;
@@ -104,18 +104,18 @@ static class LinuxConfigFile
         return null;
     }
 
-    internal static void SetEnabled(string command, bool replace)
+    internal static void SetEnabled(string command, bool enabled)
     {
         string path = GetConfigPath();
-        Inspect(path);
+        RejectSymlink(path);
         // Disabling just removes the entry. Deleting a missing file does nothing.
-        if (!replace) { File.Delete(path); return; }
+        if (!enabled) { File.Delete(path); return; }
 
         string directory = System.IO.Path.GetDirectoryName(path)!;
         Directory.CreateDirectory(directory);
         // The directory is checked after creation, so a symlinked directory is refused before
         // anything is written into it.
-        Inspect(directory);
+        RejectSymlink(directory);
         string content = string.Join('\n',
         [
             "[Desktop Entry]",
@@ -137,7 +137,7 @@ static class LinuxConfigFile
     static string? Single(Dictionary<string, (int index, string value)> keys, string name) =>
         keys.TryGetValue(name, out var value) ? value.value : null;
 
-    static void Inspect(string path)
+    static void RejectSymlink(string path)
     {
         // Only symbolic links have a LinkTarget. Missing paths pass this check.
         if (new FileInfo(path).LinkTarget is not null)
@@ -146,9 +146,9 @@ static class LinuxConfigFile
 
     static void AtomicWrite(string path, string content)
     {
-        Inspect(path);
+        RejectSymlink(path);
         string directory = System.IO.Path.GetDirectoryName(path)!;
-        Inspect(directory);
+        RejectSymlink(directory);
         // The file is written to a fresh temporary name, flushed, renamed over the target, and
         // then the directory is synced so the rename is durable. The finally block removes the
         // temporary file if any step failed.

@@ -106,12 +106,12 @@ internal static class SpeechEngine
         }
     }
 
-    internal static async Task RunRecognitionAsync(string modelDir, Action<string> onPartial, Func<int> revision, Action onReady, CancellationToken cancellationToken)
+    internal static async Task RunRecognitionAsync(string modelDir, Action<string> onPartial, Func<int> generation, Action onReady, CancellationToken cancellationToken)
     {
         using var model = new Model(modelDir);
         using var recognizer = new VoskRecognizer(model, 16000f);
-        int lastRevision = revision();
-        string prev = StringTable.GetString17();
+        int lastRevision = generation();
+        string lastText = StringTable.GetString17();
         // 6400 bytes is 3200 samples, or 0.2 s of 16 kHz 16-bit mono audio. The recognizer only
         // ever receives full chunks of this size.
         var pcm = new byte[6400];
@@ -119,14 +119,14 @@ internal static class SpeechEngine
         void onAudio(byte[] buffer, int length)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            int current = revision();
+            int current = generation();
             // After playback moves on, the recognizer state, the buffered audio and the shown text
             // are all dropped, so old speech never shows up under the new position.
             if (lastRevision != current)
             {
                 recognizer.Reset();
                 lastRevision = current;
-                prev = StringTable.GetString17();
+                lastText = StringTable.GetString17();
                 fill = 0;
                 onPartial(StringTable.GetString17());
             }
@@ -161,13 +161,13 @@ internal static class SpeechEngine
                 using var json = JsonDocument.Parse(final ? recognizer.Result() : recognizer.PartialResult());
                 string text = json.RootElement.GetProperty(final ? StringTable.CachedString1064() : StringTable.CachedString1063()).GetString() ?? StringTable.GetString17();
                 // Empty results and repeats of the last shown text are not passed on.
-                if (text.Length > 0 && text != prev)
+                if (text.Length > 0 && text != lastText)
                 {
-                    prev = text; onPartial(text);
+                    lastText = text; onPartial(text);
                 }
-                // Clearing prev after a final result lets the same phrase be reported again when
+                // Clearing lastText after a final result lets the same phrase be reported again when
                 // it is spoken next.
-                if (final) prev = StringTable.GetString17();
+                if (final) lastText = StringTable.GetString17();
             }
         }
         if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348))
@@ -223,8 +223,8 @@ internal static class SpeechEngine
         // The newest matching line wins.
         for (int attempts = 0; attempts < 16 && candidate is null; attempts++)
         {
-            var tool = await RunSafeTool(StringTable.CachedString1074(), cancellationToken);
-            candidate = Regex.Split(tool, StringTable.CachedString1075()).LastOrDefault(IsCandidateLine);
+            var listing = await RunToolAsync(StringTable.CachedString1074(), cancellationToken);
+            candidate = Regex.Split(listing, StringTable.CachedString1075()).LastOrDefault(IsCandidateLine);
             if (candidate is null)
                 await Task.Delay(250, cancellationToken);
         }
@@ -234,7 +234,7 @@ internal static class SpeechEngine
         string captureTarget = Regex.Match(candidate, StringTable.CachedString1077()).Groups[1].Value;
         streamId = Regex.Match(candidate, StringTable.CachedString1078()).Groups[1].Value;
 
-        var playbackDump = await RunSafeTool(StringTable.CachedString1079(), cancellationToken);
+        var playbackDump = await RunToolAsync(StringTable.CachedString1079(), cancellationToken);
         var playbackStreamLogs = Regex.Split(playbackDump, StringTable.CachedString1080());
         // If no stream matches, the result is empty, and the length check below throws.
         string redirectedPlayback = playbackStreamLogs.FirstOrDefault(MatchesStreamId) ?? StringTable.GetString17();
@@ -245,7 +245,7 @@ internal static class SpeechEngine
         using var capture = RunSafeTool(StringTable.GetString92(), new[] { StringTable.CachedString1083(), StringTable.CachedString1084(), StringTable.CachedString1085(), StringTable.CachedString1086(), StringTable.CachedString1087() + captureTarget, StringTable.CachedString1088() + playbackTarget });
         void KillCapture() { try { if (!capture.HasExited) capture.Kill(); } catch (InvalidOperationException) { } }
         // Cancelling kills the capture process, which ends the pending read.
-        using var reg = cancellationToken.Register(KillCapture);
+        using var registration = cancellationToken.Register(KillCapture);
         onReady();
         var buffer = new byte[8192];
         int carry = 0;
@@ -276,13 +276,13 @@ internal static class SpeechEngine
             CreateNoWindow = true
         };
         psi.Environment[StringTable.GetString93()] = StringTable.GetString94();
-        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var argument in args) psi.ArgumentList.Add(argument);
         return Process.Start(psi) ?? throw new IOException(StringTable.GetString95());
     }
 
-    private static async Task<string> RunSafeTool(string url, CancellationToken cancellationToken)
+    private static async Task<string> RunToolAsync(string argument, CancellationToken cancellationToken)
     {
-        using var process = RunSafeTool(StringTable.GetString91(), StringTable.CachedString1090(), url);
+        using var process = RunSafeTool(StringTable.GetString91(), StringTable.CachedString1090(), argument);
         // Output is read fully before waiting for exit, so a full pipe cannot stall the child
         // process.
         var output = await process.StandardOutput.ReadToEndAsync(cancellationToken);

@@ -18,17 +18,17 @@ public sealed class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             try
             {
                 // Runs before the main window is built, so a failed check never creates it.
                 ReleaseIntegrity.VerifyInstalled();
-                d.MainWindow = new MainWindow();
+                desktop.MainWindow = new MainWindow();
             }
             catch (Exception e) when (e is PlayerException or IOException or UnauthorizedAccessException)
             {
-                d.MainWindow = new Window
+                desktop.MainWindow = new Window
                 {
                     Title = StringTable.GetString11(), SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen, Width = 490,
                     Content = new TextBlock

@@ -39,7 +39,7 @@ public sealed class CatalogCard : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Rating is formatted with a fixed culture, so the label does not follow the user's locale.
     /// </summary>
-    public string RatingLabel => Item.Rating is { } a ? StringTable.GetString18() + a.ToString(StringTable.GetString19(), System.Globalization.CultureInfo.GetCultureInfo(StringTable.GetString20())) : StringTable.GetString17();
+    public string RatingLabel => Item.Rating is { } rating ? StringTable.GetString18() + rating.ToString(StringTable.GetString19(), System.Globalization.CultureInfo.GetCultureInfo(StringTable.GetString20())) : StringTable.GetString17();
 
     public bool IsFavorite
     {

@@ -109,13 +109,13 @@ namespace LorneLin.Desktop
             card.SetThumbnail(bitmap);
         }
 
-        private async Task LoadFilmographyAsync(FilmographyState target, SourceSession session, bool forceRefresh)
+        private async Task LoadFilmographyAsync(FilmographyState state, SourceSession session, bool forceRefresh)
         {
             var refresher = new FilmographyRefresher
             {
                 Owner = this,
                 Session = session,
-                State = target,
+                State = state,
                 ShowLoading = forceRefresh
             };
             // Cancels the previous request before this one becomes current, so only one detail

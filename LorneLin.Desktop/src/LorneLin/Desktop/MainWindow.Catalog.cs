@@ -56,7 +56,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The saved progress points of one profile, keyed by bookmark storage key; Key is the profile
+    /// The saved progress points of one profile, keyed by bookmark storage key; ProfileId is the profile
     /// id whose library decides which titles stay dismissed.
     /// </summary>
     private struct ProgressIndex

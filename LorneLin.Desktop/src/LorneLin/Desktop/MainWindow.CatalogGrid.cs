@@ -114,23 +114,23 @@ public partial class MainWindow : Window
     /// property makes GetProperty throw, and a non-string value makes GetString throw. An empty
     /// array gives an empty result.
     /// </summary>
-    private static CaptionTrack[] ParseCaptionTracks(JsonElement root, string kind)
+    private static CaptionTrack[] ParseCaptionTracks(JsonElement root, string language)
     {
         var entries = root.GetProperty(StringTable.GetString158());
         var tracks = new List<CaptionTrack>();
         foreach (var row in entries.EnumerateArray().Take(25))
         {
-            string? season = row.GetProperty(StringTable.GetString159()).GetString();
-            string? id = row.GetProperty(StringTable.GetString160()).GetString();
-            string? image = row.GetProperty(StringTable.GetString161()).GetString();
-            if (row.GetProperty(StringTable.GetString162()).GetString() != kind
-                || string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(image)
-                || season is null || !System.Text.RegularExpressions.Regex.IsMatch(season, StringTable.GetString163()))
+            string? trackId = row.GetProperty(StringTable.GetString159()).GetString();
+            string? label = row.GetProperty(StringTable.GetString160()).GetString();
+            string? credit = row.GetProperty(StringTable.GetString161()).GetString();
+            if (row.GetProperty(StringTable.GetString162()).GetString() != language
+                || string.IsNullOrWhiteSpace(label) || string.IsNullOrWhiteSpace(credit)
+                || trackId is null || !System.Text.RegularExpressions.Regex.IsMatch(trackId, StringTable.GetString163()))
             {
                 throw new InvalidDataException(StringTable.GetString164());
             }
 
-            tracks.Add(new CaptionTrack(season, kind, id, row.GetProperty(StringTable.GetString165()).GetBoolean(), image));
+            tracks.Add(new CaptionTrack(trackId, language, label, row.GetProperty(StringTable.GetString165()).GetBoolean(), credit));
         }
 
         return tracks.ToArray();
@@ -403,11 +403,11 @@ public partial class MainWindow : Window
 
     private void ReleaseCardLoadRequest(Control control)
     {
-        if (!CardLoadRequests.Remove(control, out var ready)) return;
-        ready.Item2.Cancel();
-        ready.Item2.Dispose();
+        if (!CardLoadRequests.Remove(control, out var request)) return;
+        request.Item2.Cancel();
+        request.Item2.Dispose();
 
-        foreach (var card in ready.Item1)
+        foreach (var card in request.Item1)
         {
             // The card currently shown in DetailCardHost is left undisposed.
             if (!ReferenceEquals(card, DetailCardHost.Content)) card.Dispose();

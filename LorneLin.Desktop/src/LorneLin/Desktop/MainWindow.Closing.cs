@@ -282,21 +282,21 @@ public partial class MainWindow : Window {
     }
 
     private async void OnCastMemberClick(object? sender, RoutedEventArgs e) {
-        if (sender is not Button { Tag: CastMember f } || _session is not { IsAuthorized: true } session ||
+        if (sender is not Button { Tag: CastMember member } || _session is not { IsAuthorized: true } session ||
             !DetailOverlayGrid.IsVisible) {
             return;
         }
 
-        if (CurrentFilmography is { } active && CatalogRules.Fold(active.Name) == CatalogRules.Fold(f.Name)) {
+        if (CurrentFilmography is { } active && CatalogRules.Fold(active.Name) == CatalogRules.Fold(member.Name)) {
             OnDetailCloseClick(sender, e);
             return;
         }
 
-        FilmographyState load = new(f.Name);
+        FilmographyState filmography = new(member.Name);
         // This is assigned before the await, so a second click on the same member during loading
         // closes the view instead of loading it again.
-        CurrentFilmography = load;
+        CurrentFilmography = filmography;
         ShowView(StringTable.GetString112());
-        await LoadFilmographyAsync(load, session, false);
+        await LoadFilmographyAsync(filmography, session, false);
     }
 }

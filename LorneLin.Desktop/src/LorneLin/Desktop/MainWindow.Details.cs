@@ -320,23 +320,23 @@ public partial class MainWindow : Window
 
  private void OnFilmographyFilterClick(object sender, RoutedEventArgs args)
  {
-  if (CurrentFilmography is not { } view || sender is not Button { Tag: string tag }) return;
-  view.Filter = Enum.TryParse(tag, out MediaKind kind) ? kind : null;
+  if (CurrentFilmography is not { } filmography || sender is not Button { Tag: string tag }) return;
+  filmography.Filter = Enum.TryParse(tag, out MediaKind kind) ? kind : null;
   RenderCatalog(true);
  }
 
- private CatalogItem[] FilterFilmographyWorks(FilmographyState panel, string query)
+ private CatalogItem[] FilterFilmographyWorks(FilmographyState filmography, string query)
  {
-  CatalogItem[] works = FilterByParentalRules(panel.Works).ToArray();
+  CatalogItem[] works = FilterByParentalRules(filmography.Works).ToArray();
   int movies = works.Count(x => x.Kind == MediaKind.Movie);
-  SetFilterButton(FilmographyAllButton, StringTable.GetString220(), works.Length, !panel.Filter.HasValue);
-  SetFilterButton(FilmographyMoviesButton, StringTable.GetString152(), movies, panel.Filter == MediaKind.Movie);
-  SetFilterButton(FilmographySeriesButton, StringTable.GetString153(), works.Length - movies, panel.Filter == MediaKind.Series);
+  SetFilterButton(FilmographyAllButton, StringTable.GetString220(), works.Length, !filmography.Filter.HasValue);
+  SetFilterButton(FilmographyMoviesButton, StringTable.GetString152(), movies, filmography.Filter == MediaKind.Movie);
+  SetFilterButton(FilmographySeriesButton, StringTable.GetString153(), works.Length - movies, filmography.Filter == MediaKind.Series);
 
   string folded = CatalogRules.Fold(query.Trim());
   // An empty folded query matches every work. The counts above come from the works left after the
   // parental filter, before the kind or query filter.
-  return works.Where(x => (!panel.Filter.HasValue || x.Kind == panel.Filter)
+  return works.Where(x => (!filmography.Filter.HasValue || x.Kind == filmography.Filter)
    && (folded.Length == 0 || x.HaystackFolded.Contains(folded, StringComparison.Ordinal)))
    .ToArray();
  }

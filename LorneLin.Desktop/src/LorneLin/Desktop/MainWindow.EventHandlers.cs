@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         ReleaseEpisodeCardRequest(e.Container);
     }
 
-    private void OnRenderTimerTick(object? s, EventArgs e)
+    private void OnRenderTimerTick(object? sender, EventArgs e)
     {
         // Stopped first so each start of the timer gives a single, debounced render.
         SearchDebounceTimer.Stop();
@@ -109,10 +109,10 @@ public partial class MainWindow : Window
     private void UpdateSectionHeader(Button button, TextBlock count, MediaKind kind)
     {
         var label = GetMediaKindTitle(kind);
-        var items = GetCatalogItems(kind).Count();
+        var itemCount = GetCatalogItems(kind).Count();
         // A count of zero is shown only once loading of that kind is complete.
-        count.IsVisible = items > 0 || _catalogStates.GetValueOrDefault(kind)?.Complete == true;
-        count.Text = FormatNumber(items);
+        count.IsVisible = itemCount > 0 || _catalogStates.GetValueOrDefault(kind)?.Complete == true;
+        count.Text = FormatNumber(itemCount);
         AutomationProperties.SetName(button, count.IsVisible ? string.Concat(label, StringTable.GetString221(), count.Text, StringTable.GetString38()) : label);
     }
 
@@ -279,10 +279,10 @@ public partial class MainWindow : Window
         return CreateCatalogCardWithProgress(item);
     }
 
-    private bool IsCatalogIncomplete(MediaKind mode)
+    private bool IsCatalogIncomplete(MediaKind kind)
     {
         // A kind with no state yet counts as loading.
-        return _catalogStates.GetValueOrDefault(mode)?.Complete != true;
+        return _catalogStates.GetValueOrDefault(kind)?.Complete != true;
     }
 
     private CatalogCard CreateCatalogCardWithProgress(CatalogItem item, ProgressPoint? progress = null)

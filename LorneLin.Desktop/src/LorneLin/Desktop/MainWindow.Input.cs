@@ -53,47 +53,47 @@ namespace LorneLin.Desktop;
                     is Button or Avalonia.Controls.Primitives.ToggleButton or ComboBox or ListBoxItem or Slider or ScrollBar);
         }
 
-        void OnKeyDown(object? sender, KeyEventArgs event_)
+        void OnKeyDown(object? sender, KeyEventArgs e)
         {
-            if (event_.Handled || _player is null)
+            if (e.Handled || _player is null)
                 return;
             // In split view, keys coming from inside ViewAreaGrid are left to the catalog. F11
             // is the exception and still toggles fullscreen.
-            if (IsLiveWorkspace && !IsVideoFullscreen && event_.Key is not Key.F11)
+            if (IsLiveWorkspace && !IsVideoFullscreen && e.Key is not Key.F11)
             {
-                var eventSource = event_.Source as Control;
+                var eventSource = e.Source as Control;
                 if (eventSource?.GetVisualAncestors().Contains(ViewAreaGrid) == true)
                     return;
             }
             // Escape backs out one layer per press: next-episode prompt, then picture-in-picture,
             // then fullscreen, and only after that it closes the player.
-            if (event_.Key is Key.Escape)
+            if (e.Key is Key.Escape)
             {
                 if (NextEpisodeCountdownBorder.IsVisible)
-                    OnNextEpisodeCancel(null, event_);
+                    OnNextEpisodeCancel(null, e);
                 else if (IsPictureInPicture)
                     RestorePictureInPicture(false);
                 else if (IsVideoFullscreen)
                     ExitVideoFullscreen();
                 else
-                    ClosePlayer(null, event_);
-                event_.Handled = true;
+                    ClosePlayer(null, e);
+                e.Handled = true;
             }
-            else if (event_.Key is Key.F11)
+            else if (e.Key is Key.F11)
             {
                 ToggleFullscreen(null, new());
-                event_.Handled = true;
+                e.Handled = true;
             }
             else
             {
                 RevealFullscreenControls();
                 // Space is left to buttons, toggles, combos, list items and sliders so they keep
                 // their own behaviour. Elsewhere it is consumed even when PlayPauseButton is disabled.
-                if (event_.Key is Key.Space && !IsInsideOverlay(event_.Source))
+                if (e.Key is Key.Space && !IsInsideOverlay(e.Source))
                 {
                     if (PlayPauseButton.IsEnabled)
                         _player?.Pause();
-                    event_.Handled = true;
+                    e.Handled = true;
                 }
             }
         }

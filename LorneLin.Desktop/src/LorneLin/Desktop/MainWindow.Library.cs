@@ -135,7 +135,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static string HiddenCategoryKey(MediaKind kind, string targetKey) => $"{kind}{StringTable.GetString43()}{targetKey}";
 
-    private void ShowEpisodes(Episode[] episodes, long? retune)
+    private void ShowEpisodes(Episode[] episodes, long? selectEpisodeId)
     {
         EpisodesPanel.IsVisible = episodes.Length > 0;
         MovePlotPanel(EpisodesPanel.IsVisible);
@@ -145,15 +145,15 @@ public partial class MainWindow : Window
             .ToArray();
         // Opens the season holding the requested episode, or else the first; seasons is never
         // empty here because episodes is not.
-        var selected = seasons.FirstOrDefault(v => v.Episodes.Any(e => e.Id == retune))
+        var selected = seasons.FirstOrDefault(v => v.Episodes.Any(e => e.Id == selectEpisodeId))
             ?? seasons[0];
-        if (retune is not null && episodes.All(e => e.Id != retune)) Status(StringTable.GetString250());
+        if (selectEpisodeId is not null && episodes.All(e => e.Id != selectEpisodeId)) Status(StringTable.GetString250());
         // IsSettingSeason keeps OnSeasonSelectionChanged from running ShowSeason a second time
         // for this change.
         IsSettingSeason = true;
         SeasonCombo.ItemsSource = seasons; SeasonCombo.SelectedItem = selected;
         IsSettingSeason = false;
-        ShowSeason(selected, retune);
+        ShowSeason(selected, selectEpisodeId);
     }
     private void OnSeasonSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {

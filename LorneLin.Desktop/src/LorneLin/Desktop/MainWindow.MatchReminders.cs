@@ -26,12 +26,12 @@ public partial class MainWindow : Window
         guide.Time = DateTimeOffset.UtcNow;
         var current = programmes?.FirstOrDefault(guide.IsAiring);
         var upcoming = programmes?.Where(guide.StartsAfterTime).OrderBy(DelegateCache.Instance.StartsAt).Take(2).ToArray() ?? [];
-        var focused = programmes?.Where(guide.IsOpenEndedAndStarted).Take(3).ToArray() ?? [];
+        var openEnded = programmes?.Where(guide.IsOpenEndedAndStarted).Take(3).ToArray() ?? [];
         var lines = new List<string>(3);
         if (current != null) lines.Add(StringTable.GetString254() + FormatProgramme(current));
         for (var i = 0; i < upcoming.Length; i++) lines.Add((i == 0 ? StringTable.GetString256() : StringTable.GetString255()) + FormatProgramme(upcoming[i]));
         // Open-ended programmes are shown only when nothing is airing or scheduled.
-        if (lines.Count == 0) lines.AddRange(focused.Select(FormatProgramme));
+        if (lines.Count == 0) lines.AddRange(openEnded.Select(FormatProgramme));
         // Fallback precedence: guide disabled, then guide loading, then nothing playing, then a
         // general message.
         var fallback = !_local.Preferences.TvGuideEnabled ? StringTable.GetString17() : EpgCancel != null ? StringTable.GetString259() : !_livePlaying && !VideoOverlayBorder.IsVisible ? StringTable.GetString258() : StringTable.GetString257();
@@ -165,11 +165,11 @@ public partial class MainWindow : Window
     }
     void UpdateSearchBoxLabels()
     {
-        var storage = CurrentFilmography;
-        if (storage != null)
+        var filmography = CurrentFilmography;
+        if (filmography != null)
         {
             SearchBox.Watermark = StringTable.GetString268();
-            AutomationProperties.SetName(SearchBox, StringTable.GetString269() + storage.Name);
+            AutomationProperties.SetName(SearchBox, StringTable.GetString269() + filmography.Name);
             ToolTip.SetTip(SearchBox, StringTable.GetString270());
             return;
         }

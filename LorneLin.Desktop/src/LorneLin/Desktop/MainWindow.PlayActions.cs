@@ -31,8 +31,8 @@ public partial class MainWindow : Window
             || (StoreContentPolicy.Enabled && detail.Trailer is null)) return;
         var session = _session;
         if (session is null || !CanLookupPublicly(session, item, detail)) { Status(Received.PreviewNoLongerAvailable); return; }
-        var linkedToken = SectionCancel.Token;
-        var year = item.LookupTitle.Length > 0 ? item.LookupTitle : item.Title;
+        var sectionToken = SectionCancel.Token;
+        var searchTitle = item.LookupTitle.Length > 0 ? item.LookupTitle : item.Title;
         Uri? preview = detail.Trailer;
         // After a failed search the chip shows WatchPreview, so the next press skips the lookup
         // and falls through to the web search link below.
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         {
             TrailerButton.IsEnabled = false;
             TrailerButton.Content = Received.Loading;
-            using var previewSearch = CancellationTokenSource.CreateLinkedTokenSource(linkedToken);
+            using var previewSearch = CancellationTokenSource.CreateLinkedTokenSource(sectionToken);
             // Linked to the section token and capped at eight seconds. A timeout or any of the
             // caught errors just leaves preview null.
             previewSearch.CancelAfter(TimeSpan.FromSeconds(8));
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             }
             // Leaving the section cancels the token, so results for a title no longer shown are
             // dropped.
-            if (linkedToken.IsCancellationRequested) return;
+            if (sectionToken.IsCancellationRequested) return;
             TrailerButton.IsEnabled = true;
             // Caches the found trailer so later presses for this title open it without searching
             // again.
@@ -62,11 +62,11 @@ public partial class MainWindow : Window
             TrailerButton.Content = preview is null ? Received.WatchPreview : Received.PreviewTilde;
             if (preview is null) { Status(Received.PreviewNotFound); return; }
         }
-        if (linkedToken.IsCancellationRequested) return;
+        if (sectionToken.IsCancellationRequested) return;
         // Built from the lookup title, or the plain title when that is empty. The year is appended
         // only when it is four characters long and not already part of that text.
-        preview ??= new Uri("https://www.youtube.com/results?search_query=" + Uri.EscapeDataString(year
-            + (detail.Year.Length == 4 && !year.Contains(detail.Year, StringComparison.Ordinal) ? Received.Space + detail.Year : Received.Empty)
+        preview ??= new Uri("https://www.youtube.com/results?search_query=" + Uri.EscapeDataString(searchTitle
+            + (detail.Year.Length == 4 && !searchTitle.Contains(detail.Year, StringComparison.Ordinal) ? Received.Space + detail.Year : Received.Empty)
             + " " + Received.Trailer + Received.Space + Received.Official));
         // The link is opened only if the session permits this address.
         if (!session.AllowsArtwork(preview)) return;

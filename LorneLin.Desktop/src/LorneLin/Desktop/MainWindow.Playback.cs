@@ -27,10 +27,10 @@ namespace LorneLin.Desktop;
 public partial class MainWindow : Window
 {
 	/// <summary>
-	/// Clearing state before awaiting means a later start sees no stale fields. keepWindow skips
+	/// Clearing state before awaiting means a later start sees no stale fields. keepPresentation skips
 	/// restoring picture-in-picture and fullscreen.
 	/// </summary>
-	private async Task StopPlaybackAsync(Task pendingTask, long sessionStamp, bool keepWindow)
+	private async Task StopPlaybackAsync(Task previousStop, long generation, bool keepPresentation)
 	{
 		StopNextEpisodeCountdown();
 		PlaybackTelemetry.End(false);
@@ -41,9 +41,9 @@ public partial class MainWindow : Window
 		_startWatchdogSince = null;
 		StartWatchdogHandler = null;
 		OverlayRestartHandler = null;
-		HttpMediaInput? engine = ActiveMediaInput;
+		HttpMediaInput? input = ActiveMediaInput;
 		ActiveMediaInput = null;
-		engine?.CancelRead();
+		input?.CancelRead();
 		_tracksMenu?.Hide();
 		LoadingCardBorder.IsVisible = false;
 		PlaybackTickTimer.Stop();
@@ -52,17 +52,17 @@ public partial class MainWindow : Window
 		{
 			// With no player, the pending start is awaited first. If PlayerGeneration changed
 			// meanwhile, a newer session owns the window, so only the engine is disposed.
-			await pendingTask;
-			if (sessionStamp != PlayerGeneration)
+			await previousStop;
+			if (generation != PlayerGeneration)
 			{
-				engine?.Dispose();
+				input?.Dispose();
 				return;
 			}
-			if (!keepWindow && !IsShuttingDown)
+			if (!keepPresentation && !IsShuttingDown)
 				RestorePictureInPicture(true);
-			if (!keepWindow && !IsShuttingDown)
+			if (!keepPresentation && !IsShuttingDown)
 				ExitVideoFullscreen();
-			engine?.Dispose();
+			input?.Dispose();
 			return;
 		}
 
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
 		await Task.Run(player.Stop);
 		if (IsShuttingDown)
 			_floatingPlacement = null;
-		if (!keepWindow && !IsShuttingDown)
+		if (!keepPresentation && !IsShuttingDown)
 		{
 			RestorePictureInPicture(true);
 			ExitVideoFullscreen();
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
 			}
 		}
 		AttachedSubtitleFiles.Clear();
-		engine?.Dispose();
+		input?.Dispose();
 	}
 
 	/// <summary>

@@ -46,8 +46,8 @@ public partial class MainWindow : Window
         if (CatalogGrid.IsVisible && CurrentKind == kind && !IsFilmography)
         {
             // The chosen group is read before PopulateCategories rebuilds the group list.
-            string? chapter = (GroupCombo.SelectedItem as CategoryItem)?.Name;
-            PopulateCategories(chapter);
+            string? category = (GroupCombo.SelectedItem as CategoryItem)?.Name;
+            PopulateCategories(category);
             RefreshSortOptions(false);
             RenderCatalog(false);
         }
@@ -110,12 +110,12 @@ public partial class MainWindow : Window
 
     private static void LaunchExternalPlayer(string url, TextBlock status)
     {
-        IEnumerable<string> applications = OperatingSystem.IsWindows()
+        IEnumerable<string> candidates = OperatingSystem.IsWindows()
             ? new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) }
                 .Where(path => path.Length > 0)
                 .Select(path => Path.Combine(path, "Google", "Chrome", "Application", "chrome.exe"))
             : new[] { StringTable.GetString189(), StringTable.GetString190(), StringTable.GetString191() };
-        string? chrome = applications.FirstOrDefault(File.Exists);
+        string? chrome = candidates.FirstOrDefault(File.Exists);
         if (chrome is null)
         {
             status.Text = StringTable.GetString194();

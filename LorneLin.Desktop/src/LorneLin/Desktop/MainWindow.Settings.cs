@@ -355,8 +355,8 @@ public partial class MainWindow : Window
     [SupportedOSPlatform("linux")]
     private void ApplyLinuxAutostart()
     {
-        if (GetStartupCommand() is not { } applications) return;
-        try { LinuxConfigFile.SetEnabled(applications, StartupCheck.IsChecked == true); Status(StringTable.GetString356()); }
+        if (GetStartupCommand() is not { } command) return;
+        try { LinuxConfigFile.SetEnabled(command, StartupCheck.IsChecked == true); Status(StringTable.GetString356()); }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             // After a failed change the checkbox is read back from the autostart file, so it shows
@@ -469,28 +469,28 @@ public partial class MainWindow : Window
         }
     }
 
-    private void UpdateSessionInfo(LorneLin.Core.SourceSession? security, DateTimeOffset? expiration, bool forceSync = false)
+    private void UpdateSessionInfo(LorneLin.Core.SourceSession? session, DateTimeOffset? expiry, bool expiryPending = false)
     {
         // With no session, the name is null and every account label below is hidden or cleared.
-        string? loginName = security is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PlaylistName);
+        string? loginName = session is null ? null : LorneLin.Core.PlaylistDisplayName.Safe(PlaylistName);
         PlaylistNameText.Text = loginName is null ? StringTable.GetString17() : StringTable.GetString363() + loginName;
-        PlaylistNameText.IsVisible = security is not null;
-        PickPlaylistButton.IsVisible = security is not null;
+        PlaylistNameText.IsVisible = session is not null;
+        PickPlaylistButton.IsVisible = session is not null;
         // The prefix depends on whether the expiry is already past; the date is shown in local
         // time using _culture.
-        string? expires = expiration is { } value ? (value <= DateTimeOffset.UtcNow ? StringTable.GetString365() : StringTable.GetString364()) + value.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null;
+        string? expires = expiry is { } value ? (value <= DateTimeOffset.UtcNow ? StringTable.GetString365() : StringTable.GetString364()) + value.ToLocalTime().ToString(StringTable.GetString199(), _culture) : null;
         ExpiryText.Text = expires;
         ExpiryText.IsVisible = expires is not null;
-        AccountBorder.IsVisible = security is not null;
+        AccountBorder.IsVisible = session is not null;
         AccountNameText.Text = loginName;
-        // Without an expiry, the guide label shows one of two messages, chosen by forceSync.
-        AccountExpiryText.Text = expires ?? (forceSync ? StringTable.GetString367() : StringTable.GetString366());
+        // Without an expiry, the guide label shows one of two messages, chosen by expiryPending.
+        AccountExpiryText.Text = expires ?? (expiryPending ? StringTable.GetString367() : StringTable.GetString366());
     }
 
-    private void ClearSuggestionRow(bool primary)
+    private void ClearSuggestionRow(bool forDetails)
     {
         // The primary row uses slot 1 and the other row uses slot 0 in SuggestionCancels and SuggestionCards.
-        int index = primary ? 1 : 0;
+        int index = forDetails ? 1 : 0;
         SuggestionCancels[index]?.Cancel();
         SuggestionCancels[index]?.Dispose();
         // The token source is cancelled, disposed and cleared, so it is never cancelled again
@@ -503,12 +503,12 @@ public partial class MainWindow : Window
         {
             ReleaseCardLoadRequest(request.Key);
         }
-        (primary ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
+        (forDetails ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
         foreach (CatalogCard card in cards)
         {
             card.Dispose();
         }
         SuggestionCards[index] = [];
-        (primary ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
+        (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
     }
 }

@@ -124,14 +124,14 @@ public partial class MainWindow : Window
         var token = cancel.Token;
         // Holds up to 20 favourites plus up to 20 distinct recently watched keys. The two lists
         // are not deduplicated against each other.
-        var categories = anchor != null
+        var seedKeys = anchor != null
             ? new[] { anchor.Key }
             : _local.Library(session.ProfileId).Favorites.Take(20)
                 .Concat(_local.Preferences.Progress.Values.Where(p => p.ProfileId == session.ProfileId).OrderByDescending(p => p.UpdatedAt).Select(p => p.Key).Distinct().Take(20))
                 .ToArray();
         // Parental and hidden-category settings are in the key, so changing either misses the
         // cache.
-        var cacheKey = string.Join(StringTable.GetString267(), categories) + StringTable.GetString43() + _local.ParentalEnabled.ToString() + StringTable.GetString43() + string.Join(StringTable.GetString267(), CurrentLibrary?.HiddenCategories ?? new HashSet<string>());
+        var cacheKey = string.Join(StringTable.GetString267(), seedKeys) + StringTable.GetString43() + _local.ParentalEnabled.ToString() + StringTable.GetString43() + string.Join(StringTable.GetString267(), CurrentLibrary?.HiddenCategories ?? new HashSet<string>());
         try
         {
             var ranked = SuggestionCache.FirstOrDefault(s => s.Item1 == catalog && s.Item2 == session.ProfileId && s.Item3 == cacheKey).Item4;
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
                 var items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
                 // Gives cancellation of this slot a window before the ranking work starts.
                 await Task.Delay(200, token);
-                ranked = await Task.Run(() => RankSuggestions(items, categories), token);
+                ranked = await Task.Run(() => RankSuggestions(items, seedKeys), token);
                 SuggestionCache.Insert(0, (catalog, session.ProfileId, cacheKey, ranked));
                 // Keeps only the three newest snapshots.
                 if (SuggestionCache.Count > 3) SuggestionCache.RemoveAt(3);
@@ -162,9 +162,9 @@ public partial class MainWindow : Window
     {
         var session = _session;
         if (session == null || !session.IsAuthorized) return;
-        var storage = CurrentFilmography;
-        if (storage == null || storage.Loading) return;
-        await LoadFilmographyAsync(storage, session, true);
+        var filmography = CurrentFilmography;
+        if (filmography == null || filmography.Loading) return;
+        await LoadFilmographyAsync(filmography, session, true);
     }
 
     private async void RestartFromOverlay()

@@ -45,12 +45,12 @@ public partial class MainWindow : Window
         e.Handled = true;
         // Captured once, so the menu action uses the session that was active when the menu opened.
         var session = _session;
-        if (session is null || sender is not Button b || b.DataContext is not CatalogCard card) return;
+        if (session is null || sender is not Button button || button.DataContext is not CatalogCard card) return;
         var menu = new MenuItem { Header = StringTable.GetString368() };
         // The context holds the session captured above, so a later session change makes the
         // action a no-op.
         menu.Click += new CardMenuContext { Owner = this, Session = session, Card = card }.OnDismissClick;
-        new MenuFlyout { Items = { menu } }.ShowAt(b);
+        new MenuFlyout { Items = { menu } }.ShowAt(button);
     }
 
     private void InitializeStoreMode()

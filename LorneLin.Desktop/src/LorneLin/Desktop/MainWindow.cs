@@ -375,9 +375,9 @@ public partial class MainWindow : Window
         UpdateSearchBoxLabels();
         filter.Predicate = CatalogRules.Search(query);
 
-        var storage = CurrentFilmography;
-        var items = storage != null
-            ? FilterFilmographyWorks(storage, query)
+        var filmography = CurrentFilmography;
+        var items = filmography != null
+            ? FilterFilmographyWorks(filmography, query)
             : FilterCatalog(GetCatalogItems(CurrentKind).Where(filter.Matches)).ToArray();
         // The scroll offset is taken before the cards are rebuilt and put back afterwards. A reset
         // goes to the zero offset.

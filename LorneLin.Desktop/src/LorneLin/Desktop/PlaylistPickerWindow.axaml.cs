@@ -129,15 +129,15 @@ public partial class PlaylistPickerWindow : Window
         SetStatus(true, AppResources.Loading);
         try
         {
-            var nextPage = await _open(playlist, _closeCancellation.Token);
+            var message = await _open(playlist, _closeCancellation.Token);
             if (_closeCancellation.IsCancellationRequested)
                 return;
             // A null result closes the window; any other text becomes the status and re-enables
             // the controls.
-            if (nextPage is null)
+            if (message is null)
                 Close();
             else
-                SetStatus(false, nextPage);
+                SetStatus(false, message);
         }
         catch (OperationCanceledException) when (_closeCancellation.IsCancellationRequested)
         {
