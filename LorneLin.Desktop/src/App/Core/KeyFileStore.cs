@@ -67,7 +67,7 @@ internal static class KeyFileStore
     internal static byte[] SealObject<T>(T value, string keyPath)
     {
         var key = LoadKey(keyPath, true);
-        var plain = (byte[])null;
+        byte[]? plain = null;
         try
         {
             plain = JsonSerializer.SerializeToUtf8Bytes(value);

@@ -73,7 +73,7 @@ sealed partial class DeviceIdentity
         // The size is bounded before allocating. An empty file, or one over 8 KiB, is rejected.
         if (length is < 1 or > 8192)
             throw new InvalidDataException();
-        byte[] blob = new byte[(int)stream.Length];
+        byte[] blob = new byte[length];
         stream.ReadExactly(blob);
         var saved = OperatingSystem.IsLinux()
             ? KeyFileStore.UnsealObject<DeviceIdentity>(blob, directory)

@@ -143,7 +143,7 @@ public partial class MainWindow : Window
 
         _local.Preferences.CaptionSearch = CaptionSearchCheck.IsChecked == true;
         _local.Preferences.CaptionAuto = CaptionAutoCheck.IsChecked == true;
-        _local.Preferences.CaptionLanguage = _languageOptions[CaptionLanguageCombo.SelectedIndex].Item1;
+        _local.Preferences.CaptionLanguage = _languageOptions[CaptionLanguageCombo.SelectedIndex].Code;
         // Running caption speech is stopped so it does not continue under the old settings.
         StopCaptionSpeech();
         SaveLocalState();
@@ -404,10 +404,10 @@ public partial class MainWindow : Window
     private void ReleaseCardLoadRequest(Control control)
     {
         if (!CardLoadRequests.Remove(control, out var request)) return;
-        request.Item2.Cancel();
-        request.Item2.Dispose();
+        request.Cts.Cancel();
+        request.Cts.Dispose();
 
-        foreach (var card in request.Item1)
+        foreach (var card in request.Cards)
         {
             // The card currently shown in DetailCardHost is left undisposed.
             if (!ReferenceEquals(card, DetailCardHost.Content)) card.Dispose();

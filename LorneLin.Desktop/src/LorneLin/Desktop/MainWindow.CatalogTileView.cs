@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             // Cover area
             var coverBorder = new Border
             {
-                Height = 218,
+                Height = CatalogCard.PosterArtHeight,
                 CornerRadius = new CornerRadius(9, 9, 0, 0),
                 ClipToBounds = true
             };
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             // Caption area
             var infoBorder = new Border
             {
-                Height = 82,
+                Height = CatalogCard.PosterCaptionHeight,
                 Padding = new Thickness(10, 8, 10, 4)
             };
             Grid.SetRow(infoBorder, 1);

@@ -557,7 +557,7 @@ public partial class MainWindow : Window
         internal void HandleEndReached()
         {
             var owner = Context.Owner;
-            if (!ReferenceEquals(owner._player, Player) | IsHandedOff || owner.VideoOverlayBorder.IsVisible)
+            if (!ReferenceEquals(owner._player, Player) || IsHandedOff || owner.VideoOverlayBorder.IsVisible)
             {
                 return;
             }

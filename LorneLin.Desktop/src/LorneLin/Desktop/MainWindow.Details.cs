@@ -225,7 +225,7 @@ public partial class MainWindow : Window
  private void StartPendingDownloads()
  {
   if (ShutdownCancel.IsCancellationRequested) return;
-  int capacity = 1 - Downloads.Count(x => x.Running);
+  int capacity = OfflineLibrary.ParallelLimit - Downloads.Count(x => x.Running);
   DownloadJob[] starting = Downloads.Where(x => x.Queued).Take(capacity).ToArray();
   foreach (DownloadJob job in starting)
   {

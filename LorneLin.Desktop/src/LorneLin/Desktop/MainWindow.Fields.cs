@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     /// Keyed by control reference, so each control has at most one pending episode-card request.
     /// The token source stored with it allows that request to be cancelled.
     /// </summary>
-    private readonly Dictionary<Control, (EpisodeCard Card, CancellationTokenSource Defer)> EpisodeCardRequests = [];
+    private readonly Dictionary<Control, (EpisodeCard Card, CancellationTokenSource Cancel)> EpisodeCardRequests = [];
 
     private readonly DispatcherTimer _authorizationTimer;
     private DateTimeOffset _nextAuthorizationCheck;
@@ -219,7 +219,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly CancellationTokenSource[] SuggestionCancels;
     private readonly CatalogCard[][] SuggestionCards;
-    private readonly List<(Catalog Catalog, string Category, string Query, CatalogItem[] Items)> SuggestionCache;
+    private readonly List<(Catalog Catalog, string ProfileId, string SeedKey, CatalogItem[] Ranked)> SuggestionCache;
     private readonly DispatcherTimer _updateTimer;
     private Version? LatestVersion;
     private bool _checkingUpdate;

@@ -8,8 +8,6 @@ public partial class MainWindow : Window
     /// <summary>
     /// With loadXaml false, the layout must already be loaded, or the name lookups find nothing.
     /// </summary>
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
     public void InitializeComponent(bool loadXaml = true)
     {
         if (loadXaml)

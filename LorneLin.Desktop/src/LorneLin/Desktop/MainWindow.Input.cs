@@ -323,7 +323,7 @@ namespace LorneLin.Desktop;
             var cards = FeaturedCards.ToHashSet();
             // Load requests that reference any featured card are released before those cards are
             // disposed.
-            foreach (var entry in CardLoadRequests.Where(entry => entry.Value.Item1.Any(cards.Contains)).ToArray())
+            foreach (var entry in CardLoadRequests.Where(entry => entry.Value.Cards.Any(cards.Contains)).ToArray())
                 ReleaseCardLoadRequest(entry.Key);
             // Lists are detached first so they stop showing cards that are about to be disposed.
             ContinueList.ItemsSource = FavoritesList.ItemsSource = RecentList.ItemsSource = null;

@@ -253,8 +253,7 @@ public partial class MainWindow : Window
         if (TopLevel.GetTopLevel(PlayerGrid) is not Window videoWindow || videoWindow == this || !videoWindow.IsVisible) return;
         if (VideoView.TranslatePoint(new Point(), this) is not { } hostOrigin) return;
 
-        var bounds = VideoView.Bounds;
-        var size = bounds.Size;
+        var size = VideoView.Bounds.Size;
         // Skips sizes that are zero, negative, NaN or infinite, as before the first layout.
         if (!double.IsFinite(size.Width) || !double.IsFinite(size.Height) || size.Width <= 0 || size.Height <= 0) return;
 
@@ -494,7 +493,7 @@ public partial class MainWindow : Window
             // No new load while one is running. Otherwise a load starts when the channel has no
             // entry or the entry is too old: with a 30 minute lifetime, one stored 31 minutes ago
             // is fetched again.
-            if (!EpgCache.TryGetValue(channel.Key, out var cache) || DateTimeOffset.UtcNow - cache.Item1 >= GuideCacheLifetime)
+            if (!EpgCache.TryGetValue(channel.Key, out var cache) || DateTimeOffset.UtcNow - cache.FetchedAt >= GuideCacheLifetime)
                 _ = LoadGuideAsync(channel);
         }
         UpdateProgrammeGuide();

@@ -91,7 +91,7 @@ namespace LorneLin.Desktop
                 // Fixed height keeps every catalogue row the same size, and the 12 px bottom
                 // margin separates it from the next row.
                 itemsControl.Height = 302d;
-                itemsControl.Margin = new Thickness(0d, 0d, 0d, 12d);
+                itemsControl.Margin = new Thickness(0d, 0d, 0d, CatalogRow.Gap);
                 // The factory runs per items control, so each catalogue row gets its own grid
                 // instance.
                 itemsControl.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildCatalogRowGrid(serviceProvider));
@@ -107,7 +107,7 @@ namespace LorneLin.Desktop
                 // Column width is (available width − 12 × (Columns − 1)) / Columns, so 4 columns
                 // across 1000 px give cards of (1000 − 36) / 4 = 241 px each.
                 grid.Bind(UniformGrid.ColumnsProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.CatalogRowColumnsInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
-                grid.SetValue(UniformGrid.ColumnSpacingProperty, 12d, BindingPriority.Template);
+                grid.SetValue(UniformGrid.ColumnSpacingProperty, CatalogRow.Gap, BindingPriority.Template);
                 return grid;
             }
         }

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         var selected = LiveChannel;
         // A channel missing from the cache yields a default entry, so programmes is null and every
         // list below is empty.
-        var programmes = selected != null ? EpgCache.GetValueOrDefault(selected.Key).Item2 : null;
+        var programmes = selected != null ? EpgCache.GetValueOrDefault(selected.Key).Programmes : null;
         guide.Time = DateTimeOffset.UtcNow;
         var current = programmes?.FirstOrDefault(guide.IsAiring);
         var upcoming = programmes?.Where(guide.StartsAfterTime).OrderBy(DelegateCache.Instance.StartsAt).Take(2).ToArray() ?? [];

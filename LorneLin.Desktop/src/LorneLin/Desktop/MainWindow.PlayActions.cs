@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             // Waits for the earlier refresh so two reads cannot overwrite each other's figures.
             await DownloadCleanupTask;
             // The disk is read off the UI thread.
-            var snapshot = await Task.Run(() => ReadDownloadStorage());
+            var snapshot = await Task.Run(ReadDownloadStorage);
             if (ShutdownCancel.IsCancellationRequested) return;
             // A null snapshot hides the figures and shows only the unreadable message.
             StorageGrid.IsVisible = StorageUsedBar.IsVisible = snapshot is not null;

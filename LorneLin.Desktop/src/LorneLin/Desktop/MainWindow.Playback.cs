@@ -134,10 +134,8 @@ public partial class MainWindow : Window
 		{
 			using CancellationTokenSource linkedCancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ShutdownCancel.Token);
 			linkedCancel.CancelAfter(TimeSpan.FromSeconds(65));
-			(HttpClient, X3Portal) portalPair = PortalFactory();
-			httpClient = portalPair.Item1;
-			portal = portalPair.Item2;
-			openedSession = await portalPair.Item2.OpenPairedPlaylistAsync(device.Mac, device.Token, playlist.Id, linkedCancel.Token);
+			(httpClient, portal) = PortalFactory();
+			openedSession = await portal.OpenPairedPlaylistAsync(device.Mac, device.Token, playlist.Id, linkedCancel.Token);
 			linkedCancel.Token.ThrowIfCancellationRequested();
 			openedSession.EnsureAuthorized();
 			// openedSession is still set here, so finally revokes the discarded session.
@@ -149,7 +147,7 @@ public partial class MainWindow : Window
 			HttpClient previousHttp = _portalHttp;
 			X3Portal previousPortal = _portal;
 			_portalHttp = httpClient;
-			_portal = portalPair.Item2;
+			_portal = portal;
 			// Nulling httpClient and openedSession hands ownership to the fields, so finally
 			// neither probes nor revokes them.
 			httpClient = null;

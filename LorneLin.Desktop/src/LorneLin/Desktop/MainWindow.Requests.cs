@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             {
                 // On any failure other than this call's own cancellation, fall back to the last
                 // cached guide for the channel, or an empty list.
-                programmes = EpgCache.GetValueOrDefault(item.Key).Item2 ?? Array.Empty<Programme>();
+                programmes = EpgCache.GetValueOrDefault(item.Key).Programmes ?? Array.Empty<Programme>();
             }
         }
         finally
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         // Each insert evicts at most the one entry with the oldest fetch time, keeping the cache
         // within the configured channel budget.
         if (EpgCache.Count > _local.Budget.GuideChannels)
-            EpgCache.Remove(EpgCache.MinBy(entry => entry.Value.Item1).Key);
+            EpgCache.Remove(EpgCache.MinBy(entry => entry.Value.FetchedAt).Key);
         UpdateProgrammeGuide();
     }
 

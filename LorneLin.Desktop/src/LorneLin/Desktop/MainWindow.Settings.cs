@@ -71,9 +71,9 @@ public partial class MainWindow : Window
         {
             return;
         }
-        UpdateRecentButton(ClearRecentLiveButton, (MediaKind)0, ref context);
-        UpdateRecentButton(ClearRecentMoviesButton, (MediaKind)1, ref context);
-        UpdateRecentButton(ClearRecentSeriesButton, (MediaKind)2, ref context);
+        UpdateRecentButton(ClearRecentLiveButton, MediaKind.Live, ref context);
+        UpdateRecentButton(ClearRecentMoviesButton, MediaKind.Movie, ref context);
+        UpdateRecentButton(ClearRecentSeriesButton, MediaKind.Series, ref context);
     }
 
     private void LoadPreferenceControls()
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         AutoPlayNextCheck.IsChecked = _local.Preferences.AutoPlayNextEpisode;
         CaptionSearchCheck.IsChecked = _local.Preferences.CaptionSearch;
         CaptionAutoCheck.IsChecked = _local.Preferences.CaptionAuto;
-        CaptionLanguageCombo.ItemsSource = _languageOptions.Select(item => item.Item2).ToArray();
+        CaptionLanguageCombo.ItemsSource = _languageOptions.Select(item => item.Name).ToArray();
         // FindIndex returns -1 when no language matches, and Math.Max turns that into the first
         // option.
         CaptionLanguageCombo.SelectedIndex = Math.Max(0, Array.FindIndex(_languageOptions, IsCaptionLanguageMatch));
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         // A reduced budget slows the section refresh from 180 ms to 300 ms.
         SearchDebounceTimer.Interval = TimeSpan.FromMilliseconds(budget.Reduced ? 300 : 180);
         while (_knownDetails.Count > budget.DesktopDetails) _knownDetails.Remove(_knownDetails.Keys.First());
-        while (EpgCache.Count > budget.GuideChannels) EpgCache.Remove(EpgCache.MinBy(item => item.Value.Item1).Key);
+        while (EpgCache.Count > budget.GuideChannels) EpgCache.Remove(EpgCache.MinBy(item => item.Value.FetchedAt).Key);
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         // or change, ParentalToggleButton for toggle.
         bool change = NewPinPanel.IsVisible;
         ResetParentalPinFields();
-        (change ? (InputElement)ChangePinButton : ParentalToggleButton).Focus();
+        (change ? ChangePinButton : ParentalToggleButton).Focus();
     }
 
     private void ResetParentalPinFields()
@@ -499,16 +499,16 @@ public partial class MainWindow : Window
         HashSet<CatalogCard> cards = SuggestionCards[index].ToHashSet();
         // The matching load requests are copied out first with ToArray, so releasing them cannot
         // disturb the loop over CardLoadRequests.
-        foreach (KeyValuePair<Control, (CatalogCard[], CancellationTokenSource)> request in CardLoadRequests.Where(item => item.Value.Item1.Any(cards.Contains)).ToArray())
+        foreach (KeyValuePair<Control, (CatalogCard[], CancellationTokenSource)> request in CardLoadRequests.Where(item => item.Value.Cards.Any(cards.Contains)).ToArray())
         {
             ReleaseCardLoadRequest(request.Key);
         }
-        (forDetails ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
+        (forDetails ? DetailSuggestionsList : HomeSuggestionsList).ItemsSource = null;
         foreach (CatalogCard card in cards)
         {
             card.Dispose();
         }
         SuggestionCards[index] = [];
-        (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
+        (forDetails ? DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false;
     }
 }

@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         var cacheKey = string.Join(StringTable.GetString267(), seedKeys) + StringTable.GetString43() + _local.ParentalEnabled.ToString() + StringTable.GetString43() + string.Join(StringTable.GetString267(), CurrentLibrary?.HiddenCategories ?? new HashSet<string>());
         try
         {
-            var ranked = SuggestionCache.FirstOrDefault(s => s.Item1 == catalog && s.Item2 == session.ProfileId && s.Item3 == cacheKey).Item4;
+            var ranked = SuggestionCache.FirstOrDefault(s => s.Catalog == catalog && s.ProfileId == session.ProfileId && s.SeedKey == cacheKey).Ranked;
             if (ranked == null)
             {
                 var items = GetCatalogItems(MediaKind.Movie).Concat(GetCatalogItems(MediaKind.Series)).ToArray();
@@ -149,13 +149,13 @@ public partial class MainWindow : Window
             // ranked snapshot stays cached.
             if (token.IsCancellationRequested || _session != session || !_local.Preferences.SuggestionsEnabled || (forDetails && SelectedItem != anchor)) return;
             SuggestionCards[slot] = FilterByParentalRules(ranked).Select(item => CreateCatalogCard(item)).ToArray();
-            (forDetails ? (ItemsControl)DetailSuggestionsList : HomeSuggestionsList).ItemsSource = SuggestionCards[slot];
-            (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = true;
+            (forDetails ? DetailSuggestionsList : HomeSuggestionsList).ItemsSource = SuggestionCards[slot];
+            (forDetails ? DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = true;
             // Uses the ranked count from before parental filtering.
             if (!forDetails) HomeSuggestionsEmptyText.IsVisible = ranked.Length == 0;
         }
         catch (OperationCanceledException) { }
-        catch { (forDetails ? (Control)DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false; }
+        catch { (forDetails ? DetailSuggestionsPanel : HomeSuggestionsPanel).IsVisible = false; }
     }
 
     private async void ReloadFilmography()

@@ -27,9 +27,9 @@ public partial class MainWindow : Window
 
         // The source is cancelled before it is disposed, so a load still running is told to stop
         // first.
-        entry.Item2.Cancel();
-        entry.Item2.Dispose();
-        entry.Item1.Dispose();
+        entry.Cancel.Cancel();
+        entry.Cancel.Dispose();
+        entry.Card.Dispose();
     }
 
     void ResetBackdrop()
