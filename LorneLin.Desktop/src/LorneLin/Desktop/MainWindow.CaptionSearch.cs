@@ -337,15 +337,15 @@ public partial class MainWindow : Window
 
         public SourceSession Session;
 
-        public MediaKind Kind4;
+        public MediaKind Kind;
 
         internal void OnCatalogLoaded(CatalogLoad load)
         {
             // Results are dropped if the load was cancelled, the session changed or the kind is no
             // longer being loaded.
-            if (!Token.IsCancellationRequested && Owner._session == Session && Owner.LoadingKinds.Contains(Kind4))
+            if (!Token.IsCancellationRequested && Owner._session == Session && Owner.LoadingKinds.Contains(Kind))
             {
-                Owner.ApplyCatalogSection(Kind4, load);
+                Owner.ApplyCatalogSection(Kind, load);
             }
         }
     }

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     {
         public MainWindow Owner = null!;
         public LocalLibraryProfile Profile = null!;
-        public MediaKind Kind5;
+        public MediaKind Kind;
         public Window Dialog = null!;
 
         internal bool IsAllowedForProfile(CatalogItem item) => Owner._local.Allows(item.Adult);
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         internal CheckBox CreateCategoryCheckBox(string category) => new()
         {
             Content = category,
-            IsChecked = !Profile.HiddenCategories.Contains(HiddenCategoryKey(Kind5, category)),
+            IsChecked = !Profile.HiddenCategories.Contains(HiddenCategoryKey(Kind, category)),
         };
 
         internal void OnConfirm(object? sender, RoutedEventArgs e)
@@ -161,9 +161,9 @@ public partial class MainWindow : Window
 
     private sealed class NextEpisodeState
     {
-        public Episode Episode3 = null!;
+        public Episode Episode = null!;
 
-        internal bool MatchesSeason(SeasonGroup group) => group.Number == Episode3.Season;
+        internal bool MatchesSeason(SeasonGroup group) => group.Number == Episode.Season;
     }
 
     private sealed class PlacementRestoreState
@@ -411,9 +411,9 @@ public partial class MainWindow : Window
 
     private sealed class SeasonOfEpisodeFilter
     {
-        public Episode Episode4 = null!;
+        public Episode Episode = null!;
 
-        internal bool MatchesSeason(SeasonGroup group) => group.Number == Episode4.Season;
+        internal bool MatchesSeason(SeasonGroup group) => group.Number == Episode.Season;
     }
 
     private sealed class PairingDialogContext

@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         return CreateCatalogCardWithProgress(item, SavedProgress[item.Key]);
     }
 
-    private CatalogCard CreateCatalogCard2(CatalogItem item)
+    private CatalogCard CreateFavoriteCard(CatalogItem item)
     {
         return CreateCatalogCardWithProgress(item);
     }

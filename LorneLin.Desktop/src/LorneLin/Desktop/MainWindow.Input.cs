@@ -239,7 +239,7 @@ namespace LorneLin.Desktop;
                 .Where(IsFavorite)
                 .OrderBy(item => item.Title, _languageComparer)
                 .Take(24)
-                .Select(CreateCatalogCard2)
+                .Select(CreateFavoriteCard)
                 .ToArray();
             // Only dated items qualify. Equal dates are broken by title.
             var recentCards = items

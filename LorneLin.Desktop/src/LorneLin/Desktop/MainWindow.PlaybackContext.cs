@@ -294,14 +294,14 @@ public partial class MainWindow : Window
 
     private sealed class RemovableDownloadFilter
     {
-        public DownloadedTitle Title4;
+        public DownloadedTitle Title;
         public DownloadCleanupContext Context;
 
         internal bool CanRemoveLocal(DownloadedTitle title)
         {
             // A title is removable only when SmartDownloads allows it for this profile and a local
             // file exists.
-            return SmartDownloads.CanRemove(Title4, title, Context.Session.ProfileId) && Context.Owner._offline.LocalPath(title) != null;
+            return SmartDownloads.CanRemove(Title, title, Context.Session.ProfileId) && Context.Owner._offline.LocalPath(title) != null;
         }
     }
 
@@ -315,17 +315,17 @@ public partial class MainWindow : Window
         {
             NextDownloadFilter filter = new NextDownloadFilter();
             filter.Parent = this;
-            filter.Title5 = title;
+            filter.Title = title;
             // Only watched series episodes on this profile count, and only when the adult setting
             // allows them and the file is still on disk.
-            if (filter.Title5.ProfileId == Session.ProfileId && filter.Title5.Watched && filter.Title5.Series != null &&
-                Owner._local.Allows(filter.Title5.Adult) && Owner._offline.LocalPath(filter.Title5) != null)
+            if (filter.Title.ProfileId == Session.ProfileId && filter.Title.Watched && filter.Title.Series != null &&
+                Owner._local.Allows(filter.Title.Adult) && Owner._offline.LocalPath(filter.Title) != null)
             {
                 // A check is made when NextDownload differs from the marker text or when a recheck
                 // is due. The next episode is needed only if no local download with that id
                 // exists.
-                if (filter.Title5.NextDownload != StringTable.CachedText1160() ||
-                    SmartDownloads.ShouldRecheck(filter.Title5.LastEpisodeCheck, DateTimeOffset.UtcNow, ForceRecheck))
+                if (filter.Title.NextDownload != StringTable.CachedText1160() ||
+                    SmartDownloads.ShouldRecheck(filter.Title.LastEpisodeCheck, DateTimeOffset.UtcNow, ForceRecheck))
                 {
                     return !Owner._local.Preferences.Downloads.Any(filter.IsNextDownload);
                 }
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
     {
         public string TitleId;
         public CatalogItem Item;
-        public Episode Episode5;
+        public Episode Episode;
         public DownloadRequestContext Parent;
 
         internal bool IsDownloadedSameTitle(DownloadedTitle title)
@@ -349,10 +349,10 @@ public partial class MainWindow : Window
         internal bool MatchesJob(DownloadJob job)
         {
             // A job matches on the same session object, the same item key and the same episode id;
-            // a job with no episode compares null to Episode5.Id.
+            // a job with no episode compares null to Episode.Id.
             if (job.Session == Parent.Session && job.Item.Key == Item.Key)
             {
-                return job.Episode?.Id == Episode5.Id;
+                return job.Episode?.Id == Episode.Id;
             }
             return false;
         }
@@ -360,12 +360,12 @@ public partial class MainWindow : Window
 
     private sealed class NextDownloadFilter
     {
-        public DownloadedTitle Title5;
+        public DownloadedTitle Title;
         public DownloadRequestContext Parent;
 
         internal bool IsNextDownload(DownloadedTitle title)
         {
-            return title.Id == Title5.NextDownload && Parent.Owner._offline.LocalPath(title) != null;
+            return title.Id == Title.NextDownload && Parent.Owner._offline.LocalPath(title) != null;
         }
     }
 
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
     {
         public SourceSession Session;
         public Catalog Catalog;
-        public string Category2;
+        public string Category;
         public string[] Categories;
         public CancellationToken CancelToken;
         public MainWindow Owner;
@@ -397,7 +397,7 @@ public partial class MainWindow : Window
         internal bool MatchesRow((Catalog, string, string, CatalogItem[]) row)
         {
             // Cached rows are keyed by catalog, profile and category together.
-            return row.Item1 == Catalog && row.Item2 == Session.ProfileId && row.Item3 == Category2;
+            return row.Item1 == Catalog && row.Item2 == Session.ProfileId && row.Item3 == Category;
         }
 
         internal CatalogCard ToCard(CatalogItem item)

@@ -300,7 +300,7 @@ public partial class MainWindow
         {
             (AppCatalog.FitLayout, AppCatalog.FitLayoutTitle),
             (KnownVideoLayouts.Fill, AppCatalog.FillLayoutTitle),
-            (KnownVideoLayouts.Four3, KnownVideoLayouts.Four3),
+            (KnownVideoLayouts.FourByThree, KnownVideoLayouts.FourByThree),
             (KnownVideoLayouts.Wide, KnownVideoLayouts.Wide)
         })
         {
@@ -364,7 +364,7 @@ public partial class MainWindow
         // Scale 0 lets LibVLC fit the video to the view. A forced aspect ratio is set only for the
         // 4:3 and wide layouts.
         player.Scale = 0;
-        player.AspectRatio = layout == KnownVideoLayouts.Four3 || layout == KnownVideoLayouts.Wide ? layout : null;
+        player.AspectRatio = layout == KnownVideoLayouts.FourByThree || layout == KnownVideoLayouts.Wide ? layout : null;
         Size size = VideoView.Bounds.Size;
         // Fill crops to the view's own rounded width and height. Other layouts, or a view under
         // one pixel, clear the geometry so no crop stays from an earlier layout.
@@ -448,6 +448,6 @@ static class AppCatalog
 static class KnownVideoLayouts
 {
     public const string Fill = "Fill";
-    public const string Four3 = "4:3";
+    public const string FourByThree = "4:3";
     public const string Wide = "16:9";
 }
