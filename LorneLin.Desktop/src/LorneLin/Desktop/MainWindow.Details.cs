@@ -255,7 +255,7 @@ public partial class MainWindow : Window
   DownloadJob? job = (sender as Button)?.DataContext as DownloadJob;
   if (job?.Failed == true) RequeueDownload(job);
  }
- //<summary>Cancels the active run or forgets an entry that has not started yet.</summary>
+ /// <summary>Cancels the active run or forgets an entry that has not started yet.</summary>
  private void CancelDownload(object sender, RoutedEventArgs args)
  {
   DownloadJob? job = (sender as Button)?.DataContext as DownloadJob ?? FindSelectedDownload();

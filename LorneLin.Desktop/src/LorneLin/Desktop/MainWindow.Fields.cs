@@ -22,7 +22,7 @@ namespace LorneLin.Desktop;
 
 public partial class MainWindow : Window
 {
-    // --- capa e cartões de episódio ---
+    // --- cover and episode cards ---
     private Bitmap? CoverBitmap;
     /// <summary>
     /// Starts as an empty array rather than null, so it can be enumerated before any episodes are
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     private DateTimeOffset _nextAuthorizationCheck;
     private bool AuthorizationPending;
 
-    // --- rede e portal ---
+    // --- network and portal ---
     private readonly CancellationTokenSource ShutdownCancel = new();
     private HttpClient? _portalHttp;
     private readonly HttpClient CatalogHttp;
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<MediaKind, CatalogLoad> _catalogStates = [];
     private readonly HashSet<MediaKind> LoadingKinds = [];
 
-    // --- sessão e catálogo servidos pelo portal ---
+    // --- session and catalogue served by the portal ---
     private SourceSession? _session;
     private Catalog? _catalog;
     private CatalogCard[] CatalogCards = [];
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
     private SportsEvent[] _sports = [];
     private DateTimeOffset _sportsFetchedAt;
 
-    // --- seleção atual (título/episódio e detalhes) ---
+    // --- current selection (title/episode and details) ---
     private CatalogItem? SelectedItem;
     private TitleDetails? SelectedDetails;
     private MediaKind CurrentKind;
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
     private bool AcceptsUserChanges;
     private CaptionSession? CaptionQuery;
 
-    // --- legendas ---
+    // --- captions ---
     private const string CaptionHintText = "Para gerar legendas pelo áudio, aumente o volume do IXRONIX. As legendas prontas funcionam no mudo.";
     private CancellationTokenSource? _speechCts;
     private Window? _captionDialog;
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
     private bool IsPlacementRestoreQueued;
     private bool IsFullscreenRestoreArmed;
 
-    // --- guia de programação e canais ao vivo ---
+    // --- programme guide and live channels ---
     private readonly Dictionary<string, (DateTimeOffset FetchedAt, IReadOnlyList<Programme> Programmes)> EpgCache = [];
     private readonly DispatcherTimer EpgRefreshTimer;
     private CatalogItem? LiveChannel;
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
     private long? _nextEpisodeCountdownAt;
     private bool IsStartingNextEpisode;
 
-    // --- pareamento de listas com outros aparelhos ---
+    // --- playlists paired with other devices ---
     private readonly DispatcherTimer _pairingTimer;
     private DeviceIdentity? _device;
     private DeviceContactCache? ContactCache;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
     private bool _signingIn;
     private CancellationTokenSource? PlaylistOpenCancel;
 
-    // --- posição da janela e reprodução ---
+    // --- window placement and playback ---
     private WindowPlacement? _floatingPlacement;
     private WindowPlacement? NormalPlacement;
     private PixelPoint _normalPosition;
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
     private bool IsOpeningPlaylist;
     private Func<(HttpClient Http, X3Portal Portal)>? PortalFactory;
 
-    // --- início com o sistema, downloads e atualizações ---
+    // --- start at login, downloads and updates ---
     private const string RunKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
     private const string StartupValueName = "LorneLinDesktop";
     private CancellationTokenSource? SmartDownloadCancel;
